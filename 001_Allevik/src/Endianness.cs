@@ -1,0 +1,11 @@
+namespace Allevik
+{
+  /// <summary>
+  /// Byte order used when reading or writing multi-byte values.
+  /// </summary>
+  public enum Endianness
+  {
+    LittleEndian,
+    BigEndian
+  }
+}

@@ -1,0 +1,11 @@
+namespace Allevik
+{
+  /// <summary>
+  /// Format chosen when serializing data.
+  /// </summary>
+  public enum SerializationType
+  {
+    Json,
+    Xml
+  }
+}

@@ -1,0 +1,120 @@
+using Entanglement.Representation;
+using Nito.AsyncEx;
+using Nito.AsyncEx.Synchronous;
+using Photon.Web.Api.Client;
+using Allevik;
+using Allevik.Client.Localization;
+using Allevik.Entities;
+using Allevik.Transport;
+using System;
+using System.ComponentModel;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+
+namespace Allevik.Client
+{
+    public sealed partial class ClientProxy : IClientProxy, IWrapped<ClientProxy>, INotifyPropertyChanged
+    {
+        private async Task SetUserIdleAsync(DateTime? wentAway)
+        {
+            // Pending changes must round-trip first so the idle change set is built on current
+            // state.
+            await this.WaitForChangesRoundtripAsync().ConfigureAwait(false);
+            var changeSet = await this.GetSetUserIdleChangesetAsync(wentAway).ConfigureAwait(false);
+            await Task.Run(async delegate {
+                await this.ShareChangeSetAsync(
+                    ((Transactor)this.ChangeApplicationListener).ProcessChangesAsync(changeSet, false),
+                    "Share Preferences with TimeKeeper").ConfigureAwait(false);
+            }).ConfigureAwait(false);
+        }
+
+        private async Task SetUserIsAwayAsync(bool value)
+        {
+            // Returns early when the value is unchanged, so no property notification or change set
+            // is produced twice.
+            if (this._UserIsAway == value)
+                return;
+            this._UserIsAway = value;
+            this.OnPropertyChanged(nameof(ClientProxy.UserIsAway));
+            // Going away back-dates the away time by the idle duration, to when activity actually
+            // stopped.
+            if (value)
+                await this.SetUserIdleAsync(DateTime.UtcNow - this.AwayOnIdleDuration).ConfigureAwait(false);
+            else
+                await this.SetUserActiveAsync().ConfigureAwait(false);
+        }
+
+        private async Task ShareChangeSetAsync(ChangeSet changeSet, string busyStatus)
+        {
+            var transactor = await ((Transactor)this.ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>(null, false).ConfigureAwait(false);
+            // A null registrar or inactive session falls back to applying the whole change set
+            // locally, without splitting or progress.
+            if (transactor?.IsSessionActive ?? false)
+            {
+                // Batches of at most 100 changes are sent one after another, in order, each
+                // awaited before the next.
+                var changeSets = changeSet.Split(100);
+                var step = 0;
+                // One extra step beyond the batch count, so progress never reaches 1.0 inside the
+                // loop; e.g. 250 changes give 3 batches, steps = 4, progress 0.25, 0.5, 0.75.
+                var steps = changeSets.Length + 1;
+                try
+                {
+                    foreach (var step_changeSet in changeSets)
+                    {
+                        this.BusyStatus = string.Format(busyStatus, (object)++step, (object)steps);
+                        this.BusyProgress = (double)step / (double)steps;
+                        await transactor.SendChangeApplicationAsync(step_changeSet).ConfigureAwait(false);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // Any failure is rethrown as a FunctionalException carrying the localized
+                    // context and the original exception.
+                    throw new FunctionalException(ex.Message, string.Format(Localization.Text.UnexpectedErrorWhile, (object)busyStatus), ex);
+                }
+                finally
+                {
+                    // Busy status and progress are cleared whether the send succeeds or fails, so
+                    // the indicator never stays stuck.
+                    this.BusyStatus = null;
+                    this.BusyProgress = null;
+                }
+            }
+            else
+                await ((Transactor)this.ChangeApplicationListener).ApplyChangesAsync(changeSet, false).ConfigureAwait(false);
+        }
+
+        private async Task StartRealTimeTimerAsync()
+        {
+            // Only one timer may exist, and none may start once shutdown has begun.
+            if (this.RealTimeTimer != null)
+                throw new InvalidOperationException(Localization.Text.ClientProxyStartRealTimeTimerAlreadyStartedException);
+            if (this.IsShuttingDown)
+                throw new InvalidOperationException(Localization.Text.ClientProxyStartRealTimeTimerAfterShutdownException);
+            var frame = await ((Transactor)this.ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
+            // The away flag is seeded from the current snapshot so the first toggle compares
+            // against the real state.
+            this._UserIsAway = (frame.People[this.PersonId].WentAway.HasValue);
+            this.RealTimeTimer = Entanglement.TimerIntConstructor(async delegate
+            {
+                // The callback does nothing once the timer is cleared or the user is not idle.
+                if (this.RealTimeTimer == null || UserIsIdle == false)
+                    return;
+                await WaitForChangesRoundtripAsync().ContinueWithExceptionLoggerAsync();
+            }, null, 0, -1);
+        }
+
+        private async Task<Guid> DeleteItemCoreAsync(DateTime? overrideStartTime, Guid itemId)
+        {
+            var changeSet = new ChangeSet() { StartTime = overrideStartTime ?? DateTime.UtcNow, TimestampMode = ChangeSetTimestampMode.PerFrame };
+            changeSet.AddItemDeletion(itemId);
+            var transactor = await ((Transactor)this.ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>().ConfigureAwait(false);
+            if (transactor?.IsSessionActive ?? false)
+                await transactor.SendChangeApplicationAsync(changeSet).ConfigureAwait(false);
+            else
+                await ((Transactor)this.ChangeApplicationListener).ApplyChangesAsync(changeSet, true).ConfigureAwait(false);
+            return itemId;
+        }
+    }
+}

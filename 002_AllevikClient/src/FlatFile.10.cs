@@ -1,0 +1,6 @@
+namespace Allevik.Client
+{
+    public static partial class FlatFile
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace Allevik.Client.Legacy.DiliosObjects
+{
+    /// <summary>
+    /// Names must match the XML attribute text.
+    /// </summary>
+    public enum SortOrder
+    {
+        None,
+        Ascending,
+        Descending
+    }
+}

@@ -1,0 +1,11 @@
+namespace Allevik.Client.Legacy.DiliosObjects
+{
+    /// <summary>
+    /// Names must match the XML attribute text.
+    /// </summary>
+    public enum TimeTotalField
+    {
+        ActualTime,
+        Estimate
+    }
+}

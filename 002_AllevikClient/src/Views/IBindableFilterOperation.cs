@@ -1,0 +1,11 @@
+namespace Allevik.Client.Views
+{
+    public interface IBindableFilterOperation
+    {
+        /// <summary>
+        /// May combine an explicit operation with modifier bits.
+        /// </summary>
+        FilterOperation FilterOperation { get; }
+        string Name { get; }
+    }
+}
