@@ -1,7 +1,8 @@
 namespace Allevik
 {
   /// <summary>
-  /// None is the default value and means the access succeeded.
+  /// None is the default value and means the access succeeded. The platform and the desktop
+  /// program name the same cases otherwise; each of their names stands beside its case.
   /// </summary>
   public enum FileAccessorError
   {
@@ -9,6 +10,13 @@ namespace Allevik
     Unknown,
     ExpectedEncrypted,
     ExpectedUnencrypted,
-    EncryptionPasswordIncorrect
+    EncryptionPasswordIncorrect,
+    Success = None,
+    NotEncrypted = ExpectedEncrypted,
+    NoValidationFailureButExpectedEncryption = ExpectedEncrypted,
+    Encrypted = ExpectedUnencrypted,
+    FatalValidationFailure = ExpectedUnencrypted,
+    IncorrectPassphrase = EncryptionPasswordIncorrect,
+    NonfatalValidationFailure = EncryptionPasswordIncorrect
   }
 }

@@ -78,7 +78,7 @@ namespace Allevik.Platform {
                         throw new Exception("Invalid encryption salt length");
                     }
                     var salt = new byte[saltBytesLength];
-                    await originalStream.ReadAsync(salt, 0, salt.Length).ConfigureAwait(false);
+                    await originalStream.ReadExactlyAsync(salt, 0, salt.Length).ConfigureAwait(false);
                     var hashRounds = await strongEndianReader.ReadInt32Async().ConfigureAwait(false);
                     if (hashRounds <= 0 || hashRounds > StrongEncryptionHashRounds) {
                         throw new Exception("Invalid encryption hash rounds");
@@ -108,7 +108,7 @@ namespace Allevik.Platform {
                     throw new Exception("Invalid encryption check bytes length");
                 }
                 checkBytes = new byte[checkBytesLength];
-                await originalStream.ReadAsync(checkBytes, 0, checkBytesLength).ConfigureAwait(false);
+                await originalStream.ReadExactlyAsync(checkBytes, 0, checkBytesLength).ConfigureAwait(false);
             } else {
                 checkBytes = new byte[STRONG_ENCRYPTION_CHECKBYTES_SIZE];
                 using (var rng = new RNGCryptoServiceProvider()) {
@@ -121,7 +121,7 @@ namespace Allevik.Platform {
                 await CryptoStream.WriteAsync(checkBytes, 0, checkBytes.Length).ConfigureAwait(false);
             } else {
                 var checkBytes2 = new byte[checkBytes.Length];
-                await CryptoStream.ReadAsync(checkBytes2, 0, checkBytes2.Length).ConfigureAwait(false);
+                await CryptoStream.ReadExactlyAsync(checkBytes2, 0, checkBytes2.Length).ConfigureAwait(false);
                 if (!checkBytes2.SequenceEqual(checkBytes)) {
                     throw new FileAccessorException(FileAccessorError.IncorrectPassphrase);
                 }
@@ -176,7 +176,7 @@ namespace Allevik.Platform {
                     }
                     path[0] = path[0] + "\\" + path[1];
                     path.RemoveAt(1);
-                } else {
+                } else if (!System.IO.Path.IsPathRooted(Path)) {
                     throw new Exception("Invalid path type");
                 }
                 for (int i = 2; i < path.Count; i++) {
