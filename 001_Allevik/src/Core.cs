@@ -83,7 +83,7 @@ namespace Allevik
 							{
 								throw new ChangeSetRejectedException(this,
 									ChangeSetRejectionReason.AttributeTypeCannotBeAltered,
-									Text.AttributeTypeCannotBeAltered,
+									string.Format(Text.AttributeTypeCannotBeAltered, attributeId),
 									attributeId,
 									null);
 							}
@@ -209,7 +209,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.PersonWentAwayMustBeUTC,
-								Text.PersonWentAwayMustBeUTC,
+								string.Format(Text.PersonWentAwayMustBeUTC, personId),
 								personId,
 								kv.Value);
 						}
@@ -221,7 +221,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.PersonWentAwayMayNotContainNonWholeSecond,
-								Text.PersonWentAwayMayNotContainNonWholeSecond,
+								string.Format(Text.PersonWentAwayMayNotContainNonWholeSecond, personId),
 								personId,
 								kv.Value);
 						}
@@ -278,7 +278,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.ItemReferencedByInterestDoesNotExist,
-								Text.ItemReferencedByInterestDoesNotExist,
+								string.Format(Text.ItemReferencedByInterestDoesNotExist, submittedCorrelation.ItemId, interestId),
 								interestId,
 								kv.Value);
 						}
@@ -287,7 +287,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.PersonReferencedByInterestDoesNotExist,
-								Text.PersonReferencedByInterestDoesNotExist,
+								string.Format(Text.PersonReferencedByInterestDoesNotExist, submittedCorrelation.PersonId, interestId),
 								interestId,
 								kv.Value);
 						}
@@ -299,7 +299,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.InterestCompleteMustBeUTC,
-								Text.InterestCompleteMustBeUTC,
+								string.Format(Text.InterestCompleteMustBeUTC, interestId),
 								interestId,
 								kv.Value);
 						}
@@ -309,7 +309,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.InterestDueMustBeUTC,
-								Text.InterestDueMustBeUTC,
+								string.Format(Text.InterestDueMustBeUTC, interestId),
 								interestId,
 								kv.Value);
 						}
@@ -319,7 +319,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.InterestCompleteMayNotContainNonWholeSecond,
-								Text.InterestCompleteMayNotContainNonWholeSecond,
+								string.Format(Text.InterestCompleteMayNotContainNonWholeSecond, interestId),
 								interestId,
 								kv.Value);
 						}
@@ -329,7 +329,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.InterestDueMayNotContainNonWholeSecond,
-								Text.InterestDueMayNotContainNonWholeSecond,
+								string.Format(Text.InterestDueMayNotContainNonWholeSecond, interestId),
 								interestId,
 								kv.Value);
 						}
@@ -339,7 +339,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.InterestEstimateMayNotContainNonWholeSecond,
-								Text.InterestEstimateMayNotContainNonWholeSecond,
+								string.Format(Text.InterestEstimateMayNotContainNonWholeSecond, interestId),
 								interestId,
 								kv.Value);
 						}
@@ -352,7 +352,7 @@ namespace Allevik
 							{
 								throw new ChangeSetRejectedException(this,
 									ChangeSetRejectionReason.ItemReferencedByInterestCannotBeAltered,
-									Text.ItemReferencedByInterestCannotBeAltered,
+									string.Format(Text.ItemReferencedByInterestCannotBeAltered, existingCorrelation.ItemId, interestId),
 									interestId,
 									kv.Value);
 							}
@@ -361,7 +361,7 @@ namespace Allevik
 							{
 								throw new ChangeSetRejectedException(this,
 									ChangeSetRejectionReason.PersonReferencedByInterestCannotBeAltered,
-									Text.PersonReferencedByInterestCannotBeAltered,
+									string.Format(Text.PersonReferencedByInterestCannotBeAltered, existingCorrelation.PersonId, interestId),
 									interestId,
 									kv.Value);
 							}
@@ -420,7 +420,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.ItemReferencedByPeriodDoesNotExist,
-								Text.ItemReferencedByPeriodDoesNotExist,
+								string.Format(Text.ItemReferencedByPeriodDoesNotExist, submittedCorrelation.ItemId, periodId),
 								periodId,
 								kv.Value);
 						}
@@ -429,7 +429,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.PersonReferencedByPeriodDoesNotExist,
-								Text.PersonReferencedByPeriodDoesNotExist,
+								string.Format(Text.PersonReferencedByPeriodDoesNotExist, submittedCorrelation.PersonId, periodId),
 								periodId,
 								kv.Value);
 						}
@@ -442,7 +442,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.PeriodEndMayNotPrecedeStart,
-								Text.PeriodEndMayNotPrecedeStart,
+								string.Format(Text.PeriodEndMayNotPrecedeStart, periodId),
 								periodId,
 								kv.Value);
 						}
@@ -451,7 +451,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.PeriodStartMustBeUTC,
-								Text.PeriodStartMustBeUTC,
+								string.Format(Text.PeriodStartMustBeUTC, periodId),
 								periodId,
 								kv.Value);
 						}
@@ -460,7 +460,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.PeriodEndMustBeUTC,
-								Text.PeriodEndMustBeUTC,
+								string.Format(Text.PeriodEndMustBeUTC, periodId),
 								periodId,
 								kv.Value);
 						}
@@ -469,7 +469,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.PeriodStartMayNotContainNonWholeSecond,
-								Text.PeriodStartMayNotContainNonWholeSecond,
+								string.Format(Text.PeriodStartMayNotContainNonWholeSecond, periodId),
 								periodId,
 								kv.Value);
 						}
@@ -478,7 +478,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.PeriodEndMayNotContainNonWholeSecond,
-								Text.PeriodEndMayNotContainNonWholeSecond,
+								string.Format(Text.PeriodEndMayNotContainNonWholeSecond, periodId),
 								periodId,
 								kv.Value);
 						}
@@ -491,7 +491,7 @@ namespace Allevik
 							{
 								throw new ChangeSetRejectedException(this,
 									ChangeSetRejectionReason.PersonReferencedByPeriodCannotBeAltered,
-									Text.PersonReferencedByPeriodCannotBeAltered,
+									string.Format(Text.PersonReferencedByPeriodCannotBeAltered, existingCorrelation.PersonId, periodId),
 									periodId,
 									kv.Value);
 							}
@@ -568,7 +568,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.AttributeReferencedByEnumerationValueDoesNotExist,
-								Text.AttributeReferencedByEnumerationValueDoesNotExist,
+								string.Format(Text.AttributeReferencedByEnumerationValueDoesNotExist, submittedCorrelatedEnumerationValue.AttributeId, enumerationValueId),
 								enumerationValueId,
 								enumerationValueKv.Value);
 						}
@@ -577,7 +577,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.AttributeReferencedByEnumerationValueIsNotEnumerated,
-								Text.AttributeReferencedByEnumerationValueIsNotEnumerated,
+								string.Format(Text.AttributeReferencedByEnumerationValueIsNotEnumerated, submittedCorrelatedEnumerationValue.AttributeId, enumerationValueId),
 								enumerationValueId,
 								enumerationValueKv.Value);
 						}
@@ -591,7 +591,7 @@ namespace Allevik
 							{
 								throw new ChangeSetRejectedException(this,
 									ChangeSetRejectionReason.AttributeReferencedByEnumerationValueCannotBeAltered,
-									Text.AttributeReferencedByEnumerationValueCannotBeAltered,
+									string.Format(Text.AttributeReferencedByEnumerationValueCannotBeAltered, existingCorrelatedEnumerationValue.AttributeId, enumerationValueId),
 									enumerationValueId,
 									enumerationValueKv.Value);
 							}
@@ -646,7 +646,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.AttributeReferencedByAttributeValueDoesNotExist,
-								Text.AttributeReferencedByAttributeValueDoesNotExist,
+								string.Format(Text.AttributeReferencedByAttributeValueDoesNotExist, attributeValueKey.AttributeId, attributeValueKey.ObjectId),
 								attributeValueKey,
 								kv.Value);
 						}
@@ -655,7 +655,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.ItemReferencedByAttributeValueDoesNotExist,
-								Text.ItemReferencedByAttributeValueDoesNotExist,
+								string.Format(Text.ItemReferencedByAttributeValueDoesNotExist, attributeValueKey.ObjectId, attributeValueKey.AttributeId),
 								attributeValueKey,
 								kv.Value);
 						}
@@ -670,7 +670,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.AttributeValueReferencedAttributeAndEnumerationValueDoNotMatch,
-								Text.AttributeValueReferencedAttributeAndEnumerationValueDoNotMatch,
+								string.Format(Text.AttributeValueReferencedAttributeAndEnumerationValueDoNotMatch, attributeValueKey.AttributeId, submittedAttributeValue),
 								attributeValueKey,
 								kv.Value);
 						}
@@ -890,7 +890,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.CannotStopTimingAPeriodThatIsNotBeingTimed,
-								Text.CannotStopTimingAPeriodThatIsNotBeingTimed,
+								string.Format(Text.CannotStopTimingAPeriodThatIsNotBeingTimed, periodId),
 								periodId);
 						}
 
@@ -930,7 +930,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.CannotStartTimingNonExistentPeriod,
-								Text.CannotStartTimingNonExistentPeriod,
+								string.Format(Text.CannotStartTimingNonExistentPeriod, periodId),
 								periodId);
 						}
 
@@ -940,7 +940,7 @@ namespace Allevik
 						{
 							throw new ChangeSetRejectedException(this,
 								ChangeSetRejectionReason.CannotStartTimingMoreThanOnePeriodPerPerson,
-								Text.CannotStartTimingMoreThanOnePeriodPerPerson,
+								string.Format(Text.CannotStartTimingMoreThanOnePeriodPerPerson, correlatedPeriod.PersonId, periodId),
 								periodId);
 						}
 
@@ -1043,7 +1043,7 @@ namespace Allevik
 			{
 				throw new ChangeSetRejectedException(this,
 					ChangeSetRejectionReason.CannotDeleteNonExistentAttribute,
-					Text.CannotDeleteNonExistentAttribute,
+					string.Format(Text.CannotDeleteNonExistentAttribute, attributeId),
 					attributeId);
 			}
 
@@ -1110,7 +1110,7 @@ namespace Allevik
 			{
 				throw new ChangeSetRejectedException(this,
 					ChangeSetRejectionReason.CannotDeleteNonExistentAttributeValue,
-					Text.CannotDeleteNonExistentAttributeValue,
+					string.Format(Text.CannotDeleteNonExistentAttributeValue, attributeValueKey),
 					attributeValueKey);
 			}
 
@@ -1159,7 +1159,7 @@ namespace Allevik
 			{
 				throw new ChangeSetRejectedException(this,
 					ChangeSetRejectionReason.CannotDeleteNonExistentEnumerationValue,
-					Text.CannotDeleteNonExistentEnumerationValue,
+					string.Format(Text.CannotDeleteNonExistentEnumerationValue, enumerationValueId),
 					enumerationValueId);
 			}
 
@@ -1204,7 +1204,7 @@ namespace Allevik
 			{
 				throw new ChangeSetRejectedException(this,
 					ChangeSetRejectionReason.CannotDeleteNonExistentInterest,
-					Text.CannotDeleteNonExistentInterest,
+					string.Format(Text.CannotDeleteNonExistentInterest, interestId),
 					interestId);
 			}
 
@@ -1234,7 +1234,7 @@ namespace Allevik
 			{
 				throw new ChangeSetRejectedException(this,
 					ChangeSetRejectionReason.CannotDeleteNonExistentItem,
-					Text.CannotDeleteNonExistentItem,
+					string.Format(Text.CannotDeleteNonExistentItem, itemId),
 					itemId);
 			}
 
@@ -1300,7 +1300,7 @@ namespace Allevik
 			{
 				throw new ChangeSetRejectedException(this,
 					ChangeSetRejectionReason.CannotDeleteNonExistentPeriod,
-					Text.CannotDeleteNonExistentPeriod,
+					string.Format(Text.CannotDeleteNonExistentPeriod, periodId),
 					periodId);
 			}
 
@@ -1345,7 +1345,7 @@ namespace Allevik
 			{
 				throw new ChangeSetRejectedException(this,
 					ChangeSetRejectionReason.CannotDeleteNonExistentPerson,
-					Text.CannotDeleteNonExistentPerson,
+					string.Format(Text.CannotDeleteNonExistentPerson, personId),
 					personId);
 			}
 

@@ -9,6 +9,9 @@ namespace Allevik
     Shutdown,
     Disabled,
     Reset,
-    Superseded
+    Superseded,
+    Unclaimed,
+    Intentional,
+    ClientDisconnectingGracefully
   }
 }

@@ -6,6 +6,7 @@ namespace Allevik
   public enum SerializationType
   {
     Json,
-    Xml
+    Xml,
+    XML = Xml
   }
 }

@@ -81,11 +81,9 @@ namespace Allevik
 						movedItems.Add(item);
 					}
 
-					// Items were already taken out, so a forward target sits count places lower in
-					// the shortened list. Example: old 2, new 6, count 3 gives first insert at
-					// 6-3=3; a backward target needs no shift.
+					// newStartIndex is where the first item ends up, as in Move and in the Move
+					// event raised below, which LiveSelect passes on here.
 					int index = newStartIndex - 1;
-					if (newStartIndex > oldStartIndex) index -= count;
 
 					foreach (T item in movedItems)
 					{

@@ -13,6 +13,8 @@ namespace Allevik
     Second = TimeSpan.TicksPerSecond,
     Minute = TimeSpan.TicksPerMinute,
     Hour = TimeSpan.TicksPerHour,
-    Day = TimeSpan.TicksPerDay
+    Day = TimeSpan.TicksPerDay,
+    EachSecond = Second,
+    SecondDividend = Second
   }
 }

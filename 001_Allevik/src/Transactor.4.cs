@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Nito.AsyncEx;
 using Allevik.Entities;
-using Allevik.Events;
 using Allevik.Localization;
 using System;
 using System.Collections.Generic;
@@ -24,7 +23,7 @@ namespace Allevik
             var stoppedPeriodId = changeSet.PeriodsStopTiming?.FirstOrDefault(_ => !changeSet.PeriodsEndUpdated.Contains(_)) ?? default(Guid);
             if (stoppedPeriodId != default(Guid))
                 throw new ChangeSetRejectedException(this, ChangeSetRejectionReason.CannotStopTimingAPeriodAndNotUpdateEnd,
-                                                           message: Text.CannotStopTimingAPeriodAndNotUpdateEnd,
+                                                           message: string.Format(Text.CannotStopTimingAPeriodAndNotUpdateEnd, stoppedPeriodId),
                                                            offendingEntityKey: stoppedPeriodId);
 
             await this.StabilityLockFlowStackAsync(async () =>
@@ -59,8 +58,9 @@ namespace Allevik
             try
             {
                 // A false result means processing chose to drop the change set without rejection,
-                // so nothing is forwarded or announced.
-                if (!await this.ProcessChangesBeforeApplicationAsync(changeSet).ConfigureAwait(false))
+                // so nothing is forwarded or announced. The data write lock keeps readers out while
+                // the data changes.
+                if (!await this.WriteLockDataAsync(() => this.ProcessChangesBeforeApplicationAsync(changeSet)).ConfigureAwait(false))
                     return;
             }
             catch (Exception ex)
@@ -125,83 +125,5 @@ namespace Allevik
                 else if (this._Registrants.Count > 1)
                     await Task.WhenAll(this._Registrants.Select(_ => _.ChangesAppliedAsync(originalState, changeSet, inScopeChangeSet))).ConfigureAwait(false);
         }
-
-        #region Transactor Registration
-
-        public async Task<T> RegisterAsync<T>(T registrant)
-            where T : Transactor
-        {
-            // A transactor that is already connected cannot be registered again.
-            if (registrant._IsConnected)
-                throw new TransactorConnectedException();
-
-            await this.AlterationLockFlowStackAsync(async () =>
-            {
-                // The registrar link and list entry are set before the snapshot exchange so both
-                // sides are linked when state is copied.
-                registrant._Registrar = this;
-
-                this._Registrants.Add(registrant);
-
-                // State flows both ways: this transactor's snapshot goes into the registrant, then
-                // the registrant's own snapshot is reapplied to itself, each with registrant
-                // notification suppressed.
-                await this.SnapshotWithoutRegistrant(registrant).ConfigureAwait(continueOnCapturedContext: false);
-
-                await registrant.SnapshotWithoutRegistrant(registrant).ConfigureAwait(continueOnCapturedContext: false);
-            });
-
-            return registrant;
-        }
-
-        async Task SnapshotWithoutRegistrant(Transactor registrant)
-        {
-            // Suppression is not reset if snapshotting or applying throws.
-            this.PreventRegistrantNotificationOnNextChangesetApplication = true;
-
-            var changeset = await this.IndexedSnapshotAsync().ConfigureAwait(continueOnCapturedContext: false);
-
-            await registrant.ApplyChangesAsync(changeset).ConfigureAwait(continueOnCapturedContext: false);
-
-            this.PreventRegistrantNotificationOnNextChangesetApplication = false;
-        }
-
-        public async Task<IEnumerable<T>> GetRegistrantsAsync<T>(Func<T, bool> predicate = null)
-            where T : Transactor
-        {
-            List<T> result = new List<T>();
-
-            await this.GetRegistrantsAsync(result, predicate).ConfigureAwait(continueOnCapturedContext: false);
-
-            return result;
-        }
-
-        public async Task<IEnumerable<T>> GetRegistrarsAsync<T>(Func<T, bool> predicate = null)
-            where T : Transactor
-        {
-            List<T> result = new List<T>();
-
-            await this.GetRegistrarsAsync(result, predicate).ConfigureAwait(continueOnCapturedContext: false);
-
-            return result;
-        }
-
-        /// <summary>
-        /// The boolean argument differs from HasRegistrantAsync, which passes false and treats a
-        /// null result as absent.
-        /// </summary>
-        public Task<T> GetRegistrantAsync<T>(Func<T, bool> predicate)
-            where T : Transactor
-            => this.GetRegistrantAsync(predicate, true);
-
-        public async Task<bool> HasRegistrantAsync<T>(Func<T, bool> predicate)
-            where T : Transactor
-        {
-            var registrantFound = await this.GetRegistrantAsync(predicate, false).ConfigureAwait(continueOnCapturedContext: false);
-
-            return registrantFound != null;
-        }
-
-        #endregion
     }
 }

@@ -16,36 +16,6 @@ namespace Allevik
     public abstract partial class Transactor
     {
         /// <summary>
-        /// Connects this <see cref="Transactor"/>, initializing its locks.
-        /// </summary>
-        /// <returns>A <see cref="Task"/> which yields this <see cref="Transactor"/> when complete.</returns>
-        /// <exception cref="TransactorConnectedException">This <see cref="Transactor"/> has already been connected.</exception>
-        public async Task<Transactor> ConnectAsync()
-        {
-            // Connecting twice would replace the locks while earlier holders still refer to the
-            // old ones, so a second call throws before any state changes.
-            if (_IsConnected) throw new TransactorConnectedException();
-            _IsConnected = true;
-
-            // Each lock is paired with two AsyncLocal slots so that the mode and the held releaser
-            // flow with the async call chain rather than with a thread; nested calls on the same
-            // logical flow can then see that the lock is already held.
-            DataLock = new AsyncReaderWriterLock();
-            DataLockAccessMode = new AsyncLocal<AccessMode>();
-            DataLockAcquisition = new AsyncLocal<IDisposable>();
-
-            FlowStackLock = new AsyncReaderWriterLock();
-            FlowStackAccessMode = new AsyncLocal<AccessMode>();
-            FlowStackLockAcquisition = new AsyncLocal<IDisposable>();
-
-            // OnConnectedAsync runs under the flow-stack alteration lock, so the connection hook
-            // does not run alongside other flow-stack work.
-            await AlterationLockFlowStackAsync(() => OnConnectedAsync()).ConfigureAwait(false);
-
-            return this;
-        }
-
-        /// <summary>
         /// Asynchronously locks the <see cref="DataLock"/> for exclusive write access.
         /// </summary>
         /// <typeparam name="T">The result type.</typeparam>

@@ -10,6 +10,15 @@ namespace Allevik
 	public abstract partial class Transactor
 	{
 		/// <summary>
+		/// Sets the count to the number of changes still being attempted, over all sixteen
+		/// collections.
+		/// </summary>
+		private void UpdateAttemptingChangeCount(ChangeSet attemptingChanges, ref int attemptingChangesCount)
+		{
+			attemptingChangesCount = attemptingChanges.Count;
+		}
+
+		/// <summary>
 		/// Applies the batch, setting aside each change the store rejects and retrying the rest. On
 		/// success it returns only the set-aside changes, or null if nothing was rejected. On a
 		/// failure it cannot pin to one change, it returns the whole original batch. The optional
@@ -36,7 +45,7 @@ namespace Allevik
 					var oldAttemptingChangesCount = attemptingChangesCount;
 					// The loop gives up when this call leaves the count unchanged. The retry count
 					// is therefore governed here, not by how many changes remain.
-					this.UpdateAttemptingChangeCount(ref attemptingChangesCount);
+					this.UpdateAttemptingChangeCount(attemptingChanges, ref attemptingChangesCount);
 					// An unchanged count ends the retries and returns the whole original batch,
 					// discarding the changes set aside so far.
 					if (oldAttemptingChangesCount == attemptingChangesCount)

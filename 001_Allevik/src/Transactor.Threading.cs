@@ -3,36 +3,9 @@ using System.Threading.Tasks;
 
 namespace Allevik
 {
-	/// <content>Defines the synchronization guards and the registration checks of the transactor.</content>
+	/// <content>Defines the synchronization guards of the transactor.</content>
 	public abstract partial class Transactor
 	{
-		/// <summary>Determines whether a registrant matching the predicate exists for the registration associated with the type of the transactor.</summary>
-		/// <param name="predicate">The predicate that the registrant needs to match.</param>
-		protected async Task<bool> HasRegistrantAsync (Func<Transactor, bool>? predicate)
-		{
-			// The result is true exactly when a matching registrant was found, that is, when the
-			// lookup returns something other than null.
-			return await GetRegistrantAsync (predicate, false).ConfigureAwait (false) != null;
-		}
-
-		/// <summary>Determines whether a registrar of specified type matching the predicate exists.</summary>
-		/// <param name="predicate">The predicate that the registrar needs to match.</param>
-		protected async Task<bool> HasRegistrarAsync<T> (Func<T, bool>? predicate)
-			where T : Transactor
-		{
-			// The result is true exactly when a registrar of type T matching the predicate was
-			// found.
-			return await GetRegistrarAsync<T> (predicate, false).ConfigureAwait (false) != null;
-		}
-
-		/// <summary>Determines whether a registrar matching the predicate exists.</summary>
-		/// <param name="predicate">The predicate that the registrar needs to match.</param>
-		protected async Task<bool> HasRegistrarAsync (Func<Transactor, bool>? predicate)
-		{
-			// The result is true exactly when a matching registrar of any type was found.
-			return await GetRegistrarAsync (predicate, false).ConfigureAwait (false) != null;
-		}
-
 		/// <summary>Runs <paramref name="action"/> inside the publicly callable <see cref="Transactor"/> synchronization guard.</summary>
 		/// <param name="action">A function to target.</param>
 		/// <returns>A task that represents the completion of the original function. Unless the task is canceled or faulted, the task is completed synchronously.</returns>
