@@ -202,7 +202,7 @@ namespace Allevik.Client
             }
             set
             {
-                if (_BackupsRetainedPerDatabase < 0)
+                if (value < 0)
                 {
                     throw new ArgumentOutOfRangeException();
                 }

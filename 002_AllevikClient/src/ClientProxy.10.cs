@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Nito.AsyncEx;
-using Photon.Web.Api.Client;
-using Allevik.Client.Exceptions;
 using Allevik.Client.Views;
 using Allevik.Client.Views.Entities;
 using Allevik.Entities;
@@ -37,6 +35,9 @@ namespace Allevik.Client
             // Initialization must finish before the proxy is wrapped, so the wrapper never sees a
             // half-initialized instance.
             await clientProxy.InitializeAsync(transactor, config).ConfigureAwait(false);
+            // The program's proxy processes pending changes and keeps time from its creation on.
+            clientProxy.StartPendingChangesProcessor();
+            await clientProxy.StartRealTimeTimerAsync().ConfigureAwait(false);
             return config.WrapClientProxy(clientProxy);
         }
 
@@ -97,7 +98,7 @@ namespace Allevik.Client
         /// </summary>
         /// <param name="id">The ID of the attribute to mark created.</param>
         /// <returns>A task which can be used to monitor the asynchronous operation.</returns>
-        private async Task RecordCreatedAttributeAsync(Guid id)
+        internal async Task AddCreatedEnumeratedAttributeAsync(Guid id)
         {
             // The async lock guards the set against concurrent writers; a duplicate ID is simply
             // added again to the collection as its Add defines.
@@ -132,7 +133,7 @@ namespace Allevik.Client
             // first argument is the current time and the second the shifted start, both truncated
             // to whole seconds so the stored values stay at that granularity. For example, a start
             // of 09:00:00 shifted by -00:05:30 gives 08:54:30.
-            await ((Transactor)ChangeApplicationListener).ApplyChangesAsync(new ChangeSet(periods: new Dictionary<Guid, ItemPersonCorrelation<Period>>
+            await ((Transactor)ChangeApplicationListener).ApplyChangesAsync(new ChangeSet(createOrUpdatePeriods: new Dictionary<Guid, ItemPersonCorrelation<Period>>
                                                                                                                        {
                                                                                                                            {
                                                                                                                                timingPeriod
@@ -166,7 +167,7 @@ namespace Allevik.Client
         /// </summary>
         /// <param name="itemId">The ID of the item to begin timing.</param>
         /// <returns>A task which can be used to monitor the asynchronous operation.</returns>
-        public async Task<bool> StartTimingAsync(Guid itemId)
+        public async Task<bool> ChangeTimingAsync(Guid itemId)
         {
             // Pending changes must finish their roundtrip first so that TimingPeriod and the
             // snapshot below reflect them.
@@ -193,9 +194,9 @@ namespace Allevik.Client
                         {
                             try
                             {
-                                // Merging ends the running period and moves the neighbour onto it
-                                // instead of retargeting the running period.
-                                await ((Transactor) ChangeApplicationListener).ApplyChangesAsync(new ChangeSet(endPeriodIds: new[] { TimingPeriod.Id }, updateAdjoiningItemIdPeriodIds: new[] { adjoiningPeriodId })).ConfigureAwait(false);
+                                // Merging ends the running period and moves the timing onto the
+                                // neighbour instead of retargeting the running period.
+                                await ((Transactor) ChangeApplicationListener).ApplyChangesAsync(new ChangeSet(deletePeriods: new[] { TimingPeriod.Id }, periodsStartTiming: new[] { adjoiningPeriodId })).ConfigureAwait(false);
                             }
                             catch (ChangeSetRejectedException) { }
                             // A rejected merge is swallowed and still counts as success, so the
@@ -211,7 +212,7 @@ namespace Allevik.Client
 
                     // The period keeps its ID and start; only its item changes, so timing
                     // continues without a break.
-                    await ((Transactor) ChangeApplicationListener).ApplyChangesAsync(new ChangeSet(periods: new Dictionary<Guid, ItemPersonCorrelation<Period>>
+                    await ((Transactor) ChangeApplicationListener).ApplyChangesAsync(new ChangeSet(createOrUpdatePeriods: new Dictionary<Guid, ItemPersonCorrelation<Period>>
                                                                                                             {
                                                                                                                 {
                                                                                                                     TimingPeriod

@@ -1,17 +1,9 @@
 using Nito.AsyncEx;
-using Photon.Web.Api.Client;
-using Photon.Web.Api.Client.Account;
 using Allevik.Client;
-using Allevik.Client.Extensions;
 using Allevik.Client.Localization;
-using Allevik.Client.Services;
 using Allevik.Client.Views;
 using Allevik.Client.Views.Entities;
 using Allevik.Entities;
-using Allevik.ExceptionServices;
-using Allevik.IO;
-using Allevik.Reporting;
-using Allevik.Services;
 using Allevik.Transport;
 using System;
 using System.Collections.Concurrent;
@@ -20,6 +12,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using Attribute = Allevik.Entities.Attribute;
 namespace Allevik.Client
 {
 	public sealed partial class ClientProxy : IClientProxy, IWrapped<ClientProxy>, INotifyPropertyChanged
@@ -28,7 +21,7 @@ namespace Allevik.Client
 		/// The view is fully created outside the lock; only the registration into both lists is
 		/// locked, so both lists always gain the view together under ViewLock.
 		/// </summary>
-		private async Task<IView<IViewInterest>> CreatePredicateInterestViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewInterest> predicateDefinition)
+		public async Task<IView<IViewInterest>> CreateInterestViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewInterest> predicateDefinition = null)
 		{
 			IView<IViewInterest> view = await View<IViewInterest>.CreateAsync(this, baseSettings, predicateDefinition, Interests, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
 			lock (ViewLock)
@@ -39,7 +32,7 @@ namespace Allevik.Client
 			}
 		}
 
-		private async Task<IView<IViewItem>> CreatePredicateItemViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewItem> predicateDefinition)
+		public async Task<IView<IViewItem>> CreateItemViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewItem> predicateDefinition = null)
 		{
 			IView<IViewItem> view = await View<IViewItem>.CreateAsync(this, baseSettings, predicateDefinition, Items, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
 			lock (ViewLock)
@@ -50,7 +43,7 @@ namespace Allevik.Client
 			}
 		}
 
-		private async Task<IView<IViewPeriod>> CreatePredicatePeriodViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewPeriod> predicateDefinition)
+		public async Task<IView<IViewPeriod>> CreatePeriodViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewPeriod> predicateDefinition = null)
 		{
 			IView<IViewPeriod> view = await View<IViewPeriod>.CreateAsync(this, baseSettings, predicateDefinition, Periods, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
 			lock (ViewLock)
@@ -61,7 +54,7 @@ namespace Allevik.Client
 			}
 		}
 
-		private async Task<IView<IViewPerson>> CreatePredicatePersonViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewPerson> predicateDefinition)
+		public async Task<IView<IViewPerson>> CreatePersonViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewPerson> predicateDefinition = null)
 		{
 			IView<IViewPerson> view = await View<IViewPerson>.CreateAsync(this, baseSettings, predicateDefinition, People, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
 			lock (ViewLock)
@@ -82,6 +75,9 @@ namespace Allevik.Client
 			}
 		}
 
+		public Task DeleteEntitiesAsync(Guid[] attributeIds = null, Guid[] enumerationValueIds = null, Guid[] interestIds = null, Guid[] itemIds = null, Guid[] periodIds = null, Guid[] personIds = null) =>
+			RemoveCoreAsync(attributeIds, enumerationValueIds, interestIds, itemIds, personIds, periodIds, this);
+
 		private static async Task RemoveCoreAsync(Guid[] attributeIds, Guid[] enumerationValueIds, Guid[] interestIds, Guid[] itemIds, Guid[] personIds, Guid[] periodIds, ClientProxy clientProxy)
 		{
 			// The check runs before anything is sent, so a request that includes the current
@@ -92,10 +88,10 @@ namespace Allevik.Client
 			}
 			// Only the removal arguments are filled; every add or update dictionary is null, so
 			// this change set deletes records and never writes any.
-			await clientProxy.ChangeApplicationListener.ApplyChangesAsync(new ChangeSet((IReadOnlyDictionary<Guid, Attribute>)null, (IReadOnlyDictionary<AttributeObjectCompositeKey, object>)null, (IReadOnlyDictionary<Guid, AttributeCorrelation<EnumerationValue>>)null, (IReadOnlyDictionary<Guid, ItemPersonCorrelation<Interest>>)null, (IReadOnlyDictionary<Guid, Item>)null, (IReadOnlyDictionary<Guid, Person>)null, (IReadOnlyDictionary<Guid, ItemPersonCorrelation<Period>>)null, attributeIds, (IReadOnlyCollection<AttributeObjectCompositeKey>)null, enumerationValueIds, interestIds, itemIds, personIds, periodIds, (IReadOnlyCollection<Guid>)null, (IReadOnlyCollection<Guid>)null), false).ConfigureAwait(continueOnCapturedContext: false);
+			await clientProxy.ChangeApplicationListener.ApplyChangesAsync(new ChangeSet((IDictionary<Guid, Attribute>)null, (IDictionary<AttributeObjectCompositeKey, object>)null, (IDictionary<Guid, AttributeCorrelation<EnumerationValue>>)null, (IDictionary<Guid, ItemPersonCorrelation<Interest>>)null, (IDictionary<Guid, Item>)null, (IDictionary<Guid, Person>)null, (IDictionary<Guid, ItemPersonCorrelation<Period>>)null, attributeIds, (ICollection<AttributeObjectCompositeKey>)null, enumerationValueIds, interestIds, itemIds, personIds, periodIds, (ICollection<Guid>)null, (ICollection<Guid>)null), false).ConfigureAwait(continueOnCapturedContext: false);
 		}
 
-		private async Task<Task> CleanUpCoreAsync(bool cleanUp)
+		public async Task<Task> DisconnectAsync(bool cleanUp = true)
 		{
 			// Background threads are stopped first so none of them touches the listener or the
 			// cached entities while they are being released.

@@ -35,17 +35,17 @@ namespace Allevik.Client {
             // Enumeration values of every selected attribute get fresh ids too, so the copies do
             // not share values with the source; an enumeration value listed under two selected
             // attributes would throw here as a duplicate key.
-            var newEnumerationValueIds = attributeIds.SelectMany(attributeId => indexedFrame.Attributes[attributeId].EnumerationValueIds).ToDictionary(enumerationValueId => enumerationValueId, enumerationValueId => Guid.NewGuid());
+            var newEnumerationValueIds = attributeIds.SelectMany(attributeId => indexedFrame.EnumerationValueIdsByAttributeId[attributeId]).ToDictionary(enumerationValueId => enumerationValueId, enumerationValueId => Guid.NewGuid());
             var newAttributes = attributeIds.ToDictionary(attributeId => newAttributeIds[attributeId], attributeId => indexedFrame.Attributes[attributeId]);
             // Each new enumeration value is keyed by its new id and correlated to the new
             // attribute, found via the source value's AttributeId, plus the source value id it
             // copies from.
-            var newAttributeEnumerationValueCorrelations = newEnumerationValueIds.ToDictionary(kv => kv.Value, kv => new AttributeCorrelation<EnumerationValue>(newAttributeIds[indexedFrame.EnumerationValues[kv.Key].AttributeId], kv.Key));
-            // Attribute objects are re-keyed only by attribute id; the object id and enumeration
-            // flag stay as they are. For example, key (A, X, true) becomes (A', X, true), where A'
-            // = newAttributeIds[A].
-            var newAttributeObjects = attributeIds.SelectMany(attributeId => indexedFrame.Attributes[attributeId].AttributeObjects.Select(attrObj => new AttributeObjectCompositeKey(attributeId, attrObj.Id, attrObj.IsEnumerationValue)))
-                .ToDictionary(key => new AttributeObjectCompositeKey(newAttributeIds[key.AttributeId], key.Id, key.IsEnumerationValue), key => (object)indexedFrame.AttributeObjects[key]);
+            var newAttributeEnumerationValueCorrelations = newEnumerationValueIds.ToDictionary(kv => kv.Value, kv => new AttributeCorrelation<EnumerationValue>(newAttributeIds[indexedFrame.EnumerationValues[kv.Key].AttributeId], indexedFrame.EnumerationValues[kv.Key].CorrelatedEntity.Clone()));
+            // Attribute values are re-keyed only by attribute id; the object id stays as it is, and
+            // an enumerated value points to its copied enumeration value. For example, key (A, X)
+            // becomes (A', X), where A' = newAttributeIds[A].
+            var newAttributeObjects = attributeIds.SelectMany(attributeId => indexedFrame.AttributeValueKeysByAttributeId[attributeId])
+                .ToDictionary(key => new AttributeObjectCompositeKey(newAttributeIds[key.AttributeId], key.ObjectId), key => indexedFrame.AttributeValues[key] is Guid enumerationValueId ? newEnumerationValueIds[enumerationValueId] : indexedFrame.AttributeValues[key]);
             // Only the attribute, attribute object and enumeration value slots are filled, so the
             // whole copy goes through one change set.
             var changeSet = new ChangeSet(newAttributes, newAttributeObjects, newAttributeEnumerationValueCorrelations, null, null, null, null, null, null, null, null, null, null, null, null, null);
@@ -69,7 +69,7 @@ namespace Allevik.Client {
             // The key of each entry is the new value id; the correlation keeps the source's
             // attribute, so copies stay within the same attribute. An unknown id fails the indexer
             // lookup before anything is applied.
-            var changeSet = new ChangeSet(null, null, enumerationValueIds.ToDictionary(enumerationValueId => Guid.NewGuid(), enumerationValueId => new AttributeCorrelation<EnumerationValue>(frame.EnumerationValues[enumerationValueId].AttributeId, enumerationValueId)), null, null, null, null, null, null, null, null, null, null, null, null, null);
+            var changeSet = new ChangeSet(null, null, enumerationValueIds.ToDictionary(enumerationValueId => Guid.NewGuid(), enumerationValueId => new AttributeCorrelation<EnumerationValue>(frame.EnumerationValues[enumerationValueId].AttributeId, frame.EnumerationValues[enumerationValueId].CorrelatedEntity.Clone())), null, null, null, null, null, null, null, null, null, null, null, null, null);
             await this.ShowChangeSetProgressAsync(changeSet, Text.DuplicatingEnumerationValues).ConfigureAwait(false);
             // The returned ids are the change set's keys, the same ids generated above.
             return changeSet.CreateOrUpdateEnumerationValues.Keys.ToImmutableArray();
@@ -85,9 +85,8 @@ namespace Allevik.Client {
             Guid[] interestIds)
         {
             var frame = await ((Transactor)this.ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
-            // Each copy keeps the source interest's ItemId and PersonId and refers back to the
-            // source interest id.
-            var changeSet = new ChangeSet(null, null, null, interestIds.ToDictionary(interestId => Guid.NewGuid(), interestId => new ItemPersonCorrelation<Interest>(frame.Interests[interestId].ItemId, frame.Interests[interestId].PersonId, interestId)), null, null, null, null, null, null, null, null, null, null, null, null);
+            // Each copy keeps the source interest's ItemId, PersonId and values.
+            var changeSet = new ChangeSet(null, null, null, interestIds.ToDictionary(interestId => Guid.NewGuid(), interestId => new ItemPersonCorrelation<Interest>(frame.Interests[interestId].ItemId, frame.Interests[interestId].PersonId, frame.Interests[interestId].CorrelatedEntity.Clone())), null, null, null, null, null, null, null, null, null, null, null, null);
             await this.ShowChangeSetProgressAsync(changeSet, Text.DuplicatingInterests).ConfigureAwait(false);
             return changeSet.CreateOrUpdateInterests.Keys.ToImmutableArray();
         }
@@ -103,10 +102,9 @@ namespace Allevik.Client {
             var indexedFrame = await ((Transactor)this.ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
             var newItems = itemIds.ToDictionary(itemId => newItemIds[itemId], itemId => indexedFrame.Items[itemId]);
             // Here the object id in the key is the item id, so only that part is remapped: key (A,
-            // I, flag) becomes (A, I', flag), where I' = newItemIds[I]; the attribute itself is
-            // unchanged.
-            var newAttrObjects = itemIds.SelectMany(itemId => indexedFrame.Items[itemId].AttributeObjects.Select(attrObj => new AttributeObjectCompositeKey(attrObj.AttributeId, attrObj.Id, attrObj.IsEnumerationValue)))
-                .ToDictionary(key => new AttributeObjectCompositeKey(key.AttributeId, newItemIds[key.Id], key.IsEnumerationValue), key => (object)indexedFrame.AttributeObjects[key]);
+            // I) becomes (A, I'), where I' = newItemIds[I]; the attribute itself is unchanged.
+            var newAttrObjects = itemIds.SelectMany(itemId => indexedFrame.AttributeValueKeysByObjectId[itemId])
+                .ToDictionary(key => new AttributeObjectCompositeKey(key.AttributeId, newItemIds[key.ObjectId]), key => indexedFrame.AttributeValues[key]);
             var changeSet = new ChangeSet(null, newAttrObjects, null, null, newItems, null, null, null, null, null, null, null, null, null, null, null);
             await this.ShowChangeSetProgressAsync(changeSet, Text.DuplicatingItems).ConfigureAwait(false);
             return newItemIds.Values.ToImmutableArray();
@@ -124,7 +122,7 @@ namespace Allevik.Client {
             var frame = await ((Transactor)this.ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
             // Period copies keep the source period's ItemId and PersonId, as interests do; a
             // repeated source id is allowed because each entry is keyed by a fresh Guid.
-            var changeSet = new ChangeSet(null, null, null, null, null, null, periodIds.ToDictionary(periodId => Guid.NewGuid(), periodId => new ItemPersonCorrelation<Period>(frame.Periods[periodId].ItemId, frame.Periods[periodId].PersonId, periodId)), null, null, null, null, null, null, null, null, null);
+            var changeSet = new ChangeSet(null, null, null, null, null, null, periodIds.ToDictionary(periodId => Guid.NewGuid(), periodId => new ItemPersonCorrelation<Period>(frame.Periods[periodId].ItemId, frame.Periods[periodId].PersonId, frame.Periods[periodId].CorrelatedEntity.Clone())), null, null, null, null, null, null, null, null, null);
             await this.ShowChangeSetProgressAsync(changeSet, Text.DuplicatingPeriods).ConfigureAwait(false);
             return changeSet.CreateOrUpdatePeriods.Keys.ToImmutableArray();
         }

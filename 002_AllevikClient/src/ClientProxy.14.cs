@@ -5,7 +5,6 @@ using Nito.AsyncEx;
 using Allevik.Client.Reports;
 using Allevik.Client.Views;
 using Allevik.Client.Views.Entities;
-using Allevik.Collections.Immutable;
 using Allevik.Entities;
 using Allevik.Transport;
 
@@ -33,7 +32,7 @@ namespace Allevik.Client
 		/// data through the transactor, creates the default views and refreshes time-based values.
 		/// The order of these steps matters.
 		/// </summary>
-		private async Task InitializeAsync(Config config, Func<IClientProxy, CancellationToken, Func<ITransaction, Task>, Task> transactor)
+		private async Task InitializeAsync(Transactor transactor, ClientProxyConfiguration config)
 		{
 			var clientProxy = this;
 			// Each initialization gets a new DatabaseId. It is never taken from the config.
@@ -200,9 +199,9 @@ namespace Allevik.Client
 			clientProxy.PersonId = config.PersonId;
 			clientProxy.UserMode = config.UserMode;
 			// A timing period left open by a background save is recovered only when all three
-			// hold: the user mode is Greedy, a background save time is present, and the config
+			// hold: the user mode is Single, a background save time is present, and the config
 			// asks for recovery. Otherwise the stored state is left untouched.
-			if(clientProxy.UserMode == UserMode.Greedy && config.BackgroundSaved != null && config.RecoverAwayStateFromBackgroundSave)
+			if(clientProxy.UserMode == UserMode.Single && config.BackgroundSaved != null && config.RecoverAwayStateFromBackgroundSave)
 			{
 				// The recovery works on a snapshot of the current frame. The changes are written
 				// back only through the transactor below.
@@ -211,7 +210,7 @@ namespace Allevik.Client
 				// set applied below carries the new WentAway value.
 				var me = currentFrame.People[clientProxy.PersonId].Clone();
 				me.WentAway = config.BackgroundSaved.ApplyGranularity(TemporalGranularity.Second);
-				var changeSet = new ChangeSet(people: new Dictionary<Guid, Person> {{clientProxy.PersonId, me}});
+				var changeSet = new ChangeSet(createOrUpdatePeople: new Dictionary<Guid, Person> {{clientProxy.PersonId, me}});
 				// FirstOrDefault returns the default Guid when no key matches, so the default Guid
 				// stands for "no unfinished period" in the check below.
 				var unfinalizedPeriodsTiming = currentFrame.PeriodsTiming.FirstOrDefault(pk =>
@@ -223,9 +222,9 @@ namespace Allevik.Client
 							return false;
 						}
 						var period = currentFrame.Periods[pk];
-						// A period counts as unfinished only when it has no FinalDuration and
-						// belongs to this proxy's person. The first match wins.
-						return period.FinalDuration == null && period.PersonId == clientProxy.PersonId;
+						// A timed period counts as unfinished when it belongs to this proxy's
+						// person. The first match wins.
+						return period.PersonId == clientProxy.PersonId;
 					});
 				if(unfinalizedPeriodsTiming != default(Guid))
 				{
@@ -235,9 +234,9 @@ namespace Allevik.Client
 					// The period is ended at the background save time, taken at second
 					// granularity. This is the same moment that WentAway records above.
 					unfinalizedPeriodTiming.CorrelatedEntity.End = config.BackgroundSaved.Value.ApplyGranularity(TemporalGranularity.Second);
-					// The ended period and its key in removedPeriodsTiming go into the same change
+					// The ended period and its key in periodsStopTiming go into the same change
 					// set as the person update, so all of them are applied together.
-					changeSet = ChangeSet.Merge(changeSet, new ChangeSet(periodsTiming: new Dictionary<Guid, ItemPersonCorrelation<Period>> {{unfinalizedPeriodsTiming, unfinalizedPeriodTiming}}, removedPeriodsTiming: new[] {unfinalizedPeriodsTiming}));
+					changeSet = ChangeSet.Merge(changeSet, new ChangeSet(createOrUpdatePeriods: new Dictionary<Guid, ItemPersonCorrelation<Period>> {{unfinalizedPeriodsTiming, unfinalizedPeriodTiming}}, periodsStopTiming: new[] {unfinalizedPeriodsTiming}));
 				}
 				await transactor.ApplyChangesAsync(changeSet, false);
 			}
@@ -250,10 +249,10 @@ namespace Allevik.Client
 			// The available modes are read by reflection from the public static fields of
 			// TimingDisplayMode and ordered by their bindable Name. Adding a field there adds a
 			// mode here.
-			clientProxy._AvailableTimingDisplayModes = new SynchronizedObservableCollection<IBindableInt32Entity>(clientProxy.Owner, typeof(TimingDisplayMode).GetRuntimeFields().Where(f => f.IsPublic && f.IsStatic).Select(f => (TimingDisplayMode) f.GetValue(null)).Select(m => clientProxy.CreateBindableInt32(m)).OrderBy(b => b.Name));
+			clientProxy._AvailableTimingDisplayModes = new SynchronizedObservableCollection<IBindableInt32Entity>(clientProxy.Owner, typeof(Client.TimingDisplayMode).GetRuntimeFields().Where(f => f.IsPublic && f.IsStatic).Select(f => (Client.TimingDisplayMode) f.GetValue(null)).Select(m => clientProxy.CreateBindableInt32(m)).OrderBy(b => b.Name));
 			// First throws InvalidOperationException when config.TimingDisplayMode matches none of
 			// the available modes.
-			clientProxy._TimingDisplayMode = clientProxy._AvailableTimingDisplayModes.First(m => m.Number == config.TimingDisplayMode);
+			clientProxy._TimingDisplayMode = clientProxy._AvailableTimingDisplayModes.First(m => m.Id == (int)config.TimingDisplayMode);
 			clientProxy._TimingDisplayRounding = AdjustTimingDisplayRounding(config.TimingDisplayRounding);
 			// Data is loaded and run under the entity access lock before any default view exists,
 			// because the default views are built over Attributes, Items and AttributesById, which

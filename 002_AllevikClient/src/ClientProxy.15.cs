@@ -1,5 +1,4 @@
 using Allevik.Client.Localization;
-using Photon.Web.Api.Client.Account;
 using Allevik.Entities;
 using System;
 using System.Collections.Concurrent;
@@ -9,7 +8,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Allevik.Client.Extensions;
 
 
 namespace Allevik.Client
@@ -29,15 +27,28 @@ namespace Allevik.Client
 		/// are consolidated, their notes are combined, and each person's current Timing is moved
 		/// to the consolidated Period.
 		/// </summary>
-		public async Task MergePeriodsAsync(
+		public Task MovePeriodsToItemAsync(IEnumerable<Guid> periodIds, Guid itemId) => MergePeriodsAsync(itemId, periodIds, AutomaticallyMergeTimingChanges);
+
+		/// <summary>
+		/// Consolidates the given Periods of each item as above, whatever AutomaticallyMergeTimingChanges is.
+		/// </summary>
+		public async Task MergePeriodsAsync(params Guid[] periodIds)
+		{
+			var snapshot = await ((Transactor)ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
+			foreach (var periodsOfItem in periodIds.Where(snapshot.Periods.ContainsKey).GroupBy(id => snapshot.Periods[id].ItemId))
+				await MergePeriodsAsync(periodsOfItem.Key, periodsOfItem, true).ConfigureAwait(false);
+		}
+
+		private async Task MergePeriodsAsync(
 			Guid itemId,
-			IEnumerable<Guid> periodIds
+			IEnumerable<Guid> periodIds,
+			bool merge
 		)
 		{
 			ChangeSet changeset = null;
 			// One snapshot is taken up front, so every lookup below sees the same state.
 			var snapshot = await ((Transactor)ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
-			if (AutomaticallyMergeTimingChanges)
+			if (merge)
 			{
 				Dictionary<Guid, List<(Guid, ItemPersonCorrelation<Period>)>> periodsBySender = new Dictionary<Guid, List<(
 						Guid,
@@ -86,8 +97,8 @@ namespace Allevik.Client
 				{
 					Dictionary<Guid, ItemPersonCorrelation<Period>> sendersTimingPeriods;
 					if (snapshot.PeriodIdsByPersonId.TryGetValue(
-						PersonId,
-						out IReadOnlyList<Guid> timingPeriodIds
+						kvp.Key,
+						out List<Guid> timingPeriodIds
 						))
 					{
 						sendersTimingPeriods = timingPeriodIds.ToDictionary(
@@ -119,6 +130,11 @@ namespace Allevik.Client
 					foreach ((Guid Id, ItemPersonCorrelation<Period> Period) movingPeriod in kvp.Value.OrderBy(p => p.Item2.CorrelatedEntity.Start))
 					{
 						Guid movingPeriodId = movingPeriod.Id;
+						// A period already absorbed as another's postfix is not merged a second time.
+						if (timingPeriodIdsToRemove.Contains(movingPeriodId))
+						{
+							continue;
+						}
 						ItemPersonCorrelation<Period> movingTiming = movingPeriod.Period;
 						// The containment test is half-open: start <= moving.Start < end. With a
 						// merged period of 9:00–10:00, a moving period starting at 10:00 is not
@@ -302,7 +318,7 @@ namespace Allevik.Client
 						changeset = ChangeSet.Merge(
 							changeset,
 							new ChangeSet(
-								changedTimingPeriods: changedTimingPeriods
+								createOrUpdatePeriods: changedTimingPeriods
 							)
 						);
 					}
@@ -312,7 +328,7 @@ namespace Allevik.Client
 						changeset = ChangeSet.Merge(
 							changeset,
 							new ChangeSet(
-								deletedPeriodIds: timingPeriodIdsToRemove
+								deletePeriods: timingPeriodIdsToRemove
 							)
 						);
 					}
@@ -324,7 +340,7 @@ namespace Allevik.Client
 						changeset = ChangeSet.Merge(
 							changeset,
 							new ChangeSet(
-								modifiedTimingIds: new[] { newTimingIdForSender }
+								periodsStartTiming: new[] { newTimingIdForSender }
 							)
 						);
 					}
@@ -354,7 +370,7 @@ namespace Allevik.Client
 				if (periodsToSplit.Count > 0)
 				{
 					changeset = new ChangeSet(
-						changedTimingPeriods: periodsToSplit
+						createOrUpdatePeriods: periodsToSplit
 					);
 				}
 			}
@@ -373,7 +389,7 @@ namespace Allevik.Client
 		/// Takes the next pending change set, if any, and applies it under the entity access lock;
 		/// reschedules the pending changes processor afterwards.
 		/// </summary>
-		private async void ProcessPendingChanges()
+		private async void ProcessPendingChanges(object state)
 		{
 			// This method is async void, so an exception escaping it would not reach any caller.
 			// Failures are reported through the background exception event instead.
@@ -388,7 +404,7 @@ namespace Allevik.Client
 						return;
 					}
 
-					if (!PendingChanges.TryDequeue(out ChangeSet changeSet))
+					if (PendingChanges.IsEmpty)
 					{
 						try
 						{
@@ -409,7 +425,7 @@ namespace Allevik.Client
 							// IsReceiving stays true only while a received change set is being
 							// applied. The finally block clears it even when applying fails.
 							IsReceiving = true;
-							await LockEntityAccessAsync(() => ApplyPendingChangeSetAsync(changeSet));
+							await LockEntityAccessAsync(ApplyNextPendingChangeSetAsync);
 						}
 						finally
 						{
@@ -439,20 +455,6 @@ namespace Allevik.Client
 				PendingChangesProcessingClear.Set();
 				PendingChangesProcessingClear.Reset();
 			}
-		}
-
-		/// <summary>
-		/// Starts the background processing of pending changes.
-		/// </summary>
-		private async Task StartProcessingPendingChangesAsync()
-		{
-			// Starting twice is rejected, so only one processor timer ever exists.
-			if (PendingChangesProcessor != null)
-			{
-				throw new InvalidOperationException(Text.ClientProxyProcessPendingChangesException);
-			}
-
-			await Task.Run(() => InitializePendingChangesProcessor()).ConfigureAwait(false);
 		}
 	}
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 using Allevik.Client.Views;
 using Allevik.Client.Views.Entities;
@@ -14,28 +13,8 @@ namespace Allevik.Client
 	public sealed partial class ClientProxy
 		: IClientProxy, IWrapped<ClientProxy>, INotifyPropertyChanged
 	{
-		#region Disposal
-
-		private async Task SetDatabaseSettingAsync(string name, string value)
-		{
-			// Holds the async lock so that the check and the write happen as one step.
-			using (await DatabaseSettingsAccess.LockAsync().ConfigureAwait(false))
-			{
-				if (DatabaseSettings.ContainsKey(name))
-				{
-					DatabaseSettings[name] = value;
-				}
-
-				else
-				{
-					DatabaseSettings.Add(name, value);
-				}
-			}
-		}
-		#endregion
-
 		#region Load
-		private async Task ConfigureTeamFilter()
+		private async Task RefreshPermissionPropertiesAsync()
 		{
 			var transactor = await ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>().ConfigureAwait(false);
 
@@ -75,7 +54,7 @@ namespace Allevik.Client
 		#region Transactions
 
 		#region Complete
-		public async Task CompleteInterestsAsync(Guid[] interestIds)
+		public async Task SetInterestsCompleteAtLatestPeriodEndAsync(params Guid[] interestIds)
 		{
 			var snapshot = await ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
 			var interests = new Dictionary<Guid, ItemPersonCorrelation<Interest>>();
@@ -99,11 +78,11 @@ namespace Allevik.Client
 			// change set.
 			if (interests.Any())
 			{
-				await ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(interests), false).ConfigureAwait(false);
+				await ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(createOrUpdateInterests: interests), false).ConfigureAwait(false);
 			}
 		}
 
-		public async Task CompleteInterestsNowAsync(Guid[] interestIds)
+		public async Task SetInterestsCompleteAtNowAsync(params Guid[] interestIds)
 		{
 			// One timestamp, truncated to the second, is shared by every interest in this call.
 			var now = DateTime.UtcNow.ApplyGranularity(TemporalGranularity.Second);
@@ -120,11 +99,11 @@ namespace Allevik.Client
 
 			if (interests.Any())
 			{
-				await ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(interests), false).ConfigureAwait(false);
+				await ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(createOrUpdateInterests: interests), false).ConfigureAwait(false);
 			}
 		}
 
-		public async Task UncompleteInterestsAsync(Guid[] interestIds)
+		public async Task SetInterestsIncompleteAsync(params Guid[] interestIds)
 		{
 			var snapshot = await ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
 			var interests = new Dictionary<Guid, ItemPersonCorrelation<Interest>>();
@@ -137,7 +116,7 @@ namespace Allevik.Client
 
 			if (interests.Any())
 			{
-				await ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(interests), false).ConfigureAwait(false);
+				await ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(createOrUpdateInterests: interests), false).ConfigureAwait(false);
 			}
 		}
 		#endregion
@@ -146,7 +125,7 @@ namespace Allevik.Client
 		public async Task DeleteItemsAsync(Guid[] itemIds)
 		{
 			var snapshot = await ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
-			await ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(itemsRemoved: itemIds), reservable: false).ConfigureAwait(false);
+			await ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(deleteItems: itemIds), false).ConfigureAwait(false);
 		}
 		#endregion
 		#endregion

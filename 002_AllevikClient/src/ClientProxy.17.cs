@@ -1,7 +1,5 @@
-using Entanglement.Representation;
 using Nito.AsyncEx;
 using Nito.AsyncEx.Synchronous;
-using Photon.Web.Api.Client;
 using Allevik;
 using Allevik.Client.Localization;
 using Allevik.Entities;
@@ -15,15 +13,18 @@ namespace Allevik.Client
 {
     public sealed partial class ClientProxy : IClientProxy, IWrapped<ClientProxy>, INotifyPropertyChanged
     {
-        private async Task SetUserIdleAsync(DateTime? wentAway)
+        public async Task SetUserIdleAsync(DateTime? wentAway = null)
         {
             // Pending changes must round-trip first so the idle change set is built on current
             // state.
             await this.WaitForChangesRoundtripAsync().ConfigureAwait(false);
-            var changeSet = await this.GetSetUserIdleChangesetAsync(wentAway).ConfigureAwait(false);
+            var changeSet = await this.ApplyTimedPeriodsUpdatesDueToReturnFromAwayAsync(wentAway).ConfigureAwait(false);
+            // Null when the away time is already recorded.
+            if (changeSet == null)
+                return;
             await Task.Run(async delegate {
-                await this.ShareChangeSetAsync(
-                    ((Transactor)this.ChangeApplicationListener).ProcessChangesAsync(changeSet, false),
+                await this.ShowChangeSetProgressAsync(
+                    changeSet,
                     "Share Preferences with TimeKeeper").ConfigureAwait(false);
             }).ConfigureAwait(false);
         }
@@ -42,9 +43,17 @@ namespace Allevik.Client
                 await this.SetUserIdleAsync(DateTime.UtcNow - this.AwayOnIdleDuration).ConfigureAwait(false);
             else
                 await this.SetUserActiveAsync().ConfigureAwait(false);
+            if (value)
+            {
+                OnUserLeft(new EventArgs());
+            }
+            else
+            {
+                OnUserReturned(new UserReturnedEventArgs(UserLastReturned));
+            }
         }
 
-        private async Task ShareChangeSetAsync(ChangeSet changeSet, string busyStatus)
+        private async Task ShowChangeSetProgressAsync(ChangeSet changeSet, string busyStatus)
         {
             var transactor = await ((Transactor)this.ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>(null, false).ConfigureAwait(false);
             // A null registrar or inactive session falls back to applying the whole change set
@@ -85,7 +94,7 @@ namespace Allevik.Client
                 await ((Transactor)this.ChangeApplicationListener).ApplyChangesAsync(changeSet, false).ConfigureAwait(false);
         }
 
-        private async Task StartRealTimeTimerAsync()
+        public async Task StartRealTimeTimerAsync()
         {
             // Only one timer may exist, and none may start once shutdown has begun.
             if (this.RealTimeTimer != null)
@@ -96,25 +105,7 @@ namespace Allevik.Client
             // The away flag is seeded from the current snapshot so the first toggle compares
             // against the real state.
             this._UserIsAway = (frame.People[this.PersonId].WentAway.HasValue);
-            this.RealTimeTimer = Entanglement.TimerIntConstructor(async delegate
-            {
-                // The callback does nothing once the timer is cleared or the user is not idle.
-                if (this.RealTimeTimer == null || UserIsIdle == false)
-                    return;
-                await WaitForChangesRoundtripAsync().ContinueWithExceptionLoggerAsync();
-            }, null, 0, -1);
-        }
-
-        private async Task<Guid> DeleteItemCoreAsync(DateTime? overrideStartTime, Guid itemId)
-        {
-            var changeSet = new ChangeSet() { StartTime = overrideStartTime ?? DateTime.UtcNow, TimestampMode = ChangeSetTimestampMode.PerFrame };
-            changeSet.AddItemDeletion(itemId);
-            var transactor = await ((Transactor)this.ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>().ConfigureAwait(false);
-            if (transactor?.IsSessionActive ?? false)
-                await transactor.SendChangeApplicationAsync(changeSet).ConfigureAwait(false);
-            else
-                await ((Transactor)this.ChangeApplicationListener).ApplyChangesAsync(changeSet, true).ConfigureAwait(false);
-            return itemId;
+            this.RealTimeTimer = Entanglement.TimerIntConstructor(RealTimeTimerCallback, null, 0, -1);
         }
     }
 }

@@ -1,6 +1,5 @@
 namespace Allevik.Client
 {
-    using Abstractions;
     using Entities;
     using JetBrains.Annotations;
     using Nito.AsyncEx;
@@ -9,7 +8,6 @@ namespace Allevik.Client
     using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.ComponentModel;
-    using System.Diagnostics.CodeAnalysis;
     using System.Linq;
     using System.Text.RegularExpressions;
     using System.Threading.Tasks;
@@ -145,13 +143,13 @@ namespace Allevik.Client
             }
 
             await ((Transactor)this.ChangeApplicationListener)
-                .ApplyChangesAsync(changeSet, publishAsNew: false)
+                .ApplyChangesAsync(changeSet, preventRegistrantNotification: false)
                 .ConfigureAwait(continueOnCapturedContext: false);
 
             return newTimedPeriodItemPersonId;
         }
 
-        public async Task CreateItemAndStartTimingAsync(string itemName)
+        public async Task StartTimingAsync(string itemName)
         {
             await WaitForChangesRoundtripAsync().ConfigureAwait(false);
 

@@ -16,21 +16,20 @@ namespace Allevik.Client
   public sealed partial class ClientProxy : IClientProxy, IWrapped<ClientProxy>, INotifyPropertyChanged
   {
     /// <summary>
-    /// Clears the current item correlations to the charts. 
+    /// Stops the person's timing, ending the timed period now.
     /// </summary>
-    public async Task ClearAllItemCorrelationsToChartsAsync()
+    public async Task StopTimingAsync()
     {
       var snapshot = await this.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
 
-      // Get any items that the client is directly correlated to through the "charts" category.
+      // Get the period the person is timing.
       var chartCorrelatedItemId =
         snapshot.PeriodsTiming
                 .FirstOrDefault(c =>
-                  snapshot.Periods[c].CorrelatedEntity.Start == AllevikEpoch &&
-                  snapshot.Periods[c].CorrelatedEntity.End == AllevikEpoch);
+                  snapshot.Periods[c].PersonId == this.PersonId);
 
-      // FirstOrDefault yields Guid.Empty when no period has both bounds at AllevikEpoch, and then
-      // nothing is changed.
+      // FirstOrDefault yields Guid.Empty when the person times no period, and then nothing is
+      // changed.
       if (chartCorrelatedItemId != Guid.Empty) // Truncate end of the timing with the current time.
       {
         // The snapshot entry is cloned so that setting End below does not alter the snapshot
@@ -45,7 +44,7 @@ namespace Allevik.Client
         {
           await this.ChangeApplicationListener.ApplyChangesAsync(
             new ChangeSet(
-              deletedPeriods: new[] { chartCorrelatedItemId }), false).ConfigureAwait(false);
+              deletePeriods: new[] { chartCorrelatedItemId }), false).ConfigureAwait(false);
         }
         else
         {
@@ -69,7 +68,7 @@ namespace Allevik.Client
     /// over from enumeration values to text or from text to enumeration values.
     /// </summary>
     /// <param name="attributeId">The attribute which is the target.</param>
-    public async Task DeleteAttributeAsync(Guid attributeId)
+    public async Task ToggleAttributeEnumerationAsync(Guid attributeId)
     {
       var snapshot = await this.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
       Attribute attribute;
@@ -147,9 +146,9 @@ namespace Allevik.Client
                     },
                     updatedValues,
                     updatedEnumerationValues,
-                    deletedAttributes: new[] { attributeId },
-                    deletedValues: deletedValues,
-                    deletedEnumerationValueCorrelations: deletedEnumerationValueIds),
+                    deleteAttributes: new[] { attributeId },
+                    deleteAttributeValues: deletedValues,
+                    deleteEnumerationValues: deletedEnumerationValueIds),
                 false).ConfigureAwait(false);
       }
     }
@@ -161,7 +160,7 @@ namespace Allevik.Client
     /// </summary>
     /// <param name="sender">The object raising the event.</param>
     /// <param name="e">The event arguments.</param>
-    private async void ChangeApplicationListener_OnPropertyChanged(object sender, PropertyChangedEventArgs e)
+    private async void TeamAgentTransactor_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
       // The cast assumes the only sender subscribed to this handler is a TeamAgentTransactor; any
       // other sender throws InvalidCastException.
@@ -185,7 +184,7 @@ namespace Allevik.Client
         // prompt is dismissed.
         currentPerson.WentAway = this.CurrentActionableReturnFromAway.TimeLeft;
         this.CurrentActionableReturnFromAway.WrapTarget.Dismiss();
-        await this.ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(updatedPeople: new Dictionary<Guid, Person> { { this.PersonId, currentPerson } }), false).ConfigureAwait(false);
+        await this.ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(createOrUpdatePeople: new Dictionary<Guid, Person> { { this.PersonId, currentPerson } }), false).ConfigureAwait(false);
       }
       else if (e.PropertyName == "IsTransmitting")
       {

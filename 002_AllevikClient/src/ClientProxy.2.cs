@@ -25,226 +25,6 @@ namespace Allevik.Client
         , IWrapped<ClientProxy>
         , INotifyPropertyChanged
     {
-        /// <summary>
-        /// Elapsed time for the selected TimingDisplayMode, truncated to a multiple of
-        /// TimingDisplayRounding. Null when nothing is shown.
-        /// </summary>
-        public TimeSpan? TimingDisplay
-        {
-            get
-            {
-                return _TimingDisplay;
-            }
-            private set
-            {
-                if (value != null)
-                {
-                    // Integer division truncates toward zero to a whole multiple of the rounding
-                    // step. With a one-minute step, 2 min 59 s shows as 2 min, and −1 min 30 s
-                    // shows as −1 min. Both assignments of the step shown pass through
-                    // AdjustTimingDisplayRounding, which keeps it at one second or more, so the
-                    // divisor is not zero.
-                    var value2 = new TimeSpan(value.Value.Ticks / _TimingDisplayRounding.Ticks * _TimingDisplayRounding.Ticks);
-                    // PropertyChanged is raised only when the rounded value changes, so
-                    // recalculations that display the same time raise nothing.
-                    if (_TimingDisplay != value2)
-                    {
-                        _TimingDisplay = value2;
-                        OnPropertyChanged(nameof(TimingDisplay));
-                    }
-                }
-                else if (_TimingDisplay != null)
-                {
-                    _TimingDisplay = value;
-                    OnPropertyChanged(nameof(TimingDisplay));
-                }
-            }
-        }
-        /// <summary>
-        /// Each read builds a new read-only wrapper over the same collection, so two reads are
-        /// never reference-equal even though they show the same modes.
-        /// </summary>
-        public ReadOnlyObservableCollection<IBindableInt32Entity> AvailableTimingDisplayModes => new ReadOnlyObservableCollection<IBindableInt32Entity>(_AvailableTimingDisplayModes);
-        public IBindableInt32Entity TimingDisplayMode
-        {
-            get => _TimingDisplayMode;
-            set
-            {
-                _TimingDisplayMode = value;
-                // UpdateTimingAsync is started without being awaited, so the notification below
-                // can be raised before the display reflects the new mode.
-                UpdateTimingAsync();
-                OnPropertyChanged(nameof(TimingDisplayMode));
-            }
-        }
-        /// <summary>
-        /// Keeps the rounding step at one second or more, because TimingDisplay divides by it. A
-        /// step above one second passes through the granularity of the largest unit it exceeds:
-        /// hours above one hour, minutes above one minute, seconds above one second. Exactly one
-        /// second is returned unchanged.
-        /// </summary>
-        private static TimeSpan AdjustTimingDisplayRounding(TimeSpan value)
-        {
-            var value2 = value;
-            if (value2 < TimeSpan.FromSeconds(1))
-            {
-                value2 = TimeSpan.FromSeconds(1);
-            }
-            if (value2 > TimeSpan.FromHours(1))
-            {
-                value2 = value2.ApplyGranularity(TemporalGranularity.Hour);
-            }
-            else if (value2 > TimeSpan.FromMinutes(1))
-            {
-                value2 = value2.ApplyGranularity(TemporalGranularity.Minute);
-            }
-            else if (value2 > TimeSpan.FromSeconds(1))
-            {
-                value2 = value2.ApplyGranularity(TemporalGranularity.Second);
-            }
-            return value2;
-        }
-        public TimeSpan TimingDisplayRounding
-        {
-            get => _TimingDisplayRounding;
-            set
-            {
-                _TimingDisplayRounding = AdjustTimingDisplayRounding(value);
-                // As with TimingDisplayMode, the recomputation runs without being awaited.
-                UpdateTimingAsync();
-                OnPropertyChanged(nameof(TimingDisplayRounding));
-            }
-        }
-
-        public IViewPeriod TimingPeriod
-        {
-            get => _TimingPeriod;
-            private set
-            {
-                _TimingPeriod = value;
-                OnPropertyChanged(nameof(TimingPeriod));
-            }
-        }
-        public IViewItem TimingItem
-        {
-            get => _TimingItem;
-            private set
-            {
-                _TimingItem = value;
-                OnPropertyChanged(nameof(TimingItem));
-            }
-        }
-
-        public bool CanTakeTimingControl
-        {
-            get => _CanTakeTimingControl;
-            set
-            {
-                _CanTakeTimingControl = value;
-                OnPropertyChanged(nameof(CanTakeTimingControl));
-            }
-        }
-
-        public bool IsReconnecting
-        {
-            get => _IsReconnecting;
-            private set
-            {
-                _IsReconnecting = value;
-                OnPropertyChanged(nameof(IsReconnecting));
-            }
-        }
-
-        public bool IsTransmitting
-        {
-            get => _IsTransmitting;
-            private set
-            {
-                _IsTransmitting = value;
-                OnPropertyChanged(nameof(IsTransmitting));
-            }
-        }
-
-        public bool IsReceiving
-        {
-            get => _IsReceiving;
-            private set
-            {
-                _IsReceiving = value;
-                OnPropertyChanged(nameof(IsReceiving));
-            }
-        }
-
-        public bool IsOffline
-        {
-            get => _IsOffline;
-            private set
-            {
-                _IsOffline = value;
-                OnPropertyChanged(nameof(IsOffline));
-            }
-        }
-
-        public bool IsSessionActive
-        {
-            get => _IsSessionActive;
-            private set
-            {
-                _IsSessionActive = value;
-                OnPropertyChanged(nameof(IsSessionActive));
-            }
-        }
-
-        public bool ResolveAwayWhenLeftNotTiming
-        {
-            get => _ResolveAwayWhenLeftNotTiming;
-            set
-            {
-                _ResolveAwayWhenLeftNotTiming = value;
-                OnPropertyChanged(nameof(ResolveAwayWhenLeftNotTiming));
-            }
-        }
-
-        public string BusyStatus
-        {
-            get => _BusyStatus;
-            private set
-            {
-                _BusyStatus = value;
-                OnPropertyChanged(nameof(BusyStatus));
-            }
-        }
-
-        public double? BusyProgress
-        {
-            get => _BusyProgress;
-            private set
-            {
-                _BusyProgress = value;
-                OnPropertyChanged(nameof(BusyProgress));
-            }
-        }
-
-        public bool AutomaticallyMergeTimingChanges
-        {
-            get
-            {
-                return _AutomaticallyMergeTimingChanges;
-            }
-            set
-            {
-                _AutomaticallyMergeTimingChanges = value;
-                OnPropertyChanged(nameof(AutomaticallyMergeTimingChanges));
-            }
-        }
-
-        internal readonly AsyncLock EntityAccess = new AsyncLock();
-        /// <summary>
-        /// Marks that the current async flow holds EntityAccess. LockEntityAccessAsync reads it to
-        /// skip locking on nested calls. It flows into tasks started from that flow, including
-        /// Task.Run.
-        /// </summary>
-        internal AsyncLocal<IDisposable> EntityAccessLock = new AsyncLocal<IDisposable>();
 
         /// <summary>
         /// The action runs on the thread pool while the lock is held. The marker set by the other
@@ -299,64 +79,6 @@ namespace Allevik.Client
             }
         }
 
-        /// <summary>
-        /// Filled by ChangeApplicationListener_ChangesAppliedAsync. Both processors peek, handle,
-        /// then dequeue, so an entry stays in the queue, and IsEmpty stays false, until its
-        /// handling has finished.
-        /// </summary>
-        private readonly ConcurrentQueue<ChangeSet> PendingChanges = new ConcurrentQueue<ChangeSet>();
-        private object ViewLock = new object();
-        private HashSet<Guid> CreatedEnumeratedAttributes = new HashSet<Guid>();
-        private AsyncLock CreatedEnumeratedAttributesAccess = new AsyncLock();
-        private AsyncManualResetEvent PendingChangesProcessingClear = new AsyncManualResetEvent();
-        internal HashSet<Guid> TimedPeriodIds = new HashSet<Guid>();
-        internal Dictionary<Guid, IViewAttribute> AttributesById = new Dictionary<Guid, IViewAttribute>();
-        internal Dictionary<Guid, IViewEnumerationValue> EnumerationValuesById = new Dictionary<Guid, IViewEnumerationValue>();
-        internal Dictionary<Guid, IViewInterest> InterestsById = new Dictionary<Guid, IViewInterest>();
-        internal Dictionary<Guid, IViewItem> ItemsById = new Dictionary<Guid, IViewItem>();
-        internal Dictionary<Guid, IViewPeriod> PeriodsById = new Dictionary<Guid, IViewPeriod>();
-        internal Dictionary<Guid, IViewPerson> PeopleById = new Dictionary<Guid, IViewPerson>();
-        internal Dictionary<(Guid itemId, Guid personId), IViewInterest> InterestsByItemPerson = new Dictionary<(Guid, Guid), IViewInterest>();
-        internal Dictionary<(Guid itemId, Guid personId), Dictionary<Guid, IViewPeriod>> PeriodsByItemPerson = new Dictionary<(Guid, Guid), Dictionary<Guid, IViewPeriod>>();
-        /// <summary>
-        /// Default days the gap detector covers: Monday to Friday.
-        /// </summary>
-        internal IEnumerable<DayOfWeek> GapDetectorIncludeDaysOfWeek =
-            Utilities.CreateEnumerable
-            (
-                DayOfWeek.Monday,
-                DayOfWeek.Tuesday,
-                DayOfWeek.Wednesday,
-                DayOfWeek.Thursday,
-                DayOfWeek.Friday
-            );
-        /// <summary>
-        /// Default hours the gap detector covers on each included day: one range from 09:00 to
-        /// 17:00, as offsets from midnight.
-        /// </summary>
-        internal IEnumerable<(TimeSpan from, TimeSpan to)> GapDetectorIncludeTimesOfDay =
-            Utilities.CreateEnumerable
-            (
-                (TimeSpan.FromHours(9), TimeSpan.FromHours(17))
-            );
-
-        private bool _CanTakeTimingControl = true;
-        /// <summary>
-        /// Truncated to the second, like the `now` in UpdateTemporalPropertiesAsync that later
-        /// overwrites it, so comparisons between the two are not thrown off by sub-second parts.
-        /// </summary>
-        private DateTime UserLastReturned = DateTime.UtcNow.ApplyGranularity(TemporalGranularity.Second);
-        /// <summary>
-        /// Starts as away. The idle check in UpdateTemporalPropertiesAsync runs only while the user
-        /// is not away, so it is skipped until the user is marked as returned.
-        /// </summary>
-        private bool _UserIsAway = true;
-        private TimingDisplayMode TimingBasisDisplayMode = Client.TimingDisplayMode.CurrentPeriod;
-        private readonly AsyncLock DatabaseSettingsAccess = new AsyncLock();
-
-        private ClientProxy() : base()
-        {
-        }
 
         private async Task InitializeAsync(Transactor transactor, ClientProxyConfiguration config)
         {
@@ -471,29 +193,6 @@ namespace Allevik.Client
             }
         }
 
-        /// <summary>
-        /// May run once per proxy: a second call, or a call after ShutdownThreads, throws. The due
-        /// time of 0 and the infinite period, given in the argument order of
-        /// System.Threading.Timer, ask for one immediate run with no repetition.
-        /// </summary>
-        public void StartPendingChangesProcessor()
-        {
-            if (PendingChangesProcessor != null)
-            {
-                throw new Exception(Text.ClientProxyStartPendingChangesProcessorAlreadyStartedException);
-            }
-            if (IsShuttingDown)
-            {
-                throw new Exception(Text.ClientProxyStartPendingChangesProcessorAfterShutdownException);
-            }
-            PendingChangesProcessor = Entanglement.TimerIntConstructor
-            (
-                ProcessPendingChanges,
-                null,
-                0,
-                Timeout.Infinite
-            );
-        }
 
         /// <summary>
         /// The only break is when Database is null at the start of a pass. Each pass runs under
@@ -806,27 +505,6 @@ namespace Allevik.Client
         }
 
         /// <summary>
-        /// Idempotent. IsShuttingDown is set first, and StartPendingChangesProcessor checks it, so
-        /// the processor cannot be started again after this.
-        /// </summary>
-        public void ShutdownThreads()
-        {
-            if (!IsShuttingDown)
-            {
-                IsShuttingDown = true;
-                PendingChangesProcessor?.Dispose();
-                PendingChangesProcessor = null;
-                RealTimeTimer?.Dispose();
-                RealTimeTimer = null;
-            }
-        }
-
-        public event PropertyChangedEventHandler PropertyChanged;
-        private void OnPropertyChanged(PropertyChangedEventArgs e) =>
-            PropertyChanged?.Invoke(this, e);
-        private void OnPropertyChanged(string propertyName) =>
-            OnPropertyChanged(new PropertyChangedEventArgs(propertyName));
-        /// <summary>
         /// Refreshes away state and the timing display. Passing considerAwayDetection as false
         /// skips only the second away check; the idle timeout check still runs.
         /// </summary>
@@ -1015,15 +693,6 @@ namespace Allevik.Client
             }
         }
 
-        /// <summary>
-        /// Only queues the change set. The processing happens in ProcessPendingChanges and
-        /// ProcessPendingChangesAsync, outside the code that applied it.
-        /// </summary>
-        private Task ChangeApplicationListener_ChangesAppliedAsync(object sender, ChangesAppliedEventArgs e)
-        {
-            PendingChanges.Enqueue(e.ChangeSet);
-            return Task.CompletedTask;
-        }
 
         /// <summary>
         /// Waits on PendingChangesProcessingClear before draining. An exception from the view
@@ -1161,95 +830,6 @@ namespace Allevik.Client
             }
         }
 
-        /// <summary>
-        /// The default views are refreshed outside ViewLock. The view collections are enumerated
-        /// under it because view creation, deletion and MoveView change them under the same lock,
-        /// and enumerating a collection while it changes would throw.
-        /// </summary>
-        private void NotifyChangeSetApplied()
-        {
-            DefaultAttributeView?.WrapTarget.ChangeSetApplied();
-            DefaultItemView?.WrapTarget.ChangeSetApplied();
-
-            lock (ViewLock)
-            {
-                foreach (var view in _AttributeViews)
-                {
-                    view.WrapTarget.ChangeSetApplied();
-                }
-                foreach (var view in _EnumerationValueViews)
-                {
-                    view.WrapTarget.ChangeSetApplied();
-                }
-                foreach (var view in _InterestViews)
-                {
-                    view.WrapTarget.ChangeSetApplied();
-                }
-                foreach (var view in _ItemViews)
-                {
-                    view.WrapTarget.ChangeSetApplied();
-                }
-                foreach (var view in _PeriodViews)
-                {
-                    view.WrapTarget.ChangeSetApplied();
-                }
-                foreach (var view in _PersonViews)
-                {
-                    view.WrapTarget.ChangeSetApplied();
-                }
-            }
-        }
-
-        /// <summary>
-        /// A value under one second throws ArgumentOutOfRangeException, but only when it differs
-        /// from the current value. A change asks RealTimeTimer to fire at once with no repetition.
-        /// No PropertyChanged is raised.
-        /// </summary>
-        public TimeSpan RealTimeTimerFrequency
-        {
-            get
-            {
-                return _RealTimeTimerFrequency;
-            }
-            set
-            {
-                if (_RealTimeTimerFrequency != value)
-                {
-                    if (value < TimeSpan.FromSeconds(1))
-                    {
-                        throw new ArgumentOutOfRangeException();
-                    }
-                    _RealTimeTimerFrequency = value;
-                    RealTimeTimer?.Change(0, Timeout.Infinite);
-                }
-            }
-        }
-
-        public bool AwayOnIdle
-        {
-            get
-            {
-                return _AwayOnIdle;
-            }
-            set
-            {
-                _AwayOnIdle = value;
-                OnPropertyChanged(nameof(AwayOnIdle));
-            }
-        }
-
-        public TimeSpan AwayOnIdleDuration
-        {
-            get
-            {
-                return _AwayOnIdleDuration;
-            }
-            set
-            {
-                _AwayOnIdleDuration = value;
-                OnPropertyChanged(nameof(AwayOnIdleDuration));
-            }
-        }
 
         /// <summary>
         /// Builds an idle record only when there is no current user or the current user has no idle
@@ -1382,7 +962,6 @@ namespace Allevik.Client
             }
         }
 
-        public bool UserIsAway => _UserIsAway;
         /// <summary>
         /// _UserIsAway is set before the database is updated, so code that runs in the meantime
         /// already sees the new state. UserLeft and UserReturned are raised after the update.
@@ -1416,25 +995,6 @@ namespace Allevik.Client
             }
         }
 
-        public event EventHandler<SelectViewEventArgs> SelectView;
-        private void OnSelectView(SelectViewEventArgs e) =>
-            SelectView?.Invoke(this, e);
-
-        public event EventHandler<BackgroundExceptionEventArgs> UnhandledBackgroundOperationException;
-        private void OnUnhandledBackgroundOperationException(BackgroundExceptionEventArgs e) =>
-            UnhandledBackgroundOperationException?.Invoke(this, e);
-
-        public event EventHandler<EventArgs> UserLeft;
-        private void OnUserLeft(EventArgs e) =>
-            UserLeft?.Invoke(this, e);
-
-        public event EventHandler<UserReturnedEventArgs> UserReturned;
-        private void OnUserReturned(UserReturnedEventArgs e) =>
-            UserReturned?.Invoke(this, e);
-
-        public event EventHandler<TimingEventArgs> TimingStarted;
-
-        public event EventHandler<TimingEventArgs> TimingStopped;
 
         /// <summary>
         /// Public entry to the period table rebuild. It takes EntityAccess and the context lock,
@@ -1699,59 +1259,5 @@ namespace Allevik.Client
             return personView;
         }
 
-        /// <summary>
-        /// Both indices refer to _AllViews, and newIndex applies after the removal. With [A, B, C],
-        /// MoveView(0, 2) gives [B, C, A]. Only _AllViews changes; the per-type collections keep
-        /// their order.
-        /// </summary>
-        public void MoveView(int currentIndex, int newIndex)
-        {
-            lock (ViewLock)
-            {
-                var view = _AllViews[currentIndex];
-                _AllViews.RemoveAt(currentIndex);
-                _AllViews.Insert(newIndex, view);
-            }
-        }
-
-        /// <summary>
-        /// The view is trashed before it leaves both collections. All of this happens under
-        /// ViewLock, so NotifyChangeSetApplied never refreshes a view that is half removed.
-        /// </summary>
-        public void DeleteAttributeView(IView<IViewAttribute> view)
-        {
-            lock (ViewLock)
-            {
-                view.WrapTarget.Trash();
-                _AttributeViews.Remove(view);
-                _AllViews.Remove(view);
-            }
-        }
-
-        /// <summary>
-        /// Same steps as DeleteAttributeView.
-        /// </summary>
-        public void DeleteEnumerationValueView(IView<IViewEnumerationValue> view)
-        {
-            lock (ViewLock)
-            {
-                view.WrapTarget.Trash();
-                _EnumerationValueViews.Remove(view);
-                _AllViews.Remove(view);
-            }
-        }
-
-        /// <summary>
-        /// Same steps as DeleteAttributeView.
-        /// </summary>
-        public void DeleteInterestView(IView<IViewInterest> view)
-        {
-            lock (ViewLock)
-            {
-                view.WrapTarget.Trash();
-                _InterestViews.Remove(view);
-                _AllViews.Remove(view);
-            }
-        }
     }
 }

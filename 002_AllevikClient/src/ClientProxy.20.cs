@@ -18,20 +18,20 @@ namespace Allevik.Client {
 		/// Narrows the day window until no more than ViewTunerMaxBoundPeriods periods start inside
 		/// it; returns one message when the window changed, otherwise an empty list.
 		/// </summary>
-		public async Task<IEnumerable<string>> PerformSelfTuningAsync() {
+		public async Task<IEnumerable<string>> TuneViewsAsync() {
 			var timeSlicesSelfTuned = new List<string>();
 			var initialMaxCalendarDaysSinceEnd = GetMaxCalendarDaysSinceEnd() ?? int.MaxValue;
 			var maxCalendarDaysSinceEnd = initialMaxCalendarDaysSinceEnd;
 			// No stored limit counts every period, so any period overflow starts the search from
 			// the largest key.
-			var calendarDaysSinceEndTargetsCount = (maxCalendarDaysSinceEnd == int.MaxValue) ? Periods.Count : Periods.Count(period => period.StartTimeSliceAsTimeStamp.ConvertToDateTime().Date >= (DateTime.Now.Date.AddDays(-maxCalendarDaysSinceEnd)));
+			var calendarDaysSinceEndTargetsCount = (maxCalendarDaysSinceEnd == int.MaxValue) ? Periods.Count : Periods.Count(period => period.Start.ToLocalTime().Date >= (DateTime.Now.Date.AddDays(-maxCalendarDaysSinceEnd)));
 			while (calendarDaysSinceEndTargetsCount > ViewTunerMaxBoundPeriods) {
 				// Steps to the next smaller key; FirstOrDefault yields 0 when none remain, which
 				// ends the search even if the count is still too high.
 				var reducedMaxCalendarDaysSinceEnd = (from k in ViewTunerMaxCalendarDaysSinceEndTargets.Keys where k < maxCalendarDaysSinceEnd orderby k descending select k).FirstOrDefault();
 				if (reducedMaxCalendarDaysSinceEnd == 0) break;
 				maxCalendarDaysSinceEnd = reducedMaxCalendarDaysSinceEnd;
-				calendarDaysSinceEndTargetsCount = Periods.Count(period => period.StartTimeSliceAsTimeStamp.ConvertToDateTime().Date >= (DateTime.Now.Date.AddDays(-maxCalendarDaysSinceEnd)));
+				calendarDaysSinceEndTargetsCount = Periods.Count(period => period.Start.ToLocalTime().Date >= (DateTime.Now.Date.AddDays(-maxCalendarDaysSinceEnd)));
 			}
 
 			if (maxCalendarDaysSinceEnd != initialMaxCalendarDaysSinceEnd) {
@@ -39,14 +39,14 @@ namespace Allevik.Client {
 
 				// Views refresh only after the throttle changes, so they pick up the narrowed
 				// window.
-				await Utilities.WhenAll(PeriodViews.Select(view => view.RefreshDataContextAsync()).ToArray()).ConfigureAwait(false);
+				NotifyChangeSetApplied();
 				timeSlicesSelfTuned.Add(string.Format(Text.TunedTimeSliceCount, ViewTunerMaxCalendarDaysSinceEndTargets[maxCalendarDaysSinceEnd]));
 			}
 			return timeSlicesSelfTuned;
 		}
 
-		private async Task ProcessOneTickAsync(bool considerAwayDetection) {
-			await LockEntityAccessAsync(async () => await ProcessTickWithinLockAsync().ConfigureAwait(false));
+		private async Task UpdateTemporalPropertiesAsync(bool considerAwayDetection) {
+			await LockEntityAccessAsync(async () => await TemporalizeAsync().ConfigureAwait(false));
 
 			if (_AwayOnIdle && considerAwayDetection) {
 				var userIdleTime = GetUserIdleTime();

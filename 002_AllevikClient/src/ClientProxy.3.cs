@@ -24,40 +24,6 @@ namespace Allevik.Client
 {
     public sealed partial class ClientProxy : IClientProxy, IWrapped<ClientProxy>, INotifyPropertyChanged
     {
-        public void DeleteItemView(IView<IViewItem> view)
-        {
-            lock (ViewLock)
-            {
-                // Clearing the callback first stops a view that is being removed from running its
-                // after-creation action. All three view lists are changed under ViewLock.
-                Action doOffUiThread = () => view.AfterCreationAction = null;
-                doOffUiThread();
-                _ItemViews.Remove(view);
-                _AllViews.Remove(view);
-            }
-        }
-
-        public void DeletePeriodView(IView<IViewPeriod> view)
-        {
-            lock (ViewLock)
-            {
-                Action doOffUiThread = () => view.AfterCreationAction = null;
-                doOffUiThread();
-                _PeriodViews.Remove(view);
-                _AllViews.Remove(view);
-            }
-        }
-        
-        public void DeletePersonView(IView<IViewPerson> view)
-        {
-            lock (ViewLock)
-            {
-                Action doOffUiThread = () => view.AfterCreationAction = null;
-                doOffUiThread();
-                _PersonViews.Remove(view);
-                _AllViews.Remove(view);
-            }
-        }
 
         public async Task DeleteEntitiesAsync(Guid[] attributeIds = null, Guid[] enumerationValueIds = null,
             Guid[] interestIds = null, Guid[] itemIds = null, Guid[] periodIds = null, Guid[] personIds = null)
@@ -73,52 +39,6 @@ namespace Allevik.Client
             });
         }
 
-        public TimeSpan? BreakTimeThreshold
-        {
-            get { return _BreakTimeThreshold; }
-            set
-            {
-                if (_BreakTimeThreshold != value)
-                {
-                    _BreakTimeThreshold = value;
-                    // Any change to a threshold resets the trigger, so the new value is evaluated
-                    // from scratch.
-                    IsBreakTimeTriggered = false;
-                    OnPropertyChanged();
-                }
-            }
-        }
-        public event EventHandler BreakTimeTriggered;
-
-        public TimeSpan? WorkaholicDeterrentDomain
-        {
-            get { return _WorkaholicDeterrentDomain; }
-            set
-            {
-                if (_WorkaholicDeterrentDomain != value)
-                {
-                    _WorkaholicDeterrentDomain = value;
-                    // The domain and the threshold both reset the same trigger flag.
-                    IsWorkaholicDeterrentTriggered = false;
-                    OnPropertyChanged();
-                }
-            }
-        }
-
-        public TimeSpan? WorkaholicDeterrentThreshold
-        {
-            get { return _WorkaholicDeterrentThreshold; }
-            set
-            {
-                if (_WorkaholicDeterrentThreshold != value)
-                {
-                    _WorkaholicDeterrentThreshold = value;
-                    IsWorkaholicDeterrentTriggered = false;
-                    OnPropertyChanged();
-                }
-            }
-        }
-        public event EventHandler WorkaholicDeterrentTriggered;
 
         /// <summary>
         /// Updates the person's item timers to account for the current clock time.
@@ -218,33 +138,6 @@ namespace Allevik.Client
             return earliestPeriod?.Id ?? Empty.Id;
         }
 
-        public TimeSpan MinimumTimedPeriodDuration
-        {
-            get { return minimumTimedPeriodDuration; }
-            set
-            {
-                minimumTimedPeriodDuration = value;
-                OnPropertyChanged();
-            }
-        }
-
-        /// <summary>
-        /// Returns after there are no pending changes that have not yet been generated into a transaction, and none of
-        /// the transactions being generated and put in flights have not yet been published.
-        /// </summary>
-        private async Task WaitForChangesRoundtripAsync()
-        {
-            await WaitForPendingChangesProcessedAsync();
-
-            try
-            {
-                await Transactor.WaitForChangesPublishedAsync();
-            }
-            catch (TaskCanceledException)
-            {
-                // Our client closed before the server could publish changes to it. Ignore the exception.
-            }
-        }
 
         /// <summary>
         /// Begins timing an item and returns the ID of the created period.  If another item is currently being timed, the
@@ -516,7 +409,6 @@ namespace Allevik.Client
             return changeTargetClone.EndInstant != presentPeriodInstant || presentPeriodItemId != itemId;
         }
 
-        public string PersonName => PeopleById[PersonId].Name;
 
         /// <summary>
         /// Merges the specified periods on the same item, in the provided order, into a single period, deleting the rest.
@@ -624,13 +516,6 @@ namespace Allevik.Client
             });
         }
 
-        public ReadOnlyObservableCollection<IViewItem> AllItems
-        {
-            get { return _AllItems; }
-            private set { _AllItems = value; OnPropertyChanged(); } 
-        }
-
-        public ClientProxy WrapTarget => this;
 
         /// <summary>
         /// Reassigns all specified periods, by ID, to the item with the specified ID.
@@ -640,14 +525,6 @@ namespace Allevik.Client
             await ApplyChangeSetAsync(new MovePeriodsToItem {PeriodIds = periodIds, ItemId = itemId});
         }
 
-        internal void NotifyOfNewMonitoredVisibleEntities()
-        {
-            lock (ViewLock)
-            {
-                foreach (IViewBase view in AllViews)
-                    view.WrapBaseTarget.NotifyOfNewMonitoredVisibleEntities();
-            }
-        }
 
         /// <summary>
         /// If an attribute is of text value class and enumeration is ON, turn enumeration OFF, and vice versa.
@@ -731,17 +608,6 @@ namespace Allevik.Client
             }
         }
 
-        public bool IsAdmin
-        {
-            get { return _IsAdmin; }
-            private set { _IsAdmin = value; OnPropertyChanged(); }
-        }
-
-        public Guid[] ManagedPersonIds
-        {
-            get { return _ManagedPersonIds; }
-            private set { _ManagedPersonIds = value; OnPropertyChanged(); }
-        }
 
         /// <summary>
         /// Refreshes properties depending on Person Permission records.
@@ -798,10 +664,6 @@ namespace Allevik.Client
             return changeSet;
         }
 
-        public bool IsTeam
-        {
-            get { return UserMode == UserMode.Multiple; }
-        }
 
         /// <summary>
         /// Changes the person's password.
@@ -823,109 +685,12 @@ namespace Allevik.Client
             }
         }
 
-        /// <summary>
-        /// Each key is a day count one past the span named in its label, for example 4 * 365 + 1 =
-        /// 1461 for four years and 1 * 7 + 1 = 8 for one week. The tuner compares the current limit
-        /// against these keys in the order the dictionary enumerates them.
-        /// </summary>
-        private static readonly Dictionary<int, string> ViewTunerMaxCalendarDaysSinceEndTargets = new Dictionary<int, string>
-        {
-            {4 * 365 + 1, Format(Text.Years, 4)}, {3 * 365 + 1, Format(Text.Years, 3)},
-            {2 * 365 + 1, Format(Text.Years, 2)}, {1 * 365 + 1, Format(Text.Years, 1)}, {6 * 30 + 1, Format(Text.Months, 6)},
-            {3 * 30 + 1, Format(Text.Months, 3)}, {2 * 30 + 1, Format(Text.Months, 2)}, {1 * 30 + 1, Format(Text.Months, 1)},
-            {3 * 7 + 1, Format(Text.Weeks, 3)}, {2 * 7 + 1, Format(Text.Weeks, 2)}, {1 * 7 + 1, Format(Text.Weeks, 1)}
-        };
 
         internal async Task AddCreatedEnumeratedAttributeAsync(Guid id)
         {
             await ApplyChangeSetAsync(new AddCreatedEnumeratedAttribute {AttributeId = id});
         }
 
-        public IEnumerable<KeyValuePair<string, string>> GetDatabaseSettings()
-        {
-            using (DatabaseSettingsAccess.Lock())
-            {
-                // Returns a copy made while holding the lock, so callers can enumerate it without
-                // holding the lock.
-                return DatabaseSettings.ToList();
-            }
-        }
-
-        public async Task<IEnumerable<KeyValuePair<string, string>>> GetDatabaseSettingsAsync()
-        {
-            using (await DatabaseSettingsAccess.LockAsync())
-                return DatabaseSettings.ToList();
-        }
-
-        /// <summary>
-        /// If the database setting to be deleted was transient, then its transient value will disappear.
-        /// </summary>
-        /// <param name="name">The setting to be deleted</param>
-        /// <returns>true if the entry was deleted; false otherwise</returns>
-        public bool DeleteDatabaseSetting(string name)
-        {
-            using (DatabaseSettingsAccess.Lock())
-            {
-                return DatabaseSettings.Remove(name);
-            }
-        }
-
-        public async Task<bool> DeleteDatabaseSettingAsync(string name)
-        {
-            using (await DatabaseSettingsAccess.LockAsync())
-                return DatabaseSettings.Remove(name);
-        }
-
-        public string GetDatabaseSetting(string name)
-        {
-            using (DatabaseSettingsAccess.Lock())
-            {
-                return DatabaseSettings.TryGetValue(name, out var value) ? value : null;
-            }
-        }
-
-        public async Task<string> GetDatabaseSettingAsync(string name)
-        {
-            using (await DatabaseSettingsAccess.LockAsync())
-                return DatabaseSettings.TryGetValue(name, out string value) ? value : null;
-        }
-
-        public void SetDatabaseSetting(string name, string value)
-        {
-            using (DatabaseSettingsAccess.Lock())
-            {
-                // Adds the setting or overwrites it, so an existing name never causes a
-                // duplicate-key error.
-                if (DatabaseSettings.ContainsKey(name))
-                    DatabaseSettings[name] = value;
-                else
-                    DatabaseSettings.Add(name, value);
-            }
-        }
-
-        public async Task SetDatabaseSettingAsync(string name, string value)
-        {
-            using ((await DatabaseSettingsAccess.LockAsync()))
-            {
-                if (DatabaseSettings.ContainsKey(name))
-                    DatabaseSettings[name] = value;
-                else
-                    DatabaseSettings.Add(name, value);
-            }
-        }
-        
-        public int? PeriodQuickViewThrottle
-        {
-            get
-            {
-                return _PeriodQuickViewThrottle;
-            }
-            set
-            {
-                _PeriodQuickViewThrottle = value;
-                OnPropertyChanged();
-            }
-        }
 
         internal async Task<IEnumerable<string>> TuneViewsAsync()
         {
@@ -959,51 +724,6 @@ namespace Allevik.Client
             return queryResults;
         }
 
-        /// <summary>
-        /// Returns the largest calendar-days-since-end limit set by the period views, or null if quick view throttling is
-        /// off, there are no period views, or any period view sets no such limit.
-        /// </summary>
-        private int? GetMaxCalendarDaysSinceEnd()
-        {
-            int? restrictedMaxCalendarDaysSinceEnd = PeriodQuickViewThrottle;
-
-            if (restrictedMaxCalendarDaysSinceEnd == null || PeriodViews.Count == 0)
-                return null;
-
-            List<int> results = new List<int>();
-
-            foreach (IView<IViewPeriod> int32BasedPeriodView in PeriodViews)
-            {
-                // Only "less than or equal to" filters on CalendarDaysSinceEnd count as a limit.
-                // The cast to int assumes the filter parameter holds a boxed int and throws
-                // otherwise.
-                IEnumerable<int> filterResults = int32BasedPeriodView.PredicateDefinition?.Filters?.Where(f => f.Property.Name == "CalendarDaysSinceEnd" && f.FilterOperation == FilterOperation.LessThanOrEqualTo).Select(f => (int)f.FilterParameter);
-
-                IEnumerable<int> possibleResult = filterResults ?? Enumerable.Empty<int>();
-
-                // A single view with no such limit makes the whole result null, because that view
-                // is not restricted at all.
-                if (!possibleResult.Any())
-                    return null;
-
-                results.AddRange(possibleResult);
-            }
-            
-            // results is not empty here: every view either added at least one value or caused an
-            // early return, and an empty view list returned null above.
-            return results.Max();
-        }
-        
-
-        public void WaitForPendingChangesProcessed()
-        {
-            PendingChangesProcessingClear.Wait();
-        }
-
-        public Task WaitForPendingChangesProcessedAsync()
-        {
-            return PendingChangesProcessingClear.WaitAsync();
-        }
 
         public async Task<IReadOnlyList<Guid>> DuplicateAttributesAsync(Guid[] attributeIds)
         {

@@ -1,7 +1,5 @@
 using Nito.AsyncEx;
 using Nito.AsyncEx.Synchronous;
-using Photon.Web.Api.Client;
-using Photon.Web.Api.Client.Account;
 using Allevik.Client.Management;
 using Allevik.Client.Views;
 using Allevik.Client.Views.Entities;
@@ -18,7 +16,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
-using static Allevik.Client.ClientExtensions;
+using Attribute = Allevik.Entities.Attribute;
 using static Allevik.Extensions;
 
 #pragma warning disable 1591
@@ -231,7 +229,7 @@ namespace Allevik.Client
 		/// <summary>
 		/// Adds a column for the specified attribute to the specified view, using the settings of the filter property attribute.
 		/// </summary>
-		private void FilterPropertyAttributeToViewColumn(IViewBase view, IViewAttribute attribute, object[] indexers, FilterPropertyAttribute filterPropertyAttribute, PropertyInfo property)
+		private void FilterPropertyAttributeToViewColumn(IViewBase view, Attribute attribute, object[] indexers, ViewPropertyAttribute filterPropertyAttribute, PropertyInfo property)
 		{
 			// Columns are added under the view's column lock so concurrent readers never enumerate
 			// the column list while it changes.
@@ -271,7 +269,7 @@ namespace Allevik.Client
 		/// <summary>
 		/// Rebuild the hashes in the change application listener asynchronously.
 		/// </summary>
-		private async Task RebuildHashesAsync()
+		public async Task RebuildHashesAsync()
 		{
 			await ((Transactor)ChangeApplicationListener).RebuildHashesAsync().ConfigureAwait(false);
 			AttributesById = new Dictionary<Guid, IViewAttribute>(AttributesById);

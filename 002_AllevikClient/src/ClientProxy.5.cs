@@ -1,11 +1,8 @@
-using Photon.Web.Api.Client;
-using Photon.Web.Api.Client.Telesim;
 using Allevik;
 using Allevik.Client;
 using Allevik.Client.Views.Entities;
 using Allevik.Entities;
 using Allevik.Transport;
-using Allevik.Transport.Security;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -18,15 +15,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Timer = System.Threading.Timer;
 using Nito.AsyncEx;
-using Allevik.Client.Configuration;
-using Allevik.Transport.Communications;
-using Photon.Web.Api.Client.Account;
-using Nito;
-using Allevik.Client.Entities;
-using Allevik.Client.Entities.Util;
-using Allevik.Client.Configuration.Profiles;
-using Allevik.Client.Configuration.ModuleConfigs;
-using Allevik.Client.Configuration.Server;
 
 namespace Allevik.Client
 {

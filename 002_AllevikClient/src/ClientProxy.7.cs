@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Photon.Web.Api.Client.Account;
 using Allevik.Client.Views.Entities;
 using Allevik.Entities;
 using Allevik.Transport;
@@ -16,7 +15,7 @@ namespace Allevik.Client {
 		/// enumeration values, items, people, interests, then periods. Later stages look up views
 		/// built by earlier ones by id, so reordering the loops breaks those lookups.
 		/// </summary>
-		public async Task RefreshAllAsync() {
+		private async Task LoadAndRunAsync(Transactor transactor) {
 			// Synchronization is switched off on every collection while they are filled and
 			// switched back to Normal only at the end, so an exception part way through leaves
 			// them at None.
@@ -27,13 +26,13 @@ namespace Allevik.Client {
 			this.Periods.SynchronizationMode = SynchronizationMode.None;
 			this.People.SynchronizationMode = SynchronizationMode.None;
 
-			ChangeApplicationListener changeApplicationListener = await this.transactor.ConnectAsync(new ChangeApplicationListener()).ConfigureAwait(false);
+			ChangeApplicationListener changeApplicationListener = await transactor.ConnectAsync(new ChangeApplicationListener()).ConfigureAwait(false);
 			this.ChangeApplicationListener = changeApplicationListener;
 			// The handler is attached before the snapshot is taken.
 			this.ChangeApplicationListener.ChangesAppliedAsync += this.ChangeApplicationListener_ChangesAppliedAsync;
 
 			if (this.UserMode == UserMode.Multiple) {
-				TeamAgentTransactor teamAgentTransactor = await this.transactor.GetRegistrarAsync<TeamAgentTransactor>().ConfigureAwait(false);
+				TeamAgentTransactor teamAgentTransactor = await transactor.GetRegistrarAsync<TeamAgentTransactor>().ConfigureAwait(false);
 				teamAgentTransactor.PropertyChanged += this.TeamAgentTransactor_PropertyChanged;
 
 				// This call is awaited without ConfigureAwait(false), unlike the other awaits
@@ -58,8 +57,8 @@ namespace Allevik.Client {
 
 			this.TimedPeriodIds = new HashSet<Guid>(this.currentFrame.PeriodsTiming);
 
-			allItemEnumeratedAttributeValues = new Dictionary<Guid, Dictionary<Guid, Guid>>();
-			allItemTextAttributeValues = new Dictionary<Guid, Dictionary<Guid, string>>();
+			var allItemEnumeratedAttributeValues = new Dictionary<Guid, Dictionary<Guid, Guid>>();
+			var allItemTextAttributeValues = new Dictionary<Guid, Dictionary<Guid, string>>();
 
 			foreach (KeyValuePair<Guid, Allevik.Entities.Attribute> keyValuePair in this.currentFrame.Attributes) {
 				Allevik.Entities.Attribute attribute = keyValuePair.Value;
@@ -82,7 +81,7 @@ namespace Allevik.Client {
 			foreach (KeyValuePair<Guid, Item> keyValuePair in this.currentFrame.Items) {
 				Item item = keyValuePair.Value;
 
-				(Dictionary<Guid, Guid> enumeratedAttributeValues, Dictionary<Guid, string> textAttributeValues) = ClientProxy.ReadAttributeValuesForItem(keyValuePair.Key, ref this.currentFrame);
+				(Dictionary<Guid, Guid> enumeratedAttributeValues, Dictionary<Guid, string> textAttributeValues) = ClientProxy.GetItemAttributeValues(this.currentFrame, allItemEnumeratedAttributeValues, allItemTextAttributeValues, keyValuePair.Key);
 
 				IViewItem viewItem = this.WrapViewItem(
 					new ViewItem(this, keyValuePair.Key, item.Name, item.Notes, enumeratedAttributeValues, textAttributeValues));

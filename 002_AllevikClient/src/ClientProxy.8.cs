@@ -2,7 +2,6 @@ namespace Allevik.Client
 {
     #region Using Directives
 
-    using Extensions = Allevik.Extensions;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
@@ -29,13 +28,13 @@ namespace Allevik.Client
         /// and starts run last. Later steps look entities up by id with the indexer and throw if an
         /// earlier step has not already added or kept them.
         /// </summary>
-        async Task IClientProxy.ApplyChangeSetAsync()
+        private async Task ApplyPendingChangeSetAsync(ChangeSet changeSet)
         {
             // Permission properties are refreshed only in multi-user mode, and only when the
             // change set adds, updates or removes people.
             if (this.UserMode == UserMode.Multiple
-                && (this.changeSet.CreateOrUpdatePeople?.Any() == true
-                    || this.changeSet.DeletePeople?.Any() == true))
+                && (changeSet.CreateOrUpdatePeople?.Any() == true
+                    || changeSet.DeletePeople?.Any() == true))
             {
                 // This await has no ConfigureAwait(false), so it resumes on the captured context.
                 // Every later await gives that up.
@@ -48,7 +47,7 @@ namespace Allevik.Client
 
             // Use the same snapshot time basis for this timing processing round, yet still get the latest information by using the changed snapshot frame.
 
-            var processingTime = Extensions.ApplyGranularity(DateTime.UtcNow, TemporalGranularity.Second);
+            var processingTime = Allevik.Extensions.ApplyGranularity(DateTime.UtcNow, TemporalGranularity.Second);
 
             // The frame, an empty enumeration value lookup and the processing time are exposed for
             // the length of this pass and set back to null at the end. They stay set if any step
@@ -79,9 +78,9 @@ namespace Allevik.Client
 
             // A null delete list counts as empty, so each of these sets starts with only the ids
             // the change set names.
-            var allAffectedAttributeIds = new HashSet<Guid>(this.changeSet.DeleteAttributes ?? new Guid[0]);
-            var affectedItemIds = new HashSet<Guid>(this.changeSet.DeleteItems ?? new Guid[0]);
-            var affectedPersonIds = new HashSet<Guid>(this.changeSet.DeletePeople ?? new Guid[0]);
+            var allAffectedAttributeIds = new HashSet<Guid>(changeSet.DeleteAttributes ?? new Guid[0]);
+            var affectedItemIds = new HashSet<Guid>(changeSet.DeleteItems ?? new Guid[0]);
+            var affectedPersonIds = new HashSet<Guid>(changeSet.DeletePeople ?? new Guid[0]);
 
             HashSet<Guid> enumerationValuesToDelete;
 
@@ -96,7 +95,7 @@ namespace Allevik.Client
             }
             else
             {
-                enumerationValuesToDelete = new HashSet<Guid>(this.changeSet.DeleteEnumerationValues ?? new Guid[0]);
+                enumerationValuesToDelete = new HashSet<Guid>(changeSet.DeleteEnumerationValues ?? new Guid[0]);
             }
 
             HashSet<Guid> affectedInterestIds, affectedPeriodIds;
@@ -114,8 +113,8 @@ namespace Allevik.Client
             }
             else
             {
-                affectedInterestIds = new HashSet<Guid>(this.changeSet.DeleteInterests ?? new Guid[0]);
-                affectedPeriodIds = new HashSet<Guid>(this.changeSet.DeletePeriods ?? new Guid[0]);
+                affectedInterestIds = new HashSet<Guid>(changeSet.DeleteInterests ?? new Guid[0]);
+                affectedPeriodIds = new HashSet<Guid>(changeSet.DeletePeriods ?? new Guid[0]);
             }
 
             HashSet<Guid> itemsWithChangedAttributeValues;
@@ -128,8 +127,8 @@ namespace Allevik.Client
             }
             else
             {
-                itemsWithChangedAttributeValues = new HashSet<Guid>(this.changeSet.CreateOrUpdateAttributeValues?.Keys.Select(k => k.ObjectId) ?? new Guid[0]);
-                itemsWithChangedAttributeValues.UnionWith(this.changeSet.DeleteAttributeValues?.Select(k => k.ObjectId) ?? new Guid[0]);
+                itemsWithChangedAttributeValues = new HashSet<Guid>(changeSet.CreateOrUpdateAttributeValues?.Keys.Select(k => k.ObjectId) ?? new Guid[0]);
+                itemsWithChangedAttributeValues.UnionWith(changeSet.DeleteAttributeValues?.Select(k => k.ObjectId) ?? new Guid[0]);
 
                 if (enumerationValuesToDelete.Count > 0)
                 {
@@ -140,7 +139,7 @@ namespace Allevik.Client
                 }
 
                 // Given enumeration value IDs are created or updated, items referencing them have changed attribute values.
-                var createdOrUpdatedEnumerationValueIds = this.changeSet.CreateOrUpdateEnumerationValues?.Keys;
+                var createdOrUpdatedEnumerationValueIds = changeSet.CreateOrUpdateEnumerationValues?.Keys;
                 if (createdOrUpdatedEnumerationValueIds?.Any() == true)
                 {
                     // Specific entity values were notified as changed, and there are specific item predicates that could be affected.
@@ -432,7 +431,7 @@ namespace Allevik.Client
                 this.AttributesById.Remove(attributeId);
 
                 var propertyIndexers = new object[] { attributeId };
-                var itemTextAssignerProperty = Extensions.GetDeepRuntimeProperty(
+                var itemTextAssignerProperty = Allevik.Extensions.GetDeepRuntimeProperty(
                     typeof(IViewItemAttributeValueContainerEntityBase), nameof(IViewItemAttributeValueContainerEntityBase.ItemTextAttributeValues));
 
                 // Update the DefaultViewItem view column.
@@ -454,9 +453,9 @@ namespace Allevik.Client
             // Keeps the new names of renamed attributes so the enumeration value step below can
             // copy them into AttributeName.
             var changedAttributeNames = new Dictionary<Guid, string>();
-            if (this.changeSet.CreateOrUpdateAttributes != null)
+            if (changeSet.CreateOrUpdateAttributes != null)
             {
-                foreach (var attributeChange in this.changeSet.CreateOrUpdateAttributes)
+                foreach (var attributeChange in changeSet.CreateOrUpdateAttributes)
                 {
                     var attributeChangeValue = attributeChange.Value;
 
@@ -472,7 +471,7 @@ namespace Allevik.Client
 
                             // Update the view column.
                             var indexers = new object[] { attributeChange.Key };
-                            var property = Extensions.GetDeepRuntimeProperty(typeof(IViewItemAttributeValueContainerEntityBase), nameof(IViewItemAttributeValueContainerEntityBase.ItemTextAttributeValues));
+                            var property = Allevik.Extensions.GetDeepRuntimeProperty(typeof(IViewItemAttributeValueContainerEntityBase), nameof(IViewItemAttributeValueContainerEntityBase.ItemTextAttributeValues));
 
                             foreach (var interestView in this.InterestViews)
                             {
@@ -519,7 +518,7 @@ namespace Allevik.Client
                         this.AttributesById.Add(attributeChange.Key, attribute);
 
                         var indexers = new object[] { attributeChange.Key };
-                        var property = Extensions.GetDeepRuntimeProperty(typeof(IViewItemAttributeValueContainerEntityBase),
+                        var property = Allevik.Extensions.GetDeepRuntimeProperty(typeof(IViewItemAttributeValueContainerEntityBase),
                             nameof(IViewItemAttributeValueContainerEntityBase.ItemTextAttributeValues));
                         var filterPropertyAttribute = property.GetCustomAttribute<ViewPropertyAttribute>();
 
@@ -576,9 +575,9 @@ namespace Allevik.Client
             }
 
             // Update the enumeration values, including the attribute names changed above.
-            if (this.changeSet.CreateOrUpdateEnumerationValues != null)
+            if (changeSet.CreateOrUpdateEnumerationValues != null)
             {
-                foreach (var enumerationValueChange in this.changeSet.CreateOrUpdateEnumerationValues)
+                foreach (var enumerationValueChange in changeSet.CreateOrUpdateEnumerationValues)
                 {
                     // The enumeration value entity is wrapped in a correlation that also carries
                     // its AttributeId.
@@ -693,10 +692,10 @@ namespace Allevik.Client
 
             // Update item names
 
-            if (this.changeSet.CreateOrUpdateItems != null)
+            if (changeSet.CreateOrUpdateItems != null)
             {
                 // Create or update the items.
-                foreach (var itemChange in this.changeSet.CreateOrUpdateItems)
+                foreach (var itemChange in changeSet.CreateOrUpdateItems)
                 {
                     var itemChangeValue = itemChange.Value;
 
@@ -749,10 +748,10 @@ namespace Allevik.Client
             }
 
             // Update person names
-            if (this.changeSet.CreateOrUpdatePeople != null)
+            if (changeSet.CreateOrUpdatePeople != null)
             {
                 // Create or update the people.
-                foreach (var kv in this.changeSet.CreateOrUpdatePeople)
+                foreach (var kv in changeSet.CreateOrUpdatePeople)
                 {
                     var personChange = kv.Value;
 
@@ -811,10 +810,10 @@ namespace Allevik.Client
             }
 
             // Update interests
-            if (this.changeSet.CreateOrUpdateInterests?.Count > 0)
+            if (changeSet.CreateOrUpdateInterests?.Count > 0)
             {
                 // Create or update the interests.
-                foreach (var kv in this.changeSet.CreateOrUpdateInterests)
+                foreach (var kv in changeSet.CreateOrUpdateInterests)
                 {
                     var interestValue = kv.Value.CorrelatedEntity;
 
@@ -885,7 +884,7 @@ namespace Allevik.Client
             }
 
             // Update periods
-            if (this.changeSet.CreateOrUpdatePeriods?.Count > 0)
+            if (changeSet.CreateOrUpdatePeriods?.Count > 0)
             {
                 // Add throws if two frame interests share an item and person pair, so each pair is
                 // expected to have one interest. The map is built but not read below.
@@ -896,7 +895,7 @@ namespace Allevik.Client
                 }
 
                 // Create or update the periods.
-                foreach (var periodChange in this.changeSet.CreateOrUpdatePeriods)
+                foreach (var periodChange in changeSet.CreateOrUpdatePeriods)
                 {
                     var periodChangeValue = periodChange.Value.CorrelatedEntity;
 
@@ -997,9 +996,9 @@ namespace Allevik.Client
                 }
             }
 
-            if (this.changeSet.PeriodsStopTiming != null)
+            if (changeSet.PeriodsStopTiming != null)
             {
-                foreach (var periodId in this.changeSet.PeriodsStopTiming)
+                foreach (var periodId in changeSet.PeriodsStopTiming)
                 {
                     // Guid.Empty means no person was found. The period may have been deleted
                     // above, in which case its person comes from the correlation recorded then.
@@ -1022,9 +1021,9 @@ namespace Allevik.Client
                 }
             }
 
-            if (this.changeSet.PeriodsStartTiming != null)
+            if (changeSet.PeriodsStartTiming != null)
             {
-                foreach (var periodId in this.changeSet.PeriodsStartTiming)
+                foreach (var periodId in changeSet.PeriodsStartTiming)
                 {
                     if (PeriodsById.TryGetValue(periodId, out IViewPeriod period))
                     {
@@ -1045,8 +1044,8 @@ namespace Allevik.Client
             // A temporal refresh limited to periods runs whenever something is timing or has just
             // stopped. Otherwise completion is signalled directly.
             if (currentFrame.PeriodsTiming.Count > 0
-                || (this.changeSet.PeriodsStopTiming != null
-                    && this.changeSet.PeriodsStopTiming.Count > 0))
+                || (changeSet.PeriodsStopTiming != null
+                    && changeSet.PeriodsStopTiming.Count > 0))
             {
                 await this.UpdateTemporalPropertiesAsync(true /* periodsOnly */).ConfigureAwait(false);
             }
@@ -1061,8 +1060,8 @@ namespace Allevik.Client
             // this user's own person record changed. A missing registrar gives null, which fails
             // the == false test.
             if (transactor?.HasTimingControl == false
-                && this.changeSet.CreateOrUpdatePeople != null
-                && this.changeSet.CreateOrUpdatePeople.TryGetValue(this.PersonId, out Person userPerson))
+                && changeSet.CreateOrUpdatePeople != null
+                && changeSet.CreateOrUpdatePeople.TryGetValue(this.PersonId, out Person userPerson))
             {
                 await this.SetUserIsAwayAsync(userPerson.WentAway.HasValue).ConfigureAwait(false);
             }

@@ -14,78 +14,6 @@ namespace Allevik.Client
 {
     public sealed partial class ClientProxy
     {
-        private async Task SealAsyncEx( Action action )
-        {
-            // The lock is taken and released only when no outer caller in this flow already holds
-            // it. Nested calls run under the outer lock instead of waiting on it forever.
-            bool hasLock = EntityAccessLock.Value == null;
-
-            try
-            {
-                if ( hasLock )
-                {
-                    EntityAccessLock.Value = await EntityAccess.LockAsync().ConfigureAwait( false );
-                }
-
-                action();
-            }
-            finally
-            {
-                if ( hasLock )
-                {
-                    // Released only by the call that acquired it. Clearing the value afterwards
-                    // lets the next call take the lock again.
-                    EntityAccessLock.Value?.Dispose();
-                    EntityAccessLock.Value = null;
-                }
-            }
-        }
-
-        private async Task SealAsyncEx( Func<Task> action )
-        {
-            bool hasLock = EntityAccessLock.Value == null;
-
-            try
-            {
-                if ( hasLock )
-                {
-                    EntityAccessLock.Value = await EntityAccess.LockAsync().ConfigureAwait( false );
-                }
-
-                await action().ConfigureAwait( false );
-            }
-            finally
-            {
-                if ( hasLock )
-                {
-                    EntityAccessLock.Value?.Dispose();
-                    EntityAccessLock.Value = null;
-                }
-            }
-        }
-
-        private async Task<T> SealAsyncEx<T>( Func<Task<T>> action )
-        {
-            bool hasLock = EntityAccessLock.Value == null;
-
-            try
-            {
-                if ( hasLock )
-                {
-                    EntityAccessLock.Value = await EntityAccess.LockAsync().ConfigureAwait( false );
-                }
-
-                return await action().ConfigureAwait( false );
-            }
-            finally
-            {
-                if ( hasLock )
-                {
-                    EntityAccessLock.Value?.Dispose();
-                    EntityAccessLock.Value = null;
-                }
-            }
-        }
 
         public async Task MergeUpdatedPeriodsAsync( Guid[] periodIds )
         {
@@ -227,5 +155,117 @@ namespace Allevik.Client
                 BusyStatus = null;
             }
         }
+
+		/// <summary>
+		/// Returns null without taking the entity lock when the user mode is Multiple and the team
+		/// registrar lacks timing control, so callers must handle a null change set.
+		/// </summary>
+		async Task<ChangeSet> IClientProxy.CreateChangeSetAsync(DateTime? wentAway)
+		{
+			ChangeSet changeSet = null;
+
+			if (UserMode != UserMode.Multiple
+				|| (await ((Transactor)ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>().ConfigureAwait(false)).HasTimingControl)
+			{
+				await LockEntityAccessAsync(
+					async delegate
+					{
+						changeSet = ((IClientProxy)this).CreateChangeSet(wentAway);
+					});
+			}
+
+			return changeSet;
+		}
+
+		/// <summary>
+		/// Outside Multiple mode the change set is returned unchanged.
+		/// </summary>
+		async Task<ChangeSet> IClientProxy.ApplyTeamFilterAndSecurityAsync(ChangeSet changeSet)
+		{
+			if (UserMode == UserMode.Multiple)
+			{
+				TeamAgentTransactor registrar = await ((Transactor)ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>().ConfigureAwait(false);
+
+				changeSet = await Security.GuaranteeVisibilityOfCreatedItemsAsync(changeSet, registrar, registrar);
+			}
+			return changeSet;
+		}
+
+		#region Disposal
+
+		private async Task SetDatabaseSettingAsync(string name, string value)
+		{
+			// Holds the async lock so that the check and the write happen as one step.
+			using (await DatabaseSettingsAccess.LockAsync().ConfigureAwait(false))
+			{
+				if (DatabaseSettings.ContainsKey(name))
+				{
+					DatabaseSettings[name] = value;
+				}
+
+				else
+				{
+					DatabaseSettings.Add(name, value);
+				}
+			}
+		}
+		#endregion
+
+
+        private async Task<Guid> DeleteItemCoreAsync(DateTime? overrideStartTime, Guid itemId)
+        {
+            var changeSet = new ChangeSet() { StartTime = overrideStartTime ?? DateTime.UtcNow, TimestampMode = ChangeSetTimestampMode.PerFrame };
+            changeSet.AddItemDeletion(itemId);
+            var transactor = await ((Transactor)this.ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>().ConfigureAwait(false);
+            if (transactor?.IsSessionActive ?? false)
+                await transactor.SendChangeApplicationAsync(changeSet).ConfigureAwait(false);
+            else
+                await ((Transactor)this.ChangeApplicationListener).ApplyChangesAsync(changeSet, true).ConfigureAwait(false);
+            return itemId;
+        }
+
+		/// <summary>
+		/// Starts the background processing of pending changes.
+		/// </summary>
+		private async Task StartProcessingPendingChangesAsync()
+		{
+			// Starting twice is rejected, so only one processor timer ever exists.
+			if (PendingChangesProcessor != null)
+			{
+				throw new InvalidOperationException(Text.ClientProxyProcessPendingChangesException);
+			}
+
+			await Task.Run(() => InitializePendingChangesProcessor()).ConfigureAwait(false);
+		}
+		async Task<IReadOnlyList<Guid>> IClientProxy.DuplicatePeriodsAsync(Guid[] periodIds)
+		{
+			Frame frame = await ((Transactor)ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
+			ChangeSet changeSet = new ChangeSet(
+				null,
+				null,
+				null,
+				null,
+				null,
+				null,
+				periodIds.ToDictionary(periodId => Guid.NewGuid(), periodId =>
+				{
+					// Throws if an id is absent from the snapshot.
+					Period period = frame.Periods[periodId];
+					return new ItemPersonCorrelation<Entities.Period>(period.ItemId, period.PersonId,
+						new Entities.Period(period.StartInstant, period.EndInstant));
+				}),
+				null,
+				null,
+				null,
+				null,
+				null,
+				null,
+				null,
+				null,
+				null);
+			await ShowChangeSetProgressAsync(changeSet, Text.DuplicatingPeriods)
+				.ConfigureAwait(false);
+			return changeSet.CreateOrUpdatePeriods.Keys.ToImmutableArray();
+		}
     }
 }

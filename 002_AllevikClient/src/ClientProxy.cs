@@ -1,5 +1,3 @@
-using Photon.Web.Api.Client;
-using Photon.Web.Api.Client.Account;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -102,6 +100,10 @@ namespace Allevik.Client
 	    /// Keyed by Guid, so a given id maps to at most one item sequence.
 	    /// </summary>
 	    internal Dictionary<Guid, IEnumerable<IViewItem>> ProcessingEnumerationValueViewItemLookUp;
+	    /// <summary>
+	    /// The snapshot LoadAndRunAsync loads the views from.
+	    /// </summary>
+	    private IndexedFrame currentFrame;
 
 		#endregion
 

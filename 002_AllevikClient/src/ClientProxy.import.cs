@@ -12,7 +12,7 @@ namespace Allevik.Client
 	{
 		#region Shared Calls
 
-		public async Task MarkCompletedAtPeriodEndAsync ( Guid[] itemIds )
+		public async Task SetItemsCompleteAtLatestPeriodEndAsync ( params Guid[] itemIds )
 		{
 			var frame = await this.ChangeApplicationListener.SnapshotAsync ().ConfigureAwait ( false );
 			var interests = new Dictionary<Guid, ItemPersonCorrelation<Interest>> ();
@@ -46,7 +46,7 @@ namespace Allevik.Client
 			}
 		}
 
-		public async Task MarkCompletedAsync ( Guid[] itemIds )
+		public async Task SetItemsCompleteAtNowAsync ( params Guid[] itemIds )
 		{
 			// Truncated to whole seconds so every item in the batch gets the same completion
 			// instant at the stored granularity.
@@ -68,7 +68,7 @@ namespace Allevik.Client
 			}
 		}
 
-		public async Task MarkUncompletedAsync ( Guid[] itemIds )
+		public async Task SetItemsIncompleteAsync ( params Guid[] itemIds )
 		{
 			var frame = await this.ChangeApplicationListener.SnapshotAsync ().ConfigureAwait ( false );
 			var interests = new Dictionary<Guid, ItemPersonCorrelation<Interest>> ();
@@ -99,7 +99,7 @@ namespace Allevik.Client
 				throw new FunctionalException ( Text.SetOwnPasswordNewAndConfirmMismatchMessage, Text.SetOwnPasswordNewAndConfirmMismatchCaption );
 			}
 			try {
-				var registrar = await this.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor> ( noPersonCheck: true ).ConfigureAwait ( false );
+				var registrar = await this.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor> ().ConfigureAwait ( false );
 				await registrar.SetOwnPasswordAsync ( oldPassword, newPassword ).ConfigureAwait ( false );
 			}
 			catch ( ClientErrorException ex ) {

@@ -22,6 +22,10 @@ namespace Allevik.Client
         /// Initializes a new instance of this type.
         /// </para>
         /// </summary>
+        public ClientProxyConfiguration() : this(null)
+        {
+        }
+
         public ClientProxyConfiguration(SynchronizationContext owner)
         {
             #region policy

@@ -33,7 +33,7 @@ namespace Allevik.Client
             {
                 // The "p" and "u" attributes are required; a missing one throws a
                 // NullReferenceException, and an unknown user mode name makes Enum.Parse throw.
-                config.PersonId = Extensions.DeserializeValue<Guid>(localDatabaseXml.Attribute(XName.Get("p")).Value);
+                config.PersonId = Allevik.Entities.Extensions.DeserializeValue<Guid>(localDatabaseXml.Attribute(XName.Get("p")).Value);
                 config.UserMode = (UserMode)Enum.Parse(typeof(UserMode), localDatabaseXml.Attribute(XName.Get("u")).Value);
                 XAttribute bAttribute;
                 // Parsed with the invariant culture and round-trip style, then forced to UTC, so a
@@ -74,7 +74,7 @@ namespace Allevik.Client
                 // The database id can only be set once the proxy exists, so it is read after
                 // CreateAsync.
                 if ((oAttribute = localDatabaseXml.Attribute(XName.Get("i"))) != null)
-                    clientProxy.WrapTarget.DatabaseId = Extensions.DeserializeValue<Guid>(oAttribute.Value);
+                    clientProxy.WrapTarget.DatabaseId = Allevik.Entities.Extensions.DeserializeValue<Guid>(oAttribute.Value);
                 XElement ddiwXml;
                 // An absent element stores null, while an empty element stores an empty list; the
                 // two are kept distinct.
@@ -108,7 +108,7 @@ namespace Allevik.Client
                     };
                     XAttribute iAttribute;
                     if ((iAttribute = daXml.Attribute(XName.Get("i"))) != null)
-                        dvs.Id = Extensions.DeserializeValue<Guid>(iAttribute.Value);
+                        dvs.Id = Allevik.Entities.Extensions.DeserializeValue<Guid>(iAttribute.Value);
                     XAttribute sAttribute;
                     if ((sAttribute = daXml.Attribute(XName.Get("s"))) != null)
                     {
@@ -167,7 +167,7 @@ namespace Allevik.Client
                     };
                     XAttribute iAttribute;
                     if ((iAttribute = dviXml.Attribute(XName.Get("i"))) != null)
-                        vs.Id = Extensions.DeserializeValue<Guid>(iAttribute.Value);
+                        vs.Id = Allevik.Entities.Extensions.DeserializeValue<Guid>(iAttribute.Value);
                     XAttribute sAttribute;
                     if ((sAttribute = dviXml.Attribute(XName.Get("s"))) != null)
                     {
@@ -228,20 +228,19 @@ namespace Allevik.Client
                         clientProxy.WrapTarget.PersonBindableGraphConfigurations.Add(ReadBindableGraphConfiguration(clientProxy, bgcXml));
                 }
                 // The views element is required here; if it is absent, Elements() is called on
-                // null and throws. Queries are read and added concurrently, so their order in
-                // Queries is not that of the file, and Queries.Add runs on several threads at
-                // once.
-                Parallel.ForEach(localDatabaseXml.Element(XName.Get("views", LocalDatabaseXmlNamespaceUri)).Elements(), viewXml =>
+                // null and throws. Views are recreated one by one, in the order of the file.
+                foreach (var viewXml in localDatabaseXml.Element(XName.Get("views", LocalDatabaseXmlNamespaceUri)).Elements())
                 {
-                    var query = ReadNamedQuery(clientProxy, viewXml);
-                    if (query is AttributeViewQuery avq)
-                        clientProxy.WrapTarget.Queries.Add(new NamedQuery("/a/q/" + avq.ViewSettings.Name, avq));
-                    else
-                        if (query is ItemViewQuery ivq)
-                        clientProxy.WrapTarget.Queries.Add(new NamedQuery("/d/q/" + ivq.ViewSettings.Name, ivq));
-                    else
-                        clientProxy.WrapTarget.Queries.Add(query);
-                });
+                    switch (viewXml.Name.LocalName)
+                    {
+                        case "a": await ReadViewAsync<IViewAttribute>(clientProxy, viewXml, clientProxy.CreateAttributeViewAsync).ConfigureAwait(false); break;
+                        case "e": await ReadViewAsync<IViewEnumerationValue>(clientProxy, viewXml, clientProxy.CreateEnumerationValueViewAsync).ConfigureAwait(false); break;
+                        case "i": await ReadViewAsync<IViewInterest>(clientProxy, viewXml, clientProxy.CreateInterestViewAsync).ConfigureAwait(false); break;
+                        case "t": await ReadViewAsync<IViewItem>(clientProxy, viewXml, clientProxy.CreateItemViewAsync).ConfigureAwait(false); break;
+                        case "r": await ReadViewAsync<IViewPeriod>(clientProxy, viewXml, clientProxy.CreatePeriodViewAsync).ConfigureAwait(false); break;
+                        case "p": await ReadViewAsync<IViewPerson>(clientProxy, viewXml, clientProxy.CreatePersonViewAsync).ConfigureAwait(false); break;
+                    }
+                }
                 var loadedProxy = clientProxy;
                 // TuneViewsAsync reports the query names it could not instantiate; these are
                 // returned alongside the proxy.
@@ -250,10 +249,10 @@ namespace Allevik.Client
             }
             catch (Exception ex)
             {
-                // Leaving: true is passed only if the proxy was created; a failure before
+                // cleanUp: true is passed only if the proxy was created; a failure before
                 // CreateAsync leaves nothing to disconnect.
                 if (clientProxy != null)
-                    await clientProxy.DisconnectAsync(leaving: true).ConfigureAwait(continueOnCapturedContext: false);
+                    await clientProxy.DisconnectAsync(cleanUp: true).ConfigureAwait(continueOnCapturedContext: false);
                 throw new Exception("An error occurred while loading an XML database", ex);
             }
         }

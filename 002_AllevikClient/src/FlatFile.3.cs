@@ -182,45 +182,5 @@ namespace Allevik.Client
         }
 
         #endregion
-
-        #region Loading
-
-        public static async Task<LoadedClientProxy> LoadAsync(FileAccessorBase fileAccessor, Transactor transactor, ClientProxyConfiguration config)
-        {
-            Stream readStream = await fileAccessor.GetReadStreamAsync().ConfigureAwait(false);
-            JToken token;
-            using (JsonTextReader textReader = new JsonTextReader(new StreamReader(readStream)))
-            {
-                textReader.CloseInput = false;
-                token = await JToken.ReadFromAsync(textReader).ConfigureAwait(false);
-            }
-
-            try
-            {
-                return await LoadAsync(token, transactor, config).ConfigureAwait(false);
-            }
-            finally
-            {
-                fileAccessor.ReleaseLock();
-            }
-        }
-
-        public static async Task<LoadedClientProxy> LoadXmlAsync(FileAccessorBase fileAccessor, Transactor transactor, ClientProxyConfiguration config)
-        {
-            Stream readStream = await fileAccessor.GetReadStreamAsync().ConfigureAwait(false);
-            string documentString = await new StreamReader(readStream).ReadToEndAsync().ConfigureAwait(false);
-            XDocument document = XDocument.Parse(documentString);
-
-            try
-            {
-                return await LoadAsync(document.Element(XName.Get("localDatabase", LocalDatabaseXmlNamespaceUri)), transactor, config).ConfigureAwait(false);
-            }
-            finally
-            {
-                fileAccessor.ReleaseLock();
-            }
-        }
-
-        #endregion
     }
 }

@@ -7,11 +7,7 @@ using Allevik.Client.Reports;
 using Allevik.Client.Views;
 using Allevik.Client.Views.Entities;
 using Allevik.Entities;
-using Allevik.Objects.Implementation;
 using Allevik.Transport;
-using Allevik.Client.Reports.Implementation;
-using Allevik.Client.Reports.Entities;
-using Allevik.Client.Reports.Persistence;
 
 namespace Allevik.Client
 {
@@ -23,7 +19,7 @@ namespace Allevik.Client
         /// <param name="writer">The XML writer to save to.</param>
         /// <param name="clientProxy">The client proxy instance for the database to save.</param>
         /// <param name="backgroundSave">Whether the save is a background save.</param>
-        private static async Task WriteLocalDatabaseAsync(XmlWriter writer, IClient clientProxy, bool backgroundSave)
+        private static async Task WriteLocalDatabaseAsync(XmlWriter writer, IClientProxy clientProxy, bool backgroundSave)
         {
             // Both wrapper and wrapper.WrapTarget are read below; the gap-detector day and time
             // lists come from the inner target, everything else from wrapper.
@@ -84,9 +80,9 @@ namespace Allevik.Client
                 await
                     ((Transactor) wrapper.ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>()
                         .ConfigureAwait(false);
-            // When no team-agent registrar exists, nothing is written for it. The returned task is
-            // not awaited, so its writes are not ordered against the snapshot written next.
-            teamAgent?.GetParameters().SerializeAsync(writer);
+            // When no team-agent registrar exists, nothing is written for it.
+            if (teamAgent != null)
+                await teamAgent.GetParameters().SerializeAsync(writer).ConfigureAwait(false);
             var frame = await ((Transactor) wrapper.ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
             await frame.SerializeAsync(writer).ConfigureAwait(false);
             // A null list writes no element, while an empty list writes an empty element, so a
@@ -112,7 +108,7 @@ namespace Allevik.Client
                 // Each pair is written as start "s" and end "e" in TimeSpan's default format, for
                 // example 09:00 to 17:30 gives s="09:00:00" e="17:30:00".
                 foreach (
-                    Tuple<TimeSpan, TimeSpan> timeOfDay in
+                    var timeOfDay in
                         wrapper.WrapTarget.GapDetectorIncludeTimesOfDay)
                 {
                     await writer.WriteStartElementAsync(null, "t", null)

@@ -4,7 +4,6 @@ namespace Allevik.Client
   using System.Xml;
   using System.Threading.Tasks;
   using Newtonsoft.Json;
-  using AC = Allevik.Entities.AttributeConstants;
   using Allevik.Entities;
   using Reports;
 
@@ -16,7 +15,7 @@ namespace Allevik.Client
     /// null configuration writes nothing, not even an empty element, so a reader must treat a
     /// missing element as null.
     /// </summary>
-    public static async Task WriteXmlDocumentAsync(XmlWriter writer, IBindableGraphConfiguration bindableGraphConfiguration, string elementName)
+    public static async Task WriteBindableGraphConfigurationAsync(XmlWriter writer, IBindableGraphConfiguration bindableGraphConfiguration, string elementName)
     {
       if (bindableGraphConfiguration == null)
       {
@@ -49,54 +48,6 @@ namespace Allevik.Client
       await WriteIndexersAsync(writer, bindableGraphConfiguration.CategoryDelineationIndexers, "dci").ConfigureAwait(false);
       await WriteIndexersAsync(writer, bindableGraphConfiguration.SeriesDelineationIndexers, "dsi").ConfigureAwait(false);
       await writer.WriteEndElementAsync().ConfigureAwait(false);
-    }
-
-    /// <summary>
-    /// JSON counterpart of WriteXmlDocumentAsync using the same keys, so both formats load through
-    /// the same key names. A null configuration writes no object, so the caller must write any
-    /// placeholder (such as a JSON null) itself.
-    /// </summary>
-    public static async Task WriteJsonObjectAsync(JsonTextWriter writer, IBindableGraphConfiguration bindableGraphConfiguration)
-    {
-      if (bindableGraphConfiguration == null)
-      {
-        return;
-      }
-
-      await writer.WriteStartObjectAsync().ConfigureAwait(false);
-      await writer.WritePropertyNameAsync("i").ConfigureAwait(false);
-      // Id is written as a raw JSON value here, while the XML form writes it through
-      // SerializeValue().
-      await writer.WriteValueAsync(bindableGraphConfiguration.Id).ConfigureAwait(false);
-      await writer.WritePropertyNameAsync("n").ConfigureAwait(false);
-      await writer.WriteValueAsync(bindableGraphConfiguration.Name).ConfigureAwait(false);
-      await writer.WritePropertyNameAsync("c").ConfigureAwait(false);
-      await writer.WriteValueAsync(bindableGraphConfiguration.ChartType).ConfigureAwait(false);
-
-      // Flags are written as the string "1", not a JSON boolean, matching the XML attribute
-      // values.
-      if (bindableGraphConfiguration.MultipleSeries)
-      {
-        await writer.WritePropertyNameAsync("m").ConfigureAwait(false);
-        await writer.WriteValueAsync("1").ConfigureAwait(false);
-      }
-
-      if (bindableGraphConfiguration.StackSeries)
-      {
-        await writer.WritePropertyNameAsync("s").ConfigureAwait(false);
-        await writer.WriteValueAsync("1").ConfigureAwait(false);
-      }
-
-      await writer.WritePropertyNameAsync("a").ConfigureAwait(false);
-      await writer.WriteValueAsync(bindableGraphConfiguration.AggregationChoicePropertyName).ConfigureAwait(false);
-      await writer.WritePropertyNameAsync("dc").ConfigureAwait(false);
-      await writer.WriteValueAsync(bindableGraphConfiguration.CategoryDelineationPropertyName).ConfigureAwait(false);
-      await writer.WritePropertyNameAsync("ds").ConfigureAwait(false);
-      await writer.WriteValueAsync(bindableGraphConfiguration.SeriesDelineationPropertyName).ConfigureAwait(false);
-      await WriteIndexersAsync(writer, bindableGraphConfiguration.AggregationChoiceIndexers, "ai").ConfigureAwait(false);
-      await WriteIndexersAsync(writer, bindableGraphConfiguration.CategoryDelineationIndexers, "dci").ConfigureAwait(false);
-      await WriteIndexersAsync(writer, bindableGraphConfiguration.SeriesDelineationIndexers, "dsi").ConfigureAwait(false);
-      await writer.WriteEndObjectAsync().ConfigureAwait(false);
     }
   }
 }

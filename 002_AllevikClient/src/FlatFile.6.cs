@@ -64,18 +64,6 @@ namespace Allevik.Client
             }
         }
 
-        static async Task WriteTableViewConfigurationAsync(JsonTextWriter writer, Views.IViewBase view)
-        {
-           
-
-            foreach (var c in view.AsEnumerable())
-            {
-            
-            } 
-             
-        }
-
-
         #endregion
     }
 }

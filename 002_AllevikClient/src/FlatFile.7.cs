@@ -11,7 +11,7 @@ namespace Allevik.Client
 		/// Writes only properties, never the enclosing braces, so the caller must already have
 		/// opened a JSON object on the writer and must close it afterwards.
 		/// </summary>
-		public static async Task SaveAsync(
+		static async Task WriteGeneralDataAsync(
 				JsonTextWriter writer,
 				IViewBase view)
 		{

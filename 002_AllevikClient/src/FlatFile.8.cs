@@ -19,9 +19,9 @@ namespace Allevik.Client
         /// attribute is written before the "columns" child starts, because XmlWriter cannot add
         /// attributes once a child element is open.
         /// </summary>
-        private static async Task WriteViewsElementAsync(XmlWriter writer, IViewBase view)
+        private static async Task WriteGeneralDataAsync(XmlWriter writer, IViewBase view)
         {
-            await writer.WriteAttributeStringAsync(null, "i", null, Extensions.SerializeValue(view.Id)).ConfigureAwait(false);
+            await writer.WriteAttributeStringAsync(null, "i", null, Allevik.Entities.Extensions.SerializeValue(view.Id)).ConfigureAwait(false);
             await writer.WriteAttributeStringAsync(null, "n", null, view.Name).ConfigureAwait(false);
             // The monitoring flag is written only when it is set. A missing "m" therefore stands
             // for false.
@@ -90,24 +90,6 @@ namespace Allevik.Client
                     await writer.WriteAttributeStringAsync(null, "t", null, indexer.GetType().FullName).ConfigureAwait(false);
                     await writer.WriteEndElementAsync().ConfigureAwait(false);
                 }
-            }
-        }
-
-        private static async Task WriteFiltersAsync<TEntity>(XmlWriter writer, IView<TEntity> view) where TEntity : class, IViewEntityBase
-        {
-            foreach (var filter in view.Filters)
-            {
-                await writer.WriteStartElementAsync(null, "filter", null).ConfigureAwait(false);
-                foreach (var avFilter in filter.AttributeValueFilters)
-                {
-                    await writer.WriteStartElementAsync(null, "avf", null).ConfigureAwait(false);
-                    await writer.WriteAttributeStringAsync(null, "k", null, avFilter.Key).ConfigureAwait(false);
-                    await writer.WriteAttributeStringAsync(null, "v", null, avFilter.Value).ConfigureAwait(false);
-                    // IsEqual is always written, as "1" or "0", unlike the optional flags above.
-                    await writer.WriteAttributeStringAsync(null, "eq", null, avFilter.IsEqual ? "1" : "0").ConfigureAwait(false);
-                    await writer.WriteEndElementAsync().ConfigureAwait(false);
-                }
-                await writer.WriteEndElementAsync().ConfigureAwait(false);
             }
         }
     }

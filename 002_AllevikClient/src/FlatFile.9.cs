@@ -21,7 +21,7 @@ namespace Allevik.Client
         /// "f" child per filter. If there is no definition, no filters and only blank search text,
         /// nothing is written at all.
         /// </summary>
-        private async static Task WriteFilterPredicateAsync<TEntity>(IView<TEntity> view, XmlWriter writer) where TEntity : class, IViewEntityBase
+        private async static Task WritePredicateDefinitionAsync<TEntity>(XmlWriter writer, IView<TEntity> view) where TEntity : class, IViewEntityBase
         {
             if (view.PredicateDefinition != null && ( ( view.PredicateDefinition.Filters != null && view.PredicateDefinition.Filters.Any() ) || !String.IsNullOrWhiteSpace(view.PredicateDefinition.SearchText)))
             {

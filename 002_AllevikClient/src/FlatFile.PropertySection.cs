@@ -1,9 +1,5 @@
 using Newtonsoft.Json;
-using Allevik.Client.Metadata;
 using Allevik.Client.Reports;
-using Allevik.Client.Routing;
-using Allevik.Client.Sorting;
-using Allevik.Client.Themes;
 using Allevik.Client.Views;
 using Allevik.Client.Views.Entities;
 using Allevik.Entities;
@@ -21,7 +17,7 @@ namespace Allevik.Client
         /// out rather than written as null, so a reader must treat every key except "i", "p", "u",
         /// "t", "f" and "v" as possibly absent.
         /// </summary>
-        public static async Task SerializeAsync(this PropertySection clientProxy, JsonTextWriter writer, bool backgroundSave)
+        public static async Task SerializeAsync(this IClientProxy clientProxy, JsonTextWriter writer, bool backgroundSave)
         {
             await writer.WriteStartObjectAsync().ConfigureAwait(false);
 

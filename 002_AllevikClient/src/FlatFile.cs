@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Newtonsoft.Json;
-using Photon.Web.Api.Client;
 
 using Allevik.Client.Views;
 
@@ -22,7 +21,7 @@ namespace Allevik.Client
         /// Converts a team (multi-user) workspace file into a single-user copy and writes it back
         /// to the same accessor in the same format it was read in.
         /// </summary>
-        static async Task Copy(IClientProxyRefFileAccessor fileAccessor, SerializationType serializationType, SynchronizationContext synchronizationContext)
+        public static async Task Copy(FileAccessorBase fileAccessor, SerializationType serializationType, SynchronizationContext synchronizationContext)
         {
             var transactor0 = await new Core(false).StartFlowStackAsync().ConfigureAwait(false);
 

@@ -4,9 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Allevik.Client.Views;
-using Allevik.Client.Views.Abstractions;
 using Allevik.Client.Views.Entities;
-using Allevik.Client.Views.Metadata;
 using Allevik.Entities;
 
 namespace Allevik.Client
@@ -31,7 +29,7 @@ namespace Allevik.Client
         /// writes nothing at all when there is neither blank-free search text nor any filter, so
         /// the caller must already be inside an open object.
         /// </summary>
-        public static async Task SerializeViewMetadataAsync<TEntity>(this JsonWriter writer, IViewMetadata view)
+        public static async Task WritePredicateDefinitionAsync<TEntity>(this JsonWriter writer, IView<TEntity> view)
             where TEntity : class, IViewEntityBase
         {
             if (view.PredicateDefinition != null &&

@@ -6,6 +6,8 @@ namespace Allevik.Client
     public enum UserMode
     {
         Single,
-        Multiple
+        Multiple,
+        Solo = Single,
+        Team = Multiple
     }
 }

@@ -379,13 +379,13 @@ namespace Allevik.Client.Windows
             // The timestamp is set before the prompt, so declining still starts the 5 minute quiet
             // period checked in OfferManualResetAsync.
             lastManualResyncOffered = DateTime.UtcNow;
-            var teamAgentTransactor = await ClientProxy.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(onlySpecificState: true);
+            var teamAgentTransactor = await ClientProxy.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(require: true);
             if (!teamAgentTransactor.IsSessionActive)
                 MessageDialog.Present(owner, "This function requires an active session with Grindstone Sync.", "Cannot Resync Now", MessageBoxImage.Error);
             else if (MessageDialog.Present(owner, "Manually resynchronizing your local database might clear up any synchronization issues you have been having. However, changes you have made since any recent synchronization issues started might be lost.\r\n\r\nWould you like to resynchronize your local database now?", "Resynchronize with Grindstone Sync?", MessageBoxImage.Question, allowCancel: true) == MessageBoxResult.Yes)
             {
                 await ShowToastAsync("Grindstone Resynchronizing", "Please wait a moment while I reset synchronization.", typeof(GrindstoneTeamLogo));
-                var transactor = await ClientProxy.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(onlySpecificState: true).ConfigureAwait(false);
+                var transactor = await ClientProxy.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(require: true).ConfigureAwait(false);
                 await transactor.ResetSynchronizationAsync();
                 await ClientProxy.WaitForPendingChangesProcessedAsync();
                 // Set again after a reset finishes, so the quiet period counts from completion.

@@ -1,10 +1,8 @@
-using Microsoft.AspNet.SignalR.Client;
 using Microsoft.Shell;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NuGet;
 using Photon.Web.Api.Client;
-using Allevik.Platform.Net.PlatformProxyService;
 using System;
 using System.ComponentModel;
 using System.Data.SqlServerCe;
@@ -479,6 +477,7 @@ namespace Allevik.Client.Windows
                     }
                 }
             }, null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
+            InitializeAsync(splash).ContinueWith(t => DisplayException(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private static async Task<(long Id, string Slug, string Title)?> GetMostRecentAnnouncementAsync(DateTimeOffset? since)
@@ -522,7 +521,7 @@ namespace Allevik.Client.Windows
                     case Allevik.ChangeSetRejectedException virEx:
                         switch (virEx.Reason)
                         {
-                            case Allevik.ChangeSetRejectionReason.EntityRescinded:
+                            case Allevik.ChangeSetRejectionReason.PermissionDenied:
                                 MessageDialog.Present(activeWindow, "If you believe this is in error, please speak with your team's administrator or contact Valdeno Support.", "Grindstone Sync Rejected Your Changes", MessageBoxImage.Hand);
                                 break;
 

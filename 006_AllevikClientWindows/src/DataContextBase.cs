@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 namespace Allevik.Client.Windows
 {
@@ -15,5 +17,17 @@ namespace Allevik.Client.Windows
 
         protected void OnPropertyChanged(string propertyName) =>
             OnPropertyChanged(new PropertyChangedEventArgs(propertyName));
+
+        /// <summary>
+        /// Raises PropertyChanged only when the value differs. Returns whether the field changed.
+        /// </summary>
+        protected bool SetBackedProperty<TValue>(ref TValue backingField, in TValue value, [CallerMemberName] string propertyName = null)
+        {
+            if (EqualityComparer<TValue>.Default.Equals(backingField, value))
+                return false;
+            backingField = value;
+            OnPropertyChanged(propertyName);
+            return true;
+        }
     }
 }

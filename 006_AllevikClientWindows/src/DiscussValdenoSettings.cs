@@ -1,8 +1,7 @@
 using System;
-using DiscourseApi;
 
 namespace Allevik.Client.Windows {
-	public class DiscussValdenoSettings : ISettings {
+	public class DiscussValdenoSettings {
 		public Uri ServerUri { get { return new Uri("https://forum.example/"); } }
 		public string ApplicationName { get { return "Grindstone/4.0"; } }
 		/// <summary>

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -287,6 +288,35 @@ namespace Allevik.Client.Windows
         /// Substring throw.
         /// </summary>
         public static byte[] FromHexToByteArray(this string hex) => Enumerable.Range(0, hex.Length).Where(x => x % 2 == 0).Select(x => Convert.ToByte(hex.Substring(x, 2), 16)).ToArray();
+
+        public static Window GetVisibleWindow(this Application application) => application.Windows.Cast<Window>().OrderByDescending(window => window.IsActive).FirstOrDefault(window => window.IsVisible);
+
+        /// <summary>
+        /// Lays the window out now, so a dialog centred on it finds its real size.
+        /// </summary>
+        public static void AssumeWindowSize(this Window window) => window.UpdateLayout();
+
+        public static bool HasMatchingStringInVisualTree(this DependencyObject depObj, string text) => depObj.FindVisualChildren<TextBlock>().Any(textBlock => textBlock.Text == text);
+
+        /// <summary>
+        /// The exception itself, or the first of type T among its inner exceptions, aggregates
+        /// included; null if none.
+        /// </summary>
+        public static T FindException<T>(this Exception ex) where T : Exception
+        {
+            if (ex is T found)
+                return found;
+            if (ex is AggregateException aggregate)
+                return aggregate.InnerExceptions.Select(inner => inner.FindException<T>()).FirstOrDefault(inner => inner != null);
+            return ex?.InnerException?.FindException<T>();
+        }
+
+        /// <summary>
+        /// e.g. "PermissionDenied" gives "permission denied".
+        /// </summary>
+        public static string FromPascalCaseToPhrase(this string text) => Regex.Replace(text, "(?<=[a-z0-9])(?=[A-Z])", " ").ToLowerInvariant();
+
+        public static int IndexOf<T>(this T[] array, Predicate<T> match) => Array.FindIndex(array, match);
 
         #endregion Public Methods
     }

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace Allevik.Client.Windows
 {
-    public class ExtensionsDialogContext : Gear.Components.PropertyChangeNotifier
+    public class ExtensionsDialogContext : DataContextBase
     {
         /// <summary>
         /// Every subfolder holding a Manifest.json is a candidate. Unreadable or invalid manifests

@@ -608,7 +608,7 @@ namespace Allevik.Client.Windows {
             if(delineateSeries.IsChecked.GetValueOrDefault())
                 newColumns.Add(new GridViewDataColumn {
                     Header = delineatedSeriesHeader,
-                    DataMemberBinding = new(nameof(IBindableGraphDataPointValue.Name)) {
+                    DataMemberBinding = new(nameof(ILightBindableGraphDataPoint.Name)) {
                         Mode = System.Windows.Data.BindingMode.OneWay,
                     },
                     IsSortable = false,
@@ -621,7 +621,7 @@ namespace Allevik.Client.Windows {
                     newColumns.Add(new GridViewDataColumn {
                         Header = categoryHeaders[i],
                         HeaderTextAlignment = TextAlignment.Right,
-                        DataMemberBinding = new(nameof(IBindableGraphSeries.DataPoints) + $"[{i}]." + nameof(IBindableGraphDataPointValue.TypedValue)) {
+                        DataMemberBinding = new(nameof(ILightBindableGraphSeries.DataPoints) + $"[{i}]." + nameof(ILightBindableGraphDataPoint.TypedValue)) {
                             Mode = System.Windows.Data.BindingMode.OneWay,
                             Converter = (System.Windows.Data.IValueConverter)FindResource("EducatedGuessChartValueConverter"),
                         },
@@ -633,7 +633,7 @@ namespace Allevik.Client.Windows {
             newColumns.Add(new GridViewDataColumn {
                 Header = "Total",
                 HeaderTextAlignment = TextAlignment.Right,
-                DataMemberBinding = new(nameof(IBindableGraphSeries.TypedTotalValue)) {
+                DataMemberBinding = new(nameof(ILightBindableGraphSeries.TypedTotalValue)) {
                     Mode = System.Windows.Data.BindingMode.OneWay,
                     Converter = (System.Windows.Data.IValueConverter)FindResource("EducatedGuessChartValueConverter"),
                 },

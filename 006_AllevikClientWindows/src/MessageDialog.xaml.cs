@@ -65,19 +65,22 @@ namespace Allevik.Client.Windows
 		public static MessageBoxResult Present(
 			string text,
 			string title = null,
-			MessageBoxImage image = MessageBoxImage.None,
+			MessageBoxImage icon = MessageBoxImage.None,
 			MessageBoxResult closed = default,
-			bool disableSuppression = false)
-			=> Present(null, text, title, image, closed, disableSuppression);
+			bool disableSuppression = false,
+			bool allowCancel = false)
+			=> Present(null, text, title, icon, closed, disableSuppression, allowCancel);
 
 		public static MessageBoxResult Present(
 			Window owner,
 			string text,
 			string title = null,
-			MessageBoxImage image = MessageBoxImage.None,
+			MessageBoxImage icon = MessageBoxImage.None,
 			MessageBoxResult closed = default,
-			bool disableSuppression = false)
+			bool disableSuppression = false,
+			bool allowCancel = false)
 		{
+			var image = icon;
 			// A warning the user asked to skip returns OK at once, matched on both title and text,
 			// so changing either wording shows it again.
 			if (image == MessageBoxImage.Warning && App.Configuration != null && ((IEnumerable<(string title, string text)>)App.Configuration.SkipWarnings).Any(sw => sw.title == title && sw.text == text))
@@ -102,7 +105,16 @@ namespace Allevik.Client.Windows
 				MessageBoxImage = image,
 			};
 
-			if (image == MessageBoxImage.Warning)
+			// Questions answer Yes/No, warnings OK/Cancel, the rest OK; allowCancel adds Cancel.
+			m.yes.Visibility = m.no.Visibility = image == MessageBoxImage.Question ? Visibility.Visible : Visibility.Collapsed;
+			m.ok.Visibility = image == MessageBoxImage.Question ? Visibility.Collapsed : Visibility.Visible;
+			m.cancel.Visibility = image == MessageBoxImage.Warning || allowCancel ? Visibility.Visible : Visibility.Collapsed;
+
+			if (image != MessageBoxImage.Warning)
+			{
+				m.doNotWarn.Visibility = m.warnGuard.Visibility = Visibility.Collapsed;
+			}
+			else
 			{
 				if (App.Configuration == null)
 				{

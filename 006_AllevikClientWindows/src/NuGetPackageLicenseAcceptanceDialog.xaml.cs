@@ -16,7 +16,7 @@ namespace Allevik.Client.Windows
 			{
 				Owner = owner,
 				WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
-				DataContext = ValueTuple.Create(extensionName, nuGetPackages.Select(nuGetPackage => ValueTuple.Create(string.Join(", ", nuGetPackage.Authors.OrderBy(author => author)), nuGetPackage.Description, nuGetPackage.IconUrl, nuGetPackage.LicenseUrl, nuGetPackage.Title ?? nuGetPackage.Id)).ToImmutableArray()),
+				DataContext = Tuple.Create(extensionName, nuGetPackages.Select(nuGetPackage => Tuple.Create(string.Join(", ", nuGetPackage.Authors.OrderBy(author => author)), nuGetPackage.Description, nuGetPackage.IconUrl, nuGetPackage.LicenseUrl, nuGetPackage.Title ?? nuGetPackage.Id)).ToImmutableArray()),
 			}.ShowDialog() == true;
 
 		public NuGetPackageLicenseAcceptanceDialog() => InitializeComponent();

@@ -60,7 +60,7 @@ namespace Allevik.Client.Windows {
         /// </summary>
         public static async Task PresentCreateNew(Window owner) {
             try {
-                using (var editablePeriod = await Management.EditablePeriod.CreateAsync(App.ClientProxy, isAdd: true)) {
+                using (var editablePeriod = await Management.EditablePeriod.CreateAsync(App.ClientProxy, considerTimingState: true)) {
                     new PeriodEditor() {
                         Owner = owner,
                         Title = "Create New Time Slice",
@@ -80,7 +80,7 @@ namespace Allevik.Client.Windows {
         public static async Task PresentModify(Window owner, IViewPeriod viewPeriod, bool focusNotes = false) {
             try {
                 // isAdd is passed as true here as well, alongside periodId.
-                using (var editablePeriod = await Management.EditablePeriod.CreateAsync(App.ClientProxy, periodId: viewPeriod.Id, isAdd: true)) {
+                using (var editablePeriod = await Management.EditablePeriod.CreateAsync(App.ClientProxy, periodId: viewPeriod.Id, considerTimingState: true)) {
                     new PeriodEditor() {
                         FocusNotes = focusNotes,
                         Owner = owner,
@@ -117,25 +117,25 @@ namespace Allevik.Client.Windows {
         /// reaches the caller instead of being displayed.
         /// </summary>
         public static async Task PresentQuickAdd(Window owner, IViewInterest interest) {
-            using (var editablePeriod = await Management.EditablePeriod.CreateAsync(App.ClientProxy, itemId: interest.ItemId, personId: interest.PersonId, isAdd: true)) {
+            using (var editablePeriod = await Management.EditablePeriod.CreateAsync(App.ClientProxy, itemId: interest.ItemId, personId: interest.PersonId, considerTimingState: true)) {
                 PresentQuickAdd(owner, editablePeriod, "Create New Time Slice");
             }
         }
 
         public static async Task PresentQuickAdd(Window owner, IViewItem item) {
-            using (var editablePeriod = await Management.EditablePeriod.CreateAsync(App.ClientProxy, itemId: item.Id, isAdd: true)) {
+            using (var editablePeriod = await Management.EditablePeriod.CreateAsync(App.ClientProxy, itemId: item.Id, considerTimingState: true)) {
                 PresentQuickAdd(owner, editablePeriod, "Create New Time Slice");
             }
         }
 
         public static async Task PresentQuickAdd(Window owner, IViewPeriod period) {
-            using (var editablePeriod = await Management.EditablePeriod.CreateAsync(App.ClientProxy, itemId: period.ItemId, personId: period.PersonId, isAdd: true)) {
+            using (var editablePeriod = await Management.EditablePeriod.CreateAsync(App.ClientProxy, itemId: period.ItemId, personId: period.PersonId, considerTimingState: true)) {
                 PresentQuickAdd(owner, editablePeriod, "Create New Time Slice");
             }
         }
 
         public static async Task PresentQuickAdd(Window owner, IViewPerson person) {
-            using (var editablePeriod = await Management.EditablePeriod.CreateAsync(App.ClientProxy, personId: person.Id, isAdd: true)) {
+            using (var editablePeriod = await Management.EditablePeriod.CreateAsync(App.ClientProxy, personId: person.Id, considerTimingState: true)) {
                 PresentQuickAdd(owner, editablePeriod, "Create New Time Slice");
             }
         }

@@ -238,12 +238,12 @@ namespace Allevik.Client.Windows
             {
               // Each solo branch starts its own in-memory core. The single person it creates is
               // named after the Windows user name.
-              var core = await (new Core(init: false)).StartFlowStackAsync().ConfigureAwait(false);
+              var core = await (new Core(hasBackingStore: false)).StartFlowStackAsync().ConfigureAwait(false);
               var personId = Guid.NewGuid();
               await core.ApplyChangesAsync(new ChangeSet(persons: new Dictionary<Guid, Person> { [personId] = new Person(Environment.UserName) }), false).ConfigureAwait(false);
               var clientProxyConfiguration = App.CreateClientProxyConfiguration();
               clientProxyConfiguration.PersonId = personId;
-              clientProxyConfiguration.UserMode = UserMode.Solo;
+              clientProxyConfiguration.UserMode = UserMode.Single;
               clientProxy = await ClientProxy.CreateAsync(core, clientProxyConfiguration).ConfigureAwait(false);
               if (newDatabaseSerializationType == SerializationType.XML)
                 await FlatFile.SaveAsXmlAsync(fileAccessor, clientProxy).ConfigureAwait(false);
@@ -261,12 +261,12 @@ namespace Allevik.Client.Windows
           {
             await Task.Run(async () =>
             {
-              var core = await (new Core(init: false)).StartFlowStackAsync().ConfigureAwait(false);
+              var core = await (new Core(hasBackingStore: false)).StartFlowStackAsync().ConfigureAwait(false);
               var personId = Guid.NewGuid();
               await core.ApplyChangesAsync(new ChangeSet(persons: new Dictionary<Guid, Person> { [personId] = new Person(Environment.UserName) }), false).ConfigureAwait(false);
               var clientProxyConfiguration = App.CreateClientProxyConfiguration();
               clientProxyConfiguration.PersonId = personId;
-              clientProxyConfiguration.UserMode = UserMode.Solo;
+              clientProxyConfiguration.UserMode = UserMode.Single;
               clientProxy = await ClientProxy.CreateAsync(core, clientProxyConfiguration).ConfigureAwait(false);
               // The template is a static method invoked by reflection with (clientProxy, bool) and
               // is expected to return a Task. The bool is false whenever canHaveSampleData was
@@ -484,7 +484,7 @@ namespace Allevik.Client.Windows
                 TeamAgentTransactor teamAgent = null;
                 try
                 {
-                  var core = await (new Core(init: false)).StartFlowStackAsync().ConfigureAwait(false);
+                  var core = await (new Core(hasBackingStore: false)).StartFlowStackAsync().ConfigureAwait(false);
                   // A custom cloud URL wins when it holds any non-blank text and is trimmed.
                   // Otherwise the built-in cloud URL is used.
                   teamAgent = await core.ConnectAsync(new TeamAgentTransactor(new TeamAgentTransactorParameters() { Url = (string.IsNullOrWhiteSpace(App.Configuration.TeamCustomCloudUrl) ? App.TeamCloudUrl : App.Configuration.TeamCustomCloudUrl.Trim()) }, App.TeamTransportType)).ConfigureAwait(false);
@@ -493,7 +493,7 @@ namespace Allevik.Client.Windows
                   var pairedResult = await teamAgent.PairWithCloudAsync(accountLogin, personLogin, password.ConvertToUnsecureString(), name, ClientType.Solo).ConfigureAwait(false);
                   var clientProxyConfiguration = App.CreateClientProxyConfiguration();
                   clientProxyConfiguration.PersonId = pairedResult.PersonId;
-                  clientProxyConfiguration.UserMode = UserMode.Team;
+                  clientProxyConfiguration.UserMode = UserMode.Multiple;
                   clientProxy = await ClientProxy.CreateAsync(teamAgent, clientProxyConfiguration).ConfigureAwait(false);
                   // Team databases always use the team initializer, and the template and import
                   // choices are ignored here.
@@ -641,12 +641,12 @@ namespace Allevik.Client.Windows
                 TeamAgentTransactor teamAgent = null;
                 try
                 {
-                  var core = await (new Core(init: false)).StartFlowStackAsync().ConfigureAwait(false);
+                  var core = await (new Core(hasBackingStore: false)).StartFlowStackAsync().ConfigureAwait(false);
                   teamAgent = await core.ConnectAsync(new TeamAgentTransactor(new TeamAgentTransactorParameters() { Url = url }, App.TeamTransportType)).ConfigureAwait(false);
                   var pairedResult = await teamAgent.PairWithServerAsync(personLogin, password.ConvertToUnsecureString(), name, ClientType.Solo).ConfigureAwait(false);
                   var clientProxyConfiguration = App.CreateClientProxyConfiguration();
                   clientProxyConfiguration.PersonId = pairedResult.PersonId;
-                  clientProxyConfiguration.UserMode = UserMode.Team;
+                  clientProxyConfiguration.UserMode = UserMode.Multiple;
                   clientProxy = await ClientProxy.CreateAsync(teamAgent, clientProxyConfiguration).ConfigureAwait(false);
                   await DatabaseInitializers.TeamAsync(clientProxy).ConfigureAwait(false);
                   if (newDatabaseSerializationType == SerializationType.XML)

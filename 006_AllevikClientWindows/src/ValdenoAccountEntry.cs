@@ -1,12 +1,10 @@
-using Gear.Components;
-
 namespace Allevik.Client.Windows
 {
 	/// <summary>
 	/// Account details for sign-in or sign-up; each setter goes through SetBackedProperty so bound
 	/// controls, such as the email box, follow the changes.
 	/// </summary>
-	public class ValdenoAccountEntry : PropertyChangeNotifier
+	public class ValdenoAccountEntry : DataContextBase
 	{
 		private string company;
 		private string confirmPassword;

@@ -146,7 +146,7 @@ namespace Allevik.Client.Windows
             {
                 if
                 (
-                    e.PropertyName == nameof(IViewBase.SortHeader) ||
+                    e.PropertyName == nameof(IViewBase.SortColumnIndex) ||
                     e.PropertyName == nameof(IViewBase.SortDescending)
                 )
                 {

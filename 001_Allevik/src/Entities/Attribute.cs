@@ -7,7 +7,7 @@ namespace Allevik.Entities
 	/// </summary>
 	public class Attribute : Entity<Attribute>
 	{
-		public Attribute(String name, String notes, Boolean isEnumeration = false)
+		public Attribute(String name, String notes = null, Boolean isEnumeration = false)
 		{
 			this.Name = name;
 			this.Notes = notes;

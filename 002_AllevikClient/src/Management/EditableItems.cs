@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Allevik.Client.Contracts;
 using Allevik.Entities;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
-using Allevik.Client.Messaging;
 using Allevik.Transport;
 using Allevik.Client.Localization;
 

@@ -9,7 +9,7 @@ namespace Allevik.Client.Management
     /// <summary>
     /// Represents an editable <see cref="Person"/> entity. 
     /// </summary>
-    public class EditablePerson : IEditablePerson, Utility.IWrapped<EditablePerson>, INotifyPropertyChanged
+    public class EditablePerson : IEditablePerson, IWrapped<EditablePerson>, INotifyPropertyChanged
     {
         /// <summary>
         /// Hidden client proxy member.

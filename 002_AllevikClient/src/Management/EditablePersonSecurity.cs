@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Allevik.Client.Dynamic;
 using Allevik.Client.Localization;
 using Allevik.Transport;
 

@@ -1,4 +1,3 @@
-using Allevik.Client.Management.Entities;
 using Allevik.Client.Views.Entities;
 using Allevik.Entities;
 using Nito.AsyncEx;
@@ -10,8 +9,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-
-using Photon.Web.Api.Client;
 
 namespace Allevik.Client.Management
 {

@@ -278,7 +278,7 @@ namespace Allevik.Client.Reports
         /// Resets the chart to an empty state. CategoryHeaders becomes empty rather than null, so
         /// the export can still iterate it.
         /// </summary>
-        private void ClearResults()
+        protected virtual void ClearResults()
         {
             CategoryHeaders = Enumerable.Empty<string>();
             Series = null;

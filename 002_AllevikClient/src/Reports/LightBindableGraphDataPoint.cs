@@ -1,4 +1,3 @@
-using Allevik.Client.Reports.ExposeTo;
 using System.Linq.Expressions;
 
 namespace Allevik.Client.Reports

@@ -1,4 +1,3 @@
-using Allevik.Client.Reports.ExposeTo;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 

@@ -51,7 +51,7 @@ namespace Allevik.Client.Views
             if ((entityType & nsc.Attribute) > 0)
             {
                 var attributesQuery = snapshot.Attributes.AsEnumerable();
-                if ((entityType & nsc.List) > 0)
+                if ((entityType & nsc.Enumerated) > 0)
                 {
                     attributesQuery = attributesQuery.Where(a => a.Value.IsEnumeration);
                 }
@@ -60,7 +60,7 @@ namespace Allevik.Client.Views
                 // call below from throwing on an empty collection.
                 if (!attributesQuery.Any())
                 {
-                    if ((entityType & nsc.List) > 0)
+                    if ((entityType & nsc.Enumerated) > 0)
                     {
                         throw new FunctionalException("We need to create at least one List Property before we can select one in a filter.", "I'm Afraid We Can't Do That Right Now");
                     }

@@ -57,6 +57,27 @@ namespace Allevik.Client.Views
         /// <summary>
         /// TimeSpan compares like a number, so it shares the same set.
         /// </summary>
-        TimeSpanOperations = NumberOperations
+        TimeSpanOperations = NumberOperations,
+
+        /// <summary>
+        /// Other names the code uses; declared after the names above, so reflection finds those
+        /// first.
+        /// </summary>
+        Not = Negate,
+        IgnoreCase = CaseInsensitive,
+        AreEqual = EqualTo,
+        Equals = EqualTo,
+        In = IsContainedIn,
+        ContainedIn = IsElementIn,
+        ContainedInEnumerable = IsElementIn,
+        Enumerable = IsElementIn,
+        List = IsElementIn,
+        Values = IsElementIn,
+        EnumerableFilterOperations = IsElementIn,
+        ScalarFilterOperations = EqualTo | LessThan | GreaterThan | LessThanOrEqualTo | GreaterThanOrEqualTo | StartsWith | EndsWith | Contains | IsContainedIn,
+        Indexers = ApplyEnumeratedAttributeValueFilters,
+        Indices = ApplyTextAttributeValueFilters,
+        ApplyAttributeValueFilters = ApplyEnumeratedAttributeValueFilters | ApplyTextAttributeValueFilters,
+        AttributeValue = ApplyAttributeValueFilters
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using System.Windows.Data;
 
@@ -73,7 +73,7 @@ namespace Allevik.Client.Windows.ValueConverters
 								{
 									var p_0 = Expression.Parameter ( typeof ( bool [] ), "v" );
 
-									return (Func<bool [], bool>)DynamicExpression.ParseLambda ( new[] { p_0 }, typeof(bool), newExpression).Compile ();
+									return (Func<bool [], bool>)DynamicExpressionParser.ParseLambda ( new[] { p_0 }, typeof(bool), newExpression).Compile ();
 
 								}
 							).Invoke ( boolValues )

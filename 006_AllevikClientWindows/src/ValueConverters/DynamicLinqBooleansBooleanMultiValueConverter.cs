@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using System.Windows;
 using System.Windows.Data;
@@ -66,7 +66,7 @@ namespace Allevik.Client.Windows.ValueConverters
 								// index it as v[0], v[1] and so on.
 								var p_0 = System.Linq.Expressions.Expression.Parameter ( typeof ( bool [] ), "v");
 
-								return (Func<bool [], bool>)DynamicExpression.ParseLambda ( new[] { p_0 },typeof ( bool ),newExpression ).Compile ();
+								return (Func<bool [], bool>)DynamicExpressionParser.ParseLambda ( new[] { p_0 },typeof ( bool ),newExpression ).Compile ();
 
 							}
 						).Invoke(boolValues)

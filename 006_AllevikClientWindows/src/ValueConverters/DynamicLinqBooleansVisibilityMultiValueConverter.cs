@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using System.Windows;
 using System.Windows.Data;
@@ -64,7 +64,7 @@ namespace Allevik.Client.Windows.ValueConverters
 
 								// Compiled once per distinct parameter string and then reused by
 								// every binding in the process.
-								return (Func<bool [], bool>)DynamicExpression.ParseLambda ( new[] { p_0 },typeof ( bool ),newExpression ).Compile ();
+								return (Func<bool [], bool>)DynamicExpressionParser.ParseLambda ( new[] { p_0 },typeof ( bool ),newExpression ).Compile ();
 
 							}
 						).Invoke (boolValues)

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Allevik.ComponentModel.Extensions;
-using Allevik.Interfaces;
 
 namespace Allevik.Client.Views.Entities
 {

@@ -1,7 +1,5 @@
 using System;
 using System.ComponentModel;
-using Allevik.ComponentModel.Extensions;
-using Allevik.Interfaces;
 
 namespace Allevik.Client.Views.Entities
 {

@@ -1,10 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using Allevik.Client.Views.Collections;
-using Allevik.Entities;
-using Allevik.Services.Core;
-using Allevik.Transport.Messages.ViewService.SubscriptionChanges.Entity;
 
 
 namespace Allevik.Client.Views.Entities

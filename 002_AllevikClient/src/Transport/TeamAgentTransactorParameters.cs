@@ -1,0 +1,35 @@
+using System.Threading.Tasks;
+using System.Xml;
+using System.Xml.Linq;
+using Newtonsoft.Json;
+
+namespace Allevik.Transport
+{
+    /// <summary>
+    /// Where the team agent connects; saved with a team database.
+    /// </summary>
+    public class TeamAgentTransactorParameters
+    {
+        public const string XmlNamespaceUri = "http://schemas.valdeno.com/allevik/teamAgentParameters/v1.0";
+
+        public string Url { get; set; }
+
+        public static TeamAgentTransactorParameters Deserialize(XElement element) =>
+            new TeamAgentTransactorParameters { Url = element.Attribute("url")?.Value };
+
+        public async Task SerializeAsync(XmlWriter writer)
+        {
+            await writer.WriteStartElementAsync(null, "teamAgentParameters", XmlNamespaceUri).ConfigureAwait(false);
+            await writer.WriteAttributeStringAsync(null, "url", null, Url).ConfigureAwait(false);
+            await writer.WriteEndElementAsync().ConfigureAwait(false);
+        }
+
+        public async Task SerializeAsync(JsonTextWriter writer)
+        {
+            await writer.WriteStartObjectAsync().ConfigureAwait(false);
+            await writer.WritePropertyNameAsync("url").ConfigureAwait(false);
+            await writer.WriteValueAsync(Url).ConfigureAwait(false);
+            await writer.WriteEndObjectAsync().ConfigureAwait(false);
+        }
+    }
+}

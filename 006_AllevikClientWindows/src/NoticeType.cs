@@ -1,0 +1,11 @@
+namespace Allevik.Client.Windows
+{
+    /// <summary>
+    /// The kinds of notice that take turns (Configuration.NotifyOfPro, NotifyOfTeam).
+    /// </summary>
+    public enum NoticeType
+    {
+        Pro,
+        Team
+    }
+}
