@@ -98,10 +98,10 @@ namespace Allevik.Client.Management
                     .ConfigureAwait(false);
             }
 
-            // New and loaded attributes alike go under createdAttributes, keyed by their id.
+            // New and loaded attributes alike go under createOrUpdateAttributes, keyed by their id.
             await ((Transactor)ClientProxy.ChangeApplicationListener).ApplyChangesAsync(
                 new Allevik.Entities.ChangeSet(
-                    createdAttributes: new System.Collections.Generic.Dictionary<Guid, Allevik.Entities.Attribute>
+                    createOrUpdateAttributes: new System.Collections.Generic.Dictionary<Guid, Allevik.Entities.Attribute>
                 {
                     {attributeId, new Allevik.Entities.Attribute(Name, Notes, IsEnumeration)}
                 }), false)

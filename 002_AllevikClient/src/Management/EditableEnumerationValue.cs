@@ -60,7 +60,7 @@ namespace Allevik.Client.Management
 			// Saving is skipped only if Attribute was set to null after initialization.
 			if (_Attribute != null)
 				await ClientProxy.ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(
-					enumerationValues: new Dictionary<Guid, AttributeCorrelation<EnumerationValue>>
+					createOrUpdateEnumerationValues: new Dictionary<Guid, AttributeCorrelation<EnumerationValue>>
 					{
 						{
 							EnumerationValueId ?? Guid.NewGuid(),

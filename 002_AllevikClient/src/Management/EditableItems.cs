@@ -536,7 +536,7 @@ namespace Allevik.Client.Management
                         )
                     );
                 }
-                changeSet = new ChangeSet(interests: interestSet);
+                changeSet = new ChangeSet(createOrUpdateInterests: interestSet);
             }
             else
                 changeSet = null;
@@ -572,8 +572,8 @@ namespace Allevik.Client.Management
             }
             // Always built. Empty dictionaries become nulls.
             var attributeValueChangeSet = new ChangeSet(
-                attributeValues: (attributeValues.Count > 0) ? attributeValues : null,
-                attributeClears: (attributeClears.Count > 0) ? attributeClears.ToList() : null
+                createOrUpdateAttributeValues: (attributeValues.Count > 0) ? attributeValues : null,
+                deleteAttributeValues: (attributeClears.Count > 0) ? attributeClears.ToList() : null
             );
 
             ChangeSet itemChangeSet;
@@ -591,7 +591,7 @@ namespace Allevik.Client.Management
                         item = null;
                     itemSet.Add(itemId, new Item(name: _NameIsSet || item == null ? _Name : item.Name, notes: _NotesAreSet || item == null ? _Notes : item.Notes));
                 }
-                itemChangeSet = new ChangeSet(items: itemSet);
+                itemChangeSet = new ChangeSet(createOrUpdateItems: itemSet);
             }
             else
                 itemChangeSet = null;
@@ -604,7 +604,7 @@ namespace Allevik.Client.Management
             {
                 var itemId = ItemIds.First();
                 assignmentChangeSet = new ChangeSet(
-                        interests: _People.ToDictionary(
+                        createOrUpdateInterests: _People.ToDictionary(
                             (IBindableGuidEntity e) => Guid.NewGuid(),
                             (IBindableGuidEntity e) => new ItemPersonCorrelation<Interest>(itemId, e.Id, new Interest())
                         )

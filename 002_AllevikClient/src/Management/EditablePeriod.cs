@@ -193,11 +193,11 @@ namespace Allevik.Client.Management
 			if (_End < _Start) throw new FunctionalException(Text.EditablePeriodEndCannotPrecedeStartMessage, Text.EditablePeriodEndCannotPrecedeStartCaption);
 			// An unset person is saved as the proxy's own person. _Item must be set, which
 			// CommitChangesAsync checks.
-			return new ChangeSet(periodChanges: new Dictionary<Guid, ItemPersonCorrelation<Period>> { { PeriodId, new ItemPersonCorrelation<Period>(_Item.Id, _Person?.Id ?? ClientProxy.PersonId, new Period(_End, _Start, _Notes)) } });
+			return new ChangeSet(createOrUpdatePeriods: new Dictionary<Guid, ItemPersonCorrelation<Period>> { { PeriodId, new ItemPersonCorrelation<Period>(_Item.Id, _Person?.Id ?? ClientProxy.PersonId, new Period(_End, _Start, _Notes)) } });
 		}
 		public async Task CommitChangesAsync()
 		{
-			if (_Item != null) await ((Transactor)ClientProxy.ChangeApplicationListener).ApplyChangesAsync(GetChanges(), persistOnce: false).ConfigureAwait(false);
+			if (_Item != null) await ((Transactor)ClientProxy.ChangeApplicationListener).ApplyChangesAsync(GetChanges(), false).ConfigureAwait(false);
 		}
 
 		/// <summary>

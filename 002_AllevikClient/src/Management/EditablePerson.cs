@@ -120,7 +120,7 @@ namespace Allevik.Client.Management
         {
             return ClientProxy.ChangeApplicationListener.ApplyChangesAsync(
                 new ChangeSet(
-                    updatedPeople: new[]
+                    createOrUpdatePeople: new[]
                     {
                         new
                         {

@@ -191,5 +191,35 @@ namespace Allevik.Client.Management
                 await transactor.ApplyChangesAsync(changeSet, false).ConfigureAwait(false);
             }
         }
+
+        /// <summary>Returns the first element the asynchronous predicate accepts, tried in order, or the default.</summary>
+        internal static async Task<T> FirstOrDefaultAsync<T>(this IEnumerable<T> source, Func<T, Task<bool>> predicate)
+        {
+            foreach (var element in source)
+                if (await predicate(element).ConfigureAwait(false))
+                    return element;
+            return default;
+        }
+
+        /// <summary>Returns the value stored under the key, first storing the one the factory makes when there is none.</summary>
+        internal static async Task<TValue> GetOrAddAsync<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TKey, Task<TValue>> valueFactory)
+        {
+            if (!dictionary.TryGetValue(key, out var value))
+                dictionary[key] = value = await valueFactory(key).ConfigureAwait(false);
+            return value;
+        }
+
+        /// <summary>Like ToDictionary, but a repeated key keeps its first value instead of throwing.</summary>
+        internal static Dictionary<TKey, TValue> ToDictionaryIgnoreDuplicateKeys<TSource, TKey, TValue>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector, Func<TSource, TValue> valueSelector, IEqualityComparer<TKey> keyComparer)
+        {
+            var dictionary = new Dictionary<TKey, TValue>(keyComparer);
+            foreach (var element in source)
+                dictionary.TryAdd(keySelector(element), valueSelector(element));
+            return dictionary;
+        }
+
+        /// <summary>True when both dictionaries hold the same keys, with values equal under the comparer.</summary>
+        internal static bool EquivalentTo<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, IDictionary<TKey, TValue> other, IEqualityComparer<TValue> valueComparer) =>
+            dictionary.Count == other.Count && dictionary.All(kv => other.TryGetValue(kv.Key, out var value) && valueComparer.Equals(kv.Value, value));
     }
 }

@@ -60,8 +60,8 @@ namespace Allevik.Client.Reports
             AggregationChoicesUnsorted = AggregationColumns
                 .LiveSelect(
                     c => clientProxy.WrapBindableReferenceEntity(new BindableReferenceEntity(c.Header, c)),
-                    observedPropertyNames: new[] { nameof(IViewColumn.Header) },
-                    assignObservedProperty: (c, p, b) => b.WrapTarget.Name = c.Header
+                    selectorProperties: new[] { nameof(IViewColumn.Header) },
+                    updater: (c, p, b) => b.WrapTarget.Name = c.Header
                     );
             _AggregationChoices = AggregationChoicesUnsorted.LiveOrderBy(clientProxy.Owner, bre => bre.Name);
             // Picks the aggregable column with the highest ReportAggregablePriority, breaking ties
@@ -71,8 +71,8 @@ namespace Allevik.Client.Reports
 
             DelineationChoicesFromColumns = DelineationColumns.LiveSelect(
                 c => clientProxy.WrapBindableReferenceEntity(new BindableReferenceEntity(c.Header, c)),
-                observedPropertyNames: new[] { nameof(IViewColumn.Header) },
-                assignObservedProperty: (c, p, b) => b.WrapTarget.Name = c.Header
+                selectorProperties: new[] { nameof(IViewColumn.Header) },
+                updater: (c, p, b) => b.WrapTarget.Name = c.Header
                 );
 
             DelineationChoicesUnsorted = DelineationChoicesFromColumns;

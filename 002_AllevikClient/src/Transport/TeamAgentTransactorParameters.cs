@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Allevik.Transport
 {
@@ -16,6 +17,9 @@ namespace Allevik.Transport
 
         public static TeamAgentTransactorParameters Deserialize(XElement element) =>
             new TeamAgentTransactorParameters { Url = element.Attribute("url")?.Value };
+
+        public static TeamAgentTransactorParameters Deserialize(JToken token) =>
+            new TeamAgentTransactorParameters { Url = token["url"]?.Value<string>() };
 
         public async Task SerializeAsync(XmlWriter writer)
         {
