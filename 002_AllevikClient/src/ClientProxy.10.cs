@@ -163,7 +163,7 @@ namespace Allevik.Client
         }
 
         /// <summary>
-        /// Asynchronously starts the timing period of the person with regards to the item identified by the given ID.
+        /// Asynchronously moves the person's timing period to the item identified by the given ID.
         /// </summary>
         /// <param name="itemId">The ID of the item to begin timing.</param>
         /// <returns>A task which can be used to monitor the asynchronous operation.</returns>
