@@ -39,7 +39,7 @@ namespace Allevik.Client.Windows.Update {
           }
         }
         // Entries are separated by a blank line, i.e. two newlines.
-        return string.Join(string.Join("{0}{0}", Environment.NewLine), lines);
+        return string.Join(string.Format("{0}{0}", Environment.NewLine), lines);
       };
 
       // Shortens stack-trace source paths to the part after a Photon or Allevik folder.
