@@ -100,11 +100,11 @@ namespace Allevik
         /// <param name="table">The data.</param>
         /// <param name="headerRow">Whether the web browser should indicate the first row as the header.</param>
         /// <returns>HyperText Markup Language data.</returns>
-        [Obsolete("Something is wrong with this algorithm according to Office. Don't remove this attribute until it's fixed.", true)]
         public static string ConvertToHtml(IEnumerable<IEnumerable<object>> table, bool headerRow = false)
         {
             var sb = new StringBuilder("<table>");
             // With no rows, the output is just an empty table element, even if headerRow is true.
+            // Line breaks in a data cell become <br>.
             if (table.Any())
             {
                 if (headerRow)
@@ -113,7 +113,7 @@ namespace Allevik
                         "</tr></thead>");
                 sb.Append("<tbody>" +
                         string.Join(string.Empty, table.Skip(headerRow ? 1 : 0).Select(r =>
-                            "<tr>" + string.Join(string.Empty, r.Select(o => "<td>" + WebUtility.HtmlEncode(Convert.ToString(o)) + "</td>")) + "</tr>")) +
+                            "<tr>" + string.Join(string.Empty, r.Select(o => "<td>" + NewLine.Replace(WebUtility.HtmlEncode(Convert.ToString(o)), "<br>") + "</td>")) + "</tr>")) +
                     "</tbody>");
             }
             sb.Append("</table>");
@@ -126,19 +126,24 @@ namespace Allevik
         /// </summary>
         /// <param name="table">The data.</param>
         /// <returns>American National Standards Institute Rich Text Format data.</returns>
-        [Obsolete("Something is wrong with this algorithm according to Office. Don't remove this attribute until it's fixed.", true)]
         public static string ConvertToRtf(IEnumerable<IEnumerable<object>> table)
         {
-            // Backslashes are doubled before newlines are replaced, so the inserted \line control
-            // words are not escaped themselves.
-            return "{\\rtf1\\ansi\\deff0\r\n" +
+            // Each row gives its cell boundaries (2000 twips apart) before its cells. Backslashes and
+            // braces are escaped and other than ASCII written as \u before newlines are replaced, so
+            // the inserted \line control words are not escaped themselves.
+            return "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0 Calibri;}}\r\n" +
                 string.Join(Environment.NewLine, table.Select(row =>
-                    "\\trowd\r\n" +
+                    "\\trowd" + string.Concat(row.Select((cell, i) => "\\cellx" + (i + 1) * 2000)) + "\r\n" +
                     string.Join(Environment.NewLine, row.Select(cell =>
-                        NewLine.Replace(Convert.ToString(cell).Replace("\\", "\\\\"), "\\line") + "\\intbl\\cell")) +
+                        "\\pard\\intbl " + NewLine.Replace(RtfReserved.Replace(Convert.ToString(cell), m => m.Value[0] > 127 ? "\\u" + (short)m.Value[0] + "?" : "\\" + m.Value), "\\line ") + "\\cell")) +
                     "\r\n\\row")) +
             "\r\n}";
         }
+
+        /// <summary>
+        /// Matches what RTF text must escape: backslashes, braces and characters beyond ASCII.
+        /// </summary>
+        private static Regex RtfReserved = new Regex(@"[\\{}]|[^\x00-\x7f]");
 
         /// <summary>
         /// Converts a table of rows from columns from objects to Tab-Separated Values (IANA).

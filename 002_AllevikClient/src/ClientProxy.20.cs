@@ -51,9 +51,10 @@ namespace Allevik.Client {
 			if (_AwayOnIdle && considerAwayDetection) {
 				var userIdleTime = GetUserIdleTime();
 				var hasInvokedWhenUserReturns = false;
+				var userIdleTimeShrank = userIdleTime < LastUserIdleTime;
 				// Idle time shrinking since the last tick means the user came back; only then is
 				// timing control taken in multiple-user mode.
-				if ((userIdleTime < LastUserIdleTime) && UserMode == UserMode.Multiple && _CanTakeTimingControl) {
+				if (userIdleTimeShrank && UserMode == UserMode.Multiple && _CanTakeTimingControl) {
 					var registrarAsync = await ((Transactor)ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>(null, true).ConfigureAwait(false);
 					// The user counts as returned only if control was actually missing and taken
 					// here.
@@ -68,8 +69,9 @@ namespace Allevik.Client {
 					_UserIsAway = false;
 					OnPropertyChanged(nameof(UserIsAway));
 					await SetUserActiveAsync().ConfigureAwait(false);
-				} else {
-					// A zero or negative duration never marks the user away.
+				} else if (!_UserIsAway || userIdleTimeShrank) {
+					// A zero or negative duration never marks the user away. An away user is marked
+					// returned only by activity, so an idle time that stays zero keeps them away.
 					await SetUserIsAwayAsync((AwayOnIdleDuration > TimeSpan.Zero) && (userIdleTime >= AwayOnIdleDuration)).ConfigureAwait(false);
 				}
 			}

@@ -265,7 +265,7 @@ namespace Allevik.Client
 				IndexedFrame frame = await ((Transactor)ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
 				
 				DateTime now = DateTime.UtcNow.ApplyGranularity(TemporalGranularity.Second);
-				long todayDuration = !frame.PeriodIdsByPersonId[PersonId].Select(id => PeriodsById.TryGetValue(id, out IViewPeriod p) ? p : null).Where(p => p != null).Any() ? 0 : frame.PeriodIdsByPersonId[PersonId].Select(id => PeriodsById.TryGetValue(id, out IViewPeriod p) ? p : null).Where(p => p != null).Sum(p => p.Duration.Ticks);
+				long todayDuration = DurationBetween(frame, now.ToLocalTime().Date.ToUniversalTime(), now);
 
 				// The triggered flag latches, so the event fires once per crossing of the
 				// threshold. It clears again once the total drops back to or below the threshold.
@@ -298,7 +298,7 @@ namespace Allevik.Client
 
 				DateTime now = DateTime.UtcNow.ApplyGranularity(TemporalGranularity.Second);
 				DateTime domainStart = now - _WorkaholicDeterrentDomain.Value;
-				long durationInDomain = !frame.PeriodIdsByPersonId[PersonId].Select(id => PeriodsById.TryGetValue(id, out IViewPeriod p) ? p : null).Where(p => p != null).Any() ? 0 : frame.PeriodIdsByPersonId[PersonId].Select(id => PeriodsById.TryGetValue(id, out IViewPeriod p) ? p : null).Where(p => p != null).Sum(p => p.Duration.Ticks);
+				long durationInDomain = DurationBetween(frame, domainStart, now);
 
 				// Same latching as the break reminder: one event per crossing, reset at or below
 				// the threshold.
@@ -315,5 +315,12 @@ namespace Allevik.Client
 				}
 			}
 		}
+
+		/// <summary>
+		/// The ticks of the person's periods that fall between from and to.
+		/// </summary>
+		private long DurationBetween(IndexedFrame frame, DateTime from, DateTime to) =>
+			frame.PeriodIdsByPersonId[PersonId].Select(id => PeriodsById.TryGetValue(id, out IViewPeriod p) ? p : null).Where(p => p != null)
+				.Sum(p => Math.Max(0, ((p.End < to ? p.End : to) - (p.Start > from ? p.Start : from)).Ticks));
 	}
 }

@@ -940,7 +940,8 @@ namespace Allevik.Client
 
         /// <summary>
         /// Clears the person's away time and offers the time away as CurrentActionableReturnFromAway,
-        /// with the period that going away ended, if its end is near the away time.
+        /// with the period that going away ended, if its end is near the away time. Without such a
+        /// period the time is offered only when ResolveAwayWhenLeftNotTiming is set.
         /// </summary>
         public async Task SetUserActiveAsync()
         {
@@ -951,8 +952,10 @@ namespace Allevik.Client
             var periodLastTimed = PeriodsById.Values.Where(p => p.PersonId == PersonId).OrderByDescending(p => p.End).FirstOrDefault();
             person.WentAway = null;
             await ApplyChangeSetAsync(new ChangeSet(createOrUpdatePeople: new Dictionary<Guid, Person> { { PersonId, person } })).ConfigureAwait(false);
+            var leftTiming = IsPeriodEndNearAwayTime(periodLastTimed, wentAway);
             CurrentActionableReturnFromAway?.WrapTarget.Dismiss();
-            CurrentActionableReturnFromAway = WrapActionableReturnFromAway(new ActionableReturnFromAway(this, wentAway, DateTime.UtcNow.ApplyGranularity(TemporalGranularity.Second), IsPeriodEndNearAwayTime(periodLastTimed, wentAway) ? periodLastTimed : null));
+            if (leftTiming || _ResolveAwayWhenLeftNotTiming)
+                CurrentActionableReturnFromAway = WrapActionableReturnFromAway(new ActionableReturnFromAway(this, wentAway, DateTime.UtcNow.ApplyGranularity(TemporalGranularity.Second), leftTiming ? periodLastTimed : null));
         }
 
         public Task ClockChangedAsync(TimeSpan byAmount) => AdjustTimingStartTimeAsync(byAmount);

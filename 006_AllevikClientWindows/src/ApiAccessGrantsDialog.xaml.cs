@@ -68,7 +68,7 @@ namespace Allevik.Client.Windows
         public static void Present(Window owner) => new ApiAccessGrantsDialog
         {
             Owner = owner,
-            ApiAccessGrantsManager = Allevik.Client.ApiAccessGrantsManager.Create(ClientProxy)
+            ApiAccessGrantsManager = Allevik.Client.ApiAccessGrantsManager.Create(App.ClientProxy)
         }.ShowDialog();
 
         private void WindowLoaded(object sender, RoutedEventArgs e) => AddHelpButton(this, () => OpenManualTopic("managing-api-keys"));

@@ -139,8 +139,8 @@ namespace Allevik.Client.Windows
         }).Task.Unwrap();
 
         private static Task SaveDatabaseAsync(bool backgroundSave) => DatabasePath.EndsWith(".gsxdb", StringComparison.OrdinalIgnoreCase)
-            ? FlatFile.SaveXmlAsync(DatabaseFileAccessor, ClientProxy, backgroundSave)
-            : FlatFile.SaveAsync(DatabaseFileAccessor, ClientProxy, backgroundSave);
+            ? FlatFile.SaveAsXmlAsync(DatabaseFileAccessor, ClientProxy, backgroundSave)
+            : FlatFile.SaveAsJsonAsync(DatabaseFileAccessor, ClientProxy, backgroundSave);
 
         /// <summary>
         /// Saves and closes the mounted database; with setUserIdle the user is first set away.
@@ -356,7 +356,7 @@ namespace Allevik.Client.Windows
             if (Configuration != null)
                 Configuration.LastUpdateCheck = DateTime.UtcNow;
             if (interactive)
-                MessageDialog.Present(Current.GetVisibleWindow(), "No newer version is available.", "Check for Updates", MessageBoxImage.Information);
+                MessageDialog.Present(Current.GetVisibleWindow(), "No update source is served, so I found no newer version.", "Check for Updates", MessageBoxImage.Information);
             return Task.CompletedTask;
         }
 

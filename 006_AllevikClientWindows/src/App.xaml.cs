@@ -1,7 +1,6 @@
 using Microsoft.Shell;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using NuGet;
 using Photon.Web.Api.Client;
 using System;
 using System.ComponentModel;

@@ -1,6 +1,7 @@
 using Allevik.Client.Views.Entities;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -315,8 +316,6 @@ namespace Allevik.Client.Windows
         /// e.g. "PermissionDenied" gives "permission denied".
         /// </summary>
         public static string FromPascalCaseToPhrase(this string text) => Regex.Replace(text, "(?<=[a-z0-9])(?=[A-Z])", " ").ToLowerInvariant();
-
-        public static int IndexOf<T>(this T[] array, Predicate<T> match) => Array.FindIndex(array, match);
 
         #endregion Public Methods
     }

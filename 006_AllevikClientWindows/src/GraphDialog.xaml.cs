@@ -268,7 +268,7 @@ namespace Allevik.Client.Windows
             // same collection instance would raise CollectionChanged into this handler more than
             // once; a replaced collection keeps its earlier subscription.
             if (categoryHeaders != null)
-                categoryHeaders.CollectionChanged += CategoryHeaders_CollectionChanged;
+                ((INotifyCollectionChanged)categoryHeaders).CollectionChanged += CategoryHeaders_CollectionChanged;
             // Columns are rebuilt even when the headers are null, leaving only the optional
             // delineation column and the Total column.
             RefreshTableColumns();
@@ -478,7 +478,7 @@ namespace Allevik.Client.Windows
         {
             // The handler is static and is never removed here, so calling this twice without
             // UnregisterClientProxy registers it twice.
-            App.ClientProxy.AllViews.CollectionChanged += AllViews_CollectionChanged;
+            ((INotifyCollectionChanged)App.ClientProxy.AllViews).CollectionChanged += AllViews_CollectionChanged;
         }
 
         /// <summary>
@@ -499,7 +499,7 @@ namespace Allevik.Client.Windows
 
             dispatcher.SmartInvoke(() =>
             {
-                App.ClientProxy.AllViews.CollectionChanged -= AllViews_CollectionChanged;
+                ((INotifyCollectionChanged)App.ClientProxy.AllViews).CollectionChanged -= AllViews_CollectionChanged;
                 // Closing a window raises Closed, which disposes that window's graph.
                 foreach (var window in System.Windows.Application.Current.Windows.OfType<GraphDialog>())
                     window.Close();

@@ -677,7 +677,7 @@ namespace Allevik.Client.Windows {
         /// alive for the life of the client proxy.
         /// </summary>
         public static void RegisterClientProxy() {
-            App.ClientProxy.AllViews.CollectionChanged += AllViews_CollectionChanged;
+            ((System.Collections.Specialized.INotifyCollectionChanged)App.ClientProxy.AllViews).CollectionChanged += AllViews_CollectionChanged;
         }
 
         /// <summary>
@@ -742,7 +742,7 @@ namespace Allevik.Client.Windows {
             if(application == null)
                 return;
             application.Dispatcher?.SmartInvoke(() => {
-                App.ClientProxy.AllViews.CollectionChanged -= AllViews_CollectionChanged;
+                ((System.Collections.Specialized.INotifyCollectionChanged)App.ClientProxy.AllViews).CollectionChanged -= AllViews_CollectionChanged;
                 foreach(var graphDialog in Application.Current.Windows.OfType<LightGraphDialog>())
                     graphDialog.Close();
             }, System.Windows.Threading.DispatcherPriority.Send);

@@ -79,7 +79,7 @@ namespace Allevik.Client.Windows {
         /// </summary>
         public static async Task PresentModify(Window owner, IViewPeriod viewPeriod, bool focusNotes = false) {
             try {
-                // isAdd is passed as true here as well, alongside periodId.
+                // considerTimingState is passed as true here as well, alongside periodId.
                 using (var editablePeriod = await Management.EditablePeriod.CreateAsync(App.ClientProxy, periodId: viewPeriod.Id, considerTimingState: true)) {
                     new PeriodEditor() {
                         FocusNotes = focusNotes,

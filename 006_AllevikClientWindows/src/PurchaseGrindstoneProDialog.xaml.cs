@@ -1,4 +1,3 @@
-using Photon.Web.Api.Client;
 using System;
 using System.Windows;
 
@@ -6,7 +5,7 @@ namespace Allevik.Client.Windows
 {
 	public partial class PurchaseGrindstoneProDialog : Window
 	{
-		public static GrindstoneProLicense Present(Window owner)
+		public static ProLicense Present(Window owner)
 		{
 			var masterWindow = new PurchaseGrindstoneProDialog()
 			{
@@ -19,7 +18,7 @@ namespace Allevik.Client.Windows
 				if (masterWindow.oneMonth.IsChecked ?? false)
 				{
 					var today = DateTime.UtcNow.Date;
-					return new GrindstoneProLicense
+					return new ProLicense
 					{
 						End = today.AddMonths(1),
 						Start = today
@@ -27,7 +26,7 @@ namespace Allevik.Client.Windows
 				}
 				else if (masterWindow.lifetime.IsChecked ?? false)
 				{
-					return new GrindstoneProLicense();
+					return new ProLicense();
 				}
 			}
 

@@ -1,4 +1,3 @@
-using Valdeno.Extensions;
 using Microsoft.Win32;
 using Allevik;
 using Allevik.Client;
@@ -240,7 +239,7 @@ namespace Allevik.Client.Windows
               // named after the Windows user name.
               var core = await (new Core(hasBackingStore: false)).StartFlowStackAsync().ConfigureAwait(false);
               var personId = Guid.NewGuid();
-              await core.ApplyChangesAsync(new ChangeSet(persons: new Dictionary<Guid, Person> { [personId] = new Person(Environment.UserName) }), false).ConfigureAwait(false);
+              await core.ApplyChangesAsync(new ChangeSet(createOrUpdatePeople: new Dictionary<Guid, Person> { [personId] = new Person(Environment.UserName) }), false).ConfigureAwait(false);
               var clientProxyConfiguration = App.CreateClientProxyConfiguration();
               clientProxyConfiguration.PersonId = personId;
               clientProxyConfiguration.UserMode = UserMode.Single;
@@ -263,7 +262,7 @@ namespace Allevik.Client.Windows
             {
               var core = await (new Core(hasBackingStore: false)).StartFlowStackAsync().ConfigureAwait(false);
               var personId = Guid.NewGuid();
-              await core.ApplyChangesAsync(new ChangeSet(persons: new Dictionary<Guid, Person> { [personId] = new Person(Environment.UserName) }), false).ConfigureAwait(false);
+              await core.ApplyChangesAsync(new ChangeSet(createOrUpdatePeople: new Dictionary<Guid, Person> { [personId] = new Person(Environment.UserName) }), false).ConfigureAwait(false);
               var clientProxyConfiguration = App.CreateClientProxyConfiguration();
               clientProxyConfiguration.PersonId = personId;
               clientProxyConfiguration.UserMode = UserMode.Single;

@@ -55,7 +55,7 @@ namespace Allevik.Client.Windows
                     // These subscriptions are made on each assignment and are never removed here.
                     viewBase.PropertyChanged += view.View_PropertyChanged;
 
-                    viewBase.ViewColumns.CollectionChanged += view.ViewColumns_CollectionChanged;
+                    ((System.Collections.Specialized.INotifyCollectionChanged)viewBase.ViewColumns).CollectionChanged += view.ViewColumns_CollectionChanged;
 
                     view.gridView.Columns.CollectionChanged += view.GridView_Columns_CollectionChanged;
                 }));
@@ -739,9 +739,9 @@ namespace Allevik.Client.Windows
                     throw new NotSupportedException("Don't know how to delete those!");
                 }
             }
-            catch (ChangeSetRejectedException ex) when (ex.Reason >= SubmittedChangeSetRejectionReason.DeleteWithChildren && ex.Reason <= SubmittedChangeSetRejectionReason.ChangeAttributesRequired)
+            catch (ChangeSetRejectedException ex) when (ex.Reason >= ChangeSetRejectionReason.CannotDeleteNonExistentAttribute && ex.Reason <= ChangeSetRejectionReason.CannotDeleteNonExistentPerson)
             {
-                // For these rejection reasons the delete did not happen. Refreshing the
+                // The entities were already gone, so the delete did not happen. Refreshing the
                 // ItemsSource binding redraws the list from the unchanged view.
                 this.listView.GetBindingExpression(ItemsControl.ItemsSourceProperty).UpdateTarget();
             }

@@ -10,7 +10,6 @@ namespace Allevik.Client.Windows
 	using Allevik.Client;
 	using Allevik.Client.Views;
 	using Allevik.Client.Views.Entities;
-	using Allevik.UI.Dynamic;
 
 	using Extensions = Allevik.Client.Extensions;
 

@@ -314,13 +314,11 @@ namespace Allevik.Client.Reports
             return Utilities.ConvertToCsv(GetTableForExport());
         }
 
-        [Obsolete("Something is wrong with this algorithm according to Office. Don't remove this attribute until it's fixed.", true)]
         public string GenerateHtml()
         {
             return Utilities.ConvertToHtml(GetTableForExport(), true);
         }
 
-        [Obsolete("Something is wrong with this algorithm according to Office. Don't remove this attribute until it's fixed.", true)]
         public string GenerateRtf()
         {
             return Utilities.ConvertToRtf(GetTableForExport());
@@ -793,8 +791,8 @@ namespace Allevik.Client.Reports
                     Series = series.ToList();
                     TotalSeries = totalSeries;
                     // The total series is always last in SeriesWithTotal, which is the row order
-                    // the export writes.
-                    SeriesWithTotal = series.Concat(new[] { totalSeries }).ToList();
+                    // the export writes; undelineated, it is the only series.
+                    SeriesWithTotal = DelineateSeries ? series.Concat(new[] { totalSeries }).ToList() : Series;
 
                     if (View.LastBindableGraphConfiguration == null)
                         View.LastBindableGraphConfiguration = View.WrapTarget.ClientProxy.WrapTarget.WrapBindableGraphConfiguration(new BindableGraphConfiguration());

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Net;
 using System.Reflection;
-using System.Text;
 using System.Threading.Tasks;
 using Allevik.Client.Localization;
 using Allevik.Client.Management;
@@ -219,29 +217,13 @@ namespace Allevik.Client.Views
             return rows;
         }
 
-        public string GenerateCsv(bool includeHeaders, IEnumerable<Guid> includeOnlyElements = null) =>
-            string.Join("\r\n", Rows(includeHeaders, includeOnlyElements).Select(r => string.Join(",", r.Select(v => "\"" + v.Replace("\"", "\"\"") + "\""))));
+        public string GenerateCsv(bool includeHeaders, IEnumerable<Guid> includeOnlyElements = null) => Utilities.ConvertToCsv(Rows(includeHeaders, includeOnlyElements));
 
-        public string GenerateTsv(bool includeHeaders, IEnumerable<Guid> includeOnlyElements = null) =>
-            string.Join("\r\n", Rows(includeHeaders, includeOnlyElements).Select(r => string.Join("\t", r.Select(v => v.Replace("\t", " ").Replace("\r", " ").Replace("\n", " ")))));
+        public string GenerateTsv(bool includeHeaders, IEnumerable<Guid> includeOnlyElements = null) => Utilities.ConvertToTsv(Rows(includeHeaders, includeOnlyElements));
 
-        public string GenerateHtml(bool includeHeaders, IEnumerable<Guid> includeOnlyElements = null) =>
-            "<table>" + string.Concat(Rows(includeHeaders, includeOnlyElements).Select(r => "<tr>" + string.Concat(r.Select(v => "<td>" + WebUtility.HtmlEncode(v) + "</td>")) + "</tr>")) + "</table>";
+        public string GenerateHtml(bool includeHeaders, IEnumerable<Guid> includeOnlyElements = null) => Utilities.ConvertToHtml(Rows(includeHeaders, includeOnlyElements), includeHeaders);
 
-        public string GenerateRtf(bool includeHeaders, IEnumerable<Guid> includeOnlyElements = null)
-        {
-            var rtf = new StringBuilder(@"{\rtf1\ansi ");
-            foreach (var row in Rows(includeHeaders, includeOnlyElements))
-            {
-                rtf.Append(@"\trowd");
-                for (var i = 1; i <= row.Count; i++)
-                    rtf.Append(@"\cellx" + i * 2000);
-                foreach (var value in row)
-                    rtf.Append(string.Concat(value.Select(ch => ch == '\\' || ch == '{' || ch == '}' ? "\\" + ch : ch > 127 ? @"\u" + (int)ch + "?" : ch.ToString()))).Append(@"\cell ");
-                rtf.Append(@"\row ");
-            }
-            return rtf.Append("}").ToString();
-        }
+        public string GenerateRtf(bool includeHeaders, IEnumerable<Guid> includeOnlyElements = null) => Utilities.ConvertToRtf(Rows(includeHeaders, includeOnlyElements));
 
         public Dictionary<string, string> GenerateAllFormats(bool includeHeaders, IEnumerable<Guid> includeOnlyElements = null) => new Dictionary<string, string>
         {
