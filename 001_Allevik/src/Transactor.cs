@@ -687,8 +687,8 @@ namespace Allevik
         }
 
         /// <summary>
-        /// Attaches registrant as the newest child of this node and then connects the flow from
-        /// this node. All of this runs under the exclusive flow-stack lock.
+        /// Attaches registrant as the newest child of this node and then connects it. All of
+        /// this runs under the exclusive flow-stack lock.
         /// </summary>
         public async Task<T> ConnectAsync<T>(T registrant)
             where T : Transactor
@@ -700,12 +700,14 @@ namespace Allevik
                 if (registrant._Registrar != null)
                     throw new Exception();
 
-                // The parent link is set before the child is added to the list, so the child
-                // already points here when StartFlowStackAsync walks it.
+                // The parent link is set before the child is added to the list. Only the new
+                // registrant is connected: restarting this node's flow would make a parent that
+                // is not the root leave its own registrar.
                 registrant._Registrar = this;
                 _Registrants.Add(registrant);
 
-                await StartFlowStackAsync().ConfigureAwait(false);
+                registrant._IsConnected = true;
+                await registrant.RaiseConnectedAsync().ConfigureAwait(false);
                 return registrant;
             }).ConfigureAwait(false);
         }

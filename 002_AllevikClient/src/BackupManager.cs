@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Nito.AsyncEx;
-using Photon.Web.Api.Client;
 using Allevik.Client.Localization;
 using Allevik.Entities;
 
@@ -351,6 +350,10 @@ namespace Allevik.Client
         {
             using (ManifestAccess.Lock())
             {
+                if (BackupDirectory == null)
+                {
+                    return null;
+                }
                 // A default tuple has Guid.Empty, which stands for "path not in the manifest".
                 var (DatabaseId, Local, Paths) = Manifest.FirstOrDefault(i => i.Paths.Any(p => p.Equals(fullPath, StringComparison.OrdinalIgnoreCase)));
                 if (DatabaseId == Guid.Empty)
@@ -370,6 +373,11 @@ namespace Allevik.Client
 
             await LockManifestAccessAsync(async () =>
             {
+                // Without a backup folder there is no manifest to keep.
+                if (BackupDirectory == null)
+                {
+                    return;
+                }
                 BackupDirectory.Refresh();
                 if (!BackupDirectory.Exists)
                 {
@@ -544,6 +552,10 @@ namespace Allevik.Client
 
         public IEnumerable<FileInfo> GetRecoveryOptions(string path)
         {
+            if (BackupDirectory == null)
+            {
+                return null;
+            }
             var (DatabaseId, Local, Paths) = Manifest.FirstOrDefault(mi => mi.Paths.Any(p => p.Equals(path, StringComparison.OrdinalIgnoreCase)));
             if (DatabaseId != Guid.Empty)
             {

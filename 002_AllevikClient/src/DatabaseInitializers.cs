@@ -54,7 +54,7 @@ namespace Allevik.Client
 			var batchesToSync = new List<Guid>();
 
 			var priorityAttributeId = Guid.NewGuid();
-			attributes.Add(priorityAttributeId, new Allevik.Entities.Attribute(Allevik.Client.Localization.Text.DatabaseInitializerStandardPriority));
+			attributes.Add(priorityAttributeId, new Allevik.Entities.Attribute(Allevik.Client.Localization.Text.DatabaseInitializerStandardPriority, null, true));
 			var priorityAttributeValueLowId = Guid.NewGuid();
 			enumerationValues.Add(priorityAttributeValueLowId, new AttributeCorrelation<EnumerationValue>(priorityAttributeId, new EnumerationValue(Allevik.Client.Localization.Text.DatabaseInitializerStandardPriorityLow)));
 			var priorityAttributeValueMediumId = Guid.NewGuid();
@@ -114,7 +114,7 @@ namespace Allevik.Client
 			var batchesToSync = new List<Guid>();
 
 			var activityAttributeId = Guid.NewGuid();
-			attributes.Add(activityAttributeId, new Allevik.Entities.Attribute(Allevik.Client.Localization.Text.DatabaseInitializerStudentActivity));
+			attributes.Add(activityAttributeId, new Allevik.Entities.Attribute(Allevik.Client.Localization.Text.DatabaseInitializerStudentActivity, null, true));
 			var activityAttributeValueLectureId = Guid.NewGuid();
 			enumerationValues.Add(activityAttributeValueLectureId, new AttributeCorrelation<EnumerationValue>(activityAttributeId, new EnumerationValue(Allevik.Client.Localization.Text.DatabaseInitializerStudentActivityLecture)));
 			var activityAttributeValueLabId = Guid.NewGuid();
@@ -129,7 +129,7 @@ namespace Allevik.Client
 			enumerationValues.Add(activityAttributeValueExamId, new AttributeCorrelation<EnumerationValue>(activityAttributeId, new EnumerationValue(Allevik.Client.Localization.Text.DatabaseInitializerStudentActivityExam)));
 
 			var classAttributeId = Guid.NewGuid();
-			attributes.Add(classAttributeId, new Allevik.Entities.Attribute(Allevik.Client.Localization.Text.DatabaseInitializerStudentClass));
+			attributes.Add(classAttributeId, new Allevik.Entities.Attribute(Allevik.Client.Localization.Text.DatabaseInitializerStudentClass, null, true));
 			// These remain Guid.Empty without sample data. They are then never added or
 			// referenced, because both uses sit inside includeSampleData branches.
 			var classAttributeValueCalculusId = Guid.Empty;

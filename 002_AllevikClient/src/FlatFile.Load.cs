@@ -28,40 +28,42 @@ namespace Allevik.Client
 
         public static async Task<LoadedClientProxy> LoadJsonAsync(FileAccessorBase fileAccessor, Transactor transactor, ClientProxyConfiguration config)
         {
-            Stream readStream = await fileAccessor.GetReadStreamAsync().ConfigureAwait(false);
-            JToken token;
-            using (JsonTextReader textReader = new JsonTextReader(new StreamReader(readStream)))
-            {
-                textReader.CloseInput = false;
-                // Dates stay strings, as the XML loader reads them.
-                textReader.DateParseHandling = DateParseHandling.None;
-                token = await JToken.ReadFromAsync(textReader).ConfigureAwait(false);
-            }
-
-            try
-            {
-                return await Load(config, (JObject)token, transactor).ConfigureAwait(false);
-            }
-            finally
-            {
-                fileAccessor.ReleaseLock();
-            }
+            // Dates stay strings, as the XML loader reads them.
+            var token = JToken.ReadFrom(new JsonTextReader(new StringReader(await ReadFileAsync(fileAccessor).ConfigureAwait(false))) { DateParseHandling = DateParseHandling.None });
+            return await Load(config, (JObject)token, transactor).ConfigureAwait(false);
         }
 
         public static async Task<LoadedClientProxy> LoadXmlAsync(FileAccessorBase fileAccessor, Transactor transactor, ClientProxyConfiguration config)
         {
-            Stream readStream = await fileAccessor.GetReadStreamAsync().ConfigureAwait(false);
-            string documentString = await new StreamReader(readStream).ReadToEndAsync().ConfigureAwait(false);
-            XDocument document = XDocument.Parse(documentString);
+            XDocument document = XDocument.Parse(await ReadFileAsync(fileAccessor).ConfigureAwait(false));
+            return await Load(config, document.Element(XName.Get("localDatabase", LocalDatabaseXmlNamespaceUri)), transactor).ConfigureAwait(false);
+        }
 
+        /// <summary>
+        /// Reads the whole file; the accessor's lock is left as it was found, as the app holds it
+        /// while a database is open.
+        /// </summary>
+        static async Task<string> ReadFileAsync(FileAccessorBase fileAccessor)
+        {
+            var locked = fileAccessor.IsLockAcquired;
             try
             {
-                return await Load(config, document.Element(XName.Get("localDatabase", LocalDatabaseXmlNamespaceUri)), transactor).ConfigureAwait(false);
+                return await new StreamReader(await fileAccessor.GetReadStreamAsync().ConfigureAwait(false)).ReadToEndAsync().ConfigureAwait(false);
             }
             finally
             {
-                fileAccessor.ReleaseLock();
+                RestoreLock(fileAccessor, locked);
             }
+        }
+
+        /// <summary>
+        /// Releasing the lock closes the streams, which writes the last block of an encrypted file.
+        /// </summary>
+        static void RestoreLock(FileAccessorBase fileAccessor, bool locked)
+        {
+            fileAccessor.ReleaseLock();
+            if (locked)
+                fileAccessor.AcquireLock();
         }
 
         #endregion
@@ -208,8 +210,6 @@ namespace Allevik.Client
                         Type.GetType(element.Attribute(XName.Get("t")).Value)))
                     .ToArray();
 
-        /// <summary>
-        /// Loads a <see cref="ClientProxy"/> and its client hierarchy from the XML of its local databases.
         /// <summary>
         /// This rebuilds a view predicate from the "predicate" element written by
         /// WritePredicateDefinitionAsync. Each "f" child becomes one filter on the property named
@@ -367,16 +367,16 @@ namespace Allevik.Client
         }
 
         /// <summary>
-        /// The accessor's write stream truncates the file; releasing the lock disposes the streams,
-        /// which writes the last block of an encrypted file.
+        /// The accessor's write stream truncates the file.
         /// </summary>
         static async Task WriteFileAsync(FileAccessorBase fileAccessor, MemoryStream content)
         {
+            var locked = fileAccessor.IsLockAcquired;
             try {
                 content.WriteTo(await fileAccessor.GetWriteStreamAsync().ConfigureAwait(false));
             }
             finally {
-                fileAccessor.ReleaseLock();
+                RestoreLock(fileAccessor, locked);
             }
         }
 

@@ -328,6 +328,8 @@ namespace Allevik.Client
             }
 
             await writer.WriteEndArrayAsync().ConfigureAwait(false);
+
+            await writer.WriteEndObjectAsync().ConfigureAwait(false);
         }
     }
 }

@@ -74,7 +74,7 @@ namespace Allevik.Client.Legacy
 				"SELECT COUNT(*) FROM Settings WHERE ClientAccessKey IS NOT NULL").ConfigureAwait(false);
 			// The database pairing check; a client access key in Settings means the database is
 			// already paired with a server, so conversion is refused before anything is built.
-			var clientAccessKeyExists = (int)clientAccessKeyExistsAsObject > 0;
+			var clientAccessKeyExists = Convert.ToInt32(clientAccessKeyExistsAsObject) > 0;
 			if (clientAccessKeyExists)
 				throw new FunctionalException(Localization.Text.ArtemisTaskForcePairingNotAllowedMessage, Localization.Text.ArtemisTaskForcePairingNotAllowedCaption);
 
@@ -83,7 +83,7 @@ namespace Allevik.Client.Legacy
 			var person = new Person(userName);
 			var attributes = new Dictionary<Guid, Attribute>();
 			foreach (ResultRow row in (await artemisDatabaseConnection.ExecuteQueryAsync("SELECT * FROM CustomFields").ConfigureAwait(false)).Rows)
-				attributes.Add((Guid)row["Id"], new Attribute(row["Name"].ConvertToStringDb(), row["Notes"].ConvertToStringDb()));
+				attributes.Add(Guid.Parse(row["Id"].ToString()), new Attribute(row["Name"].ConvertToStringDb(), row["Notes"].ConvertToStringDb()));
 
 			// Create items and interests.
 			var items = new Dictionary<Guid, Item>();
@@ -91,7 +91,7 @@ namespace Allevik.Client.Legacy
             foreach (ResultRow row in (await artemisDatabaseConnection.ExecuteQueryAsync("SELECT * FROM Tasks").ConfigureAwait(false)).Rows)
 			{
 				// Create an item.
-				var itemId = (Guid)row["Id"];
+				var itemId = Guid.Parse(row["Id"].ToString());
 				items.Add(
 					itemId,
 					new Item(
@@ -102,19 +102,16 @@ namespace Allevik.Client.Legacy
 				var estimateObject = row["Estimate"];
 				var dueObject = row["Due"];
 				var completeObject = row["Complete"];
-				// The null check compares to plain null, but each field is tested again with
-				// IsNullDb below, so a row whose three columns are all database nulls can still
-				// get an interest with no values set.
-				if (estimateObject != null || dueObject != null || completeObject != null)
+				if (!estimateObject.IsNullDb() || !dueObject.IsNullDb() || !completeObject.IsNullDb())
 				{
 					// Assign interest values.
 					var interest = new Interest();
 					if (!estimateObject.IsNullDb())
 						interest.Estimate = TimeSpan.FromSeconds(Convert.ToDouble(estimateObject)).ApplyGranularity(TemporalGranularity.Second);
 					if (!dueObject.IsNullDb())
-						interest.Due = ((DateTime)dueObject).ToUniversalTime().ApplyGranularity(TemporalGranularity.Second);
+						interest.Due = Convert.ToDateTime(dueObject).ToUniversalTime().ApplyGranularity(TemporalGranularity.Second);
 					if (!completeObject.IsNullDb())
-						interest.Complete = ((DateTime)completeObject).ToUniversalTime().ApplyGranularity(TemporalGranularity.Second);
+						interest.Complete = Convert.ToDateTime(completeObject).ToUniversalTime().ApplyGranularity(TemporalGranularity.Second);
 
 					// Add the interest.
 					interests.Add(
@@ -131,21 +128,21 @@ namespace Allevik.Client.Legacy
 			foreach (ResultRow row in (await artemisDatabaseConnection.ExecuteQueryAsync("SELECT * FROM CustomValues").ConfigureAwait(false)).Rows)
 				attributeValues.Add(
 					new AttributeObjectCompositeKey(
-						(Guid)row["CustomFieldId"],
-						(Guid)row["TaskId"]),
+						Guid.Parse(row["CustomFieldId"].ToString()),
+						Guid.Parse(row["TaskId"].ToString())),
 					row["Value"].ConvertToStringDb());
 			
 			// Create periods.
 			var periods = new Dictionary<Guid, ItemPersonCorrelation<Period>>();
 			foreach (var row in (await artemisDatabaseConnection.ExecuteQueryAsync("SELECT * FROM Times").ConfigureAwait(false)).Rows)
 				periods.Add(
-					(Guid)row["Id"],
+					Guid.Parse(row["Id"].ToString()),
 					new ItemPersonCorrelation<Period>(
-						(Guid)row["TaskId"],
+						Guid.Parse(row["TaskId"].ToString()),
 						personId,
 						new Period(
-							((DateTime)row["End"]).ToUniversalTime().ApplyGranularity(TemporalGranularity.Second),
-							((DateTime)row["Start"]).ToUniversalTime().ApplyGranularity(TemporalGranularity.Second),
+							Convert.ToDateTime(row["End"]).ToUniversalTime().ApplyGranularity(TemporalGranularity.Second),
+							Convert.ToDateTime(row["Start"]).ToUniversalTime().ApplyGranularity(TemporalGranularity.Second),
 							row["Notes"].ConvertToStringDb())));
 
 			// Close the database.

@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
@@ -15,16 +16,23 @@ namespace Allevik.Transport
 
         public string Url { get; set; }
 
+        /// <summary>
+        /// This device's pairing with the team, set by pairing and kept for the next session.
+        /// </summary>
+        public Guid? PairedClientId { get; set; }
+
         public static TeamAgentTransactorParameters Deserialize(XElement element) =>
-            new TeamAgentTransactorParameters { Url = element.Attribute("url")?.Value };
+            new TeamAgentTransactorParameters { Url = element.Attribute("url")?.Value, PairedClientId = (Guid?)element.Attribute("pairedClientId") };
 
         public static TeamAgentTransactorParameters Deserialize(JToken token) =>
-            new TeamAgentTransactorParameters { Url = token["url"]?.Value<string>() };
+            new TeamAgentTransactorParameters { Url = token["url"]?.Value<string>(), PairedClientId = (Guid?)token["pairedClientId"] };
 
         public async Task SerializeAsync(XmlWriter writer)
         {
             await writer.WriteStartElementAsync(null, "teamAgentParameters", XmlNamespaceUri).ConfigureAwait(false);
             await writer.WriteAttributeStringAsync(null, "url", null, Url).ConfigureAwait(false);
+            if (PairedClientId != null)
+                await writer.WriteAttributeStringAsync(null, "pairedClientId", null, PairedClientId.ToString()).ConfigureAwait(false);
             await writer.WriteEndElementAsync().ConfigureAwait(false);
         }
 
@@ -33,6 +41,11 @@ namespace Allevik.Transport
             await writer.WriteStartObjectAsync().ConfigureAwait(false);
             await writer.WritePropertyNameAsync("url").ConfigureAwait(false);
             await writer.WriteValueAsync(Url).ConfigureAwait(false);
+            if (PairedClientId != null)
+            {
+                await writer.WritePropertyNameAsync("pairedClientId").ConfigureAwait(false);
+                await writer.WriteValueAsync(PairedClientId.ToString()).ConfigureAwait(false);
+            }
             await writer.WriteEndObjectAsync().ConfigureAwait(false);
         }
     }
