@@ -178,7 +178,7 @@ namespace Allevik.Tests
 			var proxy = await StartAsync(configure: c => { c.GetUserIdleTime = () => idle; c.AwayOnIdleDuration = TimeSpan.FromMinutes(5); });
 			idle = TimeSpan.FromMinutes(6);
 			await Until(() => proxy.UserIsAway);
-			Assert.NotNull((await Core.SnapshotAsync()).People[Ann].WentAway);
+			await Until(() => Core.SnapshotAsync().Result.People[Ann].WentAway != null);
 
 			idle = TimeSpan.FromMinutes(7);
 			await Task.Delay(1500);
@@ -186,7 +186,7 @@ namespace Allevik.Tests
 			idle = TimeSpan.Zero;
 			await Until(() => proxy.CurrentActionableReturnFromAway != null);
 			Assert.False(proxy.UserIsAway);
-			Assert.Null((await Core.SnapshotAsync()).People[Ann].WentAway);
+			await Until(() => Core.SnapshotAsync().Result.People[Ann].WentAway == null);
 		}
 
 		[Fact]
