@@ -18,64 +18,51 @@ namespace Allevik.Client
 	public sealed partial class ClientProxy : IClientProxy, IWrapped<ClientProxy>, INotifyPropertyChanged
 	{
 		/// <summary>
-		/// The view is created and registered under the entity lock, so no attribute change falls
-		/// between reading the attributes for its columns and its registration; both lists gain the
-		/// view together under ViewLock.
+		/// The view is fully created outside the lock; only the registration into both lists is
+		/// locked, so both lists always gain the view together under ViewLock.
 		/// </summary>
-		public Task<IView<IViewInterest>> CreateInterestViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewInterest> predicateDefinition = null)
+		public async Task<IView<IViewInterest>> CreateInterestViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewInterest> predicateDefinition = null)
 		{
-			return LockEntityAccessAsync(async () =>
+			IView<IViewInterest> view = await View<IViewInterest>.CreateAsync(this, baseSettings, predicateDefinition, Interests, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
+			lock (ViewLock)
 			{
-				IView<IViewInterest> view = await View<IViewInterest>.CreateAsync(this, baseSettings, predicateDefinition, Interests, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
-				lock (ViewLock)
-				{
-					_InterestViews.Add(view);
-					_AllViews.Add(view);
-					return view;
-				}
-			});
+				_InterestViews.Add(view);
+				_AllViews.Add(view);
+				return view;
+			}
 		}
 
-		public Task<IView<IViewItem>> CreateItemViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewItem> predicateDefinition = null)
+		public async Task<IView<IViewItem>> CreateItemViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewItem> predicateDefinition = null)
 		{
-			return LockEntityAccessAsync(async () =>
+			IView<IViewItem> view = await View<IViewItem>.CreateAsync(this, baseSettings, predicateDefinition, Items, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
+			lock (ViewLock)
 			{
-				IView<IViewItem> view = await View<IViewItem>.CreateAsync(this, baseSettings, predicateDefinition, Items, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
-				lock (ViewLock)
-				{
-					_ItemViews.Add(view);
-					_AllViews.Add(view);
-					return view;
-				}
-			});
+				_ItemViews.Add(view);
+				_AllViews.Add(view);
+				return view;
+			}
 		}
 
-		public Task<IView<IViewPeriod>> CreatePeriodViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewPeriod> predicateDefinition = null)
+		public async Task<IView<IViewPeriod>> CreatePeriodViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewPeriod> predicateDefinition = null)
 		{
-			return LockEntityAccessAsync(async () =>
+			IView<IViewPeriod> view = await View<IViewPeriod>.CreateAsync(this, baseSettings, predicateDefinition, Periods, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
+			lock (ViewLock)
 			{
-				IView<IViewPeriod> view = await View<IViewPeriod>.CreateAsync(this, baseSettings, predicateDefinition, Periods, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
-				lock (ViewLock)
-				{
-					_PeriodViews.Add(view);
-					_AllViews.Add(view);
-					return view;
-				}
-			});
+				_PeriodViews.Add(view);
+				_AllViews.Add(view);
+				return view;
+			}
 		}
 
-		public Task<IView<IViewPerson>> CreatePersonViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewPerson> predicateDefinition = null)
+		public async Task<IView<IViewPerson>> CreatePersonViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewPerson> predicateDefinition = null)
 		{
-			return LockEntityAccessAsync(async () =>
+			IView<IViewPerson> view = await View<IViewPerson>.CreateAsync(this, baseSettings, predicateDefinition, People, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
+			lock (ViewLock)
 			{
-				IView<IViewPerson> view = await View<IViewPerson>.CreateAsync(this, baseSettings, predicateDefinition, People, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
-				lock (ViewLock)
-				{
-					_PersonViews.Add(view);
-					_AllViews.Add(view);
-					return view;
-				}
-			});
+				_PersonViews.Add(view);
+				_AllViews.Add(view);
+				return view;
+			}
 		}
 
 		private async Task<bool> RemoveDatabaseSettingsCriteriaCoreAsync(string name)
