@@ -18,10 +18,15 @@ namespace Allevik.Client
 	public sealed partial class ClientProxy : IClientProxy, IWrapped<ClientProxy>, INotifyPropertyChanged
 	{
 		/// <summary>
-		/// The view is fully created outside the lock; only the registration into both lists is
-		/// locked, so both lists always gain the view together under ViewLock.
+		/// The view is created and registered under the entity lock, so a change set being applied
+		/// meets no half-made view; both lists gain the view together under ViewLock.
 		/// </summary>
-		public async Task<IView<IViewInterest>> CreateInterestViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewInterest> predicateDefinition = null)
+		public Task<IView<IViewInterest>> CreateInterestViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewInterest> predicateDefinition = null) => LockEntityAccessAsync(() => CreateInterestViewCoreAsync(baseSettings, predicateDefinition));
+		public Task<IView<IViewItem>> CreateItemViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewItem> predicateDefinition = null) => LockEntityAccessAsync(() => CreateItemViewCoreAsync(baseSettings, predicateDefinition));
+		public Task<IView<IViewPeriod>> CreatePeriodViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewPeriod> predicateDefinition = null) => LockEntityAccessAsync(() => CreatePeriodViewCoreAsync(baseSettings, predicateDefinition));
+		public Task<IView<IViewPerson>> CreatePersonViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewPerson> predicateDefinition = null) => LockEntityAccessAsync(() => CreatePersonViewCoreAsync(baseSettings, predicateDefinition));
+
+		private async Task<IView<IViewInterest>> CreateInterestViewCoreAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewInterest> predicateDefinition)
 		{
 			IView<IViewInterest> view = await View<IViewInterest>.CreateAsync(this, baseSettings, predicateDefinition, Interests, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
 			lock (ViewLock)
@@ -32,7 +37,7 @@ namespace Allevik.Client
 			}
 		}
 
-		public async Task<IView<IViewItem>> CreateItemViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewItem> predicateDefinition = null)
+		private async Task<IView<IViewItem>> CreateItemViewCoreAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewItem> predicateDefinition)
 		{
 			IView<IViewItem> view = await View<IViewItem>.CreateAsync(this, baseSettings, predicateDefinition, Items, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
 			lock (ViewLock)
@@ -43,7 +48,7 @@ namespace Allevik.Client
 			}
 		}
 
-		public async Task<IView<IViewPeriod>> CreatePeriodViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewPeriod> predicateDefinition = null)
+		private async Task<IView<IViewPeriod>> CreatePeriodViewCoreAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewPeriod> predicateDefinition)
 		{
 			IView<IViewPeriod> view = await View<IViewPeriod>.CreateAsync(this, baseSettings, predicateDefinition, Periods, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
 			lock (ViewLock)
@@ -54,7 +59,7 @@ namespace Allevik.Client
 			}
 		}
 
-		public async Task<IView<IViewPerson>> CreatePersonViewAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewPerson> predicateDefinition = null)
+		private async Task<IView<IViewPerson>> CreatePersonViewCoreAsync(ViewBaseSettings baseSettings, PredicateDefinition<IViewPerson> predicateDefinition)
 		{
 			IView<IViewPerson> view = await View<IViewPerson>.CreateAsync(this, baseSettings, predicateDefinition, People, AttributesById).ConfigureAwait(continueOnCapturedContext: false);
 			lock (ViewLock)
