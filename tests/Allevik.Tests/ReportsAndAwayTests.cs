@@ -82,7 +82,8 @@ namespace Allevik.Tests
 			var left = DateTime.UtcNow.AddMinutes(-20).ApplyGranularity(TemporalGranularity.Second);
 			await proxy.SetUserIdleAsync(left);
 			await proxy.ProcessPendingChangesAsync();
-			Assert.Null(proxy.TimingPeriod);
+			// The timing state follows on the proxy's next temporal pass.
+			await Until(() => proxy.TimingPeriod == null);
 			await proxy.SetUserActiveAsync();
 			var prompt = proxy.CurrentActionableReturnFromAway;
 			Assert.Equal((started, left), (prompt.PeriodLastTimed.Id, prompt.TimeLeft));
@@ -91,7 +92,7 @@ namespace Allevik.Tests
 			await proxy.ProcessPendingChangesAsync();
 			Assert.Null(proxy.CurrentActionableReturnFromAway);
 			Assert.True(prompt.IsDisposed);
-			Assert.Equal(A, proxy.TimingItem.Id);
+			await Until(() => proxy.TimingItem?.Id == A);
 			var away = (await PeriodsAsync()).Where(p => p.CorrelatedEntity.Start <= left && p.CorrelatedEntity.End >= prompt.TimeReturned).Select(p => p.ItemId);
 			Assert.Equal(action == "assign" ? new[] { B } : action == "same" ? new[] { A } : new Guid[0], away);
 		}
