@@ -234,18 +234,7 @@ namespace Allevik.Client
 			// Columns are added under the view's column lock so concurrent readers never enumerate
 			// the column list while it changes.
 			lock (view.ViewColumnsLock)
-				view.WrapBaseTarget.InternalViewColumns.Add(WrapViewColumn(new ViewColumn
-				{
-					Header = attribute.Name,
-					Indexers = indexers,
-					IsVisible = filterPropertyAttribute.DefaultColumnIsVisible,
-					Property = property,
-					ReportAggregable = filterPropertyAttribute.ReportAggregable,
-					ReportAggregablePriority = filterPropertyAttribute.ReportAggregablePriority,
-					ReportDelineable = filterPropertyAttribute.ReportDelineable,
-					ReportDelineablePriority = filterPropertyAttribute.ReportDelineablePriority,
-					Width = filterPropertyAttribute.DefaultColumnWidth
-				}));
+				view.WrapBaseTarget.InternalViewColumns.Add(WrapViewColumn(ViewColumn.Create(attribute.Name, property, filterPropertyAttribute, indexers)));
 		}
 
 		/// <summary>

@@ -49,29 +49,16 @@ namespace Allevik.Client.Views
                 .Where(p => p.Attribute != null && p.Attribute.IsColumn && !typeof(System.Collections.IDictionary).IsAssignableFrom(p.Property.PropertyType) && !p.Property.PropertyType.Name.StartsWith("IReadOnlyDictionary"))
                 .OrderBy(p => p.Attribute.DefaultColumnIndex < 0 ? int.MaxValue : p.Attribute.DefaultColumnIndex);
             foreach ((PropertyInfo property, ViewPropertyAttribute attribute) in properties)
-                view.InternalViewColumns.Add(proxy.WrapViewColumn(NewColumn(ViewPropertyAttribute.GetLocalizedName(property) ?? property.Name, property, attribute, new object[0])));
+                view.InternalViewColumns.Add(proxy.WrapViewColumn(ViewColumn.Create(ViewPropertyAttribute.GetLocalizedName(property) ?? property.Name, property, attribute, new object[0])));
             if (attributesById != null && typeof(IViewItemAttributeValueContainerEntityBase).IsAssignableFrom(typeof(TEntity)))
             {
                 var property = typeof(IViewItemAttributeValueContainerEntityBase).GetRuntimeProperty(nameof(IViewItemAttributeValueContainerEntityBase.ItemTextAttributeValues));
                 foreach (var attribute in attributesById.Values.OrderBy(a => a.Name))
-                    view.InternalViewColumns.Add(proxy.WrapViewColumn(NewColumn(attribute.Name, property, property.GetCustomAttribute<ViewPropertyAttribute>(), new object[] { attribute.Id })));
+                    view.InternalViewColumns.Add(proxy.WrapViewColumn(ViewColumn.Create(attribute.Name, property, property.GetCustomAttribute<ViewPropertyAttribute>(), new object[] { attribute.Id })));
             }
             await view.SetPredicateDefinitionAsync(predicateDefinition).ConfigureAwait(false);
             return Wrap(proxy, view);
         }
-
-        private static ViewColumn NewColumn(string header, PropertyInfo property, ViewPropertyAttribute attribute, object[] indexers) => new ViewColumn
-        {
-            Header = header,
-            Indexers = indexers,
-            IsVisible = attribute.DefaultColumnIsVisible,
-            Property = property,
-            ReportAggregable = attribute.ReportAggregable,
-            ReportAggregablePriority = attribute.ReportAggregablePriority,
-            ReportDelineable = attribute.ReportDelineable,
-            ReportDelineablePriority = attribute.ReportDelineablePriority,
-            Width = attribute.DefaultColumnWidth
-        };
 
         private static IView<TEntity> Wrap(ClientProxy proxy, View<TEntity> view)
         {

@@ -39,6 +39,22 @@ namespace Allevik.Client.Views
         public int ReportAggregablePriority { get; set; }
         public bool ReportDelineable { get; set; }
         public int ReportDelineablePriority { get; set; }
+
+        /// <summary>
+        /// A column of the property with the defaults of its ViewProperty attribute.
+        /// </summary>
+        internal static ViewColumn Create(string header, PropertyInfo property, ViewPropertyAttribute attribute, object[] indexers) => new ViewColumn
+        {
+            Header = header,
+            Indexers = indexers,
+            IsVisible = attribute.DefaultColumnIsVisible,
+            Property = property,
+            ReportAggregable = attribute.ReportAggregable,
+            ReportAggregablePriority = attribute.ReportAggregablePriority,
+            ReportDelineable = attribute.ReportDelineable,
+            ReportDelineablePriority = attribute.ReportDelineablePriority,
+            Width = attribute.DefaultColumnWidth
+        };
         public ViewColumn WrapTarget => this;
     }
 }
