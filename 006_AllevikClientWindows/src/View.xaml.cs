@@ -232,6 +232,8 @@ namespace Allevik.Client.Windows
         {
             var viewColumn = (IViewColumn)((RadMenuItem)sender).DataContext;
 
+            // The export and the saved view read IsVisible.
+            viewColumn.IsVisible = true;
             this.AddGridViewColumn(viewColumn, true);
         }
 
@@ -408,6 +410,7 @@ namespace Allevik.Client.Windows
         {
             var viewColumn = (IViewColumn)((RadMenuItem)sender).DataContext;
 
+            viewColumn.IsVisible = false;
             this.RemoveGridViewColumn(viewColumn);
         }
 
@@ -742,8 +745,8 @@ namespace Allevik.Client.Windows
             catch (ChangeSetRejectedException ex) when (ex.Reason >= ChangeSetRejectionReason.CannotDeleteNonExistentAttribute && ex.Reason <= ChangeSetRejectionReason.CannotDeleteNonExistentPerson)
             {
                 // The entities were already gone, so the delete did not happen. Refreshing the
-                // ItemsSource binding redraws the list from the unchanged view.
-                this.listView.GetBindingExpression(ItemsControl.ItemsSourceProperty).UpdateTarget();
+                // list's items redraws it from the view's visible entities.
+                this.listView.Items.Refresh();
             }
         }
 

@@ -49,7 +49,11 @@ namespace Telerik.Windows.Controls
 
     public class RadToggleButton : ToggleButton { }
 
-    public class RadMenuItem : MenuItem { }
+    public class RadMenuItem : MenuItem
+    {
+        // Sub-items bound from an ItemsSource are menu items of the same kind, as the menu's are.
+        protected override DependencyObject GetContainerForItemOverride() => new RadMenuItem();
+    }
 
     public class RadContextMenu : ContextMenu
     {
