@@ -40,7 +40,7 @@ namespace Allevik.Client.Windows
         // The public half of a key pair whose private half was never kept, so no product key passes.
         private static readonly byte[] DeviceLicenseTypePublicKey = Convert.FromBase64String("BgIAAACkAABSU0ExAAgAAAEAAQBJ3ZpN1z1zz7JbOE0BJeZdVaLs9OSAj1z1CFqeHljCDtunS1cs0DJzc8xHUJ75bkCfyOL+2VHXlRnoatSwKUoJR7V6Tm/XR8ZcOvZFoK2zaPDnckp+QI5nL/rPt9mRKxcrARUGzXP7dJo+D5ieyFQg0uc8V62g46El6eZsIGLT4/ZJBUHuITjb0+Ywtku75LMqOOB042j3V79TYJnQsE2JuIywqe1+I3vgkjxMJag/pfSNPnUx3GCCv1/8Kb0v1xgNq32BKNuGhC8Cr5F0qY6MevZ+eZG+Z4WfXzkQ4j9/gF/xxlk2gsRnvp9q+7tCmUX588fRIjLk55UZa2Hfm9Wn");
         private static readonly object ValdenoHardwareSignatureGenerationLock = new object();
-        private static readonly Uri valdenoApiUri = new Uri("https://api.vendor.example/");
+        internal static readonly Uri valdenoApiUri = new Uri("https://api.vendor.example/");
         private static readonly AsyncLock offerManualResyncAccess = new AsyncLock();
         private static readonly List<Window> toasts = new List<Window>();
         private static DateTime lastManualResyncOffered;
@@ -175,6 +175,18 @@ namespace Allevik.Client.Windows
         }
 
         /// <summary>
+        /// Dismounts the database while rewrite changes its file, then mounts it again, also when
+        /// rewrite fails.
+        /// </summary>
+        public static async Task RewriteCurrentDatabaseAsync(Func<Task> rewrite)
+        {
+            await DismountDatabaseAsync(false);
+            CloseAllWindows();
+            try { await rewrite(); }
+            finally { await InitializeInterfaceAsync(false); }
+        }
+
+        /// <summary>
         /// Makes a team database local: its user mode becomes single and its team agent parameters
         /// go, so the next load opens it without the team.
         /// </summary>
@@ -250,8 +262,14 @@ namespace Allevik.Client.Windows
                 window.Close();
         });
 
+        /// <summary>
+        /// Set once a quit has begun, so the windows it closes do not quit again.
+        /// </summary>
+        public static bool Quitting { get; private set; }
+
         public static void Quit(bool restart, bool overrideSetUserIdle = false)
         {
+            Quitting = true;
             OnExitRestart = restart;
             OnExitOverrideSetUserIdle = overrideSetUserIdle;
             Current.Dispatcher.SmartInvoke(() => Current.Shutdown());

@@ -499,7 +499,7 @@ namespace Allevik.Client.Windows
             }
         }
 
-        private static void DisplayException(Exception ex)
+        internal static void DisplayException(Exception ex)
         {
             var dispatcher = Application.Current.Dispatcher;
             if (dispatcher == null)
