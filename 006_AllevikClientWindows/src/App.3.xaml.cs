@@ -14,6 +14,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Media;
+using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
@@ -41,6 +42,8 @@ namespace Allevik.Client.Windows
         private static readonly byte[] DeviceLicenseTypePublicKey = Convert.FromBase64String("BgIAAACkAABSU0ExAAgAAAEAAQBJ3ZpN1z1zz7JbOE0BJeZdVaLs9OSAj1z1CFqeHljCDtunS1cs0DJzc8xHUJ75bkCfyOL+2VHXlRnoatSwKUoJR7V6Tm/XR8ZcOvZFoK2zaPDnckp+QI5nL/rPt9mRKxcrARUGzXP7dJo+D5ieyFQg0uc8V62g46El6eZsIGLT4/ZJBUHuITjb0+Ywtku75LMqOOB042j3V79TYJnQsE2JuIywqe1+I3vgkjxMJag/pfSNPnUx3GCCv1/8Kb0v1xgNq32BKNuGhC8Cr5F0qY6MevZ+eZG+Z4WfXzkQ4j9/gF/xxlk2gsRnvp9q+7tCmUX588fRIjLk55UZa2Hfm9Wn");
         private static readonly object ValdenoHardwareSignatureGenerationLock = new object();
         private static readonly Uri valdenoApiUri = new Uri("https://api.vendor.example/");
+        // Answers e.g. {"version": "4.3.1500.0", "installer": "https://updates.vendor.example/windows/setup.exe"}.
+        private static readonly Uri updateFeedUri = new Uri("https://updates.vendor.example/windows/latest.json");
         private static readonly AsyncLock offerManualResyncAccess = new AsyncLock();
         private static readonly List<Window> toasts = new List<Window>();
         private static DateTime lastManualResyncOffered;
@@ -81,6 +84,13 @@ namespace Allevik.Client.Windows
             Configuration.DatabaseMru ??= new List<string>();
             Configuration.ExtensionsStorage ??= new Dictionary<Guid, ConcurrentDictionary<string, string>>();
             Configuration.ProLicenses ??= new List<ProLicense>();
+            // Updates are checked now, then whenever a day has passed since the last check.
+            _ = Task.Run(CheckForUpdatesAsync);
+            UpdateCheckTimer = new Timer(async state =>
+            {
+                if (!(Configuration.LastUpdateCheck + TimeSpan.FromDays(1) >= DateTime.UtcNow))
+                    await CheckForUpdatesAsync();
+            }, null, TimeSpan.FromHours(1), TimeSpan.FromHours(1));
             GetUserIdleTime = () =>
             {
                 var info = new LASTINPUTINFO { Size = 8 };
@@ -136,6 +146,13 @@ namespace Allevik.Client.Windows
                 try { await SaveDatabaseAsync(true); }
                 catch (Exception ex) { LogException(ex); }
             }, null, Configuration.BackgroundSaveInterval, Configuration.BackgroundSaveInterval);
+            // Launching a pending update failed at start.
+            if (UpdateFailedMessage != null)
+            {
+                var message = UpdateFailedMessage;
+                UpdateFailedMessage = null;
+                MessageDialog.Present(Current.GetVisibleWindow(), $"I could not start the update: {message}", "Update Failed", MessageBoxImage.Error);
+            }
         }).Task.Unwrap();
 
         private static Task SaveDatabaseAsync(bool backgroundSave) => DatabasePath.EndsWith(".gsxdb", StringComparison.OrdinalIgnoreCase)
@@ -349,15 +366,42 @@ namespace Allevik.Client.Windows
         }
 
         /// <summary>
-        /// No update feed is served, so a check finds nothing; an interactive one says so.
+        /// Asks the update feed for the latest version. A newer one is downloaded to TempPackagePath
+        /// and the updater shipped beside the program is put at TempUpdaterPath, so the next start
+        /// hands over to it. Interactive, the outcome is shown and a restart offered.
         /// </summary>
-        public static Task CheckForUpdatesNow(bool interactive)
+        public static async Task CheckForUpdatesNow(bool interactive)
         {
             if (Configuration != null)
                 Configuration.LastUpdateCheck = DateTime.UtcNow;
-            if (interactive)
-                MessageDialog.Present(Current.GetVisibleWindow(), "No update source is served, so I found no newer version.", "Check for Updates", MessageBoxImage.Information);
-            return Task.CompletedTask;
+            try
+            {
+                Version latestVersion;
+                using (var httpClient = new HttpClient())
+                {
+                    var latest = JObject.Parse(await httpClient.GetStringAsync(updateFeedUri));
+                    latestVersion = Version.Parse((string)latest["version"]);
+                    if (latestVersion <= Version)
+                    {
+                        if (interactive)
+                            MessageDialog.Present(Current.GetVisibleWindow(), $"You have the latest version, {VersionLabel}.", "Check for Updates", MessageBoxImage.Information);
+                        return;
+                    }
+                    // The package first: a start finding the updater without it only deletes the updater.
+                    using (var installer = await httpClient.GetStreamAsync((string)latest["installer"]))
+                    using (var package = File.Create(TempPackagePath))
+                        await installer.CopyToAsync(package);
+                }
+                File.Copy(Path.Combine(ExecutablePath, Path.GetFileName(TempUpdaterPath)), TempUpdaterPath, true);
+                if (interactive && MessageDialog.Present(Current.GetVisibleWindow(), $"Version {latestVersion} will be installed when I restart. Would you like to restart now?", "Update Downloaded", MessageBoxImage.Question) == MessageBoxResult.Yes)
+                    Quit(true);
+            }
+            catch (Exception ex)
+            {
+                LogException(ex);
+                if (interactive)
+                    MessageDialog.Present(Current.GetVisibleWindow(), ex.Message, "Check for Updates Failed", MessageBoxImage.Error);
+            }
         }
 
         private static Task CheckForUpdatesAsync() => CheckForUpdatesNow(false);

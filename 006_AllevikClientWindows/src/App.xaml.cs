@@ -60,6 +60,7 @@ namespace Allevik.Client.Windows
         private static string TempUpdaterPath { get; set; }
         private static bool TimeChanged { get; set; }
         private static Timer UpdateCheckTimer { get; set; }
+        private static string UpdateFailedMessage { get; set; }
 
         public static BackupManager BackupManager { get; private set; }
         public static IClientProxy ClientProxy { get; private set; }
@@ -326,7 +327,6 @@ namespace Allevik.Client.Windows
             MenuDropAlignmentField = typeof(SystemParameters).GetField("_menuDropAlignment", BindingFlags.NonPublic | BindingFlags.Static);
             SystemParameters.StaticPropertyChanged += (spcSender, spcE) => EnsureMenuDropAlignment();
             EnsureMenuDropAlignment();
-            var updateFailedMessage = default(string);
             var tempPath = Path.GetTempPath();
             TempUpdaterPath = Path.Combine(tempPath, "GS4Update.exe");
             TempPackagePath = Path.Combine(tempPath, "grindstone4-setup.exe");
@@ -348,7 +348,7 @@ namespace Allevik.Client.Windows
                     }
                     catch (Exception ex)
                     {
-                        updateFailedMessage = $"{ex.Message} ({ex.GetType().Name})";
+                        UpdateFailedMessage = $"{ex.Message} ({ex.GetType().Name})";
                     }
                 }
                 else
@@ -438,9 +438,6 @@ namespace Allevik.Client.Windows
                 }
             });
 #pragma warning restore CS4014
-#pragma warning disable CS4014 // Because this call is not awaited, execution of the current method continues before the call is completed
-            Task.Run(CheckForUpdatesAsync);
-#pragma warning restore CS4014 // Because this call is not awaited, execution of the current method continues before the call is completed
             // The first check runs after one minute and then every minute. ClientProxy and
             // Configuration are copied to locals so they cannot change partway through a check.
             NoticeTimer = new Timer(async state =>
