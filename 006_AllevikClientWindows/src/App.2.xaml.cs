@@ -60,7 +60,7 @@ namespace Allevik.Client.Windows
                     fileAccessor.AcquireLock();
                     Transactor transactor = await new Core().StartFlowStackAsync();
                     var clientProxyConfiguration = CreateClientProxyConfiguration();
-                    clientProxyConfiguration.ConnectExtensionTransactorsAsync = ConnectExtensionTransactorsAsync;
+                    clientProxyConfiguration.ConnectExtensionTransactorsAsync = loadedTransactor => ConnectExtensionTransactorsAsync(loadedTransactor, databasePath, clientProxyConfiguration.DatabaseSettings);
                     LoadDatabaseSplashWindow splash = null;
                     if (loadingForPrimaryUse)
                     {

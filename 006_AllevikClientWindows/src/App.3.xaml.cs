@@ -52,6 +52,11 @@ namespace Allevik.Client.Windows
         public static string TeamCloudUrl => "https://sync.vendor.example/";
 
         /// <summary>
+        /// The NuGet feed (v2) the packages that extensions reference are installed from.
+        /// </summary>
+        public static string NuGetFeedUrl => "https://packages.vendor.example/api/v2/";
+
+        /// <summary>
         /// TeamTransportType.Auto, the only setting, gives no type: the team agent chooses.
         /// </summary>
         public static Type TeamTransportType => null;
@@ -96,6 +101,7 @@ namespace Allevik.Client.Windows
                     Quit(false);
                     return;
                 }
+            await ExtensionLoader.LoadAsync();
             BackupManager = new BackupManager(path => new FileAccessor(path, DatabasePassword))
             {
                 BackupDirectory = new DirectoryInfo(Environment.ExpandEnvironmentVariables(Configuration.BackupDirectory)),
@@ -128,6 +134,7 @@ namespace Allevik.Client.Windows
             await BackupManager.OpenedAsync(DatabasePath, ClientProxy);
             GraphDialog.RegisterClientProxy();
             LightGraphDialog.RegisterClientProxy();
+            ExtensionLoader.SetDatabaseStorage(ClientProxy);
             ExtensionGlobalsApp.Instance.RaiseDatabaseMounted();
             Configuration.SaveTo(ConfigurationPath);
             await OpenMainWindow(Configuration.ShowWhenLaunched);
@@ -222,9 +229,10 @@ namespace Allevik.Client.Windows
         };
 
         /// <summary>
-        /// No extension loader exists, so no extension adds a transactor.
+        /// Connects the transactors the loaded extensions add, between the given transactor and the proxy.
         /// </summary>
-        private static Task<Transactor> ConnectExtensionTransactorsAsync(Transactor transactor) => Task.FromResult(transactor);
+        private static Task<Transactor> ConnectExtensionTransactorsAsync(Transactor transactor, string databasePath, Dictionary<string, string> databaseSettings) =>
+            ExtensionLoader.ConnectTransactorsAsync(transactor, databasePath, databaseSettings);
 
         private static Task ReportResyncAsync(TeamAgentTransactor teamAgentTransactor, Exception ex)
         {
