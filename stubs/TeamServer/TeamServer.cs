@@ -141,7 +141,7 @@ namespace Allevik.Transport
 		private async Task<object> AnswerAsync(string operation, JToken request, NameValueCollection headers)
 		{
 			if (operation == "pair")
-				return Pair(request);
+				return await PairAsync(request);
 			if (operation == "session")
 				return await StartSessionAsync(headers["Client"]);
 
@@ -204,7 +204,10 @@ namespace Allevik.Transport
 			throw new ClientErrorException(ClientError.VersionMismatch);
 		}
 
-		private PairedClientDescription Pair(JToken request)
+		/// <summary>
+		/// The pairing comes with the team's frame and the person's standing, as a session start does.
+		/// </summary>
+		private async Task<object> PairAsync(JToken request)
 		{
 			var (personId, member) = members.FirstOrDefault(m => m.Value.Login == (string)request["Login"]);
 			Require(member != null, ClientError.Credentials);
@@ -213,7 +216,7 @@ namespace Allevik.Transport
 			Require(member.IsEnabled, ClientError.AccessDenied);
 			var pairedClient = new PairedClientDescription { Id = Guid.NewGuid(), Name = (string)request["Name"], PersonId = personId };
 			pairedClients.Add(pairedClient);
-			return pairedClient;
+			return new { PairedClient = pairedClient, Sequence = changes.Count, Frame = await core.SnapshotAsync(), State = GetState(personId, null) };
 		}
 
 		/// <summary>

@@ -132,11 +132,19 @@ namespace Allevik.Transport
             }
         }
 
+        /// <summary>
+        /// The pairing brings the team's frame and the person's standing, so a client can be made on
+        /// this agent before a session starts.
+        /// </summary>
         private async Task<PairedClientDescription> PairAsync(object credentials)
         {
-            var pairedClient = (await CallAsync("pair", credentials).ConfigureAwait(false)).To<PairedClientDescription>();
+            var answer = await CallAsync("pair", credentials).ConfigureAwait(false);
+            var pairedClient = answer["PairedClient"].To<PairedClientDescription>();
             parameters.PairedClientId = pairedClient.Id;
             PersonId = pairedClient.PersonId;
+            if (Registrar != null)
+                await ReloadAsync(answer).ConfigureAwait(false);
+            ApplyState(answer["State"]);
             return pairedClient;
         }
 
@@ -335,10 +343,16 @@ namespace Allevik.Transport
             HasTimingControl = true;
         }
 
+        /// <summary>
+        /// Without a session there is nothing to end. The session is marked inactive before the
+        /// server drops it, so a poll answered in between is not taken for a superseding session.
+        /// </summary>
         public async Task DisconnectFromTeamAsync()
         {
-            await CallAsync("disconnect").ConfigureAwait(false);
+            if (!IsSessionActive)
+                return;
             IsSessionActive = false;
+            await CallAsync("disconnect").ConfigureAwait(false);
         }
 
         private async Task<T> GetPersonAsync<T>(Guid personId, string field) => (await CallAsync("getPerson", new { PersonId = personId }).ConfigureAwait(false))[field].To<T>();
@@ -357,13 +371,15 @@ namespace Allevik.Transport
         public Task DeletePairedClientAsync(Guid pairedClientId) => CallAsync("deletePairedClient", new { Id = pairedClientId });
 
         /// <summary>
-        /// Deleting this device's pairing ends its session; the device must pair again.
+        /// Deleting this device's pairing ends its session; the device must pair again. The session
+        /// is marked inactive before the server drops it, so a poll answered in between is not taken
+        /// for a superseding session.
         /// </summary>
         public async Task DeleteOwnPairedClientAsync(Guid pairedClientId)
         {
+            IsSessionActive = false;
             await DeletePairedClientAsync(pairedClientId).ConfigureAwait(false);
             parameters.PairedClientId = null;
-            IsSessionActive = false;
         }
 
         public async Task<ApiAccessGrantDescription[]> GetApiAccessGrantsAsync() => (await CallAsync("apiAccessGrants").ConfigureAwait(false)).To<ApiAccessGrantDescription[]>();
