@@ -53,11 +53,21 @@ namespace Allevik.Client.Windows
 
 			if (ofd.ShowDialog() == true)
 			{
-				var p = await App.LoadDatabaseAsync(ofd.FileName);
+				// The other person's database is only read: it stays out of the recent list, and its
+				// proxy and file are released once imported.
+				var p = await App.LoadDatabaseAsync(ofd.FileName, null, false);
 
 				if (p != null)
 				{
-					await EditableNewPersonIntegrator.ImportAsync(p.ClientProxy);
+					try
+					{
+						await EditableNewPersonIntegrator.ImportAsync(p.ClientProxy);
+					}
+					finally
+					{
+						await await p.ClientProxy.DisconnectAsync();
+						p.FileAccessor.Dispose();
+					}
 				}
 			}
 		}

@@ -248,8 +248,9 @@ namespace Allevik.Client.Windows
                 await FlatFile.SaveAsXmlAsync(fileAccessor, clientProxy).ConfigureAwait(false);
               else
                 await FlatFile.SaveAsJsonAsync(fileAccessor, clientProxy).ConfigureAwait(false);
-              // The proxy is disconnected once the file has been written.
+              // The proxy is disconnected once the file has been written, and the file released.
               await clientProxy.DisconnectAsync().ConfigureAwait(false);
+              fileAccessor.Dispose();
             });
             IsEnabled = true;
             Cursor = Cursors.Arrow;
@@ -885,6 +886,10 @@ namespace Allevik.Client.Windows
 
     void Window_Loaded(object sender, RoutedEventArgs e)
     {
+      // The templates are listed with the first one selected; the recent list is the configuration's.
+      initializationTemplate.ItemsSource = DatabaseInitializers.Initializers;
+      initializationTemplate.SelectedIndex = 0;
+      loadDatabaseRecentList.ItemsSource = App.Configuration.DatabaseMru;
       // With a debugger attached, the dialog is pre-filled for a team-server setup against a local
       // host. These values can be changed before OK.
       if (System.Diagnostics.Debugger.IsAttached)
