@@ -14,14 +14,14 @@ namespace Allevik.Tests
 	public class DatabaseDialogTests : IAsyncLifetime
 	{
 		private readonly TeamServer Server = new TeamServer();
-		private readonly string Path = System.IO.Path.Combine(Directory.CreateTempSubdirectory("allevik").FullName, "team.gsjdb");
+		private readonly string DatabasePath = Path.Combine(Directory.CreateTempSubdirectory("allevik").FullName, "team.gsjdb");
 
 		public Task InitializeAsync() => Task.CompletedTask;
 
 		public Task DisposeAsync()
 		{
 			Server.Dispose();
-			Directory.Delete(System.IO.Path.GetDirectoryName(Path), true);
+			Directory.Delete(Path.GetDirectoryName(DatabasePath), true);
 			return Task.CompletedTask;
 		}
 
@@ -29,7 +29,7 @@ namespace Allevik.Tests
 		// views, save; then the same teardown on success and failure.
 		private async Task CreateTeamDatabaseAsync(string login, string password)
 		{
-			var fileAccessor = new FileAccessor(Path);
+			var fileAccessor = new FileAccessor(DatabasePath);
 			fileAccessor.AcquireLock();
 			IClientProxy clientProxy = null;
 			TeamAgentTransactor teamAgent = null;
@@ -64,7 +64,7 @@ namespace Allevik.Tests
 			await CreateTeamDatabaseAsync("ann", "secret");
 
 			// As App.LoadDatabaseAsync opens it.
-			using var accessor = new FileAccessor(Path);
+			using var accessor = new FileAccessor(DatabasePath);
 			accessor.AcquireLock();
 			var loaded = await FlatFile.LoadJsonAsync(accessor, await new Core().StartFlowStackAsync(), new ClientProxyConfiguration(null) { AwayOnIdle = false });
 			var agent = await loaded.ClientProxy.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>();
