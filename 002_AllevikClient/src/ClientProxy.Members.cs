@@ -362,41 +362,48 @@ namespace Allevik.Client
         }
 
         /// <summary>
-        /// The default views are refreshed outside ViewLock. The view collections are enumerated
-        /// under it because view creation, deletion and MoveView change them under the same lock,
-        /// and enumerating a collection while it changes would throw.
+        /// The view collections are enumerated under ViewLock because view creation, deletion and
+        /// MoveView change them under the same lock, and enumerating a collection while it changes
+        /// would throw. The views are refreshed outside it: a refresh waits for the owner thread,
+        /// which may be waiting for ViewLock to delete a view. A view deleted meanwhile is
+        /// trashed, so its refresh finds nothing to show.
         /// </summary>
         private void NotifyChangeSetApplied()
         {
             DefaultAttributeView?.WrapTarget.ChangeSetApplied();
             DefaultItemView?.WrapTarget.ChangeSetApplied();
 
+            var refreshes = new List<Action>();
             lock (ViewLock)
             {
                 foreach (var view in _AttributeViews)
                 {
-                    view.WrapTarget.ChangeSetApplied();
+                    refreshes.Add(view.WrapTarget.ChangeSetApplied);
                 }
                 foreach (var view in _EnumerationValueViews)
                 {
-                    view.WrapTarget.ChangeSetApplied();
+                    refreshes.Add(view.WrapTarget.ChangeSetApplied);
                 }
                 foreach (var view in _InterestViews)
                 {
-                    view.WrapTarget.ChangeSetApplied();
+                    refreshes.Add(view.WrapTarget.ChangeSetApplied);
                 }
                 foreach (var view in _ItemViews)
                 {
-                    view.WrapTarget.ChangeSetApplied();
+                    refreshes.Add(view.WrapTarget.ChangeSetApplied);
                 }
                 foreach (var view in _PeriodViews)
                 {
-                    view.WrapTarget.ChangeSetApplied();
+                    refreshes.Add(view.WrapTarget.ChangeSetApplied);
                 }
                 foreach (var view in _PersonViews)
                 {
-                    view.WrapTarget.ChangeSetApplied();
+                    refreshes.Add(view.WrapTarget.ChangeSetApplied);
                 }
+            }
+            foreach (var refresh in refreshes)
+            {
+                refresh();
             }
         }
 
@@ -490,7 +497,7 @@ namespace Allevik.Client
 
         /// <summary>
         /// The view is trashed before it leaves both collections. All of this happens under
-        /// ViewLock, so NotifyChangeSetApplied never refreshes a view that is half removed.
+        /// ViewLock, so NotifyChangeSetApplied never enumerates a half removed view list.
         /// </summary>
         public void DeleteAttributeView(IView<IViewAttribute> view)
         {
@@ -621,7 +628,11 @@ namespace Allevik.Client
         /// </summary>
         private async Task WaitForChangesRoundtripAsync()
         {
-            await WaitForPendingChangesProcessedAsync();
+            // A flow holding EntityAccess is the processing pass itself (which notices idleness
+            // and goes away through here) or keeps the next pass from taking the lock, so waiting
+            // for a pass would never end.
+            if (EntityAccessLock.Value == null)
+                await WaitForPendingChangesProcessedAsync();
 
             try
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Allevik.Client.Localization;
 using Allevik.Client.Management;
@@ -108,10 +109,12 @@ namespace Allevik.Client.Views
         /// </summary>
         internal IEnumerable<TEntity> SampleEntities() => Visible.ToList();
 
+        internal void ChangeSetApplied() => OnOwner(UpdateVisible);
+
         /// <summary>
         /// Adds the entities that now pass the predicate and removes those that no longer do.
         /// </summary>
-        internal void ChangeSetApplied()
+        private void UpdateVisible()
         {
             List<TEntity> added;
             lock (EntitiesLock)
@@ -136,8 +139,25 @@ namespace Allevik.Client.Views
         internal void Trash()
         {
             Predicate = e => false;
-            lock (EntitiesLock)
-                Visible.Clear();
+            OnOwner(() =>
+            {
+                lock (EntitiesLock)
+                    Visible.Clear();
+            });
+        }
+
+        /// <summary>
+        /// Visible sends each change to the owner thread, so a caller on another thread hands the
+        /// whole update over to it: holding EntitiesLock while the owner thread waits for that
+        /// lock would block both for good.
+        /// </summary>
+        private void OnOwner(Action action)
+        {
+            var owner = ClientProxy.Owner;
+            if (owner == null || SynchronizationContext.Current == owner)
+                action();
+            else
+                owner.Send(_ => action(), null);
         }
 
         internal Task ExcludeSelections(IEnumerable<Guid> ids)
