@@ -46,7 +46,13 @@ namespace Allevik.Client {
 		}
 
 		private async Task UpdateTemporalPropertiesAsync(bool considerAwayDetection) {
-			await LockEntityAccessAsync(async () => await TemporalizeAsync().ConfigureAwait(false));
+			await LockEntityAccessAsync(async () => {
+				await TemporalizeAsync().ConfigureAwait(false);
+				// Cleared while the lock is held: cleared later, it could take the frame of a
+				// pass that has taken the lock meanwhile.
+				ProcessingFrame = default; // Note: This clears the reference to the queried items within the frame so garbage collection can reclaim it.
+				ProcessingEnumerationValueViewItemLookUp = default;
+			});
 
 			if (_AwayOnIdle && considerAwayDetection) {
 				var userIdleTime = GetUserIdleTime();
@@ -75,9 +81,6 @@ namespace Allevik.Client {
 					await SetUserIsAwayAsync((AwayOnIdleDuration > TimeSpan.Zero) && (userIdleTime >= AwayOnIdleDuration)).ConfigureAwait(false);
 				}
 			}
-
-			ProcessingFrame = default; // Note: This clears the reference to the queried items within the frame so garbage collection can reclaim it.
-			ProcessingEnumerationValueViewItemLookUp = default;
 		}
 
 		public async Task ApplyChangeSetAsync(ChangeSet changeSet) {
