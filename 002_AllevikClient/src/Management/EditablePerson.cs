@@ -116,28 +116,30 @@ namespace Allevik.Client.Management
         /// <summary>
         /// Applies changes made to the editable person object.
         /// </summary>
-        public Task CommitChangesAsync()
+        public async Task CommitChangesAsync()
         {
-            return ClientProxy.ChangeApplicationListener.ApplyChangesAsync(
+            // The second argument of Person is its away time: an existing person keeps the one
+            // stored now, a new person starts away from now, truncated to the second.
+            var wentAway = !PersonId.HasValue ? DateTime.UtcNow.ApplyGranularity(TemporalGranularity.Second)
+                : (await ClientProxy.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false)).People.TryGetValue(PersonId.Value, out Person person) ? person.WentAway : null;
+            await ClientProxy.ChangeApplicationListener.ApplyChangesAsync(
                 new ChangeSet(
                     createOrUpdatePeople: new[]
                     {
                         new
                         {
-                            // A null PersonId marks a new person, so a fresh key is generated here
-                            // and only new people get a creation time, truncated to the second;
-                            // existing people send null.
+                            // A null PersonId marks a new person, so a fresh key is generated here.
                             Key = PersonId ?? Guid.NewGuid(),
                             Value = new Person
                             (
                                 _Name,
-                                PersonId.HasValue ? null : (DateTime?)DateTime.UtcNow.ApplyGranularity(TemporalGranularity.Second)
+                                wentAway
                             )
                         }
                     }
                     .ToDictionary(i => i.Key, i => i.Value)
                 )
-            );
+            ).ConfigureAwait(false);
         }
   
         #endregion
