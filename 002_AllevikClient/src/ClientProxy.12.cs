@@ -84,6 +84,10 @@ namespace Allevik.Client {
         public async Task<IReadOnlyList<Guid>> DuplicateInterestsAsync(
             Guid[] interestIds)
         {
+            // A copy would be a second assignment of the same item to the same person, which the
+            // proxy holds one of, so it is refused before anything is applied.
+            if (interestIds.Length > 0)
+                throw new FunctionalException(Text.CannotDuplicateInterestsMessage, Text.CannotDuplicateInterestsCaption);
             var frame = await ((Transactor)this.ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
             // Each copy keeps the source interest's ItemId, PersonId and values.
             var changeSet = new ChangeSet(null, null, null, interestIds.ToDictionary(interestId => Guid.NewGuid(), interestId => new ItemPersonCorrelation<Interest>(frame.Interests[interestId].ItemId, frame.Interests[interestId].PersonId, frame.Interests[interestId].CorrelatedEntity.Clone())), null, null, null, null, null, null, null, null, null, null, null, null);

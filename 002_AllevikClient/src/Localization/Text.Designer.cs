@@ -97,6 +97,18 @@ namespace Allevik.Client.Localization {
             }
         }
         
+        public static string CannotDuplicateInterestsCaption {
+            get {
+                return ResourceManager.GetString("CannotDuplicateInterestsCaption", resourceCulture);
+            }
+        }
+        
+        public static string CannotDuplicateInterestsMessage {
+            get {
+                return ResourceManager.GetString("CannotDuplicateInterestsMessage", resourceCulture);
+            }
+        }
+        
         public static string ClientProxyProcessPendingChangesException {
             get {
                 return ResourceManager.GetString("ClientProxyProcessPendingChangesException", resourceCulture);
