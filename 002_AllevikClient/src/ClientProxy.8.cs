@@ -473,6 +473,9 @@ namespace Allevik.Client
                             var indexers = new object[] { attributeChange.Key };
                             var property = Allevik.Extensions.GetDeepRuntimeProperty(typeof(IViewItemAttributeValueContainerEntityBase), nameof(IViewItemAttributeValueContainerEntityBase.ItemTextAttributeValues));
 
+                            // The default item view gets its column on add like the others.
+                            this.DefaultItemView.ViewColumns.First(vc => vc.Property == property && vc.Indexers.SequenceEqual(indexers)).Header = attributeChangeValue.Name;
+
                             foreach (var interestView in this.InterestViews)
                             {
                                 // First throws if a view has no column for this attribute. Every
@@ -560,12 +563,12 @@ namespace Allevik.Client
                             if (this.CreatedEnumeratedAttributes.Remove(attributeChange.Key))
                             {
                                 // An enumerated attribute created on this client opens a view of its enumeration values.
-                                var enumerationValueView = await EditableView<IViewEnumerationValue>.CreateAsync(this,
-                                        null,
-                                        ViewBase.QuickViewEnumerationValues(new[] { attribute })
-                                    ).ConfigureAwait(false);
+                                // The view is made from the quick view's own predicate: the editable
+                                // form posts its filters to the owner thread, so read back here it
+                                // could still be empty.
+                                var enumerationValueView = ViewBase.QuickViewEnumerationValues(new[] { attribute });
 
-                                var enumerationView = await enumerationValueView.CommitChangesAsync().ConfigureAwait(false);
+                                var enumerationView = await this.CreateEnumerationValueViewAsync(enumerationValueView.BaseSettings, enumerationValueView.PredicateDefinition).ConfigureAwait(false);
 
                                 this.OnSelectView(new SelectViewEventArgs(enumerationView));
                             }
