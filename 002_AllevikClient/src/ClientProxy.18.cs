@@ -94,50 +94,51 @@ namespace Allevik.Client
                                                 },
                                                 null, null, null, null, null, null, null,
                                                 new[] { newTimedPeriodItemPersonId }));
+            }
 
-                if (timingItemPersonId != default)
+            // The running period stops whether a new period starts or an adjoining one resumes.
+            if (timingItemPersonId != default)
+            {
+                // The snapshot's period is cloned before its end is set, so the shared
+                // snapshot is not changed before the change set is applied.
+                var timedPeriodItemPersonCorrelation = correlation.Periods[timingItemPersonId].Clone();
+                timedPeriodItemPersonCorrelation.CorrelatedEntity.End = now;
+
+                // A running period that would end at or before its start, such as one begun
+                // this same second, is removed instead of being saved with zero or negative
+                // length.
+                if (timedPeriodItemPersonCorrelation.CorrelatedEntity.Start >= timedPeriodItemPersonCorrelation.CorrelatedEntity.End)
                 {
-                    // The snapshot's period is cloned before its end is set, so the shared
-                    // snapshot is not changed before the change set is applied.
-                    var timedPeriodItemPersonCorrelation = correlation.Periods[timingItemPersonId].Clone();
-                    timedPeriodItemPersonCorrelation.CorrelatedEntity.End = now;
-
-                    // A running period that would end at or before its start, such as one begun
-                    // this same second, is removed instead of being saved with zero or negative
-                    // length.
-                    if (timedPeriodItemPersonCorrelation.CorrelatedEntity.Start >= timedPeriodItemPersonCorrelation.CorrelatedEntity.End)
+                    changeSet = ChangeSet.Merge(changeSet, new ChangeSet(
+                                                    null, null, null, null, null, null, null,
+                                                    null, null, null, null, null, null,
+                                                    new[] { timingItemPersonId }));
+                }
+                else
+                {
+                    var tooShortForTracking = (timedPeriodItemPersonCorrelation.CorrelatedEntity.End - timedPeriodItemPersonCorrelation.CorrelatedEntity.Start) < this.minimumTimedPeriodDuration;
+                    if (tooShortForTracking)
                     {
-                        changeSet = ChangeSet.Merge(changeSet, new ChangeSet(
-                                                        null, null, null, null, null, null, null,
-                                                        null, null, null, null, null, null,
-                                                        new[] { timingItemPersonId }));
+                        // A period shorter than the minimum is handed to ChangeTiming; when
+                        // that reports true, nothing is applied here and the running period's
+                        // id is returned unchanged.
+                        tooShortForTracking = await ChangeTimingAsync(itemId).ConfigureAwait(false);
+                    }
+
+                    if (tooShortForTracking)
+                    {
+                        return timingItemPersonId;
                     }
                     else
                     {
-                        var tooShortForTracking = (timedPeriodItemPersonCorrelation.CorrelatedEntity.End - timedPeriodItemPersonCorrelation.CorrelatedEntity.Start) < this.minimumTimedPeriodDuration;
-                        if (tooShortForTracking)
-                        {
-                            // A period shorter than the minimum is handed to ChangeTiming; when
-                            // that reports true, nothing is applied here and the running period's
-                            // id is returned unchanged.
-                            tooShortForTracking = await ChangeTimingAsync(itemId).ConfigureAwait(false);
-                        }
-
-                        if (tooShortForTracking)
-                        {
-                            return timingItemPersonId;
-                        }
-                        else
-                        {
-                            changeSet = ChangeSet.Merge(changeSet, new ChangeSet(
-                                                            null, null, null, null, null, null,
-                                                            new Dictionary<Guid, ItemPersonCorrelation<Period>>
-                                                            {
-                                                                { timingItemPersonId, timedPeriodItemPersonCorrelation }
-                                                            },
-                                                            null, null, null, null, null, null, null, null,
-                                                            new[] { timingItemPersonId }));
-                        }
+                        changeSet = ChangeSet.Merge(changeSet, new ChangeSet(
+                                                        null, null, null, null, null, null,
+                                                        new Dictionary<Guid, ItemPersonCorrelation<Period>>
+                                                        {
+                                                            { timingItemPersonId, timedPeriodItemPersonCorrelation }
+                                                        },
+                                                        null, null, null, null, null, null, null, null,
+                                                        new[] { timingItemPersonId }));
                     }
                 }
             }
@@ -157,7 +158,7 @@ namespace Allevik.Client
 
             // The name is escaped and matched whole, ignoring case and surrounding whitespace, so
             // "  Design " finds an item named "design".
-            var itemPattern = new Regex(string.Concat(@"^\s*", Regex.Escape(itemName), @"\s*$"), RegexOptions.IgnoreCase);
+            var itemPattern = new Regex(string.Concat(@"^\s*", Regex.Escape(itemName.Trim()), @"\s*$"), RegexOptions.IgnoreCase);
             var itemIdForPattern =
                 frame.Items
                     .Where(kv => itemPattern.IsMatch(kv.Value.Name))
