@@ -473,7 +473,8 @@ namespace Allevik.Client
                             var indexers = new object[] { attributeChange.Key };
                             var property = Allevik.Extensions.GetDeepRuntimeProperty(typeof(IViewItemAttributeValueContainerEntityBase), nameof(IViewItemAttributeValueContainerEntityBase.ItemTextAttributeValues));
 
-                            // The default item view gets its column on add like the others.
+                            // The default item view holds a column for each attribute too, as the
+                            // add and delete steps treat it.
                             this.DefaultItemView.ViewColumns.First(vc => vc.Property == property && vc.Indexers.SequenceEqual(indexers)).Header = attributeChangeValue.Name;
 
                             foreach (var interestView in this.InterestViews)
@@ -566,9 +567,9 @@ namespace Allevik.Client
                                 // The view is made from the quick view's own predicate: the editable
                                 // form posts its filters to the owner thread, so read back here it
                                 // could still be empty.
-                                var enumerationValueView = ViewBase.QuickViewEnumerationValues(new[] { attribute });
+                                var quickViewSettings = ViewBase.QuickViewEnumerationValues(new[] { attribute });
 
-                                var enumerationView = await this.CreateEnumerationValueViewAsync(enumerationValueView.BaseSettings, enumerationValueView.PredicateDefinition).ConfigureAwait(false);
+                                var enumerationView = await this.CreateEnumerationValueViewAsync(quickViewSettings.BaseSettings, quickViewSettings.PredicateDefinition).ConfigureAwait(false);
 
                                 this.OnSelectView(new SelectViewEventArgs(enumerationView));
                             }
