@@ -820,9 +820,13 @@ namespace Allevik.Client
             PendingChangesProcessingClear.Wait();
         }
 
-        public Task WaitForPendingChangesProcessedAsync()
+        public async Task WaitForPendingChangesProcessedAsync()
         {
-            return PendingChangesProcessingClear.WaitAsync();
+            // A pass that found the queue empty before the latest change set was queued pulses
+            // too, so the wait goes on until a pass leaves the queue empty.
+            do
+                await PendingChangesProcessingClear.WaitAsync().ConfigureAwait(false);
+            while (!PendingChanges.IsEmpty && !IsShuttingDown);
         }
         internal async Task LockEntityAccessAsync( Action action )
         {
