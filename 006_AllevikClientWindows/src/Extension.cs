@@ -2,6 +2,8 @@ using Newtonsoft.Json;
 using NuGet;
 using System;
 using System.Collections.Concurrent;
+using System.IO;
+using System.Threading.Tasks;
 
 namespace Allevik.Client.Windows
 {
@@ -16,6 +18,16 @@ namespace Allevik.Client.Windows
 		/// The converters a manifest is read with: package versions are written as text, e.g. "1.2.3-beta".
 		/// </summary>
 		public static JsonConverter[] JsonConverters { get; } = { new SemanticVersionConverter() };
+
+		/// <summary>
+		/// The manifest read with JsonConverters; null for an empty file.
+		/// </summary>
+		public static async Task<ExtensionManifest> ReadManifestAsync(FileInfo manifestFileInfo)
+		{
+			using (var manifestFileReader = manifestFileInfo.OpenRead())
+			using (var manifestFileStreamReader = new StreamReader(manifestFileReader))
+				return JsonConvert.DeserializeObject<ExtensionManifest>(await manifestFileStreamReader.ReadToEndAsync().ConfigureAwait(false), JsonConverters);
+		}
 
 		public Extension(string name, ExtensionGlobals globals)
 		{

@@ -1,6 +1,5 @@
 using Microsoft.CodeAnalysis.CSharp.Scripting;
 using Microsoft.CodeAnalysis.Scripting;
-using Newtonsoft.Json;
 using NuGet;
 using System;
 using System.Collections.Generic;
@@ -45,9 +44,7 @@ namespace Allevik.Client.Windows
 				ExtensionManifest manifest;
 				try
 				{
-					using (var manifestFileReader = manifestFileInfo.OpenRead())
-					using (var manifestFileStreamReader = new StreamReader(manifestFileReader))
-						manifest = JsonConvert.DeserializeObject<ExtensionManifest>(await manifestFileStreamReader.ReadToEndAsync(), Extension.JsonConverters) ?? throw new InvalidDataException("The manifest is empty.");
+					manifest = await Extension.ReadManifestAsync(manifestFileInfo) ?? throw new InvalidDataException("The manifest is empty.");
 				}
 				catch (Exception ex)
 				{

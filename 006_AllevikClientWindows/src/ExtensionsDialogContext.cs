@@ -27,9 +27,7 @@ namespace Allevik.Client.Windows
                     ExtensionManifest manifest;
                     try
                     {
-                        using (var manifestFileReader = manifestFileInfo.OpenRead())
-                        using (var manifestFileStreamReader = new StreamReader(manifestFileReader))
-                            manifest = JsonConvert.DeserializeObject<ExtensionManifest>(await manifestFileStreamReader.ReadToEndAsync().ConfigureAwait(false), Extension.JsonConverters);
+                        manifest = await Extension.ReadManifestAsync(manifestFileInfo).ConfigureAwait(false);
                     }
                     catch
                     {
