@@ -822,11 +822,11 @@ namespace Allevik.Client
 
         public async Task WaitForPendingChangesProcessedAsync()
         {
-            // A pass that found the queue empty before the latest change set was queued pulses
-            // too, so the wait goes on until a pass leaves the queue empty.
-            do
+            // A change set leaves the queue only once applied, so an empty queue has nothing left
+            // to wait for. A pass that found the queue empty before the latest change set was
+            // queued pulses too, so the wait goes on until a pass leaves the queue empty.
+            while (!PendingChanges.IsEmpty && !IsShuttingDown)
                 await PendingChangesProcessingClear.WaitAsync().ConfigureAwait(false);
-            while (!PendingChanges.IsEmpty && !IsShuttingDown);
         }
         internal async Task LockEntityAccessAsync( Action action )
         {
