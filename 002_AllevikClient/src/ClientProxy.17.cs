@@ -29,13 +29,20 @@ namespace Allevik.Client
             }).ConfigureAwait(false);
         }
 
-        private async Task SetUserIsAwayAsync(bool value)
+        /// <param name="keepAway">An away user stays away: only a return that activity shows marks them present.</param>
+        private async Task SetUserIsAwayAsync(bool value, bool keepAway)
         {
             // Returns early when the value is unchanged, so no property notification or change set
-            // is produced twice.
-            if (this._UserIsAway == value)
+            // is produced twice. The read and the set are one step under the entity lock, so a pass
+            // applying an away change set can't fall between them and be undone here.
+            var changed = false;
+            await this.LockEntityAccessAsync(() =>
+            {
+                if (changed = this._UserIsAway != value && !(this._UserIsAway && keepAway))
+                    this._UserIsAway = value;
+            }).ConfigureAwait(false);
+            if (!changed)
                 return;
-            this._UserIsAway = value;
             this.OnPropertyChanged(nameof(ClientProxy.UserIsAway));
             // Going away back-dates the away time by the idle duration, to when activity actually
             // stopped.
@@ -105,7 +112,9 @@ namespace Allevik.Client
             // The away flag is seeded from the current snapshot so the first toggle compares
             // against the real state.
             this._UserIsAway = (frame.People[this.PersonId].WentAway.HasValue);
-            this.RealTimeTimer = Entanglement.TimerIntConstructor(RealTimeTimerCallback, null, 0, -1);
+            // Armed only once the field holds it, since each tick re-arms it through the field.
+            this.RealTimeTimer = Entanglement.TimerIntConstructor(RealTimeTimerCallback, null, -1, -1);
+            this.RealTimeTimer.Change(0, -1);
         }
     }
 }

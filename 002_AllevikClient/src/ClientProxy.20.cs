@@ -75,10 +75,10 @@ namespace Allevik.Client {
 					_UserIsAway = false;
 					OnPropertyChanged(nameof(UserIsAway));
 					await SetUserActiveAsync().ConfigureAwait(false);
-				} else if (!_UserIsAway || userIdleTimeShrank) {
+				} else {
 					// A zero or negative duration never marks the user away. An away user is marked
 					// returned only by activity, so an idle time that stays zero keeps them away.
-					await SetUserIsAwayAsync((AwayOnIdleDuration > TimeSpan.Zero) && (userIdleTime >= AwayOnIdleDuration)).ConfigureAwait(false);
+					await SetUserIsAwayAsync((AwayOnIdleDuration > TimeSpan.Zero) && (userIdleTime >= AwayOnIdleDuration), !userIdleTimeShrank).ConfigureAwait(false);
 				}
 			}
 		}

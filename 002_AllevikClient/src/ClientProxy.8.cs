@@ -1067,7 +1067,7 @@ namespace Allevik.Client
                 && changeSet.CreateOrUpdatePeople != null
                 && changeSet.CreateOrUpdatePeople.TryGetValue(this.PersonId, out Person userPerson))
             {
-                await this.SetUserIsAwayAsync(userPerson.WentAway.HasValue).ConfigureAwait(false);
+                await this.SetUserIsAwayAsync(userPerson.WentAway.HasValue, false).ConfigureAwait(false);
             }
 
             // Clears the per-pass state set at the start.

@@ -306,9 +306,9 @@ namespace Allevik.Client
         }
 
         /// <summary>
-        /// May run once per proxy: a second call, or a call after ShutdownThreads, throws. The due
-        /// time of 0 and the infinite period, given in the argument order of
-        /// System.Threading.Timer, ask for one immediate run with no repetition.
+        /// May run once per proxy: a second call, or a call after ShutdownThreads, throws. The timer
+        /// is made disarmed and armed for one immediate run only once the field holds it, since
+        /// each pass re-arms it through the field.
         /// </summary>
         public void StartPendingChangesProcessor()
         {
@@ -324,9 +324,10 @@ namespace Allevik.Client
             (
                 ProcessPendingChanges,
                 null,
-                0,
+                Timeout.Infinite,
                 Timeout.Infinite
             );
+            PendingChangesProcessor.Change(0, Timeout.Infinite);
         }
 
         /// <summary>

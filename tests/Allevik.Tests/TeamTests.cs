@@ -62,8 +62,10 @@ namespace Allevik.Tests
 			var bobId = await Server.AddPersonAsync("Bob", "bob", "secret");
 			var cyId = await Server.AddPersonAsync("Cy", "cy", "secret");
 			var (ann, annAgent) = await ConnectAsync("ann");
-			var (_, bobAgent) = await ConnectAsync("bob");
+			var (bob, bobAgent) = await ConnectAsync("bob");
 			Assert.Equal(ClientError.PermissionRequired, (await Assert.ThrowsAsync<ClientErrorException>(() => bobAgent.SetPersonIsAdminAsync(bobId, true))).ClientError);
+			// A member who supervises nobody opening a person's security gets the server's refusal.
+			Assert.Equal(Text.TeamPermissionRequiredMessage, (await Assert.ThrowsAsync<FunctionalException>(() => EditablePersonSecurity.CreateAsync(bob, cyId))).Message);
 
 			var security = await EditablePersonSecurity.CreateAsync(ann, bobId);
 			security.Login = "robert";

@@ -31,7 +31,7 @@ namespace Allevik.Client.Management
 
             _AvailablePeople = new SynchronizedObservableCollection<IBindableGuidEntity>(
                 ClientProxy.Owner,
-                ClientProxy.ManagedPersonIds.Select(id => ClientProxy.WrapBindableGuidEntity(new BindableGuidEntity(id, ClientProxy.PeopleById[id].Name))),
+                (ClientProxy.ManagedPersonIds ?? Enumerable.Empty<Guid>()).Select(id => ClientProxy.WrapBindableGuidEntity(new BindableGuidEntity(id, ClientProxy.PeopleById[id].Name))),
                 SynchronizationMode.Send);
 
             // ConfigureAwait(false) lets the rest of the method run off the caller's context. The
