@@ -20,13 +20,14 @@ namespace Allevik.Client.Windows
 		public static JsonConverter[] JsonConverters { get; } = { new SemanticVersionConverter() };
 
 		/// <summary>
-		/// The manifest read with JsonConverters; null for an empty file.
+		/// The manifest read with JsonConverters; an empty file throws, as a damaged one does.
 		/// </summary>
 		public static async Task<ExtensionManifest> ReadManifestAsync(FileInfo manifestFileInfo)
 		{
 			using (var manifestFileReader = manifestFileInfo.OpenRead())
 			using (var manifestFileStreamReader = new StreamReader(manifestFileReader))
-				return JsonConvert.DeserializeObject<ExtensionManifest>(await manifestFileStreamReader.ReadToEndAsync().ConfigureAwait(false), JsonConverters);
+				return JsonConvert.DeserializeObject<ExtensionManifest>(await manifestFileStreamReader.ReadToEndAsync().ConfigureAwait(false), JsonConverters)
+					?? throw new InvalidDataException("The manifest is empty.");
 		}
 
 		public Extension(string name, ExtensionGlobals globals)

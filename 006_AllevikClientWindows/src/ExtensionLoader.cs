@@ -44,7 +44,7 @@ namespace Allevik.Client.Windows
 				ExtensionManifest manifest;
 				try
 				{
-					manifest = await Extension.ReadManifestAsync(manifestFileInfo) ?? throw new InvalidDataException("The manifest is empty.");
+					manifest = await Extension.ReadManifestAsync(manifestFileInfo);
 				}
 				catch (Exception ex)
 				{
