@@ -1,9 +1,11 @@
 namespace Allevik.Client.Windows
 {
 	using System;
+	using System.ComponentModel;
 	using System.Threading.Tasks;
 	using System.Windows;
 	using System.Windows.Controls;
+	using System.Windows.Data;
 
 	using Allevik;
 	using Allevik.Client;
@@ -69,6 +71,67 @@ namespace Allevik.Client.Windows
 			// The Delete button's DataContext is the filter row it sits in, so this removes
 			// exactly that filter.
 			this.Filters.Remove(((Button)sender).DataContext);
+		}
+
+		/// <summary>
+		/// Adds a blank attribute value filter to the list a filter's parameter holds. The add
+		/// element command does not serve here, as such a filter has no edit scratch to add.
+		/// </summary>
+		private async void AddAttributeValueFilter(Object sender, RoutedEventArgs e)
+		{
+			// The Add button's DataContext is the filter (an IEditableFilter of the view's entity
+			// type) whose parameter list it sits under.
+			dynamic filter = ((Button)sender).DataContext;
+			var enumerated = (EditableFilterParameterType)filter.FilterParameterType == EditableFilterParameterType.ListOfEnumeratedAttributeValueFilter;
+			var attributeValueFilter = await EditableAttributeValueFilter.CreateAsync(Client.Windows.App.ClientProxy, enumerated).ConfigureAwait(true);
+			((System.Collections.IList)filter.FilterParameter).Add(attributeValueFilter);
+		}
+
+		/// <summary>
+		/// Writes a value text box's text back to its filter's FilterParameter, converted to the
+		/// type FilterParameterType names.
+		/// </summary>
+		private void SetFilterParameter(Object sender, RoutedEventArgs e)
+		{
+			var textBox = (TextBox)sender;
+			// A filter or an attribute value filter: both have these members, but share no interface.
+			dynamic filter = textBox.DataContext;
+			if(TryParseParameterText(textBox, (EditableFilterParameterType)filter.FilterParameterType, out var value))
+				filter.FilterParameter = value;
+		}
+
+		/// <summary>
+		/// Writes a list element text box's text back to its filter's UIEditScratch, converted to
+		/// the element type FilterParameterType names.
+		/// </summary>
+		private void SetUIEditScratch(Object sender, RoutedEventArgs e)
+		{
+			var textBox = (TextBox)sender;
+			dynamic filter = textBox.DataContext;
+			if(TryParseParameterText(textBox, (EditableFilterParameterType)filter.FilterParameterType, out var value))
+				filter.UIEditScratch = value;
+		}
+
+		/// <summary>
+		/// Converts the text box's text in the culture its one-way binding shows values in. Text
+		/// that does not convert is replaced by the bound value again, and false is returned.
+		/// </summary>
+		private static Boolean TryParseParameterText(TextBox textBox, EditableFilterParameterType filterParameterType, out Object value)
+		{
+			// The parameter types are named after their System types, less ListOf for lists, except
+			// that Int8 and UInt8 stand for SByte and Byte.
+			var typeName = filterParameterType.ToString().Replace("ListOf", String.Empty).Replace("UInt8", "Byte").Replace("Int8", "SByte");
+			try
+			{
+				value = TypeDescriptor.GetConverter(Type.GetType("System." + typeName)).ConvertFromString(null, textBox.Language.GetSpecificCulture(), textBox.Text);
+				return true;
+			}
+			catch(Exception exception) when (exception is FormatException || exception is ArgumentException)
+			{
+				BindingOperations.GetBindingExpression(textBox, TextBox.TextProperty).UpdateTarget();
+				value = null;
+				return false;
+			}
 		}
 
 		/// <summary>
