@@ -11,6 +11,7 @@ namespace Allevik.Client.Windows
 	using Allevik.Client;
 	using Allevik.Client.Views;
 	using Allevik.Client.Views.Entities;
+	using Allevik.Client.Windows.ValueConverters;
 
 	using Extensions = Allevik.Client.Extensions;
 
@@ -124,11 +125,15 @@ namespace Allevik.Client.Windows
 			try
 			{
 				value = TypeDescriptor.GetConverter(Type.GetType("System." + typeName)).ConvertFromString(null, textBox.Language.GetSpecificCulture(), textBox.Text);
+				// A time is typed in local time, as the list shows it, and kept in UTC where the
+				// filter's property holds UTC times. Only a filter's DateTime types get here.
+				if(value is DateTime dateTime && LocalTimeValueConverter.HoldsUtcTimes((Object)((dynamic)textBox.DataContext).Property))
+					value = dateTime.ToUniversalTime();
 				return true;
 			}
 			catch(Exception exception) when (exception is FormatException || exception is ArgumentException)
 			{
-				BindingOperations.GetBindingExpression(textBox, TextBox.TextProperty).UpdateTarget();
+				BindingOperations.GetBindingExpressionBase(textBox, TextBox.TextProperty).UpdateTarget();
 				value = null;
 				return false;
 			}

@@ -220,9 +220,15 @@ namespace Allevik.Client.Views
                 columns = ViewColumns.Where(c => c.IsVisible).ToList();
             var only = includeOnlyElements == null ? null : new HashSet<Guid>(includeOnlyElements);
             var rows = includeHeaders ? new List<List<string>> { columns.Select(c => c.Header).ToList() } : new List<List<string>>();
-            rows.AddRange(Visible.ToList().Where(e => only == null || only.Contains(e.Id)).Select(e => columns.Select(c => Convert.ToString(c.GetValue(e))).ToList()));
+            rows.AddRange(Visible.ToList().Where(e => only == null || only.Contains(e.Id)).Select(e => columns.Select(c => Convert.ToString(LocalTime(c.GetValue(e)))).ToList()));
             return rows;
         }
+
+        /// <summary>
+        /// The views hold times in UTC and the list shows them in local time, so the export does
+        /// too. Local calendar fields (Date, Week, Month) are not UTC and stay as they are.
+        /// </summary>
+        private static object LocalTime(object value) => value is DateTime dateTime && dateTime.Kind == DateTimeKind.Utc ? dateTime.ToLocalTime() : value;
 
         public string GenerateCsv(bool includeHeaders, IEnumerable<Guid> includeOnlyElements = null) => Utilities.ConvertToCsv(Rows(includeHeaders, includeOnlyElements));
 
