@@ -99,9 +99,12 @@ namespace Allevik.IO
       this._Columns.Add(rc);
       // The column was just appended, so this index equals Count - 1 at this point.
       var index = this._Columns.IndexOf(rc);
-      // A second column whose name differs only by case throws ArgumentException here, after the
-      // column is already in the list.
-      ColumnNameIndicies.Add(rc.Name, index);
+      // A second column whose name equals an earlier one, ignoring case, stays reachable by index
+      // and by column; name lookup returns the first such column.
+      if (!ColumnNameIndicies.ContainsKey(rc.Name))
+      {
+        ColumnNameIndicies.Add(rc.Name, index);
+      }
       DataColumnIndicies.Add(rc, index);
     }
 
