@@ -1345,7 +1345,7 @@ namespace Allevik
                     // A running total gives each source the start of its run. Example: sources
                     // yielding 2, 0 and 3 results start at 0, 2 and 2.
                     resultsCount += resultsList.Count;
-                    return results;
+                    return resultsList;
                 }), SynchronizationMode.SendToContext);
 
             LiveCollectionMonitor<TSource> monitor = LiveCollectionMonitor<TSource>.Monitor(source, selectorProperties);
@@ -1380,7 +1380,7 @@ namespace Allevik
                     }
                     // The start index is read after the shift. Later runs moved, but this
                     // element's own start did not, so the old span is still the one replaced.
-                    rangeObservableCollection.ReplaceRange(sourceToResultsIndex[element], oldResults.Count, newResults);
+                    rangeObservableCollection.ReplaceRange(sourceToResultsIndex[element], oldResults.Count, newResultsList);
                 }
                 else
                 {
@@ -1442,7 +1442,7 @@ namespace Allevik
                     sourceToResultsIndex.Add(element, iteratingResultsIndex);
                     selectedResults.Add(element, resultsList);
                     iteratingResultsIndex += resultsList.Count;
-                    return innerResults;
+                    return resultsList;
                 }));
 
                 // Every later source element moves down by e.Count in the source and by the total
