@@ -87,10 +87,9 @@ namespace Allevik
 
                 // calculate the starting index
                 int index = newStartIndex;
-                // Compensates for the items already taken out when moving forward, so the
-                // reinsertion lands relative to the shrunken list.
-                if (newStartIndex > oldStartIndex)
-                    index -= count + 1;
+                // The index is pre-decremented so the ++index below places the first item at
+                // newStartIndex in the shrunken list, which is its final position.
+                index--;
                 
                 // add them back
                 foreach (var i in removed)
