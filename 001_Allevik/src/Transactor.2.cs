@@ -34,7 +34,7 @@ namespace Allevik
 			get
 			{
 				// Returns a snapshot, so callers never see later registrations or removals.
-				return this._Registrants.ToImmutableHashSet();
+				return this.RegistrantsSnapshot().ToImmutableHashSet();
 			}
 		}
 
@@ -42,8 +42,9 @@ namespace Allevik
 		{
 			get
 			{
-				if (this.__Registrants == null)
-					this.__Registrants = new List<Transactor>();
+				lock (this._RegistrantsSync)
+					if (this.__Registrants == null)
+						this.__Registrants = new List<Transactor>();
 
 				return this.__Registrants;
 			}
@@ -55,6 +56,14 @@ namespace Allevik
 		}
 
 		private List<Transactor> __Registrants;
+
+		private readonly object _RegistrantsSync = new object();
+
+		private List<Transactor> RegistrantsSnapshot()
+		{
+			lock (this._RegistrantsSync)
+				return this._Registrants.ToList();
+		}
 
 
 		public bool IsConnected
@@ -234,13 +243,13 @@ namespace Allevik
 					}
 
 
-					// The require check applies only at the first level, since the recursion
-					// passes false. A missing match higher up returns null instead of throwing.
+					// The require flag is passed up the chain, so the root throws when no part
+					// matches.
 					if (require && this.Registrar == null)
 						throw new TransactorNotFoundException<T>();
 
 					// The hop upward returns default(T), which is null, once the root is passed.
-					return await (this.Registrar?.GetRegistrarAsync<T>(predicate, false)
+					return await (this.Registrar?.GetRegistrarAsync<T>(predicate, require)
 						?? Task.FromResult(default(T))).ConfigureAwait(false);
 				});
 		}
@@ -265,7 +274,7 @@ namespace Allevik
 
 					// The search goes depth-first in registration order. Each child is awaited in
 					// turn, so the shared list is never added to concurrently.
-					foreach (Transactor r in this._Registrants)
+					foreach (Transactor r in this.RegistrantsSnapshot())
 					{
 						await r.GetRegistrantsAsync<T>(list, predicate).ConfigureAwait(false);
 					}
@@ -292,7 +301,7 @@ namespace Allevik
 
 					// The first match depth-first wins. Children pass false for require, so only
 					// the top call throws.
-					foreach (Transactor r in this._Registrants)
+					foreach (Transactor r in this.RegistrantsSnapshot())
 					{
 						T r_t;
 						if ((r_t = await r.GetRegistrantAsync<T>(predicate, false).ConfigureAwait(false)) != null)
@@ -328,7 +337,8 @@ namespace Allevik
 					registrant.FlowStackAccessMode = this.FlowStackAccessMode;
 					registrant.FlowStackLockAcquisition = this.FlowStackLockAcquisition;
 
-					this._Registrants.Add(registrant);
+					lock (this._RegistrantsSync)
+						this._Registrants.Add(registrant);
 
 					await registrant.OnConnectedAsync().ConfigureAwait(false);
 				});
@@ -354,7 +364,7 @@ namespace Allevik
 
 					// The loop runs over a copy because each child's DisconnectAsync removes that
 					// child from this list, which would break enumeration of the live list.
-					foreach (var registrant in this._Registrants.ToList())
+					foreach (var registrant in this.RegistrantsSnapshot())
 					{
 						await registrant.DisconnectAsync(reason).ConfigureAwait(false);
 					}
@@ -363,7 +373,8 @@ namespace Allevik
 					// The parent link is kept after disconnecting, so Registrar and lock lookups
 					// still reach the former parent.
 					if (this.Registrar != null)
-						this.Registrar._Registrants.Remove(this);
+						lock (this.Registrar._RegistrantsSync)
+							this.Registrar._Registrants.Remove(this);
 
 					// Cleared only after all children are disconnected, so a second call made
 					// during the cascade still passes the connected check.
@@ -379,7 +390,7 @@ namespace Allevik
 		{
 			// Children are notified in parallel and in no set order. Any one of them faulting
 			// faults the whole await.
-			await Task.WhenAll(this._Registrants.
+			await Task.WhenAll(this.RegistrantsSnapshot().
 				Select(r => Task.Run(async () =>
 					{
 						await r.ChangeApplicationRejectedAsync(ex).
@@ -392,7 +403,7 @@ namespace Allevik
 		protected Task ChangesAppliedAsync(IndexedFrame originalState, ChangeSet changeSet,
 			ChangeSet inScopeChangeSet)
 		{
-			return Task.WhenAll(this._Registrants.
+			return Task.WhenAll(this.RegistrantsSnapshot().
 				Select(r => Task.Run(async () =>
 					{
 						await r.ChangesAppliedAsync(originalState, changeSet, inScopeChangeSet).
