@@ -178,6 +178,8 @@ namespace Allevik.Client
 			}
 
 			Status = Text.TeamOnboardingUploadingData;
+			try
+			{
 			// The load, upload and save run off the caller's context. Proxies still get the
 			// captured synchronizationContext through their configuration.
 			await Task.Run(async () =>
@@ -314,7 +316,11 @@ namespace Allevik.Client
 				await (await clientProxy2.DisconnectAsync(true).ConfigureAwait(false)).ConfigureAwait(false);
 				await transactor.DisconnectAsync(default(DisconnectReason)).ConfigureAwait(false);
 			}).ConfigureAwait(false);
-			Status = null;
+			}
+			finally
+			{
+				Status = null;
+			}
 		}
 
 		protected virtual void OnPropertyChanged(PropertyChangedEventArgs e) => PropertyChanged?.Invoke(this, e);
