@@ -132,7 +132,7 @@ namespace Allevik.Client
             _ResolveAwayWhenLeftNotTiming = config.ResolveAwayWhenLeftNotTiming;
             using (await DatabaseSettingsAccess.Lock())
             {
-                using (Database.Context = new Context())
+                Database.Context = new Context();
                 {
                     using (Database.Context.Lock())
                     {
@@ -403,9 +403,9 @@ namespace Allevik.Client
                                 {
                                     var interest = pair.Value;
                                     ChangeSet periodChangeSet = periodChangeSetByPersonId.TryGetValue(interest.Entity.PersonId);
-                                    if (interest.WorkTiming?.Finish == null)
+                                    if (interest.WorkTiming != null && interest.WorkTiming.Finish == null)
                                     {
-                                        if (interest.WorkTiming?.Start > interest.WorkTiming?.Finish)
+                                        if (interest.WorkTiming.Start < DateTime.UtcNow)
                                         {
                                             var now = DateTime.UtcNow;
                                             var builder = await interest.WorkTiming.EntityWorkTiming.BuildChangeSetAsync()
@@ -419,9 +419,9 @@ namespace Allevik.Client
                                             periodChangeSet = periodChangeSet.Combine(await builder.BuildAndClearAsync());
                                         }
                                     }
-                                    if (interest.LeisureTiming?.Finish == null)
+                                    if (interest.LeisureTiming != null && interest.LeisureTiming.Finish == null)
                                     {
-                                        if (interest.LeisureTiming?.Start > interest.LeisureTiming?.Finish)
+                                        if (interest.LeisureTiming.Start < DateTime.UtcNow)
                                         {
                                             var now = DateTime.UtcNow;
                                             var builder = await interest.LeisureTiming.EntityLeisureTiming.BuildChangeSetAsync()
@@ -842,23 +842,25 @@ namespace Allevik.Client
             (
                 async () =>
                 {
+                    var needsIdle = false;
                     using (await DatabaseSettingsAccess.Lock())
                     {
                         using (Database.Context.Lock())
                         {
                             using (Database.Context.ChangeApplicationListener = new Entanglement.SwitchAndReverter(null))
                             {
-                                ChangeSet changeSet = null;
-                                if (CurrentUser == null || CurrentUser.IdleSinceFor().MatchNone)
-                                {
-                                    changeSet = await GetSetUserIdleChangesetAsync(wentAway);
-                                }
-                                if (changeSet?.Any ?? false)
-                                {
-                                    CommitUserIdleAsync(changeSet).Forget();
-                                }
+                                needsIdle = CurrentUser == null || CurrentUser.IdleSinceFor().MatchNone;
                             }
                         }
+                    }
+                    ChangeSet changeSet = null;
+                    if (needsIdle)
+                    {
+                        changeSet = await GetSetUserIdleChangesetAsync(wentAway);
+                    }
+                    if (changeSet?.Any ?? false)
+                    {
+                        CommitUserIdleAsync(changeSet).Forget();
                     }
                 }
             );
@@ -888,6 +890,7 @@ namespace Allevik.Client
                                 }
                             }
                         );
+                        switchAndReverter.Dispose();
 
                         return await builder.BuildAndClearAsync();
                     }
@@ -975,7 +978,7 @@ namespace Allevik.Client
             }
             else
             {
-                await LockEntityAccessAsync(SetUserActiveAsync);
+                await SetUserActiveAsync();
             }
 
             if (willDetectAway)
