@@ -406,7 +406,7 @@ namespace Allevik.Client
 
             // True when the present period's end instant moved, or when timing switched to a
             // different item.
-            return changeTargetClone.EndInstant != presentPeriodInstant || presentPeriodItemId != itemId;
+            return await GetPeriodEndInstantAsync(changeTargetClone.Id) != presentPeriodInstant || presentPeriodItemId != itemId;
         }
 
 
@@ -695,6 +695,9 @@ namespace Allevik.Client
         internal async Task<IEnumerable<string>> TuneViewsAsync()
         {
             List<string> queryResults = new List<string>();
+
+            if (PeriodQuickViewThrottle == null)
+                return queryResults;
 
             foreach (KeyValuePair<int, string> target in ViewTunerMaxCalendarDaysSinceEndTargets)
             {
