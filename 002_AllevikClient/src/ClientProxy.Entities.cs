@@ -52,6 +52,29 @@ namespace Allevik.Client
                                 // edited in place.
                                 Period[] mergedPeriods = SerializerExtensions.DeepClone( Periods.Entities.Where( p => filter.IsMatch( this, p ) ).ToArray() );
 
+                                // State before the slice, so a failing slice leaves no partial edits behind.
+                                Dictionary<Guid, ItemPersonCorrelation<Period>> createOrUpdateBefore = new Dictionary<Guid, ItemPersonCorrelation<Period>>( createOrUpdatePeriods );
+                                int deleteCountBefore = deletePeriods.Count;
+                                HashSet<Guid> startTimingBefore = new HashSet<Guid>( startTiming );
+                                List<Action> undoSubordinates = new List<Action>();
+                                Action rollBack = () =>
+                                {
+                                    createOrUpdatePeriods.Clear();
+                                    foreach ( KeyValuePair<Guid, ItemPersonCorrelation<Period>> pair in createOrUpdateBefore )
+                                    {
+                                        createOrUpdatePeriods.Add( pair.Key, pair.Value );
+                                    }
+
+                                    deletePeriods.RemoveRange( deleteCountBefore, deletePeriods.Count - deleteCountBefore );
+                                    startTiming.Clear();
+                                    startTiming.UnionWith( startTimingBefore );
+
+                                    for ( int i = undoSubordinates.Count - 1; i >= 0; i-- )
+                                    {
+                                        undoSubordinates[i]();
+                                    }
+                                };
+
                                 try
                                 {
                                     PeriodDescriptor[] descriptors =  await Model.GetPeriodDescriptorsAsync( mergedPeriods ).ConfigureAwait( false );
@@ -103,6 +126,8 @@ namespace Allevik.Client
                                             // update of its own.
                                             foreach ( Period subordinate in Periods.Entities.Where( p => p.IsDeleted == false && p.OriginPeriod == existingPeriod.Identifier ) )
                                             {
+                                                var originPeriod = subordinate.OriginPeriod;
+                                                undoSubordinates.Add( () => subordinate.OriginPeriod = originPeriod );
                                                 subordinate.OriginPeriod = null;
                                                 createOrUpdatePeriods[subordinate.Identifier] = GetCorrelation( subordinate );
                                             }
@@ -116,8 +141,11 @@ namespace Allevik.Client
                                             // duplicate.
                                             createOrUpdatePeriods[mergedPeriod.Identifier] = GetCorrelation( mergedPeriod );
 
-                                            deletePeriods.Add( existingPeriod.Identifier );
-                                            mergedPeriods.Single( p => p.Identifier == existingPeriod.Identifier ).IsDeleted = true;
+                                            deletePeriods.Add( descriptor.Identifier );
+                                            foreach ( Period twin in mergedPeriods.Where( p => p != mergedPeriod && p.Identifier == existingPeriod.Identifier ) )
+                                            {
+                                                twin.IsDeleted = true;
+                                            }
                                         }
                                         else
                                         {
@@ -131,11 +159,13 @@ namespace Allevik.Client
                                 catch ( InvalidOperationException )
                                 {
                                     // Skip merging the period since the model changed while loading the descriptors
+                                    rollBack();
                                 }
                                 catch ( Exception e )
                                 {
                                     // Any other failure is logged, and only the current slice is
                                     // dropped. The merge continues with the next slice.
+                                    rollBack();
                                     Log.Error( e.ToString() );
                                 }
                             }
