@@ -40,7 +40,7 @@ namespace Allevik.Client
             Requires.NotNull(transactor, nameof(transactor));
             Requires.NotNull(config, nameof(config));
             using (var stream = await fileAccessor.TryOpenForLoadAsync().Caf())
-                using (var reader = XmlReader.Create(stream))
+                using (var reader = XmlReader.Create(stream, new XmlReaderSettings { Async = true }))
                     return await LoadAsync(await XElement.LoadAsync(reader, LoadOptions.None, CancellationToken.None).Caf(), transactor, config).Caf();
         }
 
