@@ -143,9 +143,13 @@ namespace Allevik.Client.Management
           Dictionary<Guid, ItemPersonCorrelation<Period>> periods;
           ChangeSet changeSet;
           bool ownData;
+          Frame data;
 
           try
           {
+            Dictionary<Guid, IViewAttribute> matchingAttributes;
+            Dictionary<Guid, IViewItem> matchingItems;
+
             lock (Lock)
             {
               // Data is null until ImportAsync completes, and it stays null if that import threw.
@@ -153,6 +157,8 @@ namespace Allevik.Client.Management
               {
                 throw new FunctionalException(Text.EditableNewPersonIntegratorSelectDatabaseMessage, Text.EditableNewPersonIntegratorSelectDatabaseCaption);
               }
+
+              data = Data;
 
               if (OwnData)
               {
@@ -162,17 +168,17 @@ namespace Allevik.Client.Management
               {
                 Status = String.Format(Text.EditableNewPersonIntegratorPreparing, Name);
               }
+
+              // determine which objects are mapped from the source database
+
+              matchingAttributes = ObservedAttributeMatches
+                .Where(m => m.Match != null)
+                .ToDictionary(m => m.Id, m => m.Match);
+
+              matchingItems = ObservedItemMatches
+                .Where(m => m.Match != null)
+                .ToDictionary(m => m.Id, m => m.Match);
             }
-
-            // determine which objects are mapped from the source database
-
-            Dictionary<Guid, IViewAttribute> matchingAttributes = ObservedAttributeMatches
-              .Where(m => m.Match != null)
-              .ToDictionary(m => m.Id, m => m.Match);
-
-            Dictionary<Guid, IViewItem> matchingItems = ObservedItemMatches
-              .Where(m => m.Match != null)
-              .ToDictionary(m => m.Id, m => m.Match);
 
             // Caches converted values by source attribute and source value, so each distinct value
             // is converted, and possibly created, only once.
@@ -193,7 +199,7 @@ namespace Allevik.Client.Management
             async Task<object> GetEnumerationValue((Guid attributeId, object textValue) av)
             {
               bool isEnumerationValue = av.textValue is Guid;
-              string textValue = isEnumerationValue ? Data.EnumerationValues[(Guid) av.textValue].CorrelatedEntity.Name : (string) av.textValue;
+              string textValue = isEnumerationValue ? data.EnumerationValues[(Guid) av.textValue].CorrelatedEntity.Name : (string) av.textValue;
               bool isMatched = matchingAttributes.TryGetValue(av.attributeId, out var attribute);
 
               // An enumeration value is produced when the attribute is unmatched and the source
@@ -241,13 +247,13 @@ namespace Allevik.Client.Management
 
             // With OwnData the upload is attributed to the current user. Otherwise it uses the
             // imported person's id, which is the only entry in Data.People.
-            personId = OwnData ? ClientProxy.PersonId : Data.People.First().Key;
+            personId = OwnData ? ClientProxy.PersonId : data.People.First().Key;
 
             attributeValues = new Dictionary<AttributeObjectCompositeKey, object>();
 
             // Values that belong to items paired with existing items are not uploaded. The
             // existing item keeps its own values.
-            foreach (KeyValuePair<AttributeObjectCompositeKey, object> av in Data.AttributeValues.Where(kv => !matchingItems.ContainsKey(kv.Key.ObjectId)))
+            foreach (KeyValuePair<AttributeObjectCompositeKey, object> av in data.AttributeValues.Where(kv => !matchingItems.ContainsKey(kv.Key.ObjectId)))
             {
               // Values of a paired attribute are re-keyed to the target attribute id. The
               // conversion cache still uses the source id.
@@ -260,13 +266,13 @@ namespace Allevik.Client.Management
 
             // Only attributes without a pairing are created. Paired ones are referenced through
             // the re-keyed values.
-            attributes = Data.Attributes
+            attributes = data.Attributes
               .Where(kv => ! matchingAttributes.ContainsKey(kv.Key))
               .ToDictionary(kv => kv.Key, kv => kv.Value);
 
             // Interests and periods are redirected to the paired item where one exists and always
             // point at personId.
-            interests = Data.Interests
+            interests = data.Interests
               .ToDictionary(
                 kv => kv.Key,
                 kv => new ItemPersonCorrelation<Interest>(
@@ -276,15 +282,15 @@ namespace Allevik.Client.Management
                   )
                 );
 
-            items = Data.Items
+            items = data.Items
               .Where(kv => ! matchingItems.ContainsKey(kv.Key))
               .ToDictionary(kv => kv.Key, kv => kv.Value);
 
             // Data.People holds exactly one entry after ImportAsync, so this yields one Person
             // keyed by personId and carrying the current Name.
-            people = Data.People.ToDictionary(kv => personId, kv => new Person(Name, null));
+            people = data.People.ToDictionary(kv => personId, kv => new Person(Name, null));
 
-            periods = Data.Periods
+            periods = data.Periods
               .ToDictionary(
                 kv => kv.Key,
                 kv => new ItemPersonCorrelation<Period>(
