@@ -256,7 +256,7 @@ namespace Allevik.Client.Management
             // own message instead of being rewrapped as a general save failure.
             try
             {
-                // Compares against the snapshot taken at load, so nothing is sent when every value
+                // Compares against the snapshot taken at load or last save, so nothing is sent when every value
                 // still matches it. Setting a value and then restoring it counts as no change. The
                 // nullable window compares as lifted equality: null equals null, and null differs
                 // from any set TimeSpan.
@@ -278,7 +278,7 @@ namespace Allevik.Client.Management
                 {
                     // All eight values are sent, not only the changed ones, so the server receives
                     // the whole permission set.
-                    await teamAgentTransactor.SetTeamPermissionsAsync(
+                    Permissions sentPermissions =
                         new Permissions
                         {
                             MemberPeriodWindow = this._MemberPeriodWindow,
@@ -289,7 +289,9 @@ namespace Allevik.Client.Management
                             MembersCanReadAllItems = this._MembersCanReadAllItems,
                             MembersCanUpdateAttributes = this._MembersCanUpdateAttributes,
                             MembersCanUpdateItems = this._MembersCanUpdateItems
-                        });
+                        };
+                    await teamAgentTransactor.SetTeamPermissionsAsync(sentPermissions);
+                    this.LoadedPermissions = sentPermissions;
                 }
             }
             catch (ClientErrorException x)
