@@ -154,6 +154,22 @@ namespace Allevik.Tests
 		}
 
 		[Fact]
+		public async Task AnotherPersonsTimeframeIsCommittedWithoutTouchingTheUsersSlices()
+		{
+			Guid a = Guid.NewGuid(), bob = Guid.NewGuid(), annSlice = Guid.NewGuid(), bobSlice = Guid.NewGuid();
+			var proxy = await StartAsync(ChangeSet.Merge(Items((a, "A")), Slice(annSlice, a, -1, 0), new ChangeSet(
+				createOrUpdatePeople: new Dictionary<Guid, Person> { [bob] = new Person("Bob") },
+				createOrUpdatePeriods: new Dictionary<Guid, ItemPersonCorrelation<Period>> { [bobSlice] = new ItemPersonCorrelation<Period>(a, bob, new Period(T0.AddHours(1), T0)) })));
+
+			var timeframe = await EditableTimeframe.CreateAsync(proxy, bobSlice);
+			await timeframe.CommitChangesAsync();
+
+			var frame = await SnapshotAsync();
+			Assert.Equal(T0, frame.Periods[annSlice].CorrelatedEntity.End);
+			Assert.Equal(bob, frame.Periods[bobSlice].PersonId);
+		}
+
+		[Fact]
 		public async Task DatabaseSettingsAreSetReadBackAndDeleted()
 		{
 			var proxy = await StartAsync();

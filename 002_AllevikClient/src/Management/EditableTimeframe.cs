@@ -425,7 +425,7 @@ namespace Allevik.Client.Management
                     // the stored one is extended, keeping its id.
                     if(firstPeriod != null && firstPeriod.Start <= _From)
                     {
-                        var id = await ClientProxy.GetAdjoiningPeriodIdAsync(ClientProxy.PersonId, firstPeriod.Item.Id, from: _From, currentChanges: snapshot).ConfigureAwait(false);
+                        var id = await ClientProxy.GetAdjoiningPeriodIdAsync(Person.Id, firstPeriod.Item.Id, from: _From, currentChanges: snapshot).ConfigureAwait(false);
 
                         if (id != default(Guid) && id != firstPeriod.Id)
                         {
@@ -447,7 +447,7 @@ namespace Allevik.Client.Management
 
                             if (reachesTo)
                             {
-                                adjoiningId = await ClientProxy.GetAdjoiningPeriodIdAsync(ClientProxy.PersonId, firstPeriod.Item.Id, to: _To, currentChanges: snapshot).ConfigureAwait(false);
+                                adjoiningId = await ClientProxy.GetAdjoiningPeriodIdAsync(Person.Id, firstPeriod.Item.Id, to: _To, currentChanges: snapshot).ConfigureAwait(false);
                             }
 
                             if (reachesTo && adjoiningId != default(Guid) && adjoiningId != firstPeriod.Id && snapshot.Periods.TryGetValue(adjoiningId, out originalPeriod))
@@ -463,7 +463,7 @@ namespace Allevik.Client.Management
 
                                 // If the absorbed period was the one being timed, timing moves
                                 // onto the surviving id.
-                                if (snapshot.TimingByPersonId.TryGetValue(ClientProxy.PersonId, out var adjoiningTimingPeriodId))
+                                if (snapshot.TimingByPersonId.TryGetValue(Person.Id, out var adjoiningTimingPeriodId))
                                 {
                                     if (adjoiningTimingPeriodId == adjoiningId)
                                     {
@@ -495,7 +495,7 @@ namespace Allevik.Client.Management
                     // last local period's start, and the local one is dropped.
                     if (lastPeriod != null && lastPeriod.End >= _To)
                     {
-                        var id = await ClientProxy.GetAdjoiningPeriodIdAsync(ClientProxy.PersonId, lastPeriod.Item.Id, to: _To, currentChanges: snapshot).ConfigureAwait(false);
+                        var id = await ClientProxy.GetAdjoiningPeriodIdAsync(Person.Id, lastPeriod.Item.Id, to: _To, currentChanges: snapshot).ConfigureAwait(false);
 
                         if (id != default(Guid) && id != lastPeriod.Id)
                         {
