@@ -151,6 +151,11 @@ namespace Allevik.Tests
 			proxy.DeleteItemView(reports);
 			Assert.Equal(new IViewBase[] { all }, proxy.AllViews);
 			Assert.Equal(new[] { all }, proxy.ItemViews);
+
+			// Two filters on one property leave quick entry no single value: resolving drops both.
+			var twice = await proxy.CreateItemViewAsync(new ViewBaseSettings { Name = "Twice" }, new PredicateDefinition<IViewItem>(new[] { new Filter<IViewItem>(nameof(IViewItem.Name), FilterOperation.StartsWith, "Rep"), new Filter<IViewItem>(nameof(IViewItem.Name), FilterOperation.EndsWith, "2") }));
+			await twice.ResolveQuickEntryAmbiguousFilterAsync();
+			Assert.Empty(twice.PredicateDefinition.Filters);
 		}
 
 		[Fact]

@@ -131,6 +131,7 @@ namespace Allevik.Client.Views
         /// </summary>
         public void ResolveQuickEntryAmbiguousFilter()
         {
+            Filters = Filters.ToList();
             HashSet<Filter<TEntity>> ambiguousFilters = new HashSet<Filter<TEntity>>();
 
             foreach (IGrouping<System.Reflection.PropertyInfo, Filter<TEntity>> group in Filters.GroupBy(f => f.Property).Where(g => g.Count() > 1))
