@@ -106,7 +106,7 @@ namespace Allevik.Platform.IO
 			{
 				// Dataset and data reader to get results
 				var ds = new DataSet();
-				var reader = cmd.ExecuteReader();
+				using (var reader = cmd.ExecuteReader())
 
 				// Load all rows from results
 				do
@@ -129,7 +129,7 @@ namespace Allevik.Platform.IO
 				// Dataset and data reader to get results
 				var ds = new DataSet();
 				// A null token uses the overload without a token, so the call cannot be cancelled.
-				var reader = (cancellationToken.HasValue ? (await cmd.ExecuteReaderAsync(cancellationToken.Value)) : (await cmd.ExecuteReaderAsync()));
+				using (var reader = (cancellationToken.HasValue ? (await cmd.ExecuteReaderAsync(cancellationToken.Value)) : (await cmd.ExecuteReaderAsync())))
 
 				// Load all rows from results
 				do
