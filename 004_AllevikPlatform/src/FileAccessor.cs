@@ -174,8 +174,7 @@ namespace Allevik.Platform {
                     if (path.Count <= 1) {
                         throw new Exception("Invalid local path");
                     }
-                    path[0] = path[0] + "\\" + path[1];
-                    path.RemoveAt(1);
+                    path[0] = path[0] + "\\";
                 } else if (!System.IO.Path.IsPathRooted(Path)) {
                     throw new Exception("Invalid path type");
                 }
