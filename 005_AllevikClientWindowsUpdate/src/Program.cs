@@ -48,6 +48,8 @@ namespace Allevik.Client.Windows.Update {
           Application.DoEvents();
         }
 
+        task.GetAwaiter().GetResult();
+
         // About one second of pause before relaunching.
         for (int i = 0; i < 100; i++) {
           Thread.Sleep(TimeSpan.FromSeconds(0.01));
