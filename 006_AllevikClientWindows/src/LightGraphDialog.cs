@@ -272,7 +272,7 @@ namespace Allevik.Client.Windows {
                     // layout run so the title is measured and drawn before rendering.
                     title.Visibility = Visibility.Visible;
                     App.DoEvents();
-                    encoder.Frames.Add(BitmapFrame.Create(App.GetRenderedVisual(visualCapture, App.Configuration.InterfaceDark ? Brushes.Black : Brushes.White)));
+                    encoder.Frames.Add(BitmapFrame.Create(App.GetRenderedVisual(visualCapture, (App.Configuration.InterfaceUseWindows ? App.WindowsTheme.IsDark : App.Configuration.InterfaceDark) ? Brushes.Black : Brushes.White)));
                     // The title is collapsed again after capture, and an exception in rendering
                     // would leave it visible.
                     title.Visibility = Visibility.Collapsed;
