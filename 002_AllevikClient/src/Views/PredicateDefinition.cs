@@ -143,9 +143,9 @@ namespace Allevik.Client.Views
             // run again over the altered filters.
             Filter<TEntity>[] remainingFilters = Filters.Where(f => !ambiguousFilters.Contains(f)).ToArray();
 
-            // Only survivors whose operation has a bit in the 24576 mask are asked to resolve
-            // ambiguity within themselves.
-            foreach (Filter<TEntity> filter in remainingFilters.Where(nf => ((int)nf.FilterOperation & 24576) > 0))
+            // Only survivors that apply attribute value filters are asked to resolve ambiguity
+            // within themselves.
+            foreach (Filter<TEntity> filter in remainingFilters.Where(nf => (nf.FilterOperation & FilterOperation.ApplyAttributeValueFilters) != 0))
             {
                 filter.ResolveQuickEntryAmbiguousFilter();
             }
