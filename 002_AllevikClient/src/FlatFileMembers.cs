@@ -14,15 +14,15 @@ namespace Allevik.Client
         #region Serialization extensions
 
         /// <summary>
-        /// Bit flag set on an operation whose parameter is a sequence; 4096 is 0x1000, a single
-        /// bit, so the list test is a nonzero AND with it.
+        /// Set on an operation whose parameter is a sequence, so the list test is a nonzero AND
+        /// with it.
         /// </summary>
-        private const int ListOperationMask = 4096;
+        private const int ListOperationMask = (int)FilterOperation.IsElementIn;
         /// <summary>
-        /// Two adjacent bits (24576 = 0x6000 = 0x2000 | 0x4000); either one marks an attribute
-        /// operation whose parameter is a sequence of AttributeValueFilter.
+        /// Either bit marks an attribute operation whose parameter is a sequence of
+        /// AttributeValueFilter.
         /// </summary>
-        private const int AttributeOperationMask = 24576;
+        private const int AttributeOperationMask = (int)FilterOperation.ApplyAttributeValueFilters;
 
         /// <summary>
         /// Writes a "p" property holding optional "s" search text and an "f" filter array, and

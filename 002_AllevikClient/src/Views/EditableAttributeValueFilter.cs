@@ -15,11 +15,11 @@ namespace Allevik.Client.Views
 	public class EditableAttributeValueFilter : IEditableAttributeValueFilter, INotifyPropertyChanged
 	{
 		#region Constants
-		private const FilterOperation EnumeratedFilterOperations = (FilterOperation)4105;
-		private const FilterOperation TextFilterOperations = (FilterOperation)8187;
-		private const FilterOperation NegateOperation = (FilterOperation)1;
-		private const FilterOperation CaseInsensitiveOperation = (FilterOperation)2;
-		private const FilterOperation AnyOperation = (FilterOperation)4096;
+		private const FilterOperation EnumeratedFilterOperations = Views.FilterOperation.GuidOperations;
+		private const FilterOperation TextFilterOperations = Views.FilterOperation.StringOperations;
+		private const FilterOperation NegateOperation = Views.FilterOperation.Negate;
+		private const FilterOperation CaseInsensitiveOperation = Views.FilterOperation.CaseInsensitive;
+		private const FilterOperation AnyOperation = Views.FilterOperation.IsElementIn;
 		#endregion
 
 		#region Fields

@@ -402,10 +402,10 @@ namespace Allevik.Client.Views
             else
                 availability |= QuickEntryAvailability.AmbiguousFilter;
 
-            // No matter what, if ambiguous, clear the 0x2 flag, this will allow us to enter quick entry
+            // No matter what, if ambiguous, clear UnenterableFilter, this will allow us to enter quick entry
             // with ambiguous filters noted in the source and automatically resolved.
             if ((availability & QuickEntryAvailability.AmbiguousFilter) > 0)
-                availability &= ~(QuickEntryAvailability)0x2;
+                availability &= ~QuickEntryAvailability.UnenterableFilter;
 
             return availability;
         }
