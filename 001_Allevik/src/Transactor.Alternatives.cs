@@ -1,6 +1,6 @@
 // Alternative versions of Transactor members, moved here from Transactor.cs, .4, .5 and
 // .Threading and kept out of the build: the kept copies (locks, chain, snapshots in
-// Transactor.cs; the change-application pipeline in Transactor.4.cs) are what Core and 002 match.
+// Transactor.cs; the change-application pipeline in Transactor.ChangeApplication.cs) are what Core and 002 match.
 using Nito.AsyncEx;
 using Allevik.Entities;
 using System;
@@ -806,7 +806,7 @@ namespace Allevik
             return ChangeSet.Empty;
         }
 
-        // From Transactor.4.cs: registration by snapshot exchange, and wrappers repeating Transactor.cs.
+        // From Transactor.ChangeApplication.cs: registration by snapshot exchange, and wrappers repeating Transactor.cs.
         #region Transactor Registration
 
         public async Task<T> RegisterAsync<T>(T registrant)
@@ -885,7 +885,7 @@ namespace Allevik
 
         #endregion
 
-        // From Transactor.5.cs: connecting a root by re-creating its locks.
+        // From Transactor.ExclusiveDataLocks.cs: connecting a root by re-creating its locks.
         /// <summary>
         /// Connects this <see cref="Transactor"/>, initializing its locks.
         /// </summary>
