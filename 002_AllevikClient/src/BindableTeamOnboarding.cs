@@ -242,7 +242,7 @@ namespace Allevik.Client
 				// The replacement person takes its name from the cloud's record of the paired
 				// person and WentAway from the local person. Both lookups throw if the id is
 				// missing from its snapshot.
-				peopleToAdd.Add(clientPaired.PersonId, new Person((await ((Transactor)teamAgentTransactor).SnapshotAsync().ConfigureAwait(false)).People[clientPaired.PersonId].Name, frame.People[originalPersonId].WentAway));
+				peopleToAdd.Add(clientPaired.PersonId, new Person((await teamAgentTransactor.SnapshotAsync().ConfigureAwait(false)).People[clientPaired.PersonId].Name, frame.People[originalPersonId].WentAway));
 				changeSetToReconcile = ChangeSet.Merge(changeSetToReconcile, new ChangeSet(null, null, null, null, null, peopleToAdd, null, null, null, null, null, null, null, null, null, null));
 				// Changes are sent in the pieces Split returns, one at a time and in order.
 				var changeSetsToReconcile = changeSetToReconcile.Split(100);

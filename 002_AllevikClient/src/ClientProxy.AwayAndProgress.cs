@@ -62,7 +62,7 @@ namespace Allevik.Client
 
         private async Task ShowChangeSetProgressAsync(ChangeSet changeSet, string busyStatus)
         {
-            var transactor = await ((Transactor)this.ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>(null, false).ConfigureAwait(false);
+            var transactor = await this.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(null, false).ConfigureAwait(false);
             // A null registrar or inactive session falls back to applying the whole change set
             // locally, without splitting or progress.
             if (transactor?.IsSessionActive ?? false)
@@ -98,7 +98,7 @@ namespace Allevik.Client
                 }
             }
             else
-                await ((Transactor)this.ChangeApplicationListener).ApplyChangesAsync(changeSet, false).ConfigureAwait(false);
+                await this.ChangeApplicationListener.ApplyChangesAsync(changeSet, false).ConfigureAwait(false);
         }
 
         public async Task StartRealTimeTimerAsync()
@@ -108,7 +108,7 @@ namespace Allevik.Client
                 throw new InvalidOperationException(Localization.Text.ClientProxyStartRealTimeTimerAlreadyStartedException);
             if (this.IsShuttingDown)
                 throw new InvalidOperationException(Localization.Text.ClientProxyStartRealTimeTimerAfterShutdownException);
-            var frame = await ((Transactor)this.ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
+            var frame = await this.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
             // The away flag is seeded from the current snapshot so the first toggle compares
             // against the real state.
             this._UserIsAway = (frame.People[this.PersonId].WentAway.HasValue);

@@ -126,14 +126,14 @@ namespace Allevik.Client
 
             // Nothing is sent when no period is being timed or the transactor is disconnected, so
             // the call silently does nothing rather than failing.
-            if (timingPeriod == null || !((Transactor)ChangeApplicationListener).IsConnected)
+            if (timingPeriod == null || !ChangeApplicationListener.IsConnected)
                 return;
 
             // The replacement period keeps the timing period's ID, item, person and notes; the
             // first argument is the current time and the second the shifted start, both truncated
             // to whole seconds so the stored values stay at that granularity. For example, a start
             // of 09:00:00 shifted by -00:05:30 gives 08:54:30.
-            await ((Transactor)ChangeApplicationListener).ApplyChangesAsync(new ChangeSet(createOrUpdatePeriods: new Dictionary<Guid, ItemPersonCorrelation<Period>>
+            await ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(createOrUpdatePeriods: new Dictionary<Guid, ItemPersonCorrelation<Period>>
                                                                                                                        {
                                                                                                                            {
                                                                                                                                timingPeriod
@@ -175,7 +175,7 @@ namespace Allevik.Client
             
             if (TimingPeriod != null)
             {
-                var frame = await ((Transactor) ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
+                var frame = await ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
                 
                 // ReSharper disable once InconsistentNaming
                 ItemPersonCorrelation<Period> correlation;
@@ -196,7 +196,7 @@ namespace Allevik.Client
                             {
                                 // Merging ends the running period and moves the timing onto the
                                 // neighbour instead of retargeting the running period.
-                                await ((Transactor) ChangeApplicationListener).ApplyChangesAsync(new ChangeSet(deletePeriods: new[] { TimingPeriod.Id }, periodsStartTiming: new[] { adjoiningPeriodId })).ConfigureAwait(false);
+                                await ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(deletePeriods: new[] { TimingPeriod.Id }, periodsStartTiming: new[] { adjoiningPeriodId })).ConfigureAwait(false);
                             }
                             catch (ChangeSetRejectedException) { }
                             // A rejected merge is swallowed and still counts as success, so the
@@ -212,7 +212,7 @@ namespace Allevik.Client
 
                     // The period keeps its ID and start; only its item changes, so timing
                     // continues without a break.
-                    await ((Transactor) ChangeApplicationListener).ApplyChangesAsync(new ChangeSet(createOrUpdatePeriods: new Dictionary<Guid, ItemPersonCorrelation<Period>>
+                    await ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(createOrUpdatePeriods: new Dictionary<Guid, ItemPersonCorrelation<Period>>
                                                                                                             {
                                                                                                                 {
                                                                                                                     TimingPeriod
@@ -243,7 +243,7 @@ namespace Allevik.Client
 
             // Null and empty change sets skip the service call, but the steps below still run.
             if (changeSet?.IsEmpty == false)
-                await ((Transactor)ChangeApplicationListener).ApplyChangesAsync(changeSet);
+                await ChangeApplicationListener.ApplyChangesAsync(changeSet);
 
             // During shutdown the return-from-away prompt and the user-left event are skipped.
             if (IsShuttingDown)

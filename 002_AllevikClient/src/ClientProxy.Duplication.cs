@@ -31,7 +31,7 @@ namespace Allevik.Client {
             // Each source id maps to a fresh random id; a duplicate entry in attributeIds makes
             // ToDictionary throw ArgumentException before any snapshot is taken or change applied.
             var newAttributeIds = attributeIds.ToDictionary(attributeId => attributeId, attributeId => Guid.NewGuid());
-            var indexedFrame = await ((Transactor)this.ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
+            var indexedFrame = await this.ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
             // Enumeration values of every selected attribute get fresh ids too, so the copies do
             // not share values with the source; an enumeration value listed under two selected
             // attributes would throw here as a duplicate key.
@@ -65,7 +65,7 @@ namespace Allevik.Client {
         public async Task<IReadOnlyList<Guid>> DuplicateEnumerationValuesAsync(
             Guid[] enumerationValueIds)
         {
-            var frame = await ((Transactor)this.ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
+            var frame = await this.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
             // The key of each entry is the new value id; the correlation keeps the source's
             // attribute, so copies stay within the same attribute. An unknown id fails the indexer
             // lookup before anything is applied.
@@ -88,7 +88,7 @@ namespace Allevik.Client {
             // proxy holds one of, so it is refused before anything is applied.
             if (interestIds.Length > 0)
                 throw new FunctionalException(Text.CannotDuplicateInterestsMessage, Text.CannotDuplicateInterestsCaption);
-            var frame = await ((Transactor)this.ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
+            var frame = await this.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
             // Each copy keeps the source interest's ItemId, PersonId and values.
             var changeSet = new ChangeSet(null, null, null, interestIds.ToDictionary(interestId => Guid.NewGuid(), interestId => new ItemPersonCorrelation<Interest>(frame.Interests[interestId].ItemId, frame.Interests[interestId].PersonId, frame.Interests[interestId].CorrelatedEntity.Clone())), null, null, null, null, null, null, null, null, null, null, null, null);
             await this.ShowChangeSetProgressAsync(changeSet, Text.DuplicatingInterests).ConfigureAwait(false);
@@ -103,7 +103,7 @@ namespace Allevik.Client {
         public async Task<IReadOnlyList<Guid>> DuplicateItemsAsync(Guid[] itemIds)
         {
             var newItemIds = itemIds.ToDictionary(itemId => itemId, itemId => Guid.NewGuid());
-            var indexedFrame = await ((Transactor)this.ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
+            var indexedFrame = await this.ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
             var newItems = itemIds.ToDictionary(itemId => newItemIds[itemId], itemId => indexedFrame.Items[itemId]);
             // Here the object id in the key is the item id, so only that part is remapped: key (A,
             // I) becomes (A, I'), where I' = newItemIds[I]; the attribute itself is unchanged.
@@ -123,7 +123,7 @@ namespace Allevik.Client {
         public async Task<IReadOnlyList<Guid>> DuplicatePeriodsAsync(
             Guid[] periodIds)
         {
-            var frame = await ((Transactor)this.ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
+            var frame = await this.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
             // Period copies keep the source period's ItemId and PersonId, as interests do; a
             // repeated source id is allowed because each entry is keyed by a fresh Guid.
             var changeSet = new ChangeSet(null, null, null, null, null, null, periodIds.ToDictionary(periodId => Guid.NewGuid(), periodId => new ItemPersonCorrelation<Period>(frame.Periods[periodId].ItemId, frame.Periods[periodId].PersonId, frame.Periods[periodId].CorrelatedEntity.Clone())), null, null, null, null, null, null, null, null, null);

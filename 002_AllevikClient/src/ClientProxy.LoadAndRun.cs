@@ -47,7 +47,7 @@ namespace Allevik.Client {
 			DateTime processingTime = (DateTime.UtcNow).ApplyGranularity(TemporalGranularity.Second);
 			DateTime localTime = processingTime.ToLocalTime();
 
-			this.currentFrame = await ((Transactor)this.ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
+			this.currentFrame = await this.ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
 
 			// ProcessingFrame and the lookup are set only for the duration of the load and are
 			// cleared at the end.

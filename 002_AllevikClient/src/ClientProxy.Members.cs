@@ -937,7 +937,7 @@ namespace Allevik.Client
         /// </summary>
         internal async Task<Guid> GetAdjoiningPeriodIdAsync(Guid personId, Guid itemId, DateTime? from = null, DateTime? to = null, IndexedFrame frame = null, IndexedFrame currentChanges = null)
         {
-            frame = frame ?? currentChanges ?? await ((Transactor)ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
+            frame = frame ?? currentChanges ?? await ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
             return !frame.PeriodIdsByPersonId.TryGetValue(personId, out var periodIds) ? Guid.Empty : periodIds.FirstOrDefault(id =>
                 frame.Periods[id].ItemId == itemId && (from == null || frame.Periods[id].CorrelatedEntity.End == from) && (to == null || frame.Periods[id].CorrelatedEntity.Start == to));
         }

@@ -34,7 +34,7 @@ namespace Allevik.Client
 		/// </summary>
 		public async Task MergePeriodsAsync(params Guid[] periodIds)
 		{
-			var snapshot = await ((Transactor)ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
+			var snapshot = await ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
 			foreach (var periodsOfItem in periodIds.Where(snapshot.Periods.ContainsKey).GroupBy(id => snapshot.Periods[id].ItemId))
 				await MergePeriodsAsync(periodsOfItem.Key, periodsOfItem, true).ConfigureAwait(false);
 		}
@@ -47,7 +47,7 @@ namespace Allevik.Client
 		{
 			ChangeSet changeset = null;
 			// One snapshot is taken up front, so every lookup below sees the same state.
-			var snapshot = await ((Transactor)ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
+			var snapshot = await ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
 			if (merge)
 			{
 				Dictionary<Guid, List<(Guid, ItemPersonCorrelation<Period>)>> periodsBySender = new Dictionary<Guid, List<(
@@ -378,7 +378,7 @@ namespace Allevik.Client
 			// changeset being null happens if it would be empty; let's avoid needless work
 			if (changeset?.IsEmpty == false)
 			{
-				await ((Transactor)ChangeApplicationListener).ApplyChangesAsync(
+				await ChangeApplicationListener.ApplyChangesAsync(
 					changeset,
 					false
 				).ConfigureAwait(false);

@@ -43,7 +43,7 @@ namespace Allevik.Client
 
             // One indexed snapshot is taken and used as the current frame for the whole pass, so
             // every lookup below sees the same server state.
-            var currentFrame = await ((Transactor)this.ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
+            var currentFrame = await this.ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
 
             // Use the same snapshot time basis for this timing processing round, yet still get the latest information by using the changed snapshot frame.
 
@@ -1058,7 +1058,7 @@ namespace Allevik.Client
                 this.NotifyChangeSetApplied();
             }
 
-            var transactor = await ((Transactor)this.ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>().ConfigureAwait(false);
+            var transactor = await this.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>().ConfigureAwait(false);
 
             // The away state is pushed only when the team agent does not hold timing control and
             // this user's own person record changed. A missing registrar gives null, which fails

@@ -19,7 +19,7 @@ namespace Allevik.Client
 		{
 			if (indexedFrame == null)
 			{
-				indexedFrame = await ((Transactor)ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
+				indexedFrame = await ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
 			}
 			return indexedFrame.PeriodIdsByPersonId[personId]
 				.FirstOrDefault(periodId =>

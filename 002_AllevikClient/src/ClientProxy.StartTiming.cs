@@ -25,7 +25,7 @@ namespace Allevik.Client
                 this.CurrentActionableReturnFromAway.WrapTarget.Dismiss();
             }
 
-            var _this = await (((Transactor)this.ChangeApplicationListener)
+            var _this = await (this.ChangeApplicationListener
                     ?.GetRegistrarAsync<TeamAgentTransactor>()
                     ?? Task.FromResult<TeamAgentTransactor>(null))
                     .ConfigureAwait(false);
@@ -48,7 +48,7 @@ namespace Allevik.Client
 
             var newTimedPeriodItemPersonId = default(Guid);
             var changeSet = new ChangeSet();
-            var correlation = await ((Transactor)this.ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
+            var correlation = await this.ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
             // A person without a running period keeps the default id, which later skips closing
             // anything.
             if (!correlation.TimingByPersonId.TryGetValue(this.PersonId, out var timingItemPersonId))
@@ -143,7 +143,7 @@ namespace Allevik.Client
                 }
             }
 
-            await ((Transactor)this.ChangeApplicationListener)
+            await this.ChangeApplicationListener
                 .ApplyChangesAsync(changeSet, preventRegistrantNotification: false)
                 .ConfigureAwait(continueOnCapturedContext: false);
 
@@ -154,7 +154,7 @@ namespace Allevik.Client
         {
             await WaitForChangesRoundtripAsync().ConfigureAwait(false);
 
-            var frame = await ((Transactor)this.ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
+            var frame = await this.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
 
             // The name is escaped and matched whole, ignoring case and surrounding whitespace, so
             // "  Design " finds an item named "design".

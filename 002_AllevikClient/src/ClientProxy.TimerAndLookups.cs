@@ -260,7 +260,7 @@ namespace Allevik.Client
 		/// </summary>
 		public async Task RebuildHashesAsync()
 		{
-			await ((Transactor)ChangeApplicationListener).RebuildHashesAsync().ConfigureAwait(false);
+			await ChangeApplicationListener.RebuildHashesAsync().ConfigureAwait(false);
 			AttributesById = new Dictionary<Guid, IViewAttribute>(AttributesById);
 			// Copying each lookup table into a new dictionary replaces the reference instead of
 			// mutating the old instance, so code holding the previous dictionary keeps a stable

@@ -27,7 +27,7 @@ namespace Allevik.Client
 			// Now is cut to whole seconds so that all differences from this pass share one
 			// instant. Start stays unrounded so the pass duration can be measured.
 			DateTime now = DateTime.UtcNow.ApplyGranularity(TemporalGranularity.Second);
-			IndexedFrame indexedFrame = await ((Transactor)ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
+			IndexedFrame indexedFrame = await ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
 			ProcessingFrame = indexedFrame;
 			ProcessingEnumerationValueViewItemLookUp = new Dictionary<Guid, IEnumerable<IViewItem>>();
 			ProcessingTime = now;
@@ -262,7 +262,7 @@ namespace Allevik.Client
 
 			if(_BreakTimeThreshold != null)
 			{
-				IndexedFrame frame = await ((Transactor)ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
+				IndexedFrame frame = await ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
 				
 				DateTime now = DateTime.UtcNow.ApplyGranularity(TemporalGranularity.Second);
 				long todayDuration = DurationBetween(frame, now.ToLocalTime().Date.ToUniversalTime(), now);
@@ -275,7 +275,7 @@ namespace Allevik.Client
 					// control is not prompted on a later pass.
 					IsBreakTimeTriggered = true;
 
-					TeamAgentTransactor registrar = await ((Transactor)ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>(null, false).ConfigureAwait(false);
+					TeamAgentTransactor registrar = await ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(null, false).ConfigureAwait(false);
 					// With no registrar, the event is raised.
 					if(registrar?.HasTimingControl ?? true)
 						BreakTimeTriggered?.Invoke(this, new EventArgs());
@@ -294,7 +294,7 @@ namespace Allevik.Client
 
 			if(_WorkaholicDeterrentDomain != null && _WorkaholicDeterrentThreshold != null)
 			{
-				IndexedFrame frame = await ((Transactor)ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
+				IndexedFrame frame = await ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
 
 				DateTime now = DateTime.UtcNow.ApplyGranularity(TemporalGranularity.Second);
 				DateTime domainStart = now - _WorkaholicDeterrentDomain.Value;
@@ -306,7 +306,7 @@ namespace Allevik.Client
 				{
 					IsWorkaholicDeterrentTriggered = true;
 
-					TeamAgentTransactor registrar = await ((Transactor)ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>(null, false).ConfigureAwait(false);
+					TeamAgentTransactor registrar = await ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(null, false).ConfigureAwait(false);
 					if(registrar?.HasTimingControl ?? true)
 						WorkaholicDeterrentTriggered?.Invoke(this, new EventArgs());
 					

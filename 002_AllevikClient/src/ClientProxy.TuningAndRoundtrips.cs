@@ -61,7 +61,7 @@ namespace Allevik.Client {
 				// Idle time shrinking since the last tick means the user came back; only then is
 				// timing control taken in multiple-user mode.
 				if (userIdleTimeShrank && UserMode == UserMode.Multiple && _CanTakeTimingControl) {
-					var registrarAsync = await ((Transactor)ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>(null, true).ConfigureAwait(false);
+					var registrarAsync = await ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(null, true).ConfigureAwait(false);
 					// The user counts as returned only if control was actually missing and taken
 					// here.
 					if (hasInvokedWhenUserReturns = !registrarAsync.HasTimingControl) {
@@ -84,7 +84,7 @@ namespace Allevik.Client {
 		}
 
 		public async Task ApplyChangeSetAsync(ChangeSet changeSet) {
-			var teamAgentTransactor = await ((Transactor)ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>(null, false).ConfigureAwait(false);
+			var teamAgentTransactor = await ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(null, false).ConfigureAwait(false);
 			if (teamAgentTransactor?.IsSessionActive ?? false) {
 				BusyStatus = Text.WaitingForGrindstoneTeam;
 				try {
@@ -98,14 +98,14 @@ namespace Allevik.Client {
 				}
 			} else {
 				// Without an active team session the change set is applied locally.
-				await ((Transactor)ChangeApplicationListener).ApplyChangesAsync(changeSet, false).ConfigureAwait(false);
+				await ChangeApplicationListener.ApplyChangesAsync(changeSet, false).ConfigureAwait(false);
 			}
 		}
 
 		public async Task WaitForTeamChangesRoundtripAsync() {
 			var changeApplicationListener = ChangeApplicationListener;
 			if (changeApplicationListener != null) {
-				var teamAgentTransactor = await ((Transactor)changeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>(null, false).ConfigureAwait(false);
+				var teamAgentTransactor = await changeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(null, false).ConfigureAwait(false);
 				if (teamAgentTransactor != null && teamAgentTransactor.IsSessionActive) {
 					await teamAgentTransactor.WaitForChangesRoundtripAsync().ConfigureAwait(false);
 				}

@@ -78,12 +78,12 @@ namespace Allevik.Client
             // throws InvalidCastException here and aborts the export.
             var teamAgent =
                 await
-                    ((Transactor) wrapper.ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>()
+                    wrapper.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>()
                         .ConfigureAwait(false);
             // When no team-agent registrar exists, nothing is written for it.
             if (teamAgent != null)
                 await teamAgent.GetParameters().SerializeAsync(writer).ConfigureAwait(false);
-            var frame = await ((Transactor) wrapper.ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
+            var frame = await wrapper.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
             await frame.SerializeAsync(writer).ConfigureAwait(false);
             // A null list writes no element, while an empty list writes an empty element, so a
             // reader can tell the two cases apart.

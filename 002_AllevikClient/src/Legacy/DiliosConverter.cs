@@ -26,7 +26,7 @@ namespace Allevik.Client.Legacy
         {
             var frame = GetDiliosFrame(diliosFormattedDatabase, userName);
 
-            var transactor = await ((Transactor)new Core(false)).StartFlowStackAsync().ConfigureAwait(false);
+            var transactor = await new Core(false).StartFlowStackAsync().ConfigureAwait(false);
 
             await transactor.ApplyChangesAsync(frame.ToInitializationChangeSet(), false).ConfigureAwait(false);
 

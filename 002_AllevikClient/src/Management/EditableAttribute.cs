@@ -32,7 +32,7 @@ namespace Allevik.Client.Management
             if (attributeId.HasValue)
             {
                 var snapshot = await
-                    ((Transactor)ClientProxy.ChangeApplicationListener).SnapshotAsync()
+                    ClientProxy.ChangeApplicationListener.SnapshotAsync()
                     .ConfigureAwait(false);
 
                 Allevik.Entities.Attribute attribute;
@@ -99,7 +99,7 @@ namespace Allevik.Client.Management
             }
 
             // New and loaded attributes alike go under createOrUpdateAttributes, keyed by their id.
-            await ((Transactor)ClientProxy.ChangeApplicationListener).ApplyChangesAsync(
+            await ClientProxy.ChangeApplicationListener.ApplyChangesAsync(
                 new Allevik.Entities.ChangeSet(
                     createOrUpdateAttributes: new System.Collections.Generic.Dictionary<Guid, Allevik.Entities.Attribute>
                 {

@@ -41,7 +41,7 @@ namespace Allevik.Client.Management
         {
             ClientProxy = clientProxy;
 
-            var snapshot = await ((Transactor)ClientProxy.ChangeApplicationListener).SnapshotAsync()
+            var snapshot = await ClientProxy.ChangeApplicationListener.SnapshotAsync()
                 .ConfigureAwait(false);
 
             _AvailableAttributes = new SynchronizedObservableCollection<IBindableGuidEntity>(
@@ -76,7 +76,7 @@ namespace Allevik.Client.Management
                     _Attribute = value;
                     OnPropertyChanged("Attribute");
                     _AvailableEnumerationValues.Clear();
-                    var snapshot = ((Transactor)ClientProxy.ChangeApplicationListener).SnapshotAsync().Result;
+                    var snapshot = ClientProxy.ChangeApplicationListener.SnapshotAsync().Result;
                     Allevik.Entities.Attribute attribute;
                     if (_Attribute != null &&
                         snapshot.Attributes.TryGetValue(_Attribute.Id, out attribute) &&

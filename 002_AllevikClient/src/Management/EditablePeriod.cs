@@ -31,7 +31,7 @@ namespace Allevik.Client.Management
 		{
 			ClientProxy = clientProxy.WrapTarget;
 
-			Frame snapshot = await ((Transactor)clientProxy.ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
+			Frame snapshot = await clientProxy.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
 
 			List<IBindableGuidEntity> availableItems = snapshot.Items.OrderBy(kv => kv.Value.Name).Select(kv => ClientProxy.WrapBindableGuidEntity(new BindableGuidEntity(kv.Key, kv.Value.Name))).ToList();
 			if (availableItems.Count == 0) throw new FunctionalException(Text.EditablePeriodNoItemsMessage, Text.EditablePeriodNoItemsCaption);
@@ -197,7 +197,7 @@ namespace Allevik.Client.Management
 		}
 		public async Task CommitChangesAsync()
 		{
-			if (_Item != null) await ((Transactor)ClientProxy.ChangeApplicationListener).ApplyChangesAsync(GetChanges(), false).ConfigureAwait(false);
+			if (_Item != null) await ClientProxy.ChangeApplicationListener.ApplyChangesAsync(GetChanges(), false).ConfigureAwait(false);
 		}
 
 		/// <summary>

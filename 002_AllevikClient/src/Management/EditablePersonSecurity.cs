@@ -37,7 +37,7 @@ namespace Allevik.Client.Management
             // ConfigureAwait(false) lets the rest of the method run off the caller's context. The
             // collections are therefore built against ClientProxy.Owner rather than the current
             // thread.
-            var teamAgentTransactor = await ((Transactor)ClientProxy.ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>(null, true).ConfigureAwait(false);
+            var teamAgentTransactor = await ClientProxy.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(null, true).ConfigureAwait(false);
 
             if (!teamAgentTransactor.IsSessionActive)
             {
@@ -205,7 +205,7 @@ namespace Allevik.Client.Management
         /// </summary>
         public async Task CommitChangesAsync()
         {
-            var teamAgentTransactor = await ((Transactor)ClientProxy.ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>(null, true).ConfigureAwait(false);
+            var teamAgentTransactor = await ClientProxy.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(null, true).ConfigureAwait(false);
 
             if (!teamAgentTransactor.IsSessionActive)
             {

@@ -244,7 +244,7 @@ namespace Allevik.Client.Management
             // The registrar is looked up again on every commit. This lookup and the cast run
             // outside the try below, so their exceptions are not wrapped as save failures.
             TeamAgentTransactor teamAgentTransactor = await
-                (((Transactor)this.ClientProxy.ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>(null, true).ConfigureAwait(false));
+                (this.ClientProxy.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(null, true).ConfigureAwait(false));
             // The session is checked again at commit because it may have ended since the object
             // was loaded.
             if (!teamAgentTransactor.IsSessionActive)
@@ -353,7 +353,7 @@ namespace Allevik.Client.Management
             // Without an active session there is nothing to read permissions from, so loading
             // stops here with the connection message.
             TeamAgentTransactor teamAgentTransactor = await
-                (((Transactor)this.ClientProxy.ChangeApplicationListener).GetRegistrarAsync<TeamAgentTransactor>(null, true).ConfigureAwait(false));
+                (this.ClientProxy.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(null, true).ConfigureAwait(false));
             if (!teamAgentTransactor.IsSessionActive)
             {
                 throw new FunctionalException(Text.TeamConnectionRequiredMessage, Text.TeamConnectionRequiredCaption);

@@ -102,7 +102,7 @@ namespace Allevik.Client.Management
 
             var period = await EditablePeriod.CreateAsync(ClientProxy, periodId, null, null, false).ConfigureAwait(false);
 
-            var snapshot = await ((Transactor)ClientProxy.ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
+            var snapshot = await ClientProxy.ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
 
             // If the period is the one being timed, its end is moved to the current time,
             // truncated to the second, so the timeframe reaches up to now.
@@ -407,7 +407,7 @@ namespace Allevik.Client.Management
             var mergedChanges = new List<ChangeSet>();
 
             {
-                var snapshot = await ((Transactor)ClientProxy.ChangeApplicationListener).IndexedSnapshotAsync().ConfigureAwait(false);
+                var snapshot = await ClientProxy.ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
 
                 if(ClientProxy.AutomaticallyMergeTimingChanges)
                 {
@@ -615,7 +615,7 @@ namespace Allevik.Client.Management
 
                 // Await resolution of the changeset, which is done on a thread pool thread
 
-                await Task.Run(async () => await ((Transactor)ClientProxy.ChangeApplicationListener).ApplyChangesAsync(changeSet, false).ConfigureAwait(false)).ConfigureAwait(false);
+                await Task.Run(async () => await ClientProxy.ChangeApplicationListener.ApplyChangesAsync(changeSet, false).ConfigureAwait(false)).ConfigureAwait(false);
             }
         }
 

@@ -69,7 +69,7 @@ namespace Allevik.Client.Views
 			_Enumerated = enumerated;
 
 			var synchronizationContext = ClientProxy.Owner;
-			var frame = await ((Transactor)ClientProxy.ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
+			var frame = await ClientProxy.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
 			// In enumerated mode only enumeration attributes are offered. The list is sorted by
 			// name, and its order decides which attribute is selected by default.
 			_AvailableAttributes =
@@ -224,7 +224,7 @@ namespace Allevik.Client.Views
 								// and scratch stay null.
 								if (_Attribute != null)
 								{
-									var frame = ((Transactor)ClientProxy.ChangeApplicationListener).SnapshotAsync().Result;
+									var frame = ClientProxy.ChangeApplicationListener.SnapshotAsync().Result;
 									foreach (var ev in
 										frame.EnumerationValues.
 											Where(ev => ev.Value.AttributeId == _Attribute.Id).
@@ -255,7 +255,7 @@ namespace Allevik.Client.Views
 								_FilterParameterIdEntities.Clear();
 								if (_Attribute != null)
 								{
-									var frame = ((Transactor)ClientProxy.ChangeApplicationListener).SnapshotAsync().Result;
+									var frame = ClientProxy.ChangeApplicationListener.SnapshotAsync().Result;
 									foreach (var ev in
 										frame.EnumerationValues.
 											Where(ev => ev.Value.AttributeId == _Attribute.Id).

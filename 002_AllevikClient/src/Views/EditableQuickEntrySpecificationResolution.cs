@@ -44,7 +44,7 @@ namespace Allevik.Client.Views
 
             // The listener is cast to Transactor, so a proxy whose listener is anything else
             // throws InvalidCastException here.
-            var snapshot = await ((Transactor)c.ChangeApplicationListener).SnapshotAsync().ConfigureAwait(false);
+            var snapshot = await c.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
 
             // Only the Attribute flag is resolved; List narrows it to enumeration attributes. Any
             // other entity type throws.
