@@ -144,7 +144,7 @@ namespace Allevik.Client.Management
         /// </summary>
         private void Initialize()
         {
-            PeriodManagement = ((Func<TimerCallback, object, int, int, ITimer>)Entanglement.TimerIntConstructor)((state) =>
+            PeriodManagement = Entanglement.TimerIntConstructor((state) =>
             {
                 var periodsToAdd = default(List<IEditablePeriod>);
                 var periodsToRemove = default(List<IEditablePeriod>);
