@@ -297,7 +297,7 @@ namespace Allevik.Client
 		/// Return true if the specified IViewPeriod is a period by the current user for an item. We don't know it is on an item
 		/// during the first phase so this filter predicate is necessary.
 		/// </summary>
-		private bool IIsMyPeriodFilter(IViewPeriod p)
+		private bool IsMyPeriodFilter(IViewPeriod p)
 		{
 			// A null period is rejected here instead of throwing, since the filter can see entries
 			// not yet attached to an item.
