@@ -50,8 +50,7 @@ namespace Allevik.Client.Windows
 			// null, and both skip the commit.
 			if(presenter.ShowDialog().GetValueOrDefault())
 			{
-				var newView = await editableView.CommitChangesAsync().ConfigureAwait(true);
-				return newView;
+				return await editableView.CommitChangesAsync().ConfigureAwait(true);
 			}
 
 			return null;
