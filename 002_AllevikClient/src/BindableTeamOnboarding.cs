@@ -180,142 +180,142 @@ namespace Allevik.Client
 			Status = Text.TeamOnboardingUploadingData;
 			try
 			{
-			// The load, upload and save run off the caller's context. Proxies still get the
-			// captured synchronizationContext through their configuration.
-			await Task.Run(async () =>
-			{
-				var transactor = await new Core().StartFlowStackAsync().ConfigureAwait(false);
-				var clientProxyConfiguration = new ClientProxyConfiguration(this.synchronizationContext);
-				var loadedClientProxy = this.serializationType == SerializationType.Xml ? (await FlatFile.LoadXmlAsync(this.fileAccessor, transactor, clientProxyConfiguration).ConfigureAwait(false)) : await FlatFile.LoadJsonAsync(this.fileAccessor, transactor, clientProxyConfiguration).ConfigureAwait(false);
-				var clientProxy = loadedClientProxy.ClientProxy;
-				// Only single-user databases can be moved, and this check runs only after the
-				// subscription has been created.
-				if (clientProxy.UserMode != UserMode.Single)
-					throw new FunctionalException(Text.TeamOnboardingInvalidDatabaseTypeMessage, Text.TeamOnboardingInvalidDatabaseType);
+				// The load, upload and save run off the caller's context. Proxies still get the
+				// captured synchronizationContext through their configuration.
+				await Task.Run(async () =>
+				{
+					var transactor = await new Core().StartFlowStackAsync().ConfigureAwait(false);
+					var clientProxyConfiguration = new ClientProxyConfiguration(this.synchronizationContext);
+					var loadedClientProxy = this.serializationType == SerializationType.Xml ? (await FlatFile.LoadXmlAsync(this.fileAccessor, transactor, clientProxyConfiguration).ConfigureAwait(false)) : await FlatFile.LoadJsonAsync(this.fileAccessor, transactor, clientProxyConfiguration).ConfigureAwait(false);
+					var clientProxy = loadedClientProxy.ClientProxy;
+					// Only single-user databases can be moved, and this check runs only after the
+					// subscription has been created.
+					if (clientProxy.UserMode != UserMode.Single)
+						throw new FunctionalException(Text.TeamOnboardingInvalidDatabaseTypeMessage, Text.TeamOnboardingInvalidDatabaseType);
 
-				// Everything needed later (the person id, a snapshot and the graph and view
-				// settings) is captured here, because the local proxy is disconnected and
-				// discarded below.
-				var originalPersonId = clientProxy.PersonId;
-				var frame = await transactor.SnapshotAsync().ConfigureAwait(false);
-				var wrappedClientProxy = clientProxy.WrapTarget;
-				var subscriptionEnumerationValueBindableGraphConfigurations = wrappedClientProxy.EnumerationValueBindableGraphConfigurations.ToList();
-				var subscriptionInterestBindableGraphConfigurations = wrappedClientProxy.InterestBindableGraphConfigurations.ToList();
-				var subscriptionItemBindableGraphConfigurations = wrappedClientProxy.ItemBindableGraphConfigurations.ToList();
-				var subscriptionPeriodBindableGraphConfigurations = wrappedClientProxy.PeriodBindableGraphConfigurations.ToList();
-				var subscriptionPersonBindableGraphConfigurations = wrappedClientProxy.PersonBindableGraphConfigurations.ToList();
-				var subscriptionAttributeViews = clientProxy.AttributeViews.Select(v => (new ViewBaseSettings { Id = v.Id, Monitor = v.Monitor, Name = v.Name, SortColumnIndex = v.SortColumnIndex, SortDescending = v.SortDescending }, v.PredicateDefinition)).ToList();
-				var subscriptionEnumerationValueViews = clientProxy.EnumerationValueViews.Select(v => (new ViewBaseSettings { Id = v.Id, Monitor = v.Monitor, Name = v.Name, SortColumnIndex = v.SortColumnIndex, SortDescending = v.SortDescending }, v.PredicateDefinition, v.LastBindableGraphConfiguration)).ToList();
-				var subscriptionInterestViews = clientProxy.InterestViews.Select(v => (new ViewBaseSettings { Id = v.Id, Monitor = v.Monitor, Name = v.Name, SortColumnIndex = v.SortColumnIndex, SortDescending = v.SortDescending }, v.PredicateDefinition, v.LastBindableGraphConfiguration)).ToList();
-				var subscriptionEntityViews = clientProxy.ItemViews.Select(v => (new ViewBaseSettings { Id = v.Id, Monitor = v.Monitor, Name = v.Name, SortColumnIndex = v.SortColumnIndex, SortDescending = v.SortDescending }, v.PredicateDefinition, v.LastBindableGraphConfiguration)).ToList();
-				var subscriptionPeriodViews = clientProxy.PeriodViews.Select(v => (new ViewBaseSettings { Id = v.Id, Monitor = v.Monitor, Name = v.Name, SortColumnIndex = v.SortColumnIndex, SortDescending = v.SortDescending }, v.PredicateDefinition, v.LastBindableGraphConfiguration)).ToList();
-				var subscriptionPersonViews = clientProxy.PersonViews.Select(v => (new ViewBaseSettings { Id = v.Id, Monitor = v.Monitor, Name = v.Name, SortColumnIndex = v.SortColumnIndex, SortDescending = v.SortDescending }, v.PredicateDefinition, v.LastBindableGraphConfiguration)).ToList();
-				// DisconnectAsync yields a task whose result is itself a task. Both are awaited so
-				// the disconnect has finished before the local transactor is shut down.
-				await (await clientProxy.DisconnectAsync(true).ConfigureAwait(false)).ConfigureAwait(false);
-				await transactor.DisconnectAsync(default(DisconnectReason)).ConfigureAwait(false);
-				clientProxy = null;
+					// Everything needed later (the person id, a snapshot and the graph and view
+					// settings) is captured here, because the local proxy is disconnected and
+					// discarded below.
+					var originalPersonId = clientProxy.PersonId;
+					var frame = await transactor.SnapshotAsync().ConfigureAwait(false);
+					var wrappedClientProxy = clientProxy.WrapTarget;
+					var subscriptionEnumerationValueBindableGraphConfigurations = wrappedClientProxy.EnumerationValueBindableGraphConfigurations.ToList();
+					var subscriptionInterestBindableGraphConfigurations = wrappedClientProxy.InterestBindableGraphConfigurations.ToList();
+					var subscriptionItemBindableGraphConfigurations = wrappedClientProxy.ItemBindableGraphConfigurations.ToList();
+					var subscriptionPeriodBindableGraphConfigurations = wrappedClientProxy.PeriodBindableGraphConfigurations.ToList();
+					var subscriptionPersonBindableGraphConfigurations = wrappedClientProxy.PersonBindableGraphConfigurations.ToList();
+					var subscriptionAttributeViews = clientProxy.AttributeViews.Select(v => (new ViewBaseSettings { Id = v.Id, Monitor = v.Monitor, Name = v.Name, SortColumnIndex = v.SortColumnIndex, SortDescending = v.SortDescending }, v.PredicateDefinition)).ToList();
+					var subscriptionEnumerationValueViews = clientProxy.EnumerationValueViews.Select(v => (new ViewBaseSettings { Id = v.Id, Monitor = v.Monitor, Name = v.Name, SortColumnIndex = v.SortColumnIndex, SortDescending = v.SortDescending }, v.PredicateDefinition, v.LastBindableGraphConfiguration)).ToList();
+					var subscriptionInterestViews = clientProxy.InterestViews.Select(v => (new ViewBaseSettings { Id = v.Id, Monitor = v.Monitor, Name = v.Name, SortColumnIndex = v.SortColumnIndex, SortDescending = v.SortDescending }, v.PredicateDefinition, v.LastBindableGraphConfiguration)).ToList();
+					var subscriptionEntityViews = clientProxy.ItemViews.Select(v => (new ViewBaseSettings { Id = v.Id, Monitor = v.Monitor, Name = v.Name, SortColumnIndex = v.SortColumnIndex, SortDescending = v.SortDescending }, v.PredicateDefinition, v.LastBindableGraphConfiguration)).ToList();
+					var subscriptionPeriodViews = clientProxy.PeriodViews.Select(v => (new ViewBaseSettings { Id = v.Id, Monitor = v.Monitor, Name = v.Name, SortColumnIndex = v.SortColumnIndex, SortDescending = v.SortDescending }, v.PredicateDefinition, v.LastBindableGraphConfiguration)).ToList();
+					var subscriptionPersonViews = clientProxy.PersonViews.Select(v => (new ViewBaseSettings { Id = v.Id, Monitor = v.Monitor, Name = v.Name, SortColumnIndex = v.SortColumnIndex, SortDescending = v.SortDescending }, v.PredicateDefinition, v.LastBindableGraphConfiguration)).ToList();
+					// DisconnectAsync yields a task whose result is itself a task. Both are awaited so
+					// the disconnect has finished before the local transactor is shut down.
+					await (await clientProxy.DisconnectAsync(true).ConfigureAwait(false)).ConfigureAwait(false);
+					await transactor.DisconnectAsync(default(DisconnectReason)).ConfigureAwait(false);
+					clientProxy = null;
 
-				transactor = await new Core().StartFlowStackAsync().ConfigureAwait(false);
-				var teamAgentTransactor = await transactor.ConnectAsync(new TeamAgentTransactor(new TeamAgentTransactorParameters {Url = teamCloudUrl})).ConfigureAwait(false);
-				// Pairing uses the admin credentials just sent to the server, so this device joins
-				// as that admin. The login must be the same lowercased value that was posted.
-				var clientPaired = await teamAgentTransactor.PairWithCloudAsync(lowerCaseSubscriptionLogin, lowerCaseAdminLogin, adminPassword, deviceName, clientType).ConfigureAwait(false);
-				await teamAgentTransactor.StartSessionAsync(true).ConfigureAwait(false);
-				var clientProxy2 = await ClientProxy.CreateAsync(teamAgentTransactor, new ClientProxyConfiguration(synchronizationContext) { PersonId = clientPaired.PersonId, UserMode = UserMode.Multiple }).ConfigureAwait(false);
-				// The snapshot is replayed into the team database with the local user merged into
-				// the paired admin person: that user's interests and periods are reassigned to
-				// clientPaired.PersonId, and the local person itself is left out of People. Other
-				// people and their records are copied unchanged. The remaining nine parts of the
-				// change set are left null.
-				var changeSetToReconcile = new ChangeSet(
-					frame.Attributes,
-					frame.AttributeValues,
-					frame.EnumerationValues,
-					frame.Interests.ToDictionary(kv => kv.Key, kv => kv.Value.PersonId != originalPersonId ? kv.Value : new ItemPersonCorrelation<Interest>(kv.Value.ItemId, clientPaired.PersonId, kv.Value.CorrelatedEntity)),
-					frame.Items,
-					frame.People.Where(kv => kv.Key != originalPersonId).ToDictionary(kv => kv.Key, kv => kv.Value),
-					frame.Periods.ToDictionary(kv => kv.Key, kv => kv.Value.PersonId != originalPersonId ? kv.Value : new ItemPersonCorrelation<Period>(kv.Value.ItemId, clientPaired.PersonId, kv.Value.CorrelatedEntity)),
-					null, null, null, null, null, null, null, null, null
-				);
-				var peopleToAdd = new Dictionary<Guid, Person>();
-				// The replacement person takes its name from the cloud's record of the paired
-				// person and WentAway from the local person. Both lookups throw if the id is
-				// missing from its snapshot.
-				peopleToAdd.Add(clientPaired.PersonId, new Person((await teamAgentTransactor.SnapshotAsync().ConfigureAwait(false)).People[clientPaired.PersonId].Name, frame.People[originalPersonId].WentAway));
-				changeSetToReconcile = ChangeSet.Merge(changeSetToReconcile, new ChangeSet(null, null, null, null, null, peopleToAdd, null, null, null, null, null, null, null, null, null, null));
-				// Changes are sent in the pieces Split returns, one at a time and in order.
-				var changeSetsToReconcile = changeSetToReconcile.Split(100);
-				for (var i = 0; i < changeSetsToReconcile.Length; i++)
-					await teamAgentTransactor.SendChangeApplicationAsync(changeSetsToReconcile[i]).ConfigureAwait(false);
-				// The next steps rely on the uploaded data having come back through the team
-				// connection into clientProxy2.
-				await teamAgentTransactor.WaitForChangesRoundtripAsync().ConfigureAwait(false);
+					transactor = await new Core().StartFlowStackAsync().ConfigureAwait(false);
+					var teamAgentTransactor = await transactor.ConnectAsync(new TeamAgentTransactor(new TeamAgentTransactorParameters {Url = teamCloudUrl})).ConfigureAwait(false);
+					// Pairing uses the admin credentials just sent to the server, so this device joins
+					// as that admin. The login must be the same lowercased value that was posted.
+					var clientPaired = await teamAgentTransactor.PairWithCloudAsync(lowerCaseSubscriptionLogin, lowerCaseAdminLogin, adminPassword, deviceName, clientType).ConfigureAwait(false);
+					await teamAgentTransactor.StartSessionAsync(true).ConfigureAwait(false);
+					var clientProxy2 = await ClientProxy.CreateAsync(teamAgentTransactor, new ClientProxyConfiguration(synchronizationContext) { PersonId = clientPaired.PersonId, UserMode = UserMode.Multiple }).ConfigureAwait(false);
+					// The snapshot is replayed into the team database with the local user merged into
+					// the paired admin person: that user's interests and periods are reassigned to
+					// clientPaired.PersonId, and the local person itself is left out of People. Other
+					// people and their records are copied unchanged. The remaining nine parts of the
+					// change set are left null.
+					var changeSetToReconcile = new ChangeSet(
+						frame.Attributes,
+						frame.AttributeValues,
+						frame.EnumerationValues,
+						frame.Interests.ToDictionary(kv => kv.Key, kv => kv.Value.PersonId != originalPersonId ? kv.Value : new ItemPersonCorrelation<Interest>(kv.Value.ItemId, clientPaired.PersonId, kv.Value.CorrelatedEntity)),
+						frame.Items,
+						frame.People.Where(kv => kv.Key != originalPersonId).ToDictionary(kv => kv.Key, kv => kv.Value),
+						frame.Periods.ToDictionary(kv => kv.Key, kv => kv.Value.PersonId != originalPersonId ? kv.Value : new ItemPersonCorrelation<Period>(kv.Value.ItemId, clientPaired.PersonId, kv.Value.CorrelatedEntity)),
+						null, null, null, null, null, null, null, null, null
+					);
+					var peopleToAdd = new Dictionary<Guid, Person>();
+					// The replacement person takes its name from the cloud's record of the paired
+					// person and WentAway from the local person. Both lookups throw if the id is
+					// missing from its snapshot.
+					peopleToAdd.Add(clientPaired.PersonId, new Person((await teamAgentTransactor.SnapshotAsync().ConfigureAwait(false)).People[clientPaired.PersonId].Name, frame.People[originalPersonId].WentAway));
+					changeSetToReconcile = ChangeSet.Merge(changeSetToReconcile, new ChangeSet(null, null, null, null, null, peopleToAdd, null, null, null, null, null, null, null, null, null, null));
+					// Changes are sent in the pieces Split returns, one at a time and in order.
+					var changeSetsToReconcile = changeSetToReconcile.Split(100);
+					for (var i = 0; i < changeSetsToReconcile.Length; i++)
+						await teamAgentTransactor.SendChangeApplicationAsync(changeSetsToReconcile[i]).ConfigureAwait(false);
+					// The next steps rely on the uploaded data having come back through the team
+					// connection into clientProxy2.
+					await teamAgentTransactor.WaitForChangesRoundtripAsync().ConfigureAwait(false);
 
-				var clientProxy3 = clientProxy2.WrapTarget;
-				foreach(var subscriptionEnumerationValueBindableGraphConfiguration in subscriptionEnumerationValueBindableGraphConfigurations)
-					clientProxy3.EnumerationValueBindableGraphConfigurations.Add(subscriptionEnumerationValueBindableGraphConfiguration);
-				foreach(var subscriptionInterestBindableGraphConfiguration in subscriptionInterestBindableGraphConfigurations)
-					clientProxy3.InterestBindableGraphConfigurations.Add(subscriptionInterestBindableGraphConfiguration);
-				foreach(var subscriptionItemBindableGraphConfiguration in subscriptionItemBindableGraphConfigurations)
-					clientProxy3.ItemBindableGraphConfigurations.Add(subscriptionItemBindableGraphConfiguration);
-				foreach(var subscriptionPeriodBindableGraphConfiguration in subscriptionPeriodBindableGraphConfigurations)
-					clientProxy3.PeriodBindableGraphConfigurations.Add(subscriptionPeriodBindableGraphConfiguration);
-				foreach(var subscriptionPersonBindableGraphConfiguration in subscriptionPersonBindableGraphConfigurations)
-					clientProxy3.PersonBindableGraphConfigurations.Add(subscriptionPersonBindableGraphConfiguration);
-				// Attribute views carry no graph configuration, and their predicates are created
-				// without the person-id rewrite used for the other view kinds.
-				foreach (var (view, predicateDefinition) in subscriptionAttributeViews)
-					await clientProxy2.CreateAttributeViewAsync(view, predicateDefinition).ConfigureAwait(false);
+					var clientProxy3 = clientProxy2.WrapTarget;
+					foreach(var subscriptionEnumerationValueBindableGraphConfiguration in subscriptionEnumerationValueBindableGraphConfigurations)
+						clientProxy3.EnumerationValueBindableGraphConfigurations.Add(subscriptionEnumerationValueBindableGraphConfiguration);
+					foreach(var subscriptionInterestBindableGraphConfiguration in subscriptionInterestBindableGraphConfigurations)
+						clientProxy3.InterestBindableGraphConfigurations.Add(subscriptionInterestBindableGraphConfiguration);
+					foreach(var subscriptionItemBindableGraphConfiguration in subscriptionItemBindableGraphConfigurations)
+						clientProxy3.ItemBindableGraphConfigurations.Add(subscriptionItemBindableGraphConfiguration);
+					foreach(var subscriptionPeriodBindableGraphConfiguration in subscriptionPeriodBindableGraphConfigurations)
+						clientProxy3.PeriodBindableGraphConfigurations.Add(subscriptionPeriodBindableGraphConfiguration);
+					foreach(var subscriptionPersonBindableGraphConfiguration in subscriptionPersonBindableGraphConfigurations)
+						clientProxy3.PersonBindableGraphConfigurations.Add(subscriptionPersonBindableGraphConfiguration);
+					// Attribute views carry no graph configuration, and their predicates are created
+					// without the person-id rewrite used for the other view kinds.
+					foreach (var (view, predicateDefinition) in subscriptionAttributeViews)
+						await clientProxy2.CreateAttributeViewAsync(view, predicateDefinition).ConfigureAwait(false);
 
-				var tasks = new List<Task>();
-				foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionEnumerationValueViews)
-				{
-					var view2 = await clientProxy2.CreateEnumerationValueViewAsync(view, predicateDefinition).ConfigureAwait(false);
-					view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
-					// Predicates may name the local person by id, so that id is rewritten to the
-					// paired person. These updates run concurrently and are awaited only after
-					// OnlyTeamAsync.
-					tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
-				}
-				foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionInterestViews)
-				{
-					var view2 = await clientProxy2.CreateInterestViewAsync(view, predicateDefinition).ConfigureAwait(false);
-					view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
-					tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
-				}
-				foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionEntityViews)
-				{
-					var view2 = await clientProxy2.CreateItemViewAsync(view, predicateDefinition).ConfigureAwait(false);
-					view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
-					tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
-				}
-				foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionPeriodViews)
-				{
-					var view2 = await clientProxy2.CreatePeriodViewAsync(view, predicateDefinition).ConfigureAwait(false);
-					view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
-					tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
-				}
-				foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionPersonViews)
-				{
-					var view2 = await clientProxy2.CreatePersonViewAsync(view, predicateDefinition).ConfigureAwait(false);
-					view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
-					tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
-				}
-				await DatabaseInitializers.OnlyTeamAsync(clientProxy2).ConfigureAwait(false);
-				if (tasks.Any())
-					await Task.WhenAll(tasks).ConfigureAwait(false);
-				// The team connection is closed before the file is written.
-				await teamAgentTransactor.DisconnectFromTeamAsync().ConfigureAwait(false);
-				// The result is written back through the same file accessor, in the format the
-				// database was loaded from.
-				if (this.serializationType == SerializationType.Xml)
-					await FlatFile.SaveAsXmlAsync(this.fileAccessor, clientProxy2, false).ConfigureAwait(false);
-				else
-					await FlatFile.SaveAsJsonAsync(this.fileAccessor, clientProxy2, false).ConfigureAwait(false);
-				await (await clientProxy2.DisconnectAsync(true).ConfigureAwait(false)).ConfigureAwait(false);
-				await transactor.DisconnectAsync(default(DisconnectReason)).ConfigureAwait(false);
-			}).ConfigureAwait(false);
+					var tasks = new List<Task>();
+					foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionEnumerationValueViews)
+					{
+						var view2 = await clientProxy2.CreateEnumerationValueViewAsync(view, predicateDefinition).ConfigureAwait(false);
+						view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
+						// Predicates may name the local person by id, so that id is rewritten to the
+						// paired person. These updates run concurrently and are awaited only after
+						// OnlyTeamAsync.
+						tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
+					}
+					foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionInterestViews)
+					{
+						var view2 = await clientProxy2.CreateInterestViewAsync(view, predicateDefinition).ConfigureAwait(false);
+						view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
+						tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
+					}
+					foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionEntityViews)
+					{
+						var view2 = await clientProxy2.CreateItemViewAsync(view, predicateDefinition).ConfigureAwait(false);
+						view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
+						tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
+					}
+					foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionPeriodViews)
+					{
+						var view2 = await clientProxy2.CreatePeriodViewAsync(view, predicateDefinition).ConfigureAwait(false);
+						view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
+						tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
+					}
+					foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionPersonViews)
+					{
+						var view2 = await clientProxy2.CreatePersonViewAsync(view, predicateDefinition).ConfigureAwait(false);
+						view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
+						tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
+					}
+					await DatabaseInitializers.OnlyTeamAsync(clientProxy2).ConfigureAwait(false);
+					if (tasks.Any())
+						await Task.WhenAll(tasks).ConfigureAwait(false);
+					// The team connection is closed before the file is written.
+					await teamAgentTransactor.DisconnectFromTeamAsync().ConfigureAwait(false);
+					// The result is written back through the same file accessor, in the format the
+					// database was loaded from.
+					if (this.serializationType == SerializationType.Xml)
+						await FlatFile.SaveAsXmlAsync(this.fileAccessor, clientProxy2, false).ConfigureAwait(false);
+					else
+						await FlatFile.SaveAsJsonAsync(this.fileAccessor, clientProxy2, false).ConfigureAwait(false);
+					await (await clientProxy2.DisconnectAsync(true).ConfigureAwait(false)).ConfigureAwait(false);
+					await transactor.DisconnectAsync(default(DisconnectReason)).ConfigureAwait(false);
+				}).ConfigureAwait(false);
 			}
 			finally
 			{
