@@ -107,14 +107,15 @@ namespace Allevik.Platform.IO
 				// Dataset and data reader to get results
 				var ds = new DataSet();
 				using (var reader = cmd.ExecuteReader())
-
-				// Load all rows from results
-				do
 				{
-					var tbl = new DataTable();
-					tbl.Load(reader);
-					ds.Tables.Add(tbl);
-				} while (!reader.IsClosed);
+					// Load all rows from results
+					do
+					{
+						var tbl = new DataTable();
+						tbl.Load(reader);
+						ds.Tables.Add(tbl);
+					} while (!reader.IsClosed);
+				}
 
 				// Convert to result set and return value
 				return ToResultSet(ds);
@@ -130,14 +131,15 @@ namespace Allevik.Platform.IO
 				var ds = new DataSet();
 				// A null token uses the overload without a token, so the call cannot be cancelled.
 				using (var reader = (cancellationToken.HasValue ? (await cmd.ExecuteReaderAsync(cancellationToken.Value)) : (await cmd.ExecuteReaderAsync())))
-
-				// Load all rows from results
-				do
 				{
-					var tbl = new DataTable();
-					tbl.Load(reader);
-					ds.Tables.Add(tbl);
-				} while (!reader.IsClosed);
+					// Load all rows from results
+					do
+					{
+						var tbl = new DataTable();
+						tbl.Load(reader);
+						ds.Tables.Add(tbl);
+					} while (!reader.IsClosed);
+				}
 
 				// Convert to result set and return value
 				return ToResultSet(ds);
