@@ -45,7 +45,7 @@ namespace Allevik
             {
                 // Any other list is copied into a new ObservableCollection, so the result is a
                 // snapshot: later changes to the source list are never reported.
-                ReadOnlyObservableCollection = new ReadOnlyObservableCollection<T>(new ObservableCollection<T>((IEnumerable<T>)list));
+                ReadOnlyObservableCollection = new ReadOnlyObservableCollection<T>(new ObservableCollection<T>(list));
             }
             OnDispose = onDispose;
         }

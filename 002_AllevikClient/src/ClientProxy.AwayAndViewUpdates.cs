@@ -101,8 +101,8 @@ namespace Allevik.Client
             {
                 enumeratedAttributeValues = new Dictionary<Guid, Guid>();
                 textAttributeValues = new Dictionary<Guid, string>();
-                var frame = (Frame)currentFrame;
-                var attributeValues = (IReadOnlyDictionary<AttributeObjectCompositeKey, object>)frame.AttributeValues;
+                var frame = currentFrame;
+                var attributeValues = frame.AttributeValues;
                 // Each key is expected to be listed once per attribute, since Add throws on a
                 // repeated attribute id.
                 foreach (var key in currentFrame.AttributeValueKeysByObjectId[itemId])
@@ -149,31 +149,31 @@ namespace Allevik.Client
         [UsedImplicitly]
         private async void UpdatePeopleViewSelectionAsync([NotNull] IView<IViewAttribute> view)
         {
-            await ((IViewBase)view).SetSelectionAsync(null);
+            await view.SetSelectionAsync(null);
         }
 
         [UsedImplicitly]
         private async void UpdatePeopleViewSelectionAsync([NotNull] IView<IViewEnumerationValue> view)
         {
-            await ((IViewBase)view).SetSelectionAsync(null);
+            await view.SetSelectionAsync(null);
         }
 
         [UsedImplicitly]
         private async void UpdatePeopleViewSelectionAsync([NotNull] IView<IViewInterest> view)
         {
-            await ((IViewBase)view).SetSelectionAsync(null);
+            await view.SetSelectionAsync(null);
         }
 
         [UsedImplicitly]
         private async void UpdatePeopleViewSelectionAsync([NotNull] IView<IViewItem> view)
         {
-            await ((IViewBase)view).SetSelectionAsync(null);
+            await view.SetSelectionAsync(null);
         }
 
         [UsedImplicitly]
         private async void UpdatePeopleViewSelectionAsync([NotNull] IView<IViewPeriod> view)
         {
-            await ((IViewBase)view).SetSelectionAsync(null);
+            await view.SetSelectionAsync(null);
         }
 
         #endregion

@@ -259,10 +259,10 @@ namespace Allevik.Client
 			// only hold entities after loading.
 			await clientProxy.LockEntityAccessAsync(() => clientProxy.LoadAndRunAsync(transactor)).ConfigureAwait(false);
 			// The default attribute view sorts on its first column in ascending order.
-			clientProxy.DefaultAttributeView = await View<IViewAttribute>.CreateAsync((IClientProxy) clientProxy, new ViewBaseSettings {Name = "Default Property View"}, null, clientProxy.Attributes).ConfigureAwait(false);
+			clientProxy.DefaultAttributeView = await View<IViewAttribute>.CreateAsync(clientProxy, new ViewBaseSettings {Name = "Default Property View"}, null, clientProxy.Attributes).ConfigureAwait(false);
 			clientProxy.DefaultAttributeView.SortColumnIndex = 0;
 			clientProxy.DefaultAttributeView.SortDescending = false;
-			clientProxy.DefaultItemView = await View<IViewItem>.CreateAsync((IClientProxy) clientProxy, new ViewBaseSettings {Name = "Default Work Item View"}, null, clientProxy.Items, clientProxy.AttributesById).ConfigureAwait(false);
+			clientProxy.DefaultItemView = await View<IViewItem>.CreateAsync(clientProxy, new ViewBaseSettings {Name = "Default Work Item View"}, null, clientProxy.Items, clientProxy.AttributesById).ConfigureAwait(false);
 			// The lookup uses GetDeepRuntimeProperty, so the property may be declared on an
 			// interface that IViewItem inherits.
 			var myLatestPeriodEndProperty = typeof(IViewItem).GetDeepRuntimeProperty("MyLatestPeriodEnd");

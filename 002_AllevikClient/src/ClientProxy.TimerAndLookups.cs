@@ -48,18 +48,18 @@ namespace Allevik.Client
 				// attribute and enumeration value referenced must exist in the frame.
 				foreach (var attributeKey in currentFrame.AttributeValueKeysByObjectId[itemId])
 				{
-					var attribute = ((Entities.Frame)currentFrame).Attributes[attributeKey.AttributeId];
+					var attribute = currentFrame.Attributes[attributeKey.AttributeId];
 
 					if (attribute.IsEnumeration)
 					{
-						var enumerationValueId = (Guid)((Entities.Frame)currentFrame).AttributeValues[attributeKey];
+						var enumerationValueId = (Guid)currentFrame.AttributeValues[attributeKey];
 						// An enumerated attribute is recorded in both results: its value ID here,
 						// and the enumeration value's display name in the text result.
 						enumeratedAttributeValues.Add(attributeKey.AttributeId, enumerationValueId);
-						result.Add(attributeKey.AttributeId, ((Entities.Frame)currentFrame).EnumerationValues[enumerationValueId].CorrelatedEntity.Name);
+						result.Add(attributeKey.AttributeId, currentFrame.EnumerationValues[enumerationValueId].CorrelatedEntity.Name);
 					}
 					else
-						result.Add(attributeKey.AttributeId, (string)((Entities.Frame)currentFrame).AttributeValues[attributeKey]);
+						result.Add(attributeKey.AttributeId, (string)currentFrame.AttributeValues[attributeKey]);
 				}
 
 				// Both caches are added only after the whole loop succeeds, so a lookup failure

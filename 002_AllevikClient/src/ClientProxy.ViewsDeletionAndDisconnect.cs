@@ -93,7 +93,7 @@ namespace Allevik.Client
 			}
 			// Only the removal arguments are filled; every add or update dictionary is null, so
 			// this change set deletes records and never writes any.
-			await clientProxy.ChangeApplicationListener.ApplyChangesAsync(new ChangeSet((IDictionary<Guid, Attribute>)null, (IDictionary<AttributeObjectCompositeKey, object>)null, (IDictionary<Guid, AttributeCorrelation<EnumerationValue>>)null, (IDictionary<Guid, ItemPersonCorrelation<Interest>>)null, (IDictionary<Guid, Item>)null, (IDictionary<Guid, Person>)null, (IDictionary<Guid, ItemPersonCorrelation<Period>>)null, attributeIds, (ICollection<AttributeObjectCompositeKey>)null, enumerationValueIds, interestIds, itemIds, personIds, periodIds, (ICollection<Guid>)null, (ICollection<Guid>)null), false).ConfigureAwait(continueOnCapturedContext: false);
+			await clientProxy.ChangeApplicationListener.ApplyChangesAsync(new ChangeSet(null, null, null, null, null, null, null, attributeIds, null, enumerationValueIds, interestIds, itemIds, personIds, periodIds, null, null), false).ConfigureAwait(continueOnCapturedContext: false);
 		}
 
 		public async Task<Task> DisconnectAsync(bool cleanUp = true)

@@ -129,7 +129,7 @@ namespace Allevik.Client
                 await
                     writer.WriteStartElementAsync(null, "a", null)
                         .ConfigureAwait(false);
-                await WriteGeneralDataAsync(writer, (IViewBase)wrapper.DefaultAttributeView).ConfigureAwait(false);
+                await WriteGeneralDataAsync(writer, wrapper.DefaultAttributeView).ConfigureAwait(false);
                 await WritePredicateDefinitionAsync(writer, wrapper.DefaultAttributeView).ConfigureAwait(false);
                 await writer.WriteEndElementAsync().ConfigureAwait(false);
             }
@@ -137,7 +137,7 @@ namespace Allevik.Client
             {
                 await writer.WriteStartElementAsync(null, "d", null)
                     .ConfigureAwait(false);
-                await WriteGeneralDataAsync(writer, (IViewBase)wrapper.DefaultItemView).ConfigureAwait(false);
+                await WriteGeneralDataAsync(writer, wrapper.DefaultItemView).ConfigureAwait(false);
                 await WritePredicateDefinitionAsync(writer, wrapper.DefaultItemView).ConfigureAwait(false);
                 await writer.WriteEndElementAsync().ConfigureAwait(false);
             }

@@ -75,7 +75,7 @@ namespace Allevik.Client
                                 {
                                     await writer.WriteStartObjectAsync().ConfigureAwait(false);
                                     await writer.WritePropertyNameAsync("i").ConfigureAwait(false);
-                                    await writer.WriteValueAsync(((object)attributeFilter.AttributeId).SerializeValue()).ConfigureAwait(false);
+                                    await writer.WriteValueAsync(attributeFilter.AttributeId.SerializeValue()).ConfigureAwait(false);
                                     await writer.WritePropertyNameAsync("f").ConfigureAwait(false);
                                     await writer.WriteValueAsync((int)attributeFilter.FilterOperation).ConfigureAwait(false);
                                     if (attributeFilter.FilterParameter != null)

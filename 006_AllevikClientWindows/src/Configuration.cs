@@ -56,7 +56,7 @@ namespace Allevik.Client.Windows
             InterfaceUseWindows = true;
             LastNotice = DateTime.UtcNow;
             // Enum.GetValues sorts by value, so this picks the member with the largest value.
-            LastNoticeType = ((NoticeType[])Enum.GetValues(typeof(NoticeType))).Cast<NoticeType>().Last();
+            LastNoticeType = ((NoticeType[])Enum.GetValues(typeof(NoticeType))).Last();
             MainAlwaysOnTop = false;
             MinimumTimedPeriodDuration = TimeSpan.FromMinutes(1);
             NotifyOfAnnouncements = true;

@@ -188,7 +188,7 @@ namespace Allevik.Client.Windows
 					var target = extension.Globals;
 					// The sender's id travels with the message so the receiver can reply with
 					// PostMessage.
-					target.RaiseReceivedMessage(new ReceivedMessageEventArgs((dynamic)data, Id));
+					target.RaiseReceivedMessage(new ReceivedMessageEventArgs(data, Id));
 				}
 			});
 		}

@@ -65,7 +65,7 @@ namespace Allevik.Client.Windows
         {
             if (BindableGapDetector is not null)
             {
-                ((IDisposable)BindableGapDetector).Dispose();
+                BindableGapDetector.Dispose();
                 BindableGapDetector = null;
             }
         }

@@ -83,7 +83,7 @@ namespace Allevik.Client.Windows
 			var image = icon;
 			// A warning the user asked to skip returns OK at once, matched on both title and text,
 			// so changing either wording shows it again.
-			if (image == MessageBoxImage.Warning && App.Configuration != null && ((IEnumerable<(string title, string text)>)App.Configuration.SkipWarnings).Any(sw => sw.title == title && sw.text == text))
+			if (image == MessageBoxImage.Warning && App.Configuration != null && App.Configuration.SkipWarnings.Any(sw => sw.Caption == title && sw.Message == text))
 			{
 				return MessageBoxResult.OK;
 			}

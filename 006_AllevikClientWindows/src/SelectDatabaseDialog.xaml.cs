@@ -14,7 +14,6 @@ using System.Data.SqlServerCe;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
@@ -211,7 +210,7 @@ namespace Allevik.Client.Windows
             if (encrypt)
               fileAccessor = new FileAccessor(newDatabasePathText, passwordSecurePassword);
             else
-              fileAccessor = new FileAccessor(newDatabasePathText, (SecureString)null);
+              fileAccessor = new FileAccessor(newDatabasePathText, null);
             // The lock is taken before anything is written. If taking it fails, the catch below
             // disposes whatever was built and stops before any data is produced.
             fileAccessor.AcquireLock();

@@ -486,7 +486,7 @@ namespace Allevik.Client.Windows
 
                 if (headerClicked != null)
                 {
-                    var headerParent = (DependencyObject)headerClicked.Parent;
+                    var headerParent = headerClicked.Parent;
 
                     var headerParentChildrenCount = VisualTreeHelper.GetChildrenCount(headerParent);
 
@@ -791,37 +791,37 @@ namespace Allevik.Client.Windows
                 {
                     case QuickViewSettings<IViewAttribute> settings:
                         {
-                            var view = await EditableView<IViewAttribute>.CreateAsync(App.ClientProxy, (IView<IViewAttribute>)null, settings);
+                            var view = await EditableView<IViewAttribute>.CreateAsync(App.ClientProxy, null, settings);
                             quickViewedView = await view.CommitChangesAsync();
                         }
                         break;
                     case QuickViewSettings<IViewEnumerationValue> settings:
                         {
-                            var view = await EditableView<IViewEnumerationValue>.CreateAsync(App.ClientProxy, (IView<IViewEnumerationValue>)null, settings);
+                            var view = await EditableView<IViewEnumerationValue>.CreateAsync(App.ClientProxy, null, settings);
                             quickViewedView = await view.CommitChangesAsync();
                         }
                         break;
                     case QuickViewSettings<IViewInterest> settings:
                         {
-                            var view = await EditableView<IViewInterest>.CreateAsync(App.ClientProxy, (IView<IViewInterest>)null, settings);
+                            var view = await EditableView<IViewInterest>.CreateAsync(App.ClientProxy, null, settings);
                             quickViewedView = await view.CommitChangesAsync();
                         }
                         break;
                     case QuickViewSettings<IViewItem> settings:
                         {
-                            var view = await EditableView<IViewItem>.CreateAsync(App.ClientProxy, (IView<IViewItem>)null, settings);
+                            var view = await EditableView<IViewItem>.CreateAsync(App.ClientProxy, null, settings);
                             quickViewedView = await view.CommitChangesAsync();
                         }
                         break;
                     case QuickViewSettings<IViewPeriod> settings:
                         {
-                            var view = await EditableView<IViewPeriod>.CreateAsync(App.ClientProxy, (IView<IViewPeriod>)null, settings);
+                            var view = await EditableView<IViewPeriod>.CreateAsync(App.ClientProxy, null, settings);
                             quickViewedView = await view.CommitChangesAsync();
                         }
                         break;
                     case QuickViewSettings<IViewPerson> settings:
                         {
-                            var view = await EditableView<IViewPerson>.CreateAsync(App.ClientProxy, (IView<IViewPerson>)null, settings);
+                            var view = await EditableView<IViewPerson>.CreateAsync(App.ClientProxy, null, settings);
                             quickViewedView = await view.CommitChangesAsync();
                         }
                         break;

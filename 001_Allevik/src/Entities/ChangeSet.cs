@@ -69,7 +69,7 @@ namespace Allevik.Entities
 		/// The periods whose end this change set writes: those it creates or updates. A period that
 		/// stops timing must be among them.
 		/// </summary>
-		public ICollection<Guid> PeriodsEndUpdated => this.CreateOrUpdatePeriods?.Keys ?? (ICollection<Guid>)Array.Empty<Guid>();
+		public ICollection<Guid> PeriodsEndUpdated => this.CreateOrUpdatePeriods?.Keys ?? Array.Empty<Guid>();
 
 		/// <summary>
 		/// The number of changes in all sixteen collections.

@@ -32,7 +32,7 @@ namespace Allevik.Client.Legacy
 			// The converted frame is applied as one initialization change set on a fresh
 			// transactor, then read back through a single-user proxy so the saved file has the
 			// same shape as a normally created local database.
-			var transactor = (Transactor)await new Core(false).StartFlowStackAsync().ConfigureAwait(false);
+			var transactor = await new Core(false).StartFlowStackAsync().ConfigureAwait(false);
 			await transactor.ApplyChangesAsync(artemisFrame.ToInitializationChangeSet()).ConfigureAwait(false);
 			var proxy = await ClientProxy.CreateAsync(
 				transactor,

@@ -628,7 +628,7 @@ namespace Allevik.Client.Management
         {
             lock (PeriodsLock)
             {
-                (PeriodManagement as IDisposable)?.Dispose();
+                PeriodManagement?.Dispose();
 
                 PeriodManagement = null;
 

@@ -16,11 +16,8 @@ namespace Allevik.Client.Management
         /// <returns>A <see cref="Task"/> that you can use to check for success or failure.</returns>
         public static async Task AssignToItemAsync(this IEnumerable<IBindableGap> gaps, IBindableGapDetector gapDetector, Guid itemId)
         {
-            // These casts require the detector's wrapped target to be a BindableGapDetector and
-            // its listener to be a Transactor; any other implementation throws
-            // InvalidCastException before anything is read or sent.
-            var gapDetectorTarget = ((BindableGapDetector)gapDetector.WrapTarget);
-            var transactor = (Transactor)gapDetectorTarget.ClientProxy.ChangeApplicationListener;
+            var gapDetectorTarget = gapDetector.WrapTarget;
+            var transactor = gapDetectorTarget.ClientProxy.ChangeApplicationListener;
             var personId = gapDetectorTarget.PersonId;
             // With merging on, gaps are joined to touching periods of the same item. Otherwise
             // each gap becomes its own record.

@@ -157,8 +157,8 @@ namespace Allevik.Client.Views
 
 						// The case-insensitive and negate options are offered only when their flag
 						// is part of the mask for this mode.
-						this.CanCaseInsensitive = ((Int32)(filterOperation & CaseInsensitiveOperation)) > 0;
-						this.CanNegate = ((Int32)(filterOperation & NegateOperation)) > 0;
+						this.CanCaseInsensitive = (filterOperation & CaseInsensitiveOperation) > 0;
+						this.CanNegate = (filterOperation & NegateOperation) > 0;
 					}
 
 					var operation = _AvailableFilterOperations.FirstOrDefault();
