@@ -339,7 +339,7 @@ namespace Allevik.Client
                 // Re-arming only after the save finishes keeps backups from overlapping. If
                 // ResetBackupTimer disposed the timer meanwhile, Change throws
                 // ObjectDisposedException, which is ignored.
-                BackupTimer?.Change(BackupFrequency, TimeSpan.FromMilliseconds(-1));
+                BackupTimer?.Change(BackupFrequency, Timeout.InfiniteTimeSpan);
             }
             catch (ObjectDisposedException)
             {
@@ -460,7 +460,7 @@ namespace Allevik.Client
                 // fires at once when the database has no manifest entry, no recorded backup time,
                 // or is overdue. Otherwise it waits the rest of the interval: with a frequency of
                 // 10 minutes and a last backup 4 minutes ago, it fires in 6 minutes.
-                BackupTimer = Entanglement.TimerTimeSpanConstructor(BackupTimerCallback, null, ((DatabaseId == Guid.Empty) || (!Local.HasValue) || (((Local.Value + BackupFrequency) <= DateTime.UtcNow)) ? TimeSpan.Zero : (BackupFrequency - (DateTime.UtcNow - Local.Value))), TimeSpan.FromMilliseconds(-1));
+                BackupTimer = Entanglement.TimerTimeSpanConstructor(BackupTimerCallback, null, ((DatabaseId == Guid.Empty) || (!Local.HasValue) || (((Local.Value + BackupFrequency) <= DateTime.UtcNow)) ? TimeSpan.Zero : (BackupFrequency - (DateTime.UtcNow - Local.Value))), Timeout.InfiniteTimeSpan);
             }
         }
 

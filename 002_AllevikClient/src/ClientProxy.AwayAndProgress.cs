@@ -7,6 +7,7 @@ using Allevik.Transport;
 using System;
 using System.ComponentModel;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Allevik.Client
@@ -113,8 +114,8 @@ namespace Allevik.Client
             // against the real state.
             this._UserIsAway = (frame.People[this.PersonId].WentAway.HasValue);
             // Armed only once the field holds it, since each tick re-arms it through the field.
-            this.RealTimeTimer = Entanglement.TimerIntConstructor(RealTimeTimerCallback, null, -1, -1);
-            this.RealTimeTimer.Change(0, -1);
+            this.RealTimeTimer = Entanglement.TimerIntConstructor(RealTimeTimerCallback, null, Timeout.Infinite, Timeout.Infinite);
+            this.RealTimeTimer.Change(0, Timeout.Infinite);
         }
     }
 }

@@ -13,7 +13,7 @@ namespace Allevik.Client
         /// <summary>
         /// Initializer attribute.
         /// </summary>
-        public DatabaseInitializerAttribute(string resourceKey, int ordinal = 2147483647)
+        public DatabaseInitializerAttribute(string resourceKey, int ordinal = int.MaxValue)
         {
             // Ordinal defaults to int.MaxValue, so an initializer given no explicit order ranks
             // after every one that sets an ordinal.

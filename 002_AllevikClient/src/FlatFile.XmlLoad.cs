@@ -48,7 +48,7 @@ namespace Allevik.Client
                 // The saved frame is applied to the local transactor before any team or extension
                 // transactor is connected, so the initial state is in place before those
                 // connections are made.
-                await transactor.ApplyChangesAsync(Frame.Deserialize(localDatabaseXml.Element(XName.Get("frame", "http://schemas.valdeno.com/allevik/frame/v1.0"))).ToInitializationChangeSet(), false).ConfigureAwait(continueOnCapturedContext: false);
+                await transactor.ApplyChangesAsync(Frame.Deserialize(localDatabaseXml.Element(XName.Get("frame", Frame.XmlNamespaceUri))).ToInitializationChangeSet(), false).ConfigureAwait(continueOnCapturedContext: false);
                 // Only multi-user databases connect to the team agent; the returned transactor
                 // replaces the local one for every later step.
                 if (config.UserMode == UserMode.Multiple)

@@ -34,7 +34,7 @@ namespace Allevik.Client.Views
 			var valueType = typeof(System.ValueType).GetTypeInfo();
 			// Only these element types get a closed Contains, and value types also get their
 			// Nullable form. A property of any other type fails at the First call in the
-			// ContainedInEnumerable branch.
+			// IsElementIn branch.
 			foreach (var enumerableContainsType in new[]
 			{
 				typeof(bool), typeof(byte), typeof(sbyte), typeof(short), typeof(ushort), typeof(int), typeof(uint),
@@ -291,13 +291,13 @@ namespace Allevik.Client.Views
 					// "abc" contains "b" because IndexOf returns 1, which is >= 0.
 					filterExpression = Expression.GreaterThanOrEqual(Expression.Call(valueExpression, StringIndexOf, rightSideExpression, optionsExpression), Expression.Constant(0));
 				}
-				else if ((filterOperation & FilterOperation.In) > 0)
+				else if ((filterOperation & FilterOperation.IsContainedIn) > 0)
 				{
 					// In turns the operands around: the parameter text must contain the property
 					// value. With the empty-string coalesce, a null value is in every text.
 					filterExpression = Expression.GreaterThanOrEqual(Expression.Call(rightSideExpression, StringIndexOf, valueExpression, optionsExpression), Expression.Constant(0));
 				}
-				else if ((filterOperation & FilterOperation.ContainedInEnumerable) > 0)
+				else if ((filterOperation & FilterOperation.IsElementIn) > 0)
 				{
 					if (filterParameterType == typeof(string))
 					{
@@ -445,8 +445,7 @@ namespace Allevik.Client.Views
 			}
 			else if (new[] { typeof(byte), typeof(sbyte), typeof(short), typeof(ushort), typeof(int), typeof(uint), typeof(long), typeof(ulong), typeof(float), typeof(double), typeof(decimal) }.Contains(type))
 			{
-				// Numbers and TimeSpan share the DateTimeOperations set.
-				typeFilterOperations |= FilterOperation.DateTimeOperations;
+				typeFilterOperations |= FilterOperation.NumberOperations;
 			}
 			else if (type == typeof(string))
 			{
@@ -454,7 +453,7 @@ namespace Allevik.Client.Views
 			}
 			else if (type == typeof(TimeSpan))
 			{
-				typeFilterOperations |= FilterOperation.DateTimeOperations;
+				typeFilterOperations |= FilterOperation.TimeSpanOperations;
 			}
 			else
 			{

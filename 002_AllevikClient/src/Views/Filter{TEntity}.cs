@@ -126,7 +126,7 @@ namespace Allevik.Client.Views
             var propertyTypeInfo = type.GetTypeInfo();
 
             // Check to see if DefaultAttributeFilterOperations
-            if (allowedFilterOperations == 0)
+            if (allowedFilterOperations == FilterOperation.None)
                 allowedFilterOperations = Filter.GetDefaultAllowedFilterOperations(property);
 
             // Make sure the provide operator does not require operations out of bounds for the property        
@@ -302,7 +302,7 @@ namespace Allevik.Client.Views
                 // Appends to the editor's existing list. The ids are mapped back to the loaded
                 // entities.
                 var editableEntityCollection = (IList)editableFilter.FilterParameter;
-                if (viewPropertyAttribute.FilterIdType != 0)
+                if (viewPropertyAttribute.FilterIdType != FilterIdType.None)
                 {
                     foreach (var element in (IEnumerable)FilterParameter)
                     {
@@ -322,7 +322,7 @@ namespace Allevik.Client.Views
             }
 
             //if the property is a filterable, scope the filterable to said bindable filter parameter
-            else if (viewPropertyAttribute.FilterIdType != 0)
+            else if (viewPropertyAttribute.FilterIdType != FilterIdType.None)
             {
                 // For a single id-backed parameter, a missing entity aborts the whole conversion.
                 // This differs from the enumerable case, which skips missing ids.
@@ -362,11 +362,11 @@ namespace Allevik.Client.Views
                 availability |= QuickEntryAvailability.UnenterableFilter;
 
             //0x0008
-            if ((FilterOperation & FilterOperation.Equals) > 0)
+            if ((FilterOperation & FilterOperation.EqualTo) > 0)
                 availability |= QuickEntryAvailability.Available;
 
             //0x1000
-            else if ((FilterOperation & FilterOperation.Enumerable) > 0 && ((IEnumerable)FilterParameter).Cast<object>().Count() == 1)
+            else if ((FilterOperation & FilterOperation.IsElementIn) > 0 && ((IEnumerable)FilterParameter).Cast<object>().Count() == 1)
                 availability |= QuickEntryAvailability.Available;
 
             //0x2000
@@ -388,10 +388,10 @@ namespace Allevik.Client.Views
             {
                 // collect the availabilities 
                 var avfs = (IEnumerable<AttributeValueFilter>)FilterParameter;
-                // Besides each filter's own flags, this sets the 0x2 bit for any text attribute
+                // Besides each filter's own flags, this sets UnenterableFilter for any text attribute
                 // filter whose AttributeId is among enumeratedAttributeIds. An empty
                 // enumeratedAttributeIds never sets it, and a null one throws here.
-                availability |= (QuickEntryAvailability)avfs.Aggregate(0, (a, avf) => a | (int)avf.GetQuickEntryAvailability() | (enumeratedAttributeIds.Contains(avf.AttributeId) ? 0x2 : 0));
+                availability |= (QuickEntryAvailability)avfs.Aggregate(0, (a, avf) => a | (int)avf.GetQuickEntryAvailability() | (enumeratedAttributeIds.Contains(avf.AttributeId) ? (int)QuickEntryAvailability.UnenterableFilter : 0));
 
                 // and then collect the ambigous filter whether or not we are the 'closest' attribute.  (Or we have conflicting text resets)
                 if (avfs.GroupBy(f => f.AttributeId).Any(g => g.Count() > 1))
@@ -455,9 +455,9 @@ namespace Allevik.Client.Views
         {
             // Enumerable filters set the first element, or null when the list is empty. The
             // availability check marks them usable only when there is exactly one element.
-            if ((FilterOperation & FilterOperation.Equals) > 0)
+            if ((FilterOperation & FilterOperation.EqualTo) > 0)
                 SmartProperty.SetValue(quickEntryEntity, FilterParameter);
-            else if ((FilterOperation & FilterOperation.Enumerable) > 0)
+            else if ((FilterOperation & FilterOperation.IsElementIn) > 0)
                 SmartProperty.SetValue(quickEntryEntity, ((IEnumerable)FilterParameter).Cast<object>().FirstOrDefault());
             else if ((FilterOperation & FilterOperation.ApplyEnumeratedAttributeValueFilters) > 0)
             {
