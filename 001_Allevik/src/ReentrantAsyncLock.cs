@@ -79,14 +79,13 @@ namespace Allevik
             var currentAwaiter = reservations.Value;
             if (currentAwaiter == null)
             {
-                var acquiredReservation = reservations;
                 // The await happens before the releaser is stored, so until it completes the flow
                 // is not yet marked as holding the lock.
                 IDisposable result = await asyncLock.LockAsync().ConfigureAwait(false);
                 // An AsyncLocal value set inside an async method flows into the calls it makes
                 // afterwards but does not flow back to the caller; the releaser is stored for the
                 // nested calls made below.
-                acquiredReservation.Value = result;
+                reservations.Value = result;
             }
 
             try
@@ -113,9 +112,8 @@ namespace Allevik
             var currentAwaiter = reservations.Value;
             if (currentAwaiter == null)
             {
-                var acquiredReservation = reservations;
                 IDisposable result = await asyncLock.LockAsync().ConfigureAwait(false);
-                acquiredReservation.Value = result;
+                reservations.Value = result;
             }
 
             try
@@ -142,9 +140,8 @@ namespace Allevik
             var currentAwaiter = reservations.Value;
             if (currentAwaiter == null)
             {
-                var acquiredReservation = reservations;
                 IDisposable result = await asyncLock.LockAsync().ConfigureAwait(false);
-                acquiredReservation.Value = result;
+                reservations.Value = result;
             }
 
             try
@@ -169,9 +166,8 @@ namespace Allevik
             var currentAwaiter = reservations.Value;
             if (currentAwaiter == null)
             {
-                var acquiredReservation = reservations;
                 IDisposable result = await asyncLock.LockAsync().ConfigureAwait(false);
-                acquiredReservation.Value = result;
+                reservations.Value = result;
             }
 
             try

@@ -141,9 +141,7 @@ namespace Allevik
                         throw new Exception();
                 }
 
-                var result = await asyncFunc().ConfigureAwait(false);
-
-                return result;
+                return await asyncFunc().ConfigureAwait(false);
             }
             finally
             {
@@ -233,9 +231,7 @@ namespace Allevik
                         throw new Exception();
                 }
                 
-                var result = await asyncFunc().ConfigureAwait(false);
-
-                return result;
+                return await asyncFunc().ConfigureAwait(false);
             }
             finally
             {
@@ -358,9 +354,7 @@ namespace Allevik
                         throw new Exception();
                 }
 
-                var result = await asyncFunc().ConfigureAwait(false);
-
-                return result;
+                return await asyncFunc().ConfigureAwait(false);
             }
             finally
             {
@@ -456,9 +450,7 @@ namespace Allevik
                         throw new Exception();
                 }
 
-                var result = await asyncFunc().ConfigureAwait(false);
-
-                return result;
+                return await asyncFunc().ConfigureAwait(false);
             }
             finally
             {
@@ -664,7 +656,7 @@ namespace Allevik
             // Cleared before the walk so that the while condition can see this node as not yet
             // connected.
             _IsConnected = false;
-            var transactor = await AlterationLockFlowStackAsync(async () =>
+            return await AlterationLockFlowStackAsync(async () =>
             {
                 // The parent is told to disconnect before the chain below this node is connected; a
                 // root has none.
@@ -682,8 +674,6 @@ namespace Allevik
                 return this;
 
             }).ConfigureAwait(false);
-
-            return transactor;
         }
 
         /// <summary>

@@ -174,8 +174,7 @@ namespace Allevik.Client
 			clientProxy._PersonViews = new SynchronizedObservableCollection<IView<IViewPerson>>(clientProxy.Owner);
 			// The read-only wrappers reflect later changes to the collections underneath them.
 			// Only the proxy can change the contents, through the private collections.
-			var allItems = new ReadOnlyObservableCollection<IViewItem>(clientProxy.Items);
-			clientProxy._AllItems = allItems;
+			clientProxy._AllItems = new ReadOnlyObservableCollection<IViewItem>(clientProxy.Items);
 			clientProxy.AllViews = new ReadOnlyObservableCollection<IViewBase>(clientProxy._AllViews);
 			clientProxy.AttributeViews = new ReadOnlyObservableCollection<IView<IViewAttribute>>(clientProxy._AttributeViews);
 			clientProxy.EnumerationValueViews = new ReadOnlyObservableCollection<IView<IViewEnumerationValue>>(clientProxy._EnumerationValueViews);

@@ -26,8 +26,7 @@ namespace Allevik.Client {
 			this.Periods.SynchronizationMode = SynchronizationMode.None;
 			this.People.SynchronizationMode = SynchronizationMode.None;
 
-			ChangeApplicationListener changeApplicationListener = await transactor.ConnectAsync(new ChangeApplicationListener()).ConfigureAwait(false);
-			this.ChangeApplicationListener = changeApplicationListener;
+			this.ChangeApplicationListener = await transactor.ConnectAsync(new ChangeApplicationListener()).ConfigureAwait(false);
 			// The handler is attached before the snapshot is taken.
 			this.ChangeApplicationListener.ChangesAppliedAsync += this.ChangeApplicationListener_ChangesAppliedAsync;
 

@@ -786,19 +786,17 @@ namespace Allevik.Client
         /// </summary>
         private int? GetMaxCalendarDaysSinceEnd()
         {
-            int? restrictedMaxCalendarDaysSinceEnd = PeriodQuickViewThrottle;
-
-            if (restrictedMaxCalendarDaysSinceEnd == null || PeriodViews.Count == 0)
+            if (PeriodQuickViewThrottle == null || PeriodViews.Count == 0)
                 return null;
 
             List<int> results = new List<int>();
 
-            foreach (IView<IViewPeriod> int32BasedPeriodView in PeriodViews)
+            foreach (IView<IViewPeriod> periodView in PeriodViews)
             {
                 // Only "less than or equal to" filters on CalendarDaysSinceEnd count as a limit.
                 // The cast to int assumes the filter parameter holds a boxed int and throws
                 // otherwise.
-                IEnumerable<int> filterResults = int32BasedPeriodView.PredicateDefinition?.Filters?.Where(f => f.Property.Name == "CalendarDaysSinceEnd" && f.FilterOperation == FilterOperation.LessThanOrEqualTo).Select(f => (int)f.FilterParameter);
+                IEnumerable<int> filterResults = periodView.PredicateDefinition?.Filters?.Where(f => f.Property.Name == "CalendarDaysSinceEnd" && f.FilterOperation == FilterOperation.LessThanOrEqualTo).Select(f => (int)f.FilterParameter);
 
                 IEnumerable<int> possibleResult = filterResults ?? Enumerable.Empty<int>();
 

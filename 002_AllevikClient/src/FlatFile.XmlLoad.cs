@@ -241,11 +241,10 @@ namespace Allevik.Client
                         case "p": await ReadViewAsync<IViewPerson>(clientProxy, viewXml, clientProxy.CreatePersonViewAsync).ConfigureAwait(false); break;
                     }
                 }
-                var loadedProxy = clientProxy;
                 // TuneViewsAsync reports the query names it could not instantiate; these are
                 // returned alongside the proxy.
                 var notInstantiatedQueryNames = await clientProxy.WrapTarget.TuneViewsAsync().ConfigureAwait(continueOnCapturedContext: false);
-                return new LoadedClientProxy(loadedProxy, notInstantiatedQueryNames);
+                return new LoadedClientProxy(clientProxy, notInstantiatedQueryNames);
             }
             catch (Exception ex)
             {

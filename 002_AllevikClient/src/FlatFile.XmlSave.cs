@@ -74,8 +74,6 @@ namespace Allevik.Client
                 await writer.WriteEndElementAsync().ConfigureAwait(false);
             }
 
-            // Both casts assume ChangeApplicationListener is a Transactor; any other listener type
-            // throws InvalidCastException here and aborts the export.
             var teamAgent =
                 await
                     wrapper.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>()

@@ -88,8 +88,7 @@ namespace Allevik.Client.Windows
                         if (loadingForPrimaryUse)
                         {
                             var connectionSucceeded = false;
-                            TeamSplashWindow teamSplashWindow = null;
-                            teamSplashWindow = new TeamSplashWindow();
+                            var teamSplashWindow = new TeamSplashWindow();
                             teamSplashWindow.Show();
                             try
                             {
@@ -342,9 +341,7 @@ namespace Allevik.Client.Windows
                 // Skip builds a lazy chain over the original sequence, so each later pass yields
                 // the next backup not yet offered.
                 attemptingBackups = attemptingBackups.Skip(1);
-                var useBackup = false;
-                useBackup = PromptForBackup(new FileInfo(databasePath), backupForAttempt);
-                if (!useBackup) break;
+                if (!PromptForBackup(new FileInfo(databasePath), backupForAttempt)) break;
                 // The chosen backup overwrites the database file, and the next pass opens it.
                 backupForAttempt.CopyTo(databasePath, true);
             }

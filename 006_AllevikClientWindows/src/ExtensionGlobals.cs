@@ -185,10 +185,9 @@ namespace Allevik.Client.Windows
 			{
 				if (Extension.TryGetExtensionById(id, out var extension))
 				{
-					var target = extension.Globals;
 					// The sender's id travels with the message so the receiver can reply with
 					// PostMessage.
-					target.RaiseReceivedMessage(new ReceivedMessageEventArgs(data, Id));
+					extension.Globals.RaiseReceivedMessage(new ReceivedMessageEventArgs(data, Id));
 				}
 			});
 		}

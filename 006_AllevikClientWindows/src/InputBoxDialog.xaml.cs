@@ -50,11 +50,9 @@ namespace Allevik.Client.Windows
         WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
       };
 
-      bool? dialogResult = inputBox.ShowDialog();
-
       // Cancelling or closing returns null, so callers can tell it apart from a confirmed empty
       // string.
-      return dialogResult == true ? inputBox.ResultText : null;
+      return inputBox.ShowDialog() == true ? inputBox.ResultText : null;
     }
   }
 }

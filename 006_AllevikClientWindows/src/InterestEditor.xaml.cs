@@ -34,7 +34,6 @@ namespace Allevik.Client.Windows
 
     private void ItemsSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-      var listBox = ((ListBox)sender);
       // Except skips entities the collection already holds, so selecting an item never adds a
       // duplicate. Deselected entities are always removed.
       foreach (var item in e.AddedItems.Cast<IBindableGuidEntity>().Except(EditableInterests.Items))
@@ -63,7 +62,6 @@ namespace Allevik.Client.Windows
 
     private void PeopleSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-      var listBox = ((ListBox)sender);
       foreach (var item in e.AddedItems.Cast<IBindableGuidEntity>().Except(EditableInterests.People))
       {
         EditableInterests.People.Add(item);

@@ -78,7 +78,6 @@ namespace Allevik.Client.Windows
 
     private void PeopleSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-      var listBox = ((ListBox)sender);
       foreach (var item in e.AddedItems.Cast<IBindableGuidEntity>().Except(EditableItems.People ?? Enumerable.Empty<IBindableGuidEntity>()))
       {
         EditableItems.People?.Add(item);

@@ -80,10 +80,9 @@ namespace Allevik.Client.Windows
 			bool disableSuppression = false,
 			bool allowCancel = false)
 		{
-			var image = icon;
 			// A warning the user asked to skip returns OK at once, matched on both title and text,
 			// so changing either wording shows it again.
-			if (image == MessageBoxImage.Warning && App.Configuration != null && App.Configuration.SkipWarnings.Any(sw => sw.Caption == title && sw.Message == text))
+			if (icon == MessageBoxImage.Warning && App.Configuration != null && App.Configuration.SkipWarnings.Any(sw => sw.Caption == title && sw.Message == text))
 			{
 				return MessageBoxResult.OK;
 			}
@@ -102,15 +101,15 @@ namespace Allevik.Client.Windows
 				WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
 				MessageText = text,
 				Title = title,
-				MessageBoxImage = image,
+				MessageBoxImage = icon,
 			};
 
 			// Questions answer Yes/No, warnings OK/Cancel, the rest OK; allowCancel adds Cancel.
-			m.yes.Visibility = m.no.Visibility = image == MessageBoxImage.Question ? Visibility.Visible : Visibility.Collapsed;
-			m.ok.Visibility = image == MessageBoxImage.Question ? Visibility.Collapsed : Visibility.Visible;
-			m.cancel.Visibility = image == MessageBoxImage.Warning || allowCancel ? Visibility.Visible : Visibility.Collapsed;
+			m.yes.Visibility = m.no.Visibility = icon == MessageBoxImage.Question ? Visibility.Visible : Visibility.Collapsed;
+			m.ok.Visibility = icon == MessageBoxImage.Question ? Visibility.Collapsed : Visibility.Visible;
+			m.cancel.Visibility = icon == MessageBoxImage.Warning || allowCancel ? Visibility.Visible : Visibility.Collapsed;
 
-			if (image != MessageBoxImage.Warning)
+			if (icon != MessageBoxImage.Warning)
 			{
 				m.doNotWarn.Visibility = m.warnGuard.Visibility = Visibility.Collapsed;
 			}
@@ -137,7 +136,7 @@ namespace Allevik.Client.Windows
 			{
 				// Only an OK with the box checked is remembered; Yes, No and Cancel never add a
 				// skip entry.
-				if (image == MessageBoxImage.Warning &&
+				if (icon == MessageBoxImage.Warning &&
 					m.Result == MessageBoxResult.OK &&
 					m.doNotWarn.IsChecked == true &&
 					App.Configuration != null)
@@ -154,7 +153,7 @@ namespace Allevik.Client.Windows
 				return closed;
 			}
 
-			switch (image)
+			switch (icon)
 			{
 				case MessageBoxImage.Question: return MessageBoxResult.No;
 				case MessageBoxImage.Warning: return MessageBoxResult.Cancel;

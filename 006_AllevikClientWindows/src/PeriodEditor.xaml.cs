@@ -101,7 +101,7 @@ namespace Allevik.Client.Windows {
         private static void PresentQuickAdd(Window owner, IEditablePeriod editablePeriod, String title) {
             try {
                 editablePeriod.FromEnd = true;
-                var dialogResult = new PeriodEditor() {
+                new PeriodEditor() {
                     Owner = owner,
                     Title = title,
                     EditablePeriod = editablePeriod,

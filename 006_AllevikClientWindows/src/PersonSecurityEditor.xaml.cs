@@ -40,7 +40,6 @@ namespace Allevik.Client.Windows {
         }
 
         private void SupervisorsSelectionChanged(object sender, SelectionChangedEventArgs e) {
-            var listBox = sender as ListBox;
             // Except avoids adding an item the collection already holds.
             foreach (IBindableGuidEntity addedItem in e.AddedItems.Cast<IBindableGuidEntity>().Except(EditablePersonSecurity.Supervisors)) {
                 EditablePersonSecurity.Supervisors.Add(addedItem);
@@ -62,7 +61,6 @@ namespace Allevik.Client.Windows {
         }
 
         private void SuperviseesSelectionChanged(object sender, SelectionChangedEventArgs e) {
-            var listBox = sender as ListBox;
             foreach (IBindableGuidEntity addedItem in e.AddedItems.Cast<IBindableGuidEntity>().Except(EditablePersonSecurity.Supervisees)) {
                 EditablePersonSecurity.Supervisees.Add(addedItem);
             }

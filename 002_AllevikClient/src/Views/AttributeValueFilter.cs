@@ -139,7 +139,6 @@ namespace Allevik.Client.Views
         /// </summary>
         public async Task<IEditableAttributeValueFilter> ToEditableAsync(ClientProxy clientProxy, bool enumerated)
         {
-            IEditableAttributeValueFilter result;
             IEditableAttributeValueFilter editable = await EditableAttributeValueFilter.CreateAsync(clientProxy, enumerated).ConfigureAwait(false);
             editable.Attribute = editable.AvailableAttributes.First(aa => aa.Id == AttributeId);
             FilterOperation explicitFilterOperation = Filter.GetExplicitFilterOperations(FilterOperation).Single();
@@ -183,8 +182,7 @@ namespace Allevik.Client.Views
             }
             editable.CaseInsensitive = (FilterOperation & FilterOperation.CaseInsensitive) > 0;
             editable.Negate = (FilterOperation & FilterOperation.Negate) > 0;
-            result = editable;
-            return result;
+            return editable;
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-using nsc = Allevik.Client.Management.EditableEntityType;
+using EditableEntityType = Allevik.Client.Management.EditableEntityType;
 
 using System;
 using System.Collections.Generic;
@@ -32,26 +32,23 @@ namespace Allevik.Client.Views
         /// Must finish before AvailableEntities, Entity or CommitAsync are used; until then the
         /// backing collection is null.
         /// </summary>
-        internal async Task InitializeAsync(ClientProxy clientProxy, IView<TEntity> view, PropertyInfo property, nsc entityType)
+        internal async Task InitializeAsync(ClientProxy clientProxy, IView<TEntity> view, PropertyInfo property, EditableEntityType entityType)
         {
             /* snagging a snapshot to resolve the available property instances
              */
 
-            var c = clientProxy;
-            this.ClientProxy = c;
+            this.ClientProxy = clientProxy;
             this.Property = property;
             this.View = view;
 
-            // The listener is cast to Transactor, so a proxy whose listener is anything else
-            // throws InvalidCastException here.
-            var snapshot = await c.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
+            var snapshot = await clientProxy.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
 
             // Only the Attribute flag is resolved; List narrows it to enumeration attributes. Any
             // other entity type throws.
-            if ((entityType & nsc.Attribute) > 0)
+            if ((entityType & EditableEntityType.Attribute) > 0)
             {
                 var attributesQuery = snapshot.Attributes.AsEnumerable();
-                if ((entityType & nsc.Enumerated) > 0)
+                if ((entityType & EditableEntityType.Enumerated) > 0)
                 {
                     attributesQuery = attributesQuery.Where(a => a.Value.IsEnumeration);
                 }
@@ -60,7 +57,7 @@ namespace Allevik.Client.Views
                 // call below from throwing on an empty collection.
                 if (!attributesQuery.Any())
                 {
-                    if ((entityType & nsc.Enumerated) > 0)
+                    if ((entityType & EditableEntityType.Enumerated) > 0)
                     {
                         throw new FunctionalException("We need to create at least one List Property before we can select one in a filter.", "I'm Afraid We Can't Do That Right Now");
                     }
@@ -71,7 +68,7 @@ namespace Allevik.Client.Views
                 }
 
                 _AvailableEntities = new SynchronizedObservableCollection<IBindableGuidEntity>(clientProxy.Owner
-                    , attributesQuery.Select(a => c.WrapBindableGuidEntity(new BindableGuidEntity(a.Key, a.Value.Name)))
+                    , attributesQuery.Select(a => clientProxy.WrapBindableGuidEntity(new BindableGuidEntity(a.Key, a.Value.Name)))
                     , SynchronizationMode.Post);
             }
             else

@@ -41,7 +41,7 @@ namespace Microsoft.Shell
             {
                 // Runs on every path, including the throw, so the shell-allocated block is
                 // released.
-                IntPtr freeResult = _LocalFree(errBlock);
+                _LocalFree(errBlock);
             }
         }
 
