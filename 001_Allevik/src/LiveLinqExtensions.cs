@@ -1034,18 +1034,18 @@ namespace Allevik
             List<TSource> sortedElements = source.ToList();
             sortedElements.Sort(comparer);
 
-            Dictionary<TSource, int> sortingIndicies = null;
+            Dictionary<TSource, int> sortingIndices = null;
             // Rebuilds the map from element to sorted position. Dictionary.Add throws on a
             // repeated element, so the source must not hold the same instance twice.
-            void setSortingIndicies(IList<TSource> fromSort)
+            void setSortingIndices(IList<TSource> fromSort)
             {
-                sortingIndicies = new Dictionary<TSource, int>();
+                sortingIndices = new Dictionary<TSource, int>();
                 for (int i = 0; i < fromSort.Count; i++)
                 {
-                    sortingIndicies.Add(fromSort[i], i);
+                    sortingIndices.Add(fromSort[i], i);
                 }
             }
-            setSortingIndicies(sortedElements);
+            setSortingIndices(sortedElements);
 
             SynchronizedRangeObservableCollection<TSource> rangeObservableCollection =
                 new SynchronizedRangeObservableCollection<TSource>(synchronizationContext, sortedElements, SynchronizationMode.SendToContext);
@@ -1061,9 +1061,9 @@ namespace Allevik
             EventHandler<ElementPropertyChangedEventArgs<TSource>> elementPropertyChanged = (sender, e) =>
             {
                 TSource element = e.Element;
-                // sortingIndicies mirrors the position of every element in the result. Both the
+                // sortingIndices mirrors the position of every element in the result. Both the
                 // walk and the final Move depend on this index being current.
-                int index = sortingIndicies[element];
+                int index = sortingIndices[element];
 
                 int nextIndex = index;
                 while (nextIndex > 0)
@@ -1071,7 +1071,7 @@ namespace Allevik
                     // We will do a simple bubble sort, which may result in more move events than necessary, but better for fluidity of the view
                     if (comparer.Compare(element, rangeObservableCollection[nextIndex - 1]) < 0)
                     {
-                        sortingIndicies[rangeObservableCollection[--nextIndex]]++;
+                        sortingIndices[rangeObservableCollection[--nextIndex]]++;
                     }
                     else
                     {
@@ -1083,7 +1083,7 @@ namespace Allevik
                     // We will do a simple bubble sort, which may result in more move events than necessary, but better for fluidity of the view
                     if (comparer.Compare(element, rangeObservableCollection[nextIndex + 1]) > 0)
                     {
-                        sortingIndicies[rangeObservableCollection[++nextIndex]]--;
+                        sortingIndices[rangeObservableCollection[++nextIndex]]--;
                     }
                     else
                     {
@@ -1093,10 +1093,10 @@ namespace Allevik
 
                 // One Move from the old slot to the final slot gives the same order as the
                 // adjacent swaps implied by the walk, because every element passed was shifted in
-                // sortingIndicies already.
+                // sortingIndices already.
                 if (index != nextIndex)
                 {
-                    sortingIndicies[element] = nextIndex;
+                    sortingIndices[element] = nextIndex;
                     rangeObservableCollection.Move(index, nextIndex);
                 }
             };
@@ -1104,11 +1104,11 @@ namespace Allevik
             {
                 // When the result was empty, the whole batch is sorted at once and loaded with a
                 // single Reset instead of being inserted one at a time.
-                if (sortingIndicies.Count == 0)
+                if (sortingIndices.Count == 0)
                 {
                     List<TSource> elements = e.Elements.ToList();
                     elements.Sort(comparer);
-                    setSortingIndicies(elements);
+                    setSortingIndices(elements);
                     rangeObservableCollection.Reset(elements);
                 }
                 else
@@ -1126,9 +1126,9 @@ namespace Allevik
                         // are updated before the Insert so the map matches the result afterwards.
                         for (; index < rangeObservableCollection.Count; ++index)
                         {
-                            sortingIndicies[rangeObservableCollection[index]] = index + 1;
+                            sortingIndices[rangeObservableCollection[index]] = index + 1;
                         }
-                        sortingIndicies.Add(element, newIndex);
+                        sortingIndices.Add(element, newIndex);
                         rangeObservableCollection.Insert(newIndex, element);
                     }
                 }
@@ -1137,9 +1137,9 @@ namespace Allevik
             {
                 // When every tracked element is removed, the map is replaced and the view is
                 // emptied with one Reset.
-                if (sortingIndicies.Count == e.Count)
+                if (sortingIndices.Count == e.Count)
                 {
-                    sortingIndicies = new Dictionary<TSource, int>();
+                    sortingIndices = new Dictionary<TSource, int>();
                     rangeObservableCollection.Reset(Utilities.CreateEnumerable<TSource>());
                 }
                 else
@@ -1150,7 +1150,7 @@ namespace Allevik
                     // first, then 2.
                     List<(TSource element, int index)> indexes = e.Elements.Select(element =>
                     {
-                        if (!sortingIndicies.TryGetValue(element, out int index))
+                        if (!sortingIndices.TryGetValue(element, out int index))
                         {
                             index = -1;
                         }
@@ -1160,7 +1160,7 @@ namespace Allevik
                     foreach ((TSource element, int index) in indexes)
                     {
                         rangeObservableCollection.RemoveAt(index);
-                        sortingIndicies.Remove(element);
+                        sortingIndices.Remove(element);
                     }
                     if (indexes.Any())
                     {
@@ -1168,7 +1168,7 @@ namespace Allevik
                         // elements from there on shifted, so only they are re-indexed.
                         for (int i = indexes.Last().index; i < rangeObservableCollection.Count; ++i)
                         {
-                            sortingIndicies[rangeObservableCollection[i]] = i;
+                            sortingIndices[rangeObservableCollection[i]] = i;
                         }
                     }
                 }
@@ -1464,11 +1464,11 @@ namespace Allevik
             // re-indexed.
             EventHandler<ElementsMovedEventArgs<TSource>> elementsMoved = (sender, e) =>
             {
-                TSource sourceToMoveTo = e.Elements.First();
+                TSource firstMovedSource = e.Elements.First();
                 // Read before the re-indexing loop below, so this is the results index where the
                 // moved block started. After the loop, the same lookup gives where the block now
                 // starts, and the pair becomes the from and to of MoveRange.
-                int updatedMovedToIndex = sourceToResultsIndex[sourceToMoveTo];
+                int movedFromIndex = sourceToResultsIndex[firstMovedSource];
 
                 int beginningIndex = e.FromIndex < e.ToIndex ? e.FromIndex : e.ToIndex;
                 int endIndex = (e.FromIndex > e.ToIndex ? e.FromIndex : e.ToIndex) + e.Count;
@@ -1488,19 +1488,19 @@ namespace Allevik
                 // 0 and 3 starting at 5 get offsets 5, 7 and 7.
                 for (int i = beginningIndex; i < endIndex; i++)
                 {
-                    TSource sourceClosure = source[i];
-                    sourceToSourceIndex[sourceClosure] = i;
-                    sourceToResultsIndex[sourceClosure] = currentIndex;
-                    IList<TResult> results = selectedResults[sourceClosure];
+                    TSource movedSource = source[i];
+                    sourceToSourceIndex[movedSource] = i;
+                    sourceToResultsIndex[movedSource] = currentIndex;
+                    IList<TResult> results = selectedResults[movedSource];
                     currentIndex += results.Count;
                 }
 
-                int toIndex = sourceToResultsIndex[sourceToMoveTo];
+                int toIndex = sourceToResultsIndex[firstMovedSource];
 
                 // The number of results moved is the total run length of the moved source
                 // elements, not e.Count. Example: moving two sources with 2 and 3 results moves 5
                 // results.
-                rangeObservableCollection.MoveRange(updatedMovedToIndex, toIndex, e.Elements.Sum(element => selectedResults[element].Count));
+                rangeObservableCollection.MoveRange(movedFromIndex, toIndex, e.Elements.Sum(element => selectedResults[element].Count));
             };
             // Collects the removed runs before the maps lose them. The removed results are
             // contiguous, so one RemoveRange clears them all.

@@ -17,7 +17,7 @@ namespace Allevik
 
         public LiveOrderingComparer(IEnumerable<LiveOrderingDescriptor<TElement>> orderingDescriptors)
         {
-            var nullConstt = Expression.Constant(null);
+            var nullConstant = Expression.Constant(null);
             var param1 = Expression.Parameter(typeof(TElement));
             var param2 = Expression.Parameter(typeof(TElement));
 
@@ -31,7 +31,7 @@ namespace Allevik
                 var first = Expression.Parameter(typeof(TElement), "f");
                 // The selector is invoked on each element once for the null test and again for
                 // CompareTo, so it runs up to twice per key per comparison.
-                var compareTo = Expression.Invoke(
+                var firstKey = Expression.Invoke(
                        Expression.Lambda<Func<TElement, IComparable>>(
                        Expression.Invoke(Expression.Constant(orderingDescriptor.Selector), first),
                        first
@@ -39,7 +39,7 @@ namespace Allevik
                    param1);
 
                 var second = Expression.Parameter(typeof(TElement), "s");
-                var compareTos = Expression.Invoke(
+                var secondKey = Expression.Invoke(
                       Expression.Lambda<Func<TElement, IComparable>>(
                       Expression.Invoke(Expression.Constant(orderingDescriptor.Selector), second),
                       second
@@ -48,9 +48,9 @@ namespace Allevik
 
                 // When the first element's key is null it sorts before a non-null key, and two
                 // null keys tie.
-                Expression expr = Expression.Condition(Expression.ReferenceEqual(compareTo, nullConstt),
-                      Expression.Condition(Expression.ReferenceEqual(compareTos, nullConstt), Expression.Constant(0), Expression.Constant(-1)),
-                      Expression.Invoke((Expression<Func<IComparable, IComparable, int>>)((f, s) => f.CompareTo(s)), compareTo, compareTos));
+                Expression expr = Expression.Condition(Expression.ReferenceEqual(firstKey, nullConstant),
+                      Expression.Condition(Expression.ReferenceEqual(secondKey, nullConstant), Expression.Constant(0), Expression.Constant(-1)),
+                      Expression.Invoke((Expression<Func<IComparable, IComparable, int>>)((f, s) => f.CompareTo(s)), firstKey, secondKey));
 
                 if (orderingDescriptor.Descending)
                 {

@@ -25,8 +25,8 @@ namespace Allevik
         {
             // Only the outermost call in a flow acquires the lock; nested calls see the stored
             // releaser and reuse it.
-            var currentAwaiter = reservations.Value;
-            if (currentAwaiter == null)
+            var heldReservation = reservations.Value;
+            if (heldReservation == null)
                 reservations.Value = asyncLock.Lock();
 
             try
@@ -37,7 +37,7 @@ namespace Allevik
             {
                 // Only the call that acquired the lock releases it, so nested calls leave it held
                 // for the outer one.
-                if (currentAwaiter == null)
+                if (heldReservation == null)
                 {
                     reservations.Value?.Dispose();
                     reservations.Value = null;
@@ -53,8 +53,8 @@ namespace Allevik
         /// </returns>
         public T AcquireAndExecute<T>(Func<T> func)
         {
-            var currentAwaiter = reservations.Value;
-            if (currentAwaiter == null)
+            var heldReservation = reservations.Value;
+            if (heldReservation == null)
                 reservations.Value = asyncLock.Lock();
 
             try
@@ -63,7 +63,7 @@ namespace Allevik
             }
             finally
             {
-                if (currentAwaiter == null)
+                if (heldReservation == null)
                 {
                     reservations.Value?.Dispose();
                     reservations.Value = null;
@@ -76,8 +76,8 @@ namespace Allevik
         /// </summary>
         public async Task AcquireAndExecuteAsync(Action action)
         {
-            var currentAwaiter = reservations.Value;
-            if (currentAwaiter == null)
+            var heldReservation = reservations.Value;
+            if (heldReservation == null)
             {
                 // The await happens before the releaser is stored, so until it completes the flow
                 // is not yet marked as holding the lock.
@@ -94,7 +94,7 @@ namespace Allevik
             }
             finally
             {
-                if (currentAwaiter == null)
+                if (heldReservation == null)
                 {
                     // Clearing the value lets a later call in the same flow acquire the lock
                     // again.
@@ -109,8 +109,8 @@ namespace Allevik
         /// </summary>
         public async Task AcquireAndExecuteAsync(Func<Task> asyncAction)
         {
-            var currentAwaiter = reservations.Value;
-            if (currentAwaiter == null)
+            var heldReservation = reservations.Value;
+            if (heldReservation == null)
             {
                 IDisposable result = await asyncLock.LockAsync().ConfigureAwait(false);
                 reservations.Value = result;
@@ -124,7 +124,7 @@ namespace Allevik
             }
             finally
             {
-                if (currentAwaiter == null)
+                if (heldReservation == null)
                 {
                     reservations.Value?.Dispose();
                     reservations.Value = null;
@@ -137,8 +137,8 @@ namespace Allevik
         /// </summary>
         public async Task<T> AcquireAndExecuteAsync<T>(Func<T> func)
         {
-            var currentAwaiter = reservations.Value;
-            if (currentAwaiter == null)
+            var heldReservation = reservations.Value;
+            if (heldReservation == null)
             {
                 IDisposable result = await asyncLock.LockAsync().ConfigureAwait(false);
                 reservations.Value = result;
@@ -150,7 +150,7 @@ namespace Allevik
             }
             finally
             {
-                if (currentAwaiter == null)
+                if (heldReservation == null)
                 {
                     reservations.Value?.Dispose();
                     reservations.Value = null;
@@ -163,8 +163,8 @@ namespace Allevik
         /// </summary>
         public async Task<T> AcquireAndExecuteAsync<T>(Func<Task<T>> asyncFunc)
         {
-            var currentAwaiter = reservations.Value;
-            if (currentAwaiter == null)
+            var heldReservation = reservations.Value;
+            if (heldReservation == null)
             {
                 IDisposable result = await asyncLock.LockAsync().ConfigureAwait(false);
                 reservations.Value = result;
@@ -176,7 +176,7 @@ namespace Allevik
             }
             finally
             {
-                if (currentAwaiter == null)
+                if (heldReservation == null)
                 {
                     reservations.Value?.Dispose();
                     reservations.Value = null;

@@ -568,13 +568,13 @@ namespace Allevik
 						// loses it.
 						case ChangeSetRejectionReason.PermissionDenied:
 							{
-								var keyNonRef = x.OffendingEntityKey;
+								var offendingKey = x.OffendingEntityKey;
 
 								// A composite key can only name an attribute value, either as a
 								// create/update or as a delete.
-								if (keyNonRef is AttributeObjectCompositeKey)
+								if (offendingKey is AttributeObjectCompositeKey)
 								{
-									var key = (AttributeObjectCompositeKey)keyNonRef;
+									var key = (AttributeObjectCompositeKey)offendingKey;
 
 									// Create/update is checked before delete. If the same key sits
 									// in both, the create/update is set aside first, and a
@@ -646,7 +646,7 @@ namespace Allevik
 								{
 									// A non-composite key is assumed to be a Guid. Any other key
 									// type makes this unboxing cast throw.
-									var key = (Guid)keyNonRef;
+									var key = (Guid)offendingKey;
 
 									// The same Guid could in principle appear in several
 									// collections. The first match in this fixed order,

@@ -45,11 +45,11 @@ namespace Allevik.IO
     /// <summary>
     /// Name lookup ignores case and throws KeyNotFoundException for an unknown column name.
     /// </summary>
-    public object this[string columnName] { get { return this.ItemArray[this.Table.ColumnNameIndicies[columnName]]; } }
+    public object this[string columnName] { get { return this.ItemArray[this.Table.ColumnNameIndices[columnName]]; } }
     /// <summary>
     /// Throws KeyNotFoundException for a column that belongs to another table.
     /// </summary>
-    public object this[ResultColumn column] { get { return this.ItemArray[this.Table.DataColumnIndicies[column]]; } }
+    public object this[ResultColumn column] { get { return this.ItemArray[this.Table.DataColumnIndices[column]]; } }
   }
 
   public class ResultSet
@@ -75,8 +75,8 @@ namespace Allevik.IO
     private List<ResultColumn> _Columns = new List<ResultColumn>();
     private List<ResultRow> _Rows = new List<ResultRow>();
 
-    internal Dictionary<string, int> ColumnNameIndicies = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-    internal Dictionary<ResultColumn, int> DataColumnIndicies = new Dictionary<ResultColumn, int>();
+    internal Dictionary<string, int> ColumnNameIndices = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+    internal Dictionary<ResultColumn, int> DataColumnIndices = new Dictionary<ResultColumn, int>();
 
     public ResultTable(ResultSet rs)
     {
@@ -101,11 +101,11 @@ namespace Allevik.IO
       var index = this._Columns.IndexOf(rc);
       // A second column whose name equals an earlier one, ignoring case, stays reachable by index
       // and by column; name lookup returns the first such column.
-      if (!ColumnNameIndicies.ContainsKey(rc.Name))
+      if (!ColumnNameIndices.ContainsKey(rc.Name))
       {
-        ColumnNameIndicies.Add(rc.Name, index);
+        ColumnNameIndices.Add(rc.Name, index);
       }
-      DataColumnIndicies.Add(rc, index);
+      DataColumnIndices.Add(rc, index);
     }
 
     internal void AddRow(ResultRow rr)
