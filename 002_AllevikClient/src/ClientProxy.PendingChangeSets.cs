@@ -724,15 +724,13 @@ namespace Allevik.Client
                         // A new item takes its column values from the helper instead of the
                         // rebuild loop above.
                         var viewColumnValues = EnumerateViewColumnObjectValuesForItem(itemChange.Key);
-                        var item_itemEnumeratedAttributeValues = viewColumnValues.enumeratedAttributeValues;
-                        var item_itemTextAttributeValues = viewColumnValues.textAttributeValues;
 
                         item = this.WrapViewItem(new ViewItem(this,
                             itemChange.Key,
                             itemChangeValue.Name,
                             itemChangeValue.Notes,
-                            item_itemEnumeratedAttributeValues,
-                            item_itemTextAttributeValues)
+                            viewColumnValues.enumeratedAttributeValues,
+                            viewColumnValues.textAttributeValues)
                         );
                         this.Items.Add(item);
                         this.ItemsById.Add(itemChange.Key, item);

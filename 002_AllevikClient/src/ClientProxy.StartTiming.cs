@@ -25,15 +25,15 @@ namespace Allevik.Client
                 this.CurrentActionableReturnFromAway.WrapTarget.Dismiss();
             }
 
-            var _this = await (this.ChangeApplicationListener
+            var teamAgentTransactor = await (this.ChangeApplicationListener
                     ?.GetRegistrarAsync<TeamAgentTransactor>()
                     ?? Task.FromResult<TeamAgentTransactor>(null))
                     .ConfigureAwait(false);
             // A null registrar gives null here, not false, so control is only taken when one
             // exists and reports that it lacks it.
-            if (_this?.HasTimingControl == false)
+            if (teamAgentTransactor?.HasTimingControl == false)
             {
-                await _this.TakeTimingControlAsync().ConfigureAwait(false);
+                await teamAgentTransactor.TakeTimingControlAsync().ConfigureAwait(false);
             }
 
             // Pending changes must finish their roundtrip before the snapshot is read, or the
@@ -48,14 +48,14 @@ namespace Allevik.Client
 
             var newTimedPeriodItemPersonId = default(Guid);
             var changeSet = new ChangeSet();
-            var correlation = await this.ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
+            var snapshot = await this.ChangeApplicationListener.IndexedSnapshotAsync().ConfigureAwait(false);
             // A person without a running period keeps the default id, which later skips closing
             // anything.
-            if (!correlation.TimingByPersonId.TryGetValue(this.PersonId, out var timingItemPersonId))
+            if (!snapshot.TimingByPersonId.TryGetValue(this.PersonId, out var timingItemPersonId))
             {
                 timingItemPersonId = default;
             }
-            else if (correlation.Periods[timingItemPersonId].ItemId == itemId)
+            else if (snapshot.Periods[timingItemPersonId].ItemId == itemId)
             {
                 return timingItemPersonId;
             }
@@ -63,7 +63,7 @@ namespace Allevik.Client
             if (this.AutomaticallyMergeTimingChanges)
             {
                 var previousTimedPeriodItemPersonId =
-                    await GetAdjoiningPeriodIdAsync(this.PersonId, itemId, now, frame: correlation).ConfigureAwait(false);
+                    await GetAdjoiningPeriodIdAsync(this.PersonId, itemId, now, frame: snapshot).ConfigureAwait(false);
                 // An adjoining period for this person and item is resumed instead of opening a new
                 // one, so back-to-back timing on one item stays a single period.
                 if (previousTimedPeriodItemPersonId != default)
@@ -101,7 +101,7 @@ namespace Allevik.Client
             {
                 // The snapshot's period is cloned before its end is set, so the shared
                 // snapshot is not changed before the change set is applied.
-                var timedPeriodItemPersonCorrelation = correlation.Periods[timingItemPersonId].Clone();
+                var timedPeriodItemPersonCorrelation = snapshot.Periods[timingItemPersonId].Clone();
                 timedPeriodItemPersonCorrelation.CorrelatedEntity.End = now;
 
                 // A running period that would end at or before its start, such as one begun

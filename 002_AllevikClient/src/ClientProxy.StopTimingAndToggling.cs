@@ -23,42 +23,42 @@ namespace Allevik.Client
       var snapshot = await this.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
 
       // Get the period the person is timing.
-      var chartCorrelatedItemId =
+      var timingPeriodId =
         snapshot.PeriodsTiming
                 .FirstOrDefault(c =>
                   snapshot.Periods[c].PersonId == this.PersonId);
 
       // FirstOrDefault yields Guid.Empty when the person times no period, and then nothing is
       // changed.
-      if (chartCorrelatedItemId != Guid.Empty) // Truncate end of the timing with the current time.
+      if (timingPeriodId != Guid.Empty) // Truncate end of the timing with the current time.
       {
         // The snapshot entry is cloned so that setting End below does not alter the snapshot
         // itself.
-        var chartCorrelation = snapshot.Periods[chartCorrelatedItemId].Clone();
+        var timingPeriod = snapshot.Periods[timingPeriodId].Clone();
         // Second granularity keeps the start comparison and the stored end on the same resolution.
         var now = DateTime.UtcNow.ApplyGranularity(TemporalGranularity.Second);
 
         // With Start equal to now, truncating would leave a zero-length period, so that case is
         // deleted as well.
-        if (chartCorrelation.CorrelatedEntity.Start >= now) // Periods that have not started yet are deleted instead.
+        if (timingPeriod.CorrelatedEntity.Start >= now) // Periods that have not started yet are deleted instead.
         {
           await this.ChangeApplicationListener.ApplyChangesAsync(
             new ChangeSet(
-              deletePeriods: new[] { chartCorrelatedItemId }), false).ConfigureAwait(false);
+              deletePeriods: new[] { timingPeriodId }), false).ConfigureAwait(false);
         }
         else
         {
-          chartCorrelation.CorrelatedEntity.End = now;
+          timingPeriod.CorrelatedEntity.End = now;
 
           await this.ChangeApplicationListener.ApplyChangesAsync(
             new ChangeSet(
               null, null, null, null, null, null,
               new Dictionary<Guid, ItemPersonCorrelation<Period>>
               {
-                { chartCorrelatedItemId, chartCorrelation }
+                { timingPeriodId, timingPeriod }
               },
               null, null, null, null, null, null, null, null,
-              new[] { chartCorrelatedItemId }), false).ConfigureAwait(false);
+              new[] { timingPeriodId }), false).ConfigureAwait(false);
         }
       }
     }

@@ -32,7 +32,7 @@ namespace Allevik.Client
 			ProcessingEnumerationValueViewItemLookUp = new Dictionary<Guid, IEnumerable<IViewItem>>();
 			ProcessingTime = now;
 
-			DateTime previousNow = now.Date; DateTime localNow = now.ToLocalTime();
+			DateTime nowDate = now.Date; DateTime localNow = now.ToLocalTime();
 			bool isFirstUpdateOfTodayDate = (localNow.Date != LastTemporalUpdate.ToLocalTime().Date);
 			bool resetGranularInterests = RealTimeDifferenceGranularInterests == null || isFirstUpdateOfTodayDate;
 			if (resetGranularInterests)
@@ -64,7 +64,7 @@ namespace Allevik.Client
 					// Due.Date − now.Date = 3 days instead of 2d 21:30.
 					if(Math.Abs(timeUntilDue.Ticks) > Math.Abs(_RealTimeDifferenceGranularityHorizon.Ticks))
 					{
-						timeUntilDue = interest.Due.Value.Date - previousNow;
+						timeUntilDue = interest.Due.Value.Date - nowDate;
 					} else {
 						wasInterestRealTimeDifferenceGranular = true;
 					}
@@ -82,7 +82,7 @@ namespace Allevik.Client
 					TimeSpan timeSinceComplete = now - interest.Complete.Value;
 					if(Math.Abs(timeSinceComplete.Ticks) > Math.Abs(_RealTimeDifferenceGranularityHorizon.Ticks))
 					{
-						timeSinceComplete = previousNow - interest.Complete.Value.Date;
+						timeSinceComplete = nowDate - interest.Complete.Value.Date;
 					} else {
 						wasInterestRealTimeDifferenceGranular = true;
 					}
@@ -115,7 +115,7 @@ namespace Allevik.Client
 				TimeSpan timeSinceEnd = now - period.End;
 				if(Math.Abs(timeSinceEnd.Ticks) > Math.Abs(_RealTimeDifferenceGranularityHorizon.Ticks))
 				{
-					timeSinceEnd = previousNow - period.End.Date;
+					timeSinceEnd = nowDate - period.End.Date;
 				} else {
 					wasPeriodRealTimeDifferenceGranular = true;
 				}

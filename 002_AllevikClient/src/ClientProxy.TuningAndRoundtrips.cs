@@ -61,11 +61,11 @@ namespace Allevik.Client {
 				// Idle time shrinking since the last tick means the user came back; only then is
 				// timing control taken in multiple-user mode.
 				if (userIdleTimeShrank && UserMode == UserMode.Multiple && _CanTakeTimingControl) {
-					var registrarAsync = await ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(null, true).ConfigureAwait(false);
+					var teamAgentTransactor = await ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(null, true).ConfigureAwait(false);
 					// The user counts as returned only if control was actually missing and taken
 					// here.
-					if (hasInvokedWhenUserReturns = !registrarAsync.HasTimingControl) {
-						await registrarAsync.TakeTimingControlAsync().ConfigureAwait(false);
+					if (hasInvokedWhenUserReturns = !teamAgentTransactor.HasTimingControl) {
+						await teamAgentTransactor.TakeTimingControlAsync().ConfigureAwait(false);
 					}
 				}
 				// Stored before the away check so the next tick compares against this reading.

@@ -51,7 +51,7 @@ namespace Allevik.Client
 			var enumerationValues = new Dictionary<Guid, AttributeCorrelation<EnumerationValue>>();
 			var items = new Dictionary<Guid, Item>();
 			var periods = new Dictionary<Guid, ItemPersonCorrelation<Period>>();
-			var batchesToSync = new List<Guid>();
+			var periodsToStartTiming = new List<Guid>();
 
 			var priorityAttributeId = Guid.NewGuid();
 			attributes.Add(priorityAttributeId, new Allevik.Entities.Attribute(Allevik.Client.Localization.Text.DatabaseInitializerStandardPriority, null, true));
@@ -68,24 +68,24 @@ namespace Allevik.Client
 				items.Add(unblockGrindstoneItemId, new Item(Allevik.Client.Localization.Text.DatabaseInitializerStandardPriorityInstallingGrindstone));
 				attributeObjects.Add(new AttributeObjectCompositeKey(priorityAttributeId, unblockGrindstoneItemId), priorityAttributeValueLowId);
 				// Truncated to whole seconds. Both sample periods end at this instant.
-				var data = DateTime.UtcNow.ApplyGranularity(TemporalGranularity.Second);
+				var now = DateTime.UtcNow.ApplyGranularity(TemporalGranularity.Second);
 				var unblockGrindstonePeriodId = Guid.NewGuid();
 				// The first argument is the end, so this is a 30-second entry ending now.
-				periods.Add(unblockGrindstonePeriodId, new ItemPersonCorrelation<Period>(unblockGrindstoneItemId, clientProxy.PersonId, new Period(data, data.AddSeconds(-30))));
+				periods.Add(unblockGrindstonePeriodId, new ItemPersonCorrelation<Period>(unblockGrindstoneItemId, clientProxy.PersonId, new Period(now, now.AddSeconds(-30))));
 
 				var cleanGrindstoneCorrelationId = Guid.NewGuid();
 				items.Add(cleanGrindstoneCorrelationId, new Item(Allevik.Client.Localization.Text.DatabaseInitializerStandardPriorityUsingGrindstone));
 				attributeObjects.Add(new AttributeObjectCompositeKey(priorityAttributeId, cleanGrindstoneCorrelationId), priorityAttributeValueLowId);
 				var cleanGrindstonePeriodId = Guid.NewGuid();
 				// A zero-length entry: start and end are both now.
-				periods.Add(cleanGrindstonePeriodId, new ItemPersonCorrelation<Period>(cleanGrindstoneCorrelationId, clientProxy.PersonId, new Period(data, data)));
-				// Only this period's id is queued in batchesToSync.
-				batchesToSync.Add(cleanGrindstonePeriodId);
+				periods.Add(cleanGrindstonePeriodId, new ItemPersonCorrelation<Period>(cleanGrindstoneCorrelationId, clientProxy.PersonId, new Period(now, now)));
+				// Only this period's id is queued in periodsToStartTiming.
+				periodsToStartTiming.Add(cleanGrindstonePeriodId);
 			}
 
 			// Everything in this template goes in one change set. The views below are created only
 			// after it has been applied.
-			var changeSet = new ChangeSet(attributes, attributeObjects, enumerationValues, null, items, null, periods, null, null, null, null, null, null, null, batchesToSync, null);
+			var changeSet = new ChangeSet(attributes, attributeObjects, enumerationValues, null, items, null, periods, null, null, null, null, null, null, null, periodsToStartTiming, null);
 			await clientProxy.ChangeApplicationListener.ApplyChangesAsync(changeSet).ConfigureAwait(false);
 
 			await CreateCommonViewsAsync(clientProxy).ConfigureAwait(false);
@@ -111,7 +111,7 @@ namespace Allevik.Client
 			var enumerationValues = new Dictionary<Guid, AttributeCorrelation<EnumerationValue>>();
 			var items = new Dictionary<Guid, Item>();
 			var periods = new Dictionary<Guid, ItemPersonCorrelation<Period>>();
-			var batchesToSync = new List<Guid>();
+			var periodsToStartTiming = new List<Guid>();
 
 			var activityAttributeId = Guid.NewGuid();
 			attributes.Add(activityAttributeId, new Allevik.Entities.Attribute(Allevik.Client.Localization.Text.DatabaseInitializerStudentActivity, null, true));
@@ -227,12 +227,12 @@ namespace Allevik.Client
 				var today = DateTime.Now;
 				var thisMonth = new DateTime(today.Year, today.Month, 1);
 				var beginning = thisMonth.AddMonths(-3);
-				// This replaces the empty periods dictionary. batchesToSync stays empty in this
+				// This replaces the empty periods dictionary. periodsToStartTiming stays empty in this
 				// template.
 				periods = GenerateRandomPeriods(clientProxy.PersonId, items.Keys.ToArray(), beginning, beginning.AddMonths(3).AddDays(-1), new[] { DayOfWeek.Monday, DayOfWeek.Tuesday, DayOfWeek.Wednesday, DayOfWeek.Thursday, DayOfWeek.Friday }, TimeSpan.FromHours(8), TimeSpan.FromHours(18), TimeSpan.FromMinutes(5), 30);
 			}
 
-			var changeSet = new ChangeSet(attributes, attributeObjects, enumerationValues, null, items, null, periods, null, null, null, null, null, null, null, batchesToSync, null);
+			var changeSet = new ChangeSet(attributes, attributeObjects, enumerationValues, null, items, null, periods, null, null, null, null, null, null, null, periodsToStartTiming, null);
 			await clientProxy.ChangeApplicationListener.ApplyChangesAsync(changeSet).ConfigureAwait(false);
 
 			await CreateCommonViewsAsync(clientProxy).ConfigureAwait(false);

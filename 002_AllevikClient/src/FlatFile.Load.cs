@@ -221,7 +221,7 @@ namespace Allevik.Client
             var xFilter = XName.Get("f");
             var xIndexer = XName.Get("i");
             var xValue = XName.Get("v");
-            var xSyntax = predicateXml.Attribute(XName.Get("s"));
+            var xSearchText = predicateXml.Attribute(XName.Get("s"));
             var filters = new List<Filter<TEntity>>();
             // Filter elements live in the local database namespace, while their attributes ("p",
             // "f", "v", "i") are unqualified. The writer produces exactly this mix, so a namespace
@@ -312,10 +312,10 @@ namespace Allevik.Client
                 }
                 filters.Add(new Filter<TEntity>(propertyInfo, op, value));
             }
-            // An empty predicate element with no syntax attribute yields null rather than an empty
+            // An empty predicate element with no search text attribute yields null rather than an empty
             // definition. An empty filter list is passed on as null, not as an empty list.
-            if (filters.Count > 0 || xSyntax != null)
-                return new PredicateDefinition<TEntity>(filters.Count > 0 ? filters.ToList() : null, xSyntax?.Value);
+            if (filters.Count > 0 || xSearchText != null)
+                return new PredicateDefinition<TEntity>(filters.Count > 0 ? filters.ToList() : null, xSearchText?.Value);
             return null;
         }
 
@@ -392,10 +392,10 @@ namespace Allevik.Client
         static PredicateDefinition<TEntity> ReadPredicateDefinition<TEntity>(JToken p)
             where TEntity : class, IViewEntityBase
         {
-            string syntax = null;
-            // The syntax is optional. A predicate object that has neither "s" nor "f" yields null.
+            string searchText = null;
+            // The search text is optional. A predicate object that has neither "s" nor "f" yields null.
             if (p["s"] != null)
-                syntax = p["s"].Value<string>();
+                searchText = p["s"].Value<string>();
             var filters = new List<Filter<TEntity>>();
             if (p["f"] != null) {
                 foreach (var jf in p["f"].Children()) {
@@ -467,8 +467,8 @@ namespace Allevik.Client
                     filters.Add(new Filter<TEntity>(propertyInfo, op, value));
                 }
             }
-            if (filters.Count > 0 || syntax != null)
-                return new PredicateDefinition<TEntity>(filters.Count > 0 ? filters.ToList() : null, syntax);
+            if (filters.Count > 0 || searchText != null)
+                return new PredicateDefinition<TEntity>(filters.Count > 0 ? filters.ToList() : null, searchText);
             return null;
         }
 

@@ -84,9 +84,9 @@ namespace Allevik.Client
 
             // There may be no team-agent registrar, or it may return no parameters. In either case
             // "ta" is left out.
-            var changeApplicationListener = await clientProxy.WrapTarget.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>().ConfigureAwait(false);
+            var teamAgentTransactor = await clientProxy.WrapTarget.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>().ConfigureAwait(false);
 
-            var tatp = changeApplicationListener?.GetParameters();
+            var tatp = teamAgentTransactor?.GetParameters();
 
             if (tatp != null)
             {

@@ -221,13 +221,12 @@ namespace Allevik.Client.Legacy
 							// and users, or the lookup throws.
 							var itemId = itemIdByTaskId[a.TaskId];
 							var personId = personIdByAccountUserId[a.UserId];
-							// Complete becomes the begin and Due the end. An empty or unparseable
-							// text gives null.
-							var begin = MightBeDateTime(a.Complete);
-							var end = MightBeDateTime(a.Due);
+							// An empty or unparseable Complete or Due text gives null.
+							var complete = MightBeDateTime(a.Complete);
+							var due = MightBeDateTime(a.Due);
 							// Estimate is in seconds, so 5400 becomes 1:30:00.
 							var estimate = a.Estimate == null ? (Nullable<TimeSpan>)null : TimeSpan.FromSeconds(a.Estimate.Value);
-							return new ItemPersonCorrelation<Interest>(itemId, personId, new Interest(begin, end, estimate));
+							return new ItemPersonCorrelation<Interest>(itemId, personId, new Interest(complete, due, estimate));
 						});
 						var items = tasks.ToDictionary(t => itemIdByTaskId[t.Id], t => new Entities.Item(t.Name, t.Notes));
 						// Timestamps are truncated to whole seconds.

@@ -80,10 +80,10 @@ namespace Allevik.Client.Management
 		{
 			ClientProxy = clientProxy.WrapTarget;
 
-			var change = await ClientProxy.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
+			var snapshot = await ClientProxy.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
 
 			// Sorting by name sets both the display order and which field becomes the default.
-			var allEnumeratedAttributesCollection = change.Attributes
+			var allEnumeratedAttributesCollection = snapshot.Attributes
 				.Where(a => a.Value.IsEnumeration)
 				.OrderBy(a => a.Value.Name)
 				.Select(a => ClientProxy.WrapBindableGuidEntity(new BindableGuidEntity(a.Key, a.Value.Name)))
@@ -136,9 +136,9 @@ namespace Allevik.Client.Management
 		{
 			ClientProxy = clientProxy.WrapTarget;
 
-			var change = await ClientProxy.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
+			var snapshot = await ClientProxy.ChangeApplicationListener.SnapshotAsync().ConfigureAwait(false);
 
-			var allEnumeratedAttributesCollection = change.Attributes
+			var allEnumeratedAttributesCollection = snapshot.Attributes
 				.Where(a => a.Value.IsEnumeration)
 				.OrderBy(a => a.Value.Name)
 				.Select(a => ClientProxy.WrapBindableGuidEntity(new BindableGuidEntity(a.Key, a.Value.Name)))
@@ -155,7 +155,7 @@ namespace Allevik.Client.Management
 			AttributeCorrelation<EnumerationValue> enumerationValue;
 			// When the id is not in the snapshot, EnumerationValueId stays null and the choice
 			// stays unlocked, so committing creates a new value under a fresh id.
-			if (change.EnumerationValues.TryGetValue(enumerationValueId, out enumerationValue))
+			if (snapshot.EnumerationValues.TryGetValue(enumerationValueId, out enumerationValue))
 			{
 				EnumerationValueId = enumerationValueId;
 				// First throws if the stored value's attribute is no longer among the list fields,

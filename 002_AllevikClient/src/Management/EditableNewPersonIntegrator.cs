@@ -366,12 +366,12 @@ namespace Allevik.Client.Management
               // The total is one more than the batch count so progress stays below 1 until the
               // finally block clears it. For example, 3 batches show 1/4, 2/4, 3/4, while the
               // status text reads 1, 2, 3 of 3.
-              int completed = 0, okSheeze = changeSets.Length + 1;
+              int completed = 0, stepCount = changeSets.Length + 1;
 
               foreach (ChangeSet cs in changeSets)
               {
-                Status = String.Format(Text.EditableNewPersonIntegratorUploading, Name, ++completed, okSheeze - 1);
-                Progress = (double) completed / (double) okSheeze;
+                Status = String.Format(Text.EditableNewPersonIntegratorUploading, Name, ++completed, stepCount - 1);
+                Progress = (double) completed / (double) stepCount;
 
                 await teamAgent.SendChangeApplicationAsync(cs).ConfigureAwait(false);
               }

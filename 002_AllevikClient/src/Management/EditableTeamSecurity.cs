@@ -329,11 +329,11 @@ namespace Allevik.Client.Management
         {
             // The constructor is private, so every instance goes through here, and its fields and
             // snapshot are always loaded before a caller can see it.
-            EditableTeamSecurity editableApplicationConfig = new EditableTeamSecurity();
-            await editableApplicationConfig.InitializeAsync(clientProxy);
+            EditableTeamSecurity editableTeamSecurity = new EditableTeamSecurity();
+            await editableTeamSecurity.InitializeAsync(clientProxy);
             // The caller receives whatever WrapEditableTeamSecurity returns for this instance, not
             // necessarily this object itself.
-            return clientProxy.WrapTarget.WrapEditableTeamSecurity(editableApplicationConfig);
+            return clientProxy.WrapTarget.WrapEditableTeamSecurity(editableTeamSecurity);
         }
 
         private async Task InitializeAsync(IClientProxy clientProxy)

@@ -825,13 +825,13 @@ namespace Allevik.Client.Reports
 
             configuration.MultipleSeries = DelineateSeries;
 
-            var aggregationPropertyName = (AggregationChoice?.WrapTarget.Reference as IViewColumn);
-            if (aggregationPropertyName != null)
+            var aggregationColumn = (AggregationChoice?.WrapTarget.Reference as IViewColumn);
+            if (aggregationColumn != null)
             {
-                configuration.AggregationChoicePropertyName = aggregationPropertyName.Property.Name;
+                configuration.AggregationChoicePropertyName = aggregationColumn.Property.Name;
                 // The indexers are copied, so later changes to the column's array do not change
                 // the saved configuration.
-                configuration.AggregationChoiceIndexers = (object[])aggregationPropertyName.Indexers.Clone();
+                configuration.AggregationChoiceIndexers = (object[])aggregationColumn.Indexers.Clone();
             }
             else
             {
