@@ -222,7 +222,7 @@ namespace Allevik.Client
 					// as that admin. The login must be the same lowercased value that was posted.
 					var clientPaired = await teamAgentTransactor.PairWithCloudAsync(lowerCaseSubscriptionLogin, lowerCaseAdminLogin, adminPassword, deviceName, clientType).ConfigureAwait(false);
 					await teamAgentTransactor.StartSessionAsync(true).ConfigureAwait(false);
-					var clientProxy2 = await ClientProxy.CreateAsync(teamAgentTransactor, new ClientProxyConfiguration(synchronizationContext) { PersonId = clientPaired.PersonId, UserMode = UserMode.Multiple }).ConfigureAwait(false);
+					var teamClientProxy = await ClientProxy.CreateAsync(teamAgentTransactor, new ClientProxyConfiguration(synchronizationContext) { PersonId = clientPaired.PersonId, UserMode = UserMode.Multiple }).ConfigureAwait(false);
 					// The snapshot is replayed into the team database with the local user merged into
 					// the paired admin person: that user's interests and periods are reassigned to
 					// clientPaired.PersonId, and the local person itself is left out of People. Other
@@ -249,60 +249,60 @@ namespace Allevik.Client
 					for (var i = 0; i < changeSetsToReconcile.Length; i++)
 						await teamAgentTransactor.SendChangeApplicationAsync(changeSetsToReconcile[i]).ConfigureAwait(false);
 					// The next steps rely on the uploaded data having come back through the team
-					// connection into clientProxy2.
+					// connection into teamClientProxy.
 					await teamAgentTransactor.WaitForChangesRoundtripAsync().ConfigureAwait(false);
 
-					var clientProxy3 = clientProxy2.WrapTarget;
+					var teamClientProxyTarget = teamClientProxy.WrapTarget;
 					foreach(var subscriptionEnumerationValueBindableGraphConfiguration in subscriptionEnumerationValueBindableGraphConfigurations)
-						clientProxy3.EnumerationValueBindableGraphConfigurations.Add(subscriptionEnumerationValueBindableGraphConfiguration);
+						teamClientProxyTarget.EnumerationValueBindableGraphConfigurations.Add(subscriptionEnumerationValueBindableGraphConfiguration);
 					foreach(var subscriptionInterestBindableGraphConfiguration in subscriptionInterestBindableGraphConfigurations)
-						clientProxy3.InterestBindableGraphConfigurations.Add(subscriptionInterestBindableGraphConfiguration);
+						teamClientProxyTarget.InterestBindableGraphConfigurations.Add(subscriptionInterestBindableGraphConfiguration);
 					foreach(var subscriptionItemBindableGraphConfiguration in subscriptionItemBindableGraphConfigurations)
-						clientProxy3.ItemBindableGraphConfigurations.Add(subscriptionItemBindableGraphConfiguration);
+						teamClientProxyTarget.ItemBindableGraphConfigurations.Add(subscriptionItemBindableGraphConfiguration);
 					foreach(var subscriptionPeriodBindableGraphConfiguration in subscriptionPeriodBindableGraphConfigurations)
-						clientProxy3.PeriodBindableGraphConfigurations.Add(subscriptionPeriodBindableGraphConfiguration);
+						teamClientProxyTarget.PeriodBindableGraphConfigurations.Add(subscriptionPeriodBindableGraphConfiguration);
 					foreach(var subscriptionPersonBindableGraphConfiguration in subscriptionPersonBindableGraphConfigurations)
-						clientProxy3.PersonBindableGraphConfigurations.Add(subscriptionPersonBindableGraphConfiguration);
+						teamClientProxyTarget.PersonBindableGraphConfigurations.Add(subscriptionPersonBindableGraphConfiguration);
 					// Attribute views carry no graph configuration, and their predicates are created
 					// without the person-id rewrite used for the other view kinds.
-					foreach (var (view, predicateDefinition) in subscriptionAttributeViews)
-						await clientProxy2.CreateAttributeViewAsync(view, predicateDefinition).ConfigureAwait(false);
+					foreach (var (settings, predicateDefinition) in subscriptionAttributeViews)
+						await teamClientProxy.CreateAttributeViewAsync(settings, predicateDefinition).ConfigureAwait(false);
 
 					var tasks = new List<Task>();
-					foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionEnumerationValueViews)
+					foreach (var (settings, predicateDefinition, lastBindableGraphConfiguration) in subscriptionEnumerationValueViews)
 					{
-						var view2 = await clientProxy2.CreateEnumerationValueViewAsync(view, predicateDefinition).ConfigureAwait(false);
-						view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
+						var view = await teamClientProxy.CreateEnumerationValueViewAsync(settings, predicateDefinition).ConfigureAwait(false);
+						view.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
 						// Predicates may name the local person by id, so that id is rewritten to the
 						// paired person. These updates run concurrently and are awaited only after
 						// OnlyTeamAsync.
-						tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
+						tasks.Add(view.SetPredicateDefinitionAsync(view.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
 					}
-					foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionInterestViews)
+					foreach (var (settings, predicateDefinition, lastBindableGraphConfiguration) in subscriptionInterestViews)
 					{
-						var view2 = await clientProxy2.CreateInterestViewAsync(view, predicateDefinition).ConfigureAwait(false);
-						view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
-						tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
+						var view = await teamClientProxy.CreateInterestViewAsync(settings, predicateDefinition).ConfigureAwait(false);
+						view.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
+						tasks.Add(view.SetPredicateDefinitionAsync(view.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
 					}
-					foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionEntityViews)
+					foreach (var (settings, predicateDefinition, lastBindableGraphConfiguration) in subscriptionEntityViews)
 					{
-						var view2 = await clientProxy2.CreateItemViewAsync(view, predicateDefinition).ConfigureAwait(false);
-						view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
-						tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
+						var view = await teamClientProxy.CreateItemViewAsync(settings, predicateDefinition).ConfigureAwait(false);
+						view.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
+						tasks.Add(view.SetPredicateDefinitionAsync(view.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
 					}
-					foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionPeriodViews)
+					foreach (var (settings, predicateDefinition, lastBindableGraphConfiguration) in subscriptionPeriodViews)
 					{
-						var view2 = await clientProxy2.CreatePeriodViewAsync(view, predicateDefinition).ConfigureAwait(false);
-						view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
-						tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
+						var view = await teamClientProxy.CreatePeriodViewAsync(settings, predicateDefinition).ConfigureAwait(false);
+						view.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
+						tasks.Add(view.SetPredicateDefinitionAsync(view.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
 					}
-					foreach (var (view, predicateDefinition, lastBindableGraphConfiguration) in subscriptionPersonViews)
+					foreach (var (settings, predicateDefinition, lastBindableGraphConfiguration) in subscriptionPersonViews)
 					{
-						var view2 = await clientProxy2.CreatePersonViewAsync(view, predicateDefinition).ConfigureAwait(false);
-						view2.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
-						tasks.Add(view2.SetPredicateDefinitionAsync(view2.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
+						var view = await teamClientProxy.CreatePersonViewAsync(settings, predicateDefinition).ConfigureAwait(false);
+						view.LastBindableGraphConfiguration = lastBindableGraphConfiguration;
+						tasks.Add(view.SetPredicateDefinitionAsync(view.PredicateDefinition.ReplaceId(originalPersonId, clientPaired.PersonId)));
 					}
-					await DatabaseInitializers.OnlyTeamAsync(clientProxy2).ConfigureAwait(false);
+					await DatabaseInitializers.OnlyTeamAsync(teamClientProxy).ConfigureAwait(false);
 					if (tasks.Any())
 						await Task.WhenAll(tasks).ConfigureAwait(false);
 					// The team connection is closed before the file is written.
@@ -310,10 +310,10 @@ namespace Allevik.Client
 					// The result is written back through the same file accessor, in the format the
 					// database was loaded from.
 					if (this.serializationType == SerializationType.Xml)
-						await FlatFile.SaveAsXmlAsync(this.fileAccessor, clientProxy2, false).ConfigureAwait(false);
+						await FlatFile.SaveAsXmlAsync(this.fileAccessor, teamClientProxy, false).ConfigureAwait(false);
 					else
-						await FlatFile.SaveAsJsonAsync(this.fileAccessor, clientProxy2, false).ConfigureAwait(false);
-					await (await clientProxy2.DisconnectAsync(true).ConfigureAwait(false)).ConfigureAwait(false);
+						await FlatFile.SaveAsJsonAsync(this.fileAccessor, teamClientProxy, false).ConfigureAwait(false);
+					await (await teamClientProxy.DisconnectAsync(true).ConfigureAwait(false)).ConfigureAwait(false);
 					await transactor.DisconnectAsync(default(DisconnectReason)).ConfigureAwait(false);
 				}).ConfigureAwait(false);
 			}
