@@ -270,17 +270,17 @@ namespace Allevik.Client.Windows
                 catch (Exception ex)
                 {
                     fileAccessor?.Dispose();
-                    var fileAccesssorEx = ex.FindException<FileAccessorException>();
-                    if (fileAccesssorEx is not null)
+                    var fileAccessorEx = ex.FindException<FileAccessorException>();
+                    if (fileAccessorEx is not null)
                     {
-                        switch (fileAccesssorEx.Error)
+                        switch (fileAccessorEx.Error)
                         {
                             case FileAccessorError.FatalValidationFailure:
                             case FileAccessorError.NonfatalValidationFailure:
                                 if (Current.GetVisibleWindow() is Window validationWindow)
                                 {
                                     validationWindow.AssumeWindowSize();
-                                    var enteredPassword = PasswordDialog.Present(validationWindow, fileAccesssorEx.Error == FileAccessorError.NonfatalValidationFailure);
+                                    var enteredPassword = PasswordDialog.Present(validationWindow, fileAccessorEx.Error == FileAccessorError.NonfatalValidationFailure);
                                     // A cancelled password dialog falls through to the backup
                                     // offer below.
                                     if (enteredPassword is null) break;
@@ -291,7 +291,7 @@ namespace Allevik.Client.Windows
                                 }
                                 else
                                 {
-                                    var enteredPassword = PasswordDialog.Present(null, fileAccesssorEx.Error == FileAccessorError.NonfatalValidationFailure);
+                                    var enteredPassword = PasswordDialog.Present(null, fileAccessorEx.Error == FileAccessorError.NonfatalValidationFailure);
                                     if (enteredPassword is null) break;
                                     return await LoadDatabaseAsync(databasePath, enteredPassword, loadingForPrimaryUse);
                                 }
@@ -312,7 +312,7 @@ namespace Allevik.Client.Windows
 
                             default:
                                 LogException(ex);
-                                MessageDialog.Present($"I could not open this database for a reason I do not quite understand. I was given this error code: {fileAccesssorEx.Error}{Environment.NewLine}{Environment.NewLine}Technical Details:{Environment.NewLine}{Environment.NewLine}{ex.GetDetails()}", "Cannot Open Database");
+                                MessageDialog.Present($"I could not open this database for a reason I do not quite understand. I was given this error code: {fileAccessorEx.Error}{Environment.NewLine}{Environment.NewLine}Technical Details:{Environment.NewLine}{Environment.NewLine}{ex.GetDetails()}", "Cannot Open Database");
                                 break;
                         }
                     }

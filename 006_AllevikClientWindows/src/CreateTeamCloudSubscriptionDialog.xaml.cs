@@ -20,7 +20,6 @@ namespace Allevik.Client.Windows
             dialog.manageSubscriptions.Visibility = arePreexistingSubscriptions ? Visibility.Visible : Visibility.Collapsed;
             if (!arePreexistingSubscriptions)
             {
-                dialog.manageSubscriptions.Visibility = Visibility.Collapsed;
                 // Also zeroes the spacer row, so no gap is left where the link was.
                 dialog.manageSubscriptionsMargin.Height = new GridLength(0);
             }

@@ -122,15 +122,15 @@ namespace Allevik.Client.Windows
     {
       try
       {
-        var createItems = await Management.EditableInterests.CreateAsync(App.ClientProxy, Array.Empty<Guid>());
-        if (preselectItems != null) createItems.SelectItems(preselectItems.Select(i => i.Id).ToArray());
-        if (preselectPeople != null) createItems.SelectPeople(preselectPeople.Select(p => p.Id).ToArray());
+        var createInterests = await Management.EditableInterests.CreateAsync(App.ClientProxy, Array.Empty<Guid>());
+        if (preselectItems != null) createInterests.SelectItems(preselectItems.Select(i => i.Id).ToArray());
+        if (preselectPeople != null) createInterests.SelectPeople(preselectPeople.Select(p => p.Id).ToArray());
 
         new InterestEditor
         {
           Owner = owner,
           Title = "Create New Assignments",
-          EditableInterests = createItems,
+          EditableInterests = createInterests,
         }.ShowDialog();
       }
       catch (FunctionalException e) { App.DisplayFunctionalException(owner,e); }

@@ -564,8 +564,8 @@ namespace Allevik.Client.Windows {
                     return LightBindableGraph<IViewInterest>.Create(interestView);
                 case IView<IViewItem> itemView: 
                     return LightBindableGraph<IViewItem>.Create(itemView);
-                case IView<IViewPeriod> periodVIew: 
-                    return LightBindableGraph<IViewPeriod>.Create(periodVIew);
+                case IView<IViewPeriod> periodView: 
+                    return LightBindableGraph<IViewPeriod>.Create(periodView);
                 case IView<IViewPerson> personView: 
                     return LightBindableGraph<IViewPerson>.Create(personView);
                 default:

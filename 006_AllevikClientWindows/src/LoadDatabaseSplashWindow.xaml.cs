@@ -21,17 +21,17 @@ namespace Allevik.Client.Windows
 		{
 			// The working area can come back as infinity or NaN before the window is placed, so
 			// this polls every 100 ms until it is finite or the window unloads.
-			var bounds = Screen.GetWorkingArea(this).Bottom;
-			while (IsLoaded && (double.IsInfinity(bounds) || double.IsNaN(bounds)))
+			var bottom = Screen.GetWorkingArea(this).Bottom;
+			while (IsLoaded && (double.IsInfinity(bottom) || double.IsNaN(bottom)))
 			{
 				await System.Threading.Tasks.Task.Delay(100);
-				bounds = Screen.GetWorkingArea(this).Bottom;
+				bottom = Screen.GetWorkingArea(this).Bottom;
 			}
 			if (IsLoaded)
 			{
 				// Sits 20 units above the bottom of the working area; the window stays transparent
 				// until then so it never shows at the wrong spot.
-				Top = bounds - Height - 20;
+				Top = bottom - Height - 20;
 				Opacity = 1;
 			}
 		}

@@ -28,15 +28,15 @@ namespace Allevik.Client.Windows
 				if (resolved.Count > 0)
 				{
 					var dataContext = new RewindDialogDataContext(resolved);
-					var masterWindow = new RewindDialog()
+					var dialog = new RewindDialog()
 					{
 						DataContext = dataContext,
 						Owner = owner,
 						WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
 					};
-					if (owner == null) masterWindow.Title = $"Grindstone: {masterWindow.Title}";
+					if (owner == null) dialog.Title = $"Grindstone: {dialog.Title}";
 
-					if (masterWindow.ShowDialog() ?? false)
+					if (dialog.ShowDialog() ?? false)
 					{
 						await App.OverwriteCurrentDatabaseAsync(dataContext.SelectedRecoveryOption);
 					}

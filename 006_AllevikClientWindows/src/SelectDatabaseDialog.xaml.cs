@@ -467,7 +467,7 @@ namespace Allevik.Client.Windows
           var personLogin = multiUserPersonLogin.Text;
           // The team password is kept as a SecureString. It becomes a plain string only inside the
           // pairing call.
-          var password = multiUserPassword.SecurePassword;
+          var teamPassword = multiUserPassword.SecurePassword;
           var name = multiUserName.Text;
           // Callers can read this flag while pairing is in progress. The finally below clears it
           // on every exit from this branch.
@@ -489,7 +489,7 @@ namespace Allevik.Client.Windows
                   teamAgent = await core.ConnectAsync(new TeamAgentTransactor(new TeamAgentTransactorParameters() { Url = (string.IsNullOrWhiteSpace(App.Configuration.TeamCustomCloudUrl) ? App.TeamCloudUrl : App.Configuration.TeamCustomCloudUrl.Trim()) }, App.TeamTransportType)).ConfigureAwait(false);
                   // Pairing yields the person id that the local proxy then acts as, unlike solo
                   // mode, which creates a new person.
-                  var pairedResult = await teamAgent.PairWithCloudAsync(accountLogin, personLogin, password.ConvertToUnsecureString(), name, ClientType.Solo).ConfigureAwait(false);
+                  var pairedResult = await teamAgent.PairWithCloudAsync(accountLogin, personLogin, teamPassword.ConvertToUnsecureString(), name, ClientType.Solo).ConfigureAwait(false);
                   var clientProxyConfiguration = App.CreateClientProxyConfiguration();
                   clientProxyConfiguration.PersonId = pairedResult.PersonId;
                   clientProxyConfiguration.UserMode = UserMode.Multiple;
@@ -642,7 +642,7 @@ namespace Allevik.Client.Windows
                 {
                   var core = await (new Core(hasBackingStore: false)).StartFlowStackAsync().ConfigureAwait(false);
                   teamAgent = await core.ConnectAsync(new TeamAgentTransactor(new TeamAgentTransactorParameters() { Url = url }, App.TeamTransportType)).ConfigureAwait(false);
-                  var pairedResult = await teamAgent.PairWithServerAsync(personLogin, password.ConvertToUnsecureString(), name, ClientType.Solo).ConfigureAwait(false);
+                  var pairedResult = await teamAgent.PairWithServerAsync(personLogin, teamPassword.ConvertToUnsecureString(), name, ClientType.Solo).ConfigureAwait(false);
                   var clientProxyConfiguration = App.CreateClientProxyConfiguration();
                   clientProxyConfiguration.PersonId = pairedResult.PersonId;
                   clientProxyConfiguration.UserMode = UserMode.Multiple;

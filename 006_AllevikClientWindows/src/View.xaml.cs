@@ -482,11 +482,11 @@ namespace Allevik.Client.Windows
 
                 // This finds the first column header in the visual tree, then walks its siblings
                 // to locate the header whose column maps to the sorted view column.
-                var headerClicked = this.listView.FindChild<GridViewColumnHeader>();
+                var firstHeader = this.listView.FindChild<GridViewColumnHeader>();
 
-                if (headerClicked != null)
+                if (firstHeader != null)
                 {
-                    var headerParent = headerClicked.Parent;
+                    var headerParent = firstHeader.Parent;
 
                     var headerParentChildrenCount = VisualTreeHelper.GetChildrenCount(headerParent);
 
@@ -845,7 +845,7 @@ namespace Allevik.Client.Windows
 
         private async void QuickEntryBoxKeyUp(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            if (e.Key == Key.Return)
             {
                 if(!string.IsNullOrWhiteSpace(this.quickEntryBox.Text))
                 {
@@ -1051,7 +1051,7 @@ namespace Allevik.Client.Windows
             // and the arrow keys move through the rows.
             if (this.ForSelection)
             {
-                if (e.Key == Key.Return || e.Key == Key.Return)
+                if (e.Key == Key.Return)
                 {
                     if (this.listView.SelectedItem != null)
                     {

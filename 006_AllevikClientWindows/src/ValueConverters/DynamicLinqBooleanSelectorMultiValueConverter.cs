@@ -30,7 +30,7 @@ namespace Allevik.Client.Windows.ValueConverters
 		{
 			// The parameter must be an array: element 0 is the expression, 1 is returned on true,
 			// 2 on false.
-			if (!( parameter is Array controlTypes ))
+			if (!( parameter is Array choices ))
 			{
 				// DoNothing keeps the target's current value instead of switching to either
 				// choice.
@@ -67,7 +67,7 @@ namespace Allevik.Client.Windows.ValueConverters
 
 							CompiledExpressions.GetOrAdd (
 
-								System.Convert.ToString (controlTypes.GetValue ( 0)),
+								System.Convert.ToString (choices.GetValue ( 0)),
 
 								newExpression =>
 								{
@@ -81,7 +81,7 @@ namespace Allevik.Client.Windows.ValueConverters
 
 			// Element 2 is returned whenever the expression is false; an array shorter than three
 			// elements throws here.
-			return result ? controlTypes.GetValue (1) : controlTypes.GetValue (2);
+			return result ? choices.GetValue (1) : choices.GetValue (2);
 		}
 
 		public object [] ConvertBack (object value, Type [] targetTypes, object parameter, System.Globalization.CultureInfo culture)

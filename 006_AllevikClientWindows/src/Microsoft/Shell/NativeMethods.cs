@@ -18,12 +18,12 @@ namespace Microsoft.Shell
         /// </summary>
         public static string[] CommandLineToArgvW(string cmdLine)
         {
-            IntPtr errBlock = IntPtr.Zero;
+            IntPtr argvBlock = IntPtr.Zero;
             try
             {
                 int num;
-                errBlock = _CommandLineToArgvW(cmdLine, out num);
-                if (errBlock == IntPtr.Zero)
+                argvBlock = _CommandLineToArgvW(cmdLine, out num);
+                if (argvBlock == IntPtr.Zero)
                 {
                     throw new System.ComponentModel.Win32Exception();
                 }
@@ -32,7 +32,7 @@ namespace Microsoft.Shell
                 {
                     // The result is an array of pointers; on 64-bit each slot is 8 bytes, so
                     // argument 2 is read at offset 16.
-                    IntPtr argumentPtr = Marshal.ReadIntPtr(errBlock, i * Marshal.SizeOf(typeof(IntPtr)));
+                    IntPtr argumentPtr = Marshal.ReadIntPtr(argvBlock, i * Marshal.SizeOf(typeof(IntPtr)));
                     arguments[i] = Marshal.PtrToStringUni(argumentPtr);
                 }
                 return arguments;
@@ -41,7 +41,7 @@ namespace Microsoft.Shell
             {
                 // Runs on every path, including the throw, so the shell-allocated block is
                 // released.
-                _LocalFree(errBlock);
+                _LocalFree(argvBlock);
             }
         }
 
