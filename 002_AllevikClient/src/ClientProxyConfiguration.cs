@@ -61,7 +61,7 @@ namespace Allevik.Client
             // are. Changing it here affects only new instances.
             RealTimeDifferenceGranularityHorizon = TimeSpan.FromDays(7.0);
             // One tick per second. Per its documentation, this is used only when TimingDisplayMode
-            // is RealTimeCurrentItemTotal, which the default on line 44 is not.
+            // is RealTimeCurrentItemTotal, which the default TimingDisplayMode is not.
             RealTimeTimerFrequency = TimeSpan.FromSeconds(1.0);
             // Written inline as true, with no matching Default field. Per its documentation, true
             // means recover from the background save rather than fault when the away state
