@@ -980,9 +980,6 @@ namespace Allevik.Client
         private void UpdateViewColumnNewModel(IViewBase view, Attribute attribute, object[] indexers, PropertyInfo property, ViewPropertyAttribute viewPropertyAttribute) =>
             FilterPropertyAttributeToViewColumn(view, attribute, indexers, viewPropertyAttribute, property);
 
-        private void UpdateViewColumnUserUserAttribute(IViewBase view, PropertyInfo property, object[] indexers) =>
-            UnregisterViewColumns(view, property, indexers);
-
         private (Dictionary<Guid, Guid> enumeratedAttributeValues, Dictionary<Guid, string> textAttributeValues) EnumerateViewColumnObjectValuesForItem(Guid itemId) =>
             GetItemAttributeValues(ProcessingFrame, new Dictionary<Guid, Dictionary<Guid, Guid>>(), new Dictionary<Guid, Dictionary<Guid, string>>(), itemId);
     }

@@ -435,19 +435,19 @@ namespace Allevik.Client
                     typeof(IViewItemAttributeValueContainerEntityBase), nameof(IViewItemAttributeValueContainerEntityBase.ItemTextAttributeValues));
 
                 // Update the DefaultViewItem view column.
-                this.UpdateViewColumnUserUserAttribute(this.DefaultItemView, itemTextAssignerProperty, propertyIndexers);
+                this.UnregisterViewColumns(this.DefaultItemView, itemTextAssignerProperty, propertyIndexers);
 
                 foreach (var interestView in this.InterestViews)
-                    this.UpdateViewColumnUserUserAttribute(interestView, itemTextAssignerProperty, propertyIndexers);
+                    this.UnregisterViewColumns(interestView, itemTextAssignerProperty, propertyIndexers);
 
                 foreach (var itemView in this.ItemViews)
-                    this.UpdateViewColumnUserUserAttribute(itemView, itemTextAssignerProperty, propertyIndexers);
+                    this.UnregisterViewColumns(itemView, itemTextAssignerProperty, propertyIndexers);
 
                 foreach (var periodView in this.PeriodViews)
-                    this.UpdateViewColumnUserUserAttribute(periodView, itemTextAssignerProperty, propertyIndexers);
+                    this.UnregisterViewColumns(periodView, itemTextAssignerProperty, propertyIndexers);
 
                 foreach (var personView in this.PersonViews)
-                    this.UpdateViewColumnUserUserAttribute(personView, itemTextAssignerProperty, propertyIndexers);
+                    this.UnregisterViewColumns(personView, itemTextAssignerProperty, propertyIndexers);
             }
 
             // Keeps the new names of renamed attributes so the enumeration value step below can
