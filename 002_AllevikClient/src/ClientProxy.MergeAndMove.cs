@@ -197,7 +197,7 @@ namespace Allevik.Client
 									newTimingIdForSender = containingPair.Key;
 								}
 							}
-							else
+							else if (movingTiming.CorrelatedEntity.End > containingPair.Value.CorrelatedEntity.End)
 							{
 								containingPair.Value.CorrelatedEntity.End = movingTiming.CorrelatedEntity.End;
 							}
@@ -241,7 +241,7 @@ namespace Allevik.Client
 								}
 
 								KeyValuePair<Guid, ItemPersonCorrelation<Period>> postfixablePair = sendersTimingPeriods.FirstOrDefault(
-									timingPair => timingPair.Value.CorrelatedEntity.Start == prefixablePair.Value.CorrelatedEntity.End
+									timingPair => timingPair.Value.CorrelatedEntity.Start == movingTiming.CorrelatedEntity.End
 								);
 								if (postfixablePair.Key != default(Guid))
 								{

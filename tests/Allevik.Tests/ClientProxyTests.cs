@@ -130,6 +130,21 @@ namespace Allevik.Tests
 		}
 
 		[Fact]
+		public async Task MergeJoinsTheSlicesBeforeAndAfterAndKeepsTheEndOfASliceThatHoldsAnother()
+		{
+			Guid a = Guid.NewGuid(), before = Guid.NewGuid(), merged = Guid.NewGuid(), after = Guid.NewGuid(), outer = Guid.NewGuid(), inner = Guid.NewGuid();
+			var proxy = await StartAsync(ChangeSet.Merge(Items((a, "A")), Slice(before, a, 0, 1, "x"), Slice(merged, a, 1, 2, "y"), Slice(after, a, 2, 3, "z"), Slice(outer, a, 5, 8), Slice(inner, a, 6, 7)));
+
+			await proxy.MergePeriodsAsync(merged);
+			await proxy.MergePeriodsAsync(outer, inner);
+			var frame = await SnapshotAsync();
+			Assert.Equal(new[] { before, outer }.OrderBy(id => id), frame.Periods.Keys.OrderBy(id => id));
+			Assert.Equal(T0.AddHours(3), frame.Periods[before].CorrelatedEntity.End);
+			Assert.Equal(string.Join(Environment.NewLine + Environment.NewLine, "x", "y", "z"), frame.Periods[before].CorrelatedEntity.Notes);
+			Assert.Equal(T0.AddHours(8), frame.Periods[outer].CorrelatedEntity.End);
+		}
+
+		[Fact]
 		public async Task ItemViewShowsMatchingItemsFollowsChangesAndIsMovedAndDeleted()
 		{
 			Guid a = Guid.NewGuid(), b = Guid.NewGuid(), c = Guid.NewGuid();
