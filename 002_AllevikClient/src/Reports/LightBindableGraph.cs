@@ -497,7 +497,7 @@ namespace Allevik.Client.Reports
                     // A Dictionary or HashSet key cannot be null. Value types use their default,
                     // and text-like types use the localized "none" label.
                     object categoryNullValue = null;
-                    if (categoryDelineationPropertyType.GetTypeInfo().IsValueType)
+                    if (categoryDelineationPropertyType.GetTypeInfo().IsValueType && Nullable.GetUnderlyingType(categoryDelineationPropertyType) == null)
                         categoryNullValue = Activator.CreateInstance(categoryDelineationPropertyType);
                     else if (categoryDelineationPropertyType.IsConstructedGenericType && categoryDelineationPropertyType.GetGenericTypeDefinition() == typeof(Nullable<>) &&
                         categoryDelineationPropertyType.GenericTypeArguments[0].GetTypeInfo().IsValueType)
