@@ -382,7 +382,7 @@ namespace Allevik.Client.Windows
             else if (MessageDialog.Present(owner, "Manually resynchronizing your local database might clear up any synchronization issues you have been having. However, changes you have made since any recent synchronization issues started might be lost.\r\n\r\nWould you like to resynchronize your local database now?", "Resynchronize with Grindstone Sync?", MessageBoxImage.Question, allowCancel: true) == MessageBoxResult.Yes)
             {
                 await ShowToastAsync("Grindstone Resynchronizing", "Please wait a moment while I reset synchronization.", typeof(GrindstoneTeamLogo));
-                var transactor = await ClientProxy.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(require: true).ConfigureAwait(false);
+                var transactor = await ClientProxy.ChangeApplicationListener.GetRegistrarAsync<TeamAgentTransactor>(require: true);
                 await transactor.ResetSynchronizationAsync();
                 await ClientProxy.WaitForPendingChangesProcessedAsync();
                 // Set again after a reset finishes, so the quiet period counts from completion.
