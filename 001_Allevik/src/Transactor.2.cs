@@ -388,6 +388,8 @@ namespace Allevik
 
 		protected async Task ChangeApplicationRejectedAsync(ChangeSetRejectedException ex)
 		{
+			this.OnChangeApplicationRejected(new ChangeApplicationRejectedEventArgs(ex));
+
 			// Children are notified in parallel and in no set order. Any one of them faulting
 			// faults the whole await.
 			await Task.WhenAll(this.RegistrantsSnapshot().
@@ -403,6 +405,8 @@ namespace Allevik
 		protected Task ChangesAppliedAsync(IndexedFrame originalState, ChangeSet changeSet,
 			ChangeSet inScopeChangeSet)
 		{
+			this.OnChangesApplied(new ChangesAppliedEventArgs(inScopeChangeSet));
+
 			return Task.WhenAll(this.RegistrantsSnapshot().
 				Select(r => Task.Run(async () =>
 					{

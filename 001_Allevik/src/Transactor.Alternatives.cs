@@ -32,7 +32,7 @@ namespace Allevik
                 // computing differences.
                 var originalState = default(IndexedFrame);
 
-                await ReadLockDataAsync(async () =>
+                await StabilityLockFlowStackAsync(async () =>
                 {
                     originalState = await IndexedSnapshotAsync().ConfigureAwait(false);
 
