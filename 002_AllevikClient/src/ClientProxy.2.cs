@@ -146,7 +146,7 @@ namespace Allevik.Client
                     }
                 }
             }
-            using (EntityAccess.Lock())
+            using (await EntityAccess.Lock())
             {
                 using (EntityAccessLock.Value = new Entanglement.SwitchAndReverter(this))
                 {
@@ -1030,7 +1030,7 @@ namespace Allevik.Client
             var attributeViewSettings = new AttributeViewSettings(baseSettings);
             SynchronizedObservableCollection<IViewAttribute> attributes;
             var viewRuntime = new ViewRuntime();
-            using (EntityAccess.Lock())
+            using (await EntityAccess.Lock())
             {
                 using (EntityAccessLock.Value = new Entanglement.SwitchAndReverter(this))
                 {
@@ -1070,7 +1070,7 @@ namespace Allevik.Client
             var enumerationValueViewSettings = new EnumerationValueViewSettings(baseSettings);
             SynchronizedObservableCollection<IViewEnumerationValue> enumerationValues;
             var viewRuntime = new ViewRuntime();
-            using (EntityAccess.Lock())
+            using (await EntityAccess.Lock())
             {
                 using (EntityAccessLock.Value = new Entanglement.SwitchAndReverter(this))
                 {
@@ -1110,7 +1110,7 @@ namespace Allevik.Client
             var interestViewSettings = new InterestViewSettings(baseSettings);
             SynchronizedObservableCollection<IViewInterest> interests;
             var viewRuntime = new ViewRuntime();
-            using (EntityAccess.Lock())
+            using (await EntityAccess.Lock())
             {
                 using (EntityAccessLock.Value = new Entanglement.SwitchAndReverter(this))
                 {
@@ -1150,7 +1150,7 @@ namespace Allevik.Client
             var itemViewSettings = new ItemViewSettings(baseSettings);
             SynchronizedObservableCollection<IViewItem> items;
             var viewRuntime = new ViewRuntime();
-            using (EntityAccess.Lock())
+            using (await EntityAccess.Lock())
             {
                 using (EntityAccessLock.Value = new Entanglement.SwitchAndReverter(this))
                 {
@@ -1190,7 +1190,7 @@ namespace Allevik.Client
             var periodViewSettings = new PeriodViewSettings(baseSettings);
             SynchronizedObservableCollection<IViewPeriod> periods;
             var viewRuntime = new ViewRuntime();
-            using (EntityAccess.Lock())
+            using (await EntityAccess.Lock())
             {
                 using (EntityAccessLock.Value = new Entanglement.SwitchAndReverter(this))
                 {
@@ -1230,7 +1230,7 @@ namespace Allevik.Client
             var personViewSettings = new PersonViewSettings(baseSettings);
             SynchronizedObservableCollection<IViewPerson> people;
             var viewRuntime = new ViewRuntime();
-            using (EntityAccess.Lock())
+            using (await EntityAccess.Lock())
             {
                 using (EntityAccessLock.Value = new Entanglement.SwitchAndReverter(this))
                 {

@@ -61,6 +61,7 @@ namespace Allevik.Client
             var cClient = clientProxy.WrapTarget;
             foreach (Int64 packIdShifted in cClient.OpenSystemPackIds)
             {
+                await writer.WritePropertyNameAsync(packIdShifted.ToString()).ConfigureAwait(false);
                 await writer.WriteStartObjectAsync().ConfigureAwait(false);
                 await writer.WriteWritableDictionaryAsync(cClient.GetSystemPackValues(packIdShifted), backgroundSave);
                 await writer.WriteEndObjectAsync().ConfigureAwait(false);
@@ -92,6 +93,7 @@ namespace Allevik.Client
                     await writer.WriteValueAsync(entry.Value).ConfigureAwait(false);
                 }
 
+            await writer.WriteEndObjectAsync().ConfigureAwait(false);
             await writer.WriteEndObjectAsync().ConfigureAwait(false);
 
             await writer.WritePropertyNameAsync("configuration").ConfigureAwait(false);
